@@ -384,7 +384,7 @@ public sealed class TwelveOfficers : NumSystem
         string? term = null;
         foreach (BookBlock block in b.Blocks)
         {
-            if (block.Kind is BlockKind.Heading or BlockKind.H3)
+            if (block.Kind is BlockKind.H2 or BlockKind.H3)
             {
                 // Once the entries have begun, the next heading ends the group, and so does the
                 // next paragraph below.
