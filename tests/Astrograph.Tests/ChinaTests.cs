@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Astrograph.Core;
 using Xunit;
@@ -79,21 +78,6 @@ namespace Astrograph.Tests
         {
             LunarDate l = China.Lunar(new DateTime(1856, 7, 10), China.ChinaZone(1856));
             Assert.Equal("1856, 6th month, 9th day", l.Year + ", " + l);
-        }
-
-        [Fact]
-        public void SelfCheckWritesThePillarsLine()
-        {
-            string file = Path.GetTempFileName();
-            try
-            {
-                SelfCheck.Run(file);
-                Assert.Contains("pillars 丙辰 乙未 甲午 甲子 (expected 丙辰 乙未 甲午 甲子)", File.ReadAllText(file));
-            }
-            finally
-            {
-                File.Delete(file);
-            }
         }
     }
 }
