@@ -23,11 +23,15 @@ namespace Astrograph.Core
         public static Book Get(int no)
         {
             Book b;
-            if (!loaded.TryGetValue(no, out b))
+            // The tests ask for books from several threads at once; the window from one.
+            lock (loaded)
             {
-                using (Stream s = typeof(Book).Assembly.GetManifestResourceStream("Books." + no.ToString("00") + ".md"))
-                    b = s == null ? new Book() : Parse(new StreamReader(s, Encoding.UTF8).ReadToEnd());
-                loaded[no] = b;
+                if (!loaded.TryGetValue(no, out b))
+                {
+                    using (Stream s = typeof(Book).Assembly.GetManifestResourceStream("Books." + no.ToString("00") + ".md"))
+                        b = s == null ? new Book() : Parse(new StreamReader(s, Encoding.UTF8).ReadToEnd());
+                    loaded[no] = b;
+                }
             }
             return b;
         }
