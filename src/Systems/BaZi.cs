@@ -599,16 +599,16 @@ namespace Astrograph.Systems
             double H = pillarsBottom + 150;
             var c = Schemes.New(560, H);
             SinoKit.Halo(c, 280, 230, 260, Gold, 30);
-            SinoKit.Text(c, 280, 6, "Master of the day " + S(dm) + " " + StemName[dm] + " · " + China.Phases[China.StemPhase(dm)] + (dm % 2 == 0 ? " yang" : " yin"), 18, Gold, b: true);
-            SinoKit.Text(c, 280, 32, "the master is " + verdict + "; useful: " + string.Join(", ", useful.Select(e => China.Phases[e])), 13, Ink, a: 192);
+            SinoKit.Text(c, 280, 6, "Master of the day " + S(dm) + " " + StemName[dm] + " · " + China.Phases[China.StemPhase(dm)] + (dm % 2 == 0 ? " yang" : " yin"), 18, Gold, bold: true);
+            SinoKit.Text(c, 280, 32, "the master is " + verdict + "; useful: " + string.Join(", ", useful.Select(e => China.Phases[e])), 13, Ink, alpha: 192);
 
             for (int i = 0; i < 4; i++)
             {
                 double x = 40 + colOf[i] * 120 + 60;
                 var st = pil[i] % 10; var br = pil[i] % 12;
                 bool day = i == 2;
-                SinoKit.Text(c, x, 60, top[i], 14, day ? Gold : Dim, b: true);
-                SinoKit.Text(c, x, 82, day ? "master of the day" : GodHan[God(dm, st)], day ? 13 : 16, day ? Gold : Azure, b: !day);
+                SinoKit.Text(c, x, 60, top[i], 14, day ? Gold : Dim, bold: true);
+                SinoKit.Text(c, x, 82, day ? "master of the day" : GodHan[God(dm, st)], day ? 13 : 16, day ? Gold : Azure, bold: !day);
                 SinoKit.Cell(c, x - 46, 108, 92, 92, day ? Gold : Azure, day ? (byte)80 : (byte)34, day ? (byte)255 : (byte)128, day ? 2 : 1, day);
                 SinoKit.Text(c, x, 112, S(st), 48, day ? Gold : Ink);
                 SinoKit.Text(c, x, 176, China.Phases[China.StemPhase(st)] + (st % 2 == 0 ? " yang" : " yin"), 12, Dim);
@@ -617,7 +617,7 @@ namespace Astrograph.Systems
                 SinoKit.Text(c, x, 276, China.Animals[br], 12, Dim);
                 for (int k = 0; k < Hidden[br].Length; k++)
                     SinoKit.Text(c, x, 312 + k * 22, S(Hidden[br][k]) + " " + GodHan[God(dm, Hidden[br][k])], k == 0 ? 15 : 13, k == 0 ? Ink : Dim,
-                        a: k == 2 ? (byte)160 : (byte)255);
+                        alpha: k == 2 ? (byte)160 : (byte)255);
             }
 
             // relations — brackets under the pillars, the nearest pairs first
@@ -643,13 +643,13 @@ namespace Astrograph.Systems
                 var tag = rel.Name.Split(' ')[0] + " " + rel.Name.Split(' ')[1];
                 var w = SinoKit.Width(tag, 13, true) + 12;
                 SinoKit.Cell(c, (x1 + x2) / 2 - w / 2, yArcK - 10, w, 20, col, 64, 0, 0, false, 6);
-                SinoKit.Text(c, (x1 + x2) / 2, yArcK - 9, tag, 13, col, b: true);
+                SinoKit.Text(c, (x1 + x2) / 2, yArcK - 9, tag, 13, col, bold: true);
             }
             if (showRels == 0)
                 SinoKit.Text(c, 280, yArc - 8, "the branches of the chart are not linked", 13, Dim);
 
             // luck pillars across the whole width, one cell per pillar
-            SinoKit.Text(c, 280, pillarsBottom, "Luck pillars 大运 — from age " + Age(startAge), 14, Gold, b: true);
+            SinoKit.Text(c, 280, pillarsBottom, "Luck pillars 大运 — from age " + Age(startAge), 14, Gold, bold: true);
             double gw = 520.0 / luck.Count;
             for (int i = 0; i < luck.Count; i++)
             {
@@ -661,7 +661,7 @@ namespace Astrograph.Systems
                 SinoKit.Text(c, x0 + gw / 2, pillarsBottom + 30, S(st), 22, cur ? Gold : Ink);
                 SinoKit.Text(c, x0 + gw / 2, pillarsBottom + 58, Bn(br), 22, cur ? Gold : Ink);
                 SinoKit.Text(c, x0 + gw / 2, pillarsBottom + 90, StartDate(birthUtc, startAge + 10 * i).Year.ToString(), 11, Dim);
-                SinoKit.Text(c, x0 + gw / 2, pillarsBottom + 104, Age(startAge + 10 * i) + "+", 10, Dim, a: 176);
+                SinoKit.Text(c, x0 + gw / 2, pillarsBottom + 104, Age(startAge + 10 * i) + "+", 10, Dim, alpha: 176);
             }
 
             return (c);

@@ -309,7 +309,7 @@ namespace Astrograph.Systems
             r.Card(full, tone, full != null ? full.Key : null);
             // The pair is ordered by Chaldean index, so the table row is the same whichever planet
             // rules the day.
-            var lo = Ch(day) <= Ch(hour) ? day : hour, hi = Ch(day) <= Ch(hour) ? hour : day;
+            Body lo = Ch(day) <= Ch(hour) ? day : hour, hi = Ch(day) <= Ch(hour) ? hour : day;
             var pair = WestBookKit.Row(b, "Friendship and Enmity of the Planets in Pairs", G(lo) + " " + G(hi), false, null, 0);
             WestBookKit.RowCard(r, pair, 4, Tone.Azure, "Pair " + G(lo) + " " + G(hi) + ": " + mine);
             r.Card("Accord: " + mine, WestBookKit.Lead(WestBookKit.Para(b, "Accord of the Lord of the Day and the Lord of the Hour", word + ".")), Tone.Azure);
