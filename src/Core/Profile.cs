@@ -99,6 +99,9 @@ namespace Astrograph.Core
     {
         private readonly Dictionary<string, string> _v = new Dictionary<string, string>();
         private readonly Dictionary<string, Field> _known = new Dictionary<string, Field>();
+        // Set when the file is there but could not be read; saving then would overwrite the
+        // stored values with defaults.
+        private bool _unread;
 
         /// <summary>Raised whenever anything that needs recomputing has changed.</summary>
         public event Action Changed;
@@ -283,12 +286,13 @@ namespace Astrograph.Core
                         if (i > 0) p._v[line.Substring(0, i)] = line.Substring(i + 1).Replace("\\n", "\n");
                     }
             }
-            catch { }
+            catch { p._unread = true; }
             return p;
         }
 
         public void Save()
         {
+            if (_unread) return;
             try
             {
                 Directory.CreateDirectory(Folder);
