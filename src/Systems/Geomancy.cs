@@ -228,8 +228,8 @@ namespace Astrograph.Systems
                     ? "YES — " + (cFirst.Count > 0 ? En[qf] + " in House " + string.Join(" and ", cFirst.Select(h => WestBookKit.Roman[h])) + " next to " + HouseName(qh) : "") +
                       (cFirst.Count > 0 && cFar.Count > 0 ? "; " : "") +
                       (cFar.Count > 0 ? En[sf] + " in House " + string.Join(" and ", cFar.Select(h => WestBookKit.Roman[h])) + " next to House I" : "")
-                    : "no — " + En[qf] + " stands neither in House " + WestBookKit.Roman[oppo[0]] + " nor in House " + WestBookKit.Roman[oppo[1]] +
-                      ", " + En[sf] + " neither in XII nor in II"));
+                    : "no — " + En[qf] + " is not in House " + string.Join(" or ", oppo.Where(h => h != 1).Select(h => WestBookKit.Roman[h])) +
+                      ", " + En[sf] + " not in " + string.Join(" or ", plain.Where(h => h != qh).Select(h => WestBookKit.Roman[h]))));
                 if (conj && pf == null) { pf = "conjunction"; poemText = "Conjunction."; }
 
                 // Mutation. Both figures of the question stand in two neighbouring houses.

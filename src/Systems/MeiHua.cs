@@ -506,10 +506,12 @@ namespace Astrograph.Systems
         // the numbers named by hand, joined by spaces, commas or dashes
         static string FromNumbers(string text, out int a, out int c)
         {
-            // Zeros are dropped, so "0 5" behaves like the single number 5. int.Parse throws on a
-            // run of digits too long for an int.
+            // Zeros are dropped, so "0 5" behaves like the single number 5. A run of digits too
+            // long for an int asks for the input again.
             var parts = System.Text.RegularExpressions.Regex.Matches(text, @"\d+")
-                .Cast<System.Text.RegularExpressions.Match>().Select(m => int.Parse(m.Value)).Where(v => v > 0).ToArray();
+                .Cast<System.Text.RegularExpressions.Match>()
+                .Select(m => int.TryParse(m.Value, out int v) ? v : throw new NeedInput("The number " + m.Value + " in the field “Numbers” is too long; give one or two whole numbers, for example 1 5."))
+                .Where(v => v > 0).ToArray();
             if (parts.Length == 0) throw new NeedInput("The field “Numbers” needs one or two whole numbers, for example 1 5.");
             if (parts.Length == 1)
             {

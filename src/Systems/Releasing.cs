@@ -196,7 +196,7 @@ namespace Astrograph.Systems
             // A lot near a sign boundary is sensitive to the time of birth
             double margin = Math.Min(spir % 30, 30 - spir % 30), margin2 = Math.Min(fort % 30, 30 - fort % 30);
             if (margin < 1 || margin2 < 1)
-                calc.AppendLine("  Note: the Lot of " + (margin < 1 ? "Spirit" : "Fortune") + " is " + TimeLordTools.F(Math.Min(margin, margin2), "0.0") + "° from the sign boundary — check the time of birth.");
+                calc.AppendLine("  Note: the Lot of " + (margin < 1 ? "Spirit" : "Fortune") + " is " + TimeLordTools.F(margin < 1 ? margin : margin2, "0.0") + "° from the sign boundary — check the time of birth.");
             // Periods run in 360-day years, so the years shown are days / 360 rather than calendar
             // years.
             calc.AppendLine("Years of 360 days from " + TimeLordTools.D(t0) + "; by " + TimeLordTools.D(t1) + ", " + ((long)Math.Floor(days)).ToString("N0", Zodiac.En) + " days have passed = " + TimeLordTools.F(days / 360.0, "0.00") + " years of periods.");
