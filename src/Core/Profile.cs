@@ -174,7 +174,7 @@ namespace Astrograph.Core
         }
 
         /// <summary>The day to answer about; today by default.</summary>
-        public DateTime TargetDate() { return Date(Field.Target.Key) ?? System.DateTime.Today; }
+        public DateTime TargetDate() { return Date(Field.Target.Key) ?? DateTime.Today; }
 
         /// <summary>HH:MM (also H.MM, H.MM.SS). Nothing when empty or unreadable.</summary>
         public TimeSpan? Clock(string key)
@@ -235,7 +235,7 @@ namespace Astrograph.Core
             Moment b = NeedBirth();
             DateTime? d = Date(Field.Target.Key);
             TimeSpan? ts = Clock(Field.TargetTime.Key);
-            DateTime now = System.DateTime.Now;
+            DateTime now = DateTime.Now;
 
             // No date and no time gives now; a time alone applies to today; a date alone gives now
             // if it is today, else 12:00.

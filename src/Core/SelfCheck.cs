@@ -48,12 +48,12 @@ namespace Astrograph.Core
             sb.AppendLine("Tesla, JD " + m.JdUT.ToString("0.000") + " (expected 2399140.457), UT " + m.Utc.ToString("dd.MM.yyyy HH:mm"));
             // Expected longitudes in degrees, in the order of Planets.Seven; the loop reads
             // exactly seven.
-            double[] placidus1856 = { 107.818, 194.019, 87.937, 104.848, 198.942, 8.573, 95.582 };
+            double[] planets1856 = { 107.818, 194.019, 87.937, 104.848, 198.942, 8.573, 95.582 };
             for (int i = 0; i < 7; i++)
             {
                 Body p = Planets.Seven[i];
                 sb.AppendLine("  " + Planets.Name(p).PadRight(9) + Zodiac.Short(c[p]) + "  "
-                              + show(c[p], placidus1856[i])
+                              + show(c[p], planets1856[i])
                               + (c.Retro(p) ? "  R" : ""));
             }
             sb.AppendLine("  Asc      " + Zodiac.Short(c.Asc) + "  " + show(c.Asc, 32.857));
