@@ -47,7 +47,7 @@ namespace Astrograph.Systems
             // The day offset equals the age in years: one day of ephemeris time after birth stands
             // for one year of life. For example 36.5 years after birth the planets are read at JD
             // of birth + 36.5 days.
-            double N = (t.JdUT - m.JdUT) / 365.2422;             // «возраст в днях», то есть возраст в годах
+            double N = (t.JdUT - m.JdUT) / Year;             // «возраст в днях», то есть возраст в годах
             // A target before the birth would give a negative day offset, so it is rejected with a
             // message the user can act on.
             if (N < 0) throw new NeedInput("The date of calculation is earlier than the birth. Give a day after the birth in the field “For the date”, or leave it empty.");
@@ -91,7 +91,7 @@ namespace Astrograph.Systems
                         // The absolute wrapped separation lies in 0..180, so one test per aspect
                         // angle covers both sides.
                         double dev = Math.Abs(is_) - AspAngle[k];
-                        if (Math.Abs(dev) <= 1.0) aspects.Add(new Asp { Prog = pi, Nat = ni, Kind = k, Dev = dev });
+                        if (Math.Abs(dev) <= Orb) aspects.Add(new Asp { Prog = pi, Nat = ni, Kind = k, Dev = dev });
                     }
                 }
 
@@ -433,7 +433,7 @@ namespace Astrograph.Systems
         {
             // The age is turned back into a calendar date. Any failure, such as a date out of
             // range, gives an empty text.
-            try { var d = birth.AddDays(age * 365.2422); return Words.Months[d.Month - 1] + " " + d.Year; }
+            try { var d = birth.AddDays(age * Year); return Words.Months[d.Month - 1] + " " + d.Year; }
             catch { return ""; }
         }
 
