@@ -36,7 +36,7 @@ namespace Astrograph.Systems
         private static readonly string[] PhaseKey = {
             "New Moon phase", "Crescent phase", "First Quarter phase", "Gibbous phase",
             "Full Moon phase", "Disseminating phase", "Last Quarter phase", "Balsamic phase" };
-        private static readonly string[] MonthsGen = { "Jan.", "Feb.", "March", "Apr.", "May", "June", "July", "Aug.", "Sept.", "Oct.", "Nov.", "Dec." };
+        private static readonly string[] MonthShort = { "Jan.", "Feb.", "March", "Apr.", "May", "June", "July", "Aug.", "Sept.", "Oct.", "Nov.", "Dec." };
 
         public override Reading Compute(Profile p)
         {
@@ -85,18 +85,18 @@ namespace Astrograph.Systems
             for (int pi = 0; pi < 9; pi++)
                 for (int ni = 0; ni < (pi < 7 ? 9 : 7); ni++)
                 {
-                    double is_ = Ephemeris.Diff(prog[pi], nat[ni]);
+                    double sep = Ephemeris.Diff(prog[pi], nat[ni]);
                     for (int k = 0; k < AspAngle.Length; k++)
                     {
                         // The absolute wrapped separation lies in 0..180, so one test per aspect
                         // angle covers both sides.
-                        double dev = Math.Abs(is_) - AspAngle[k];
+                        double dev = Math.Abs(sep) - AspAngle[k];
                         if (Math.Abs(dev) <= Orb) aspects.Add(new Asp { Prog = pi, Nat = ni, Kind = k, Dev = dev });
                     }
                 }
 
-            Func<double, double> moon = t2 => Ephemeris.MoonLon(jb + t2);
-            Func<double, double> sun = t2 => Ephemeris.Sun(jb + t2);
+            Func<double, double> moon = days => Ephemeris.MoonLon(jb + days);
+            Func<double, double> sun = days => Ephemeris.Sun(jb + days);
             // Ingress search times are in days after birth, equal to years of age. The Moon is
             // stepped at a quarter day, because it moves over 3° a day and never crosses a whole
             // sign within one step.
@@ -171,9 +171,9 @@ namespace Astrograph.Systems
             int moonSign = Zodiac.Sign(prog[1]), moonHouse = c.WholeSignHouse(prog[1]);
             // The last sign ingress at or before the current age. At T = 0 this is the sign at
             // birth, which gets no "since" year.
-            var moonSign0 = moonSigns.LastOrDefault(e => e.T <= N);
+            var moonEntry = moonSigns.LastOrDefault(e => e.T <= N);
             rd.Card(book.Entry("Progressed Moon in the Twelve Signs", "Progressed Moon " + In(moonSign), null), Tone.Gold,
-                "Progressed Moon " + In(moonSign) + " — " + Zodiac.Deg(prog[1]) + (moonSign0 != null && moonSign0.T > 0 ? ", since " + Num(birthYear + moonSign0.T, 1) : ""));
+                "Progressed Moon " + In(moonSign) + " — " + Zodiac.Deg(prog[1]) + (moonEntry != null && moonEntry.T > 0 ? ", since " + Num(birthYear + moonEntry.T, 1) : ""));
             rd.Card(book.Entry("Progressed Moon in the Twelve Houses", "Progressed Moon " + Planets.InHouse(moonHouse), null), Tone.Gold);
             // The Moon's conjunction to its own natal place is left out here and handled below as
             // a return of the Moon.
@@ -199,9 +199,9 @@ namespace Astrograph.Systems
             // ── Солнце прогрессированное ───────────────────────────────────────────────────────────────
             rd.Card("Progressed Sun", book.Section("Progressed Sun"), Tone.Azure);
             int sunSign = Zodiac.Sign(prog[0]);
-            var sunSign0 = sunSigns.LastOrDefault(e => e.T <= N);
+            var sunEntry = sunSigns.LastOrDefault(e => e.T <= N);
             rd.Card(book.Entry("Progressed Sun Enters a Sign", "Prog. ☉ enters " + Zodiac.Names[sunSign], null), Tone.Gold,
-                "Progressed Sun " + In(sunSign) + (sunSign0 != null && sunSign0.T > 0 ? " since " + Num(birthYear + sunSign0.T, 1) : " since birth"));
+                "Progressed Sun " + In(sunSign) + (sunEntry != null && sunEntry.T > 0 ? " since " + Num(birthYear + sunEntry.T, 1) : " since birth"));
             // The Sun's conjunction to itself is shown only in the first two years, while it is
             // still close to the natal Sun.
             foreach (var a in aspects.Where(x => x.Prog == 0 && (x.Nat != 0 || x.Kind != 0 || N <= 2)))
@@ -280,7 +280,7 @@ namespace Astrograph.Systems
                     // Row and column together give the day offset, and so the age in years that
                     // day answers for, from 0 to 89.
                     var day = m.Local.Date.AddDays(row * 10 + col);
-                    key.Append((day.Day + " " + MonthsGen[day.Month - 1]).PadLeft(10));
+                    key.Append((day.Day + " " + MonthShort[day.Month - 1]).PadLeft(10));
                 }
                 key.AppendLine();
             }
