@@ -155,7 +155,7 @@ namespace Astrograph.Systems
             // the light of the time: the Sun by day, the Moon by night
             int timeLight = diurnal ? 0 : 1;
 
-            double g = YearFraction(m.Local);
+            double birthYear = YearFraction(m.Local);
             // This is the age at which the arc reaches 90°. It bounds the list, the sign bands,
             // the decades and the scale.
             double maxAge = ak.AgeFor(MaxArc);
@@ -200,7 +200,7 @@ namespace Astrograph.Systems
             // Past the limit, the chart and the tiles are drawn at the 90° age rather than at the
             // date.
             double now = Math.Min(ageT, maxAge);
-            double armNow = ak.ArcAt(now);
+            double arcNow = ak.ArcAt(now);
             // A direction counts as active from one year before it is exact until one year after.
             var atT = all.Where(h => Math.Abs(h.Age - ageT) <= 1).ToList();
             // "last" and "next" are taken from outside the ±1-year window. They are shown only
@@ -211,20 +211,19 @@ namespace Astrograph.Systems
             var book = Book;
             var r = new Reading();
 
-            var s = Zodiac.Sign(nat[7] + armNow);
-            var mm = Zodiac.Sign(nat[8] + armNow);
+            var ascSign = Zodiac.Sign(nat[7] + arcNow);
+            var mcSign = Zodiac.Sign(nat[8] + arcNow);
             r.Tiles(
                 new Tile("Age", Num(ageT, 2), ageT > maxAge ? "beyond the limit of directions"
                          : "years on " + t.Local.ToString("dd.MM.yyyy")),
-                new Tile("Arc", Num(armNow, 2) + "°", ageT > maxAge ? "the limit of directions"
+                new Tile("Arc", Num(arcNow, 2) + "°", ageT > maxAge ? "the limit of directions"
                          : "by " + (key == 1 ? "Ptolemy’s key" : key == 0 ? "Naibod’s key" : "the solar arc")),
                 new Tile("Directions at the date", atT.Count.ToString(), "orb ±1 year"),
-                new Tile("Directed Asc", Zodiac.Short(nat[7] + armNow), Zodiac.Names[s]),
-                new Tile("Directed MC", Zodiac.Short(nat[8] + armNow), Zodiac.Names[mm]));
+                new Tile("Directed Asc", Zodiac.Short(nat[7] + arcNow), Zodiac.Names[ascSign]),
+                new Tile("Directed MC", Zodiac.Short(nat[8] + arcNow), Zodiac.Names[mcSign]));
 
             var hotP = new HashSet<int>(atT.Select(h => h.P));
             var hotS = new HashSet<int>(atT.Select(h => h.S));
-            double arcDraw = armNow;
             r.Portrait(
                 "Inside, the natal chart; outside, the directed one" +
                 (ageT > maxAge ? " (at " + Num(now, 1) + " yrs)" : ""),
@@ -233,7 +232,7 @@ namespace Astrograph.Systems
                     var outer = new List<WheelPoint>();
                     for (int i = 0; i < 9; i++)
                     {
-                        double v = nat[i] + arcDraw;
+                        double v = nat[i] + arcNow;
                         outer.Add(new WheelPoint(v, Disk[i], "Directed " + Nom[i] + " " + Zodiac.Short(v),
                             hotP.Contains(i) ? Schemes.Rose : Schemes.Gold, hotP.Contains(i)));
                     }
@@ -252,7 +251,7 @@ namespace Astrograph.Systems
                     // Ascendant's sign, then every 30°.
                     for (int i = 0; i < 12; i++) cusps[i] = (Zodiac.Sign(c.Asc) + i) * 30;
                     return Wheel.Draw(c.Asc, c.Mc, cusps, outer, inner,
-                        Num(arcDraw, 2) + "°");
+                        Num(arcNow, 2) + "°");
                 });
 
             var calc = new StringBuilder();
@@ -266,18 +265,18 @@ namespace Astrograph.Systems
                     + Zodiac.Dec(nat[i]).PadLeft(9) + (i < 7 && c.Retro(Seven[i]) ? "  R" : "")
                     + (i == 9 ? "  (significator only; " + (diurnal ? "Asc + ☽ − ☉" : "Asc + ☉ − ☽") + ")" : ""));
             calc.AppendLine("Year of birth in fractions: " + m.Local.Year + " + " + (m.Local.DayOfYear - 1)
-                + "/" + DaysIn(m.Local.Year) + " = " + Num(g, 2));
+                + "/" + DaysIn(m.Local.Year) + " = " + Num(birthYear, 2));
             calc.AppendLine("Key: " + keyName);
             calc.AppendLine();
             calc.AppendLine("On " + t.Local.ToString("dd.MM.yyyy") + ": age " + Num(ageT, 2)
                 + " yrs, arc = " + (key == 0 ? Num(ageT, 2) + " × 0.985647 = " : "") + Num(ak.ArcAt(ageT), 2) + "°");
             if (ageT > maxAge)
                 calc.AppendLine("The age is over " + Num(maxAge, 1) + " years: the arc has passed 90°, and contacts beyond it are not entered in the list. The chart is shown at " + Num(now, 1) + " yrs.");
-            calc.AppendLine("Directed points = natal + " + Num(armNow, 2) + "°:");
+            calc.AppendLine("Directed points = natal + " + Num(arcNow, 2) + "°:");
             for (int i = 0; i < 9; i++)
                 calc.AppendLine("  " + Sym[i].PadRight(5) + Zodiac.Short(nat[i]).PadRight(10)
-                    + " → " + Zodiac.Short(nat[i] + armNow).PadRight(10) + " "
-                    + Words.Ord(c.WholeSignHouse(nat[i] + armNow)) + " house");
+                    + " → " + Zodiac.Short(nat[i] + arcNow).PadRight(10) + " "
+                    + Words.Ord(c.WholeSignHouse(nat[i] + arcNow)) + " house");
             calc.AppendLine();
             calc.AppendLine("age of direction = [(S ± aspect − P) mod 360] / key");
             // With no contacts at the date, the worked calculations show the nearest ones before
@@ -290,7 +289,7 @@ namespace Astrograph.Systems
                 calc.AppendLine("  (" + expr + " − " + Num(nat[h.P], 3) + ") mod 360 = " + Num(h.Arc, 3) + "°; "
                     + (key == 1 ? "" : key == 0 ? Num(h.Arc, 3) + " / 0.985647 = " : "by the solar arc → ")
                     + Num(h.Age, 2) + " years");
-                calc.AppendLine("  " + Num(g, 2) + " + " + Num(h.Age, 2) + " = " + Num(g + h.Age, 2) + " → " + When(m.Local, h.Age));
+                calc.AppendLine("  " + Num(birthYear, 2) + " + " + Num(h.Age, 2) + " = " + Num(birthYear + h.Age, 2) + " → " + When(m.Local, h.Age));
             }
             r.Calc("Calculation", calc.ToString());
 
@@ -350,8 +349,8 @@ namespace Astrograph.Systems
                     // The band covers [age0, aEnd). A date past the limit matches no band.
                     bool now8 = ageT >= age0 && ageT < aEnd;
                     string title = (ai == 7 ? "Directed Ascendant " : "Directed MC ") + "in " + Zodiac.In[so];
-                    string from = age0 < 0.01 ? "from birth" : "from " + Num(age0, 1) + " yrs (" + Num(g + age0, 1) + ")";
-                    string to = aEnd >= maxAge - 1e-6 ? " onwards" : " to " + Num(aEnd, 1) + " yrs (" + Num(g + aEnd, 1) + ")";
+                    string from = age0 < 0.01 ? "from birth" : "from " + Num(age0, 1) + " yrs (" + Num(birthYear + age0, 1) + ")";
+                    string to = aEnd >= maxAge - 1e-6 ? " onwards" : " to " + Num(aEnd, 1) + " yrs (" + Num(birthYear + aEnd, 1) + ")";
                     r.Card(book.Entry("Directed", title, null), now8 ? Tone.Gold : Tone.Azure, title + " — " + from + to + (now8 ? " · now" : ""));
                     movesA.Add(new[] { ai == 7 ? "Asc" : "MC", Zodiac.Glyphs[so] + " " + Zodiac.Names[so], from + to });
                     // The tolerance absorbs the rounding between AgeFor(90) and the clamp to
@@ -365,7 +364,7 @@ namespace Astrograph.Systems
             var hist = new StringBuilder();
             hist.AppendLine("   Age   Year     Direction          Arc    When");
             foreach (var h in all)
-                hist.AppendLine(Num(h.Age, 2).PadLeft(6) + "   " + Num(g + h.Age, 1).PadRight(7) + "  " + h.Short.PadRight(16)
+                hist.AppendLine(Num(h.Age, 2).PadLeft(6) + "   " + Num(birthYear + h.Age, 1).PadRight(7) + "  " + h.Short.PadRight(16)
                     + Num(h.Arc, 2).PadLeft(6) + "°   " + When(m.Local, h.Age) + (Math.Abs(h.Age - ageT) <= 1 ? "   ◄ at the date" : ""));
             int n = all.Count(h => h.Age < 87.5);
             hist.AppendLine();
@@ -378,10 +377,10 @@ namespace Astrograph.Systems
                 // above.
                 var here = all.Where(h => h.Age >= dec * 10 && h.Age < dec * 10 + 10 && h.S != 9).ToList();
                 if (here.Count == 0) continue;
-                r.Head(dec * 10 + "–" + (dec * 10 + 10) + " years", Num(g + dec * 10, 0) + "–" + Num(g + dec * 10 + 10, 0));
+                r.Head(dec * 10 + "–" + (dec * 10 + 10) + " years", Num(birthYear + dec * 10, 0) + "–" + Num(birthYear + dec * 10 + 10, 0));
                 foreach (var h in here)
                 r.Card(Entry(book, h), ToneOf(h), h.Short + " · " + Num(h.Age, 2)
-                    + " yrs (" + Num(g + h.Age, 1) + ") — " + AspName[h.Asp]
+                    + " yrs (" + Num(birthYear + h.Age, 1) + ") — " + AspName[h.Asp]
                     + (h.S == timeLight && h.Tense ? " to the light of the time" : ""));
             }
             return r;
