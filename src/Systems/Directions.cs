@@ -162,10 +162,10 @@ namespace Astrograph.Systems
 
             // all contacts: a promissor lies with a significator at any age of life
             var all = new List<Hit>();
-            // Significators run over the nine directed points only. Promissors run over all ten,
+            // Promissors run over the nine directed points only. Significators run over all ten,
             // so the Lot of Fortune is reached but never directed.
-            for (int sig = 0; sig < Section.Length; sig++)
-                for (int prom = 0; prom < Nom.Length; prom++)
+            for (int prom = 0; prom < Section.Length; prom++)
+                for (int sig = 0; sig < Nom.Length; sig++)
                     for (int ai = 0; ai < AspAngle.Length; ai++)
                     {
                         for (int sd = 1; sd >= -1; sd -= 2)
@@ -176,12 +176,12 @@ namespace Astrograph.Systems
                             if ((ai == 0 || ai == 4) && sd < 0) continue;
                             // A point's conjunction with its own natal place has arc 0 and is no
                             // direction.
-                            if (sig == prom && ai == 0) continue;
+                            if (prom == sig && ai == 0) continue;
                             // P is the directed point and S is the natal point it reaches. For
                             // example, a directed point at 10° and a natal point at 70° give a
                             // conjunction arc of 60°. By Naibod's key that is reached at 60 /
                             // 0.985647 ≈ 60.87 years.
-                            double arc = Ephemeris.Norm(nat[prom] + sd * AspAngle[ai] - nat[sig]);
+                            double arc = Ephemeris.Norm(nat[sig] + sd * AspAngle[ai] - nat[prom]);
                             // Norm can return a value a hair under 360 for what is really an exact
                             // contact. Folding it to 0 lets the next line drop it.
                             if (arc > 359.999999) arc = 0;
@@ -189,7 +189,7 @@ namespace Astrograph.Systems
                             // at exactly 90°, and the next line then clamps it.
                             if (arc > 90.000001 || arc < 1e-6) continue;
                             if (arc > MaxArc) arc = MaxArc;
-                            all.Add(new Hit { P = sig, S = prom, Asp = ai, Side = sd,
+                            all.Add(new Hit { P = prom, S = sig, Asp = ai, Side = sd,
                                               Arc = arc, Age = ak.AgeFor(arc) });
                         }
                     }
