@@ -47,7 +47,7 @@ namespace Astrograph.Systems
         {
             "☉", "☽", "☿", "♀", "♂", "♃", "♄", "As", "MC", "⊗",
         };
-        private static readonly string[] Nom =
+        private static readonly string[] Names =
         {
             "Sun", "Moon", "Mercury", "Venus", "Mars", "Jupiter", "Saturn",
             "Ascendant", "Midheaven", "Lot of Fortune",
@@ -165,7 +165,7 @@ namespace Astrograph.Systems
             // Promissors run over the nine directed points only. Significators run over all ten,
             // so the Lot of Fortune is reached but never directed.
             for (int prom = 0; prom < Section.Length; prom++)
-                for (int sig = 0; sig < Nom.Length; sig++)
+                for (int sig = 0; sig < Names.Length; sig++)
                     for (int ai = 0; ai < AspAngle.Length; ai++)
                     {
                         for (int sd = 1; sd >= -1; sd -= 2)
@@ -233,7 +233,7 @@ namespace Astrograph.Systems
                     for (int i = 0; i < 9; i++)
                     {
                         double v = nat[i] + arcNow;
-                        outer.Add(new WheelPoint(v, Disk[i], "Directed " + Nom[i] + " " + Zodiac.Short(v),
+                        outer.Add(new WheelPoint(v, Disk[i], "Directed " + Names[i] + " " + Zodiac.Short(v),
                             hotP.Contains(i) ? Schemes.Rose : Schemes.Gold, hotP.Contains(i)));
                     }
                     // the natal bodies and the lot inside, without the angles
@@ -243,7 +243,7 @@ namespace Astrograph.Systems
                         // The Ascendant and the Midheaven are left out of the inner ring because
                         // the wheel already draws them as axes from c.Asc and c.Mc.
                         if (i == 7 || i == 8) continue;
-                        inner.Add(new WheelPoint(nat[i], Disk[i], "Natal " + Nom[i] + " " + Zodiac.Short(nat[i]),
+                        inner.Add(new WheelPoint(nat[i], Disk[i], "Natal " + Names[i] + " " + Zodiac.Short(nat[i]),
                             hotS.Contains(i) ? Schemes.Rose : Schemes.Azure, false));
                     }
                     var cusps = new double[12];
@@ -308,8 +308,8 @@ namespace Astrograph.Systems
             {
                 // "To the light of the time" is marked only for square and opposition to the Sun
                 // by day or the Moon by night.
-                bool lt = h.S == timeLight && h.Tense;
-                string head = h.Short + " · " + Num(h.Age, 2) + " yrs, " + When(m.Local, h.Age) + " — " + AspName[h.Asp] + (lt ? " to the light of the time" : "");
+                bool toLight = h.S == timeLight && h.Tense;
+                string head = h.Short + " · " + Num(h.Age, 2) + " yrs, " + When(m.Local, h.Age) + " — " + AspName[h.Asp] + (toLight ? " to the light of the time" : "");
                 // Contacts to the Lot of Fortune use the "Fortune." paragraph from Special Cases
                 // and not a per-contact entry. Para returns null when the section or the paragraph
                 // is absent.
@@ -319,9 +319,9 @@ namespace Astrograph.Systems
             {
                 foreach (var pr in atT.Select(h => h.P).Distinct())
                     r.Card(PromissorPara[pr] + " — what comes", Para(book, "Promissors: What Comes", PromissorPara[pr]), Tone.Azure);
-                string[] akey = { "Conjunction", "Harmonious", "Tense" };
+                string[] aspectPara = { "Conjunction", "Harmonious", "Tense" };
                 foreach (var k in atT.Select(h => h.Asp == 0 ? 0 : h.Soft ? 1 : 2).Distinct().OrderBy(k => k))
-                    r.Card("Aspect: how it comes", Para(book, "Aspects: How It Comes", akey[k]), Tone.Azure);
+                    r.Card("Aspect: how it comes", Para(book, "Aspects: How It Comes", aspectPara[k]), Tone.Azure);
                 r.Card("Significators: whom it touches", book.Section("Significators: Whom It Touches"), Tone.Azure);
                 if (atT.Any(h => h.S == timeLight && h.Tense))
                     r.Card("The light of the time", Para(book, "Special Cases", "The light of the time."), Tone.Rose);
@@ -333,30 +333,30 @@ namespace Astrograph.Systems
             r.Head("Directed angles by sign", "a change of sign of the Ascendant and the MC changes the tone of life for decades");
             r.Card("Houses and Signs", book.Section("Houses and Signs"), Tone.Azure);
             var movesA = new List<string[]>();
-            for (int ai = 7; ai <= 8; ai++)
+            for (int pt = 7; pt <= 8; pt++)
             {
                 double age0 = 0;
-                double io = nat[ai]; int so = Zodiac.Sign(io);
+                double natLon = nat[pt]; int sign = Zodiac.Sign(natLon);
                 while (age0 < maxAge)
                 {
                     // This is the remaining arc from the natal degree to the end of the sign now
                     // being crossed. Natal 25° in sign 0 gives 5°. When the signs wrap round,
                     // natal 350° heading for sign 0 gives 30 − 350 + 360 = 40°.
-                    double rem = (so + 1) * 30 - io; if (rem < 0) rem += 360;
+                    double rem = (sign + 1) * 30 - natLon; if (rem < 0) rem += 360;
                     // If the end of the sign lies beyond 90° of arc, this band runs to the limit
                     // age and is the last one.
                     double aEnd = rem > MaxArc ? maxAge : ak.AgeFor(rem);
                     // The band covers [age0, aEnd). A date past the limit matches no band.
-                    bool now8 = ageT >= age0 && ageT < aEnd;
-                    string title = (ai == 7 ? "Directed Ascendant " : "Directed MC ") + "in " + Zodiac.In[so];
+                    bool current = ageT >= age0 && ageT < aEnd;
+                    string title = (pt == 7 ? "Directed Ascendant " : "Directed MC ") + "in " + Zodiac.In[sign];
                     string from = age0 < 0.01 ? "from birth" : "from " + Num(age0, 1) + " yrs (" + Num(birthYear + age0, 1) + ")";
                     string to = aEnd >= maxAge - 1e-6 ? " onwards" : " to " + Num(aEnd, 1) + " yrs (" + Num(birthYear + aEnd, 1) + ")";
-                    r.Card(book.Entry("Directed", title, null), now8 ? Tone.Gold : Tone.Azure, title + " — " + from + to + (now8 ? " · now" : ""));
-                    movesA.Add(new[] { ai == 7 ? "Asc" : "MC", Zodiac.Glyphs[so] + " " + Zodiac.Names[so], from + to });
+                    r.Card(book.Entry("Directed", title, null), current ? Tone.Gold : Tone.Azure, title + " — " + from + to + (current ? " · now" : ""));
+                    movesA.Add(new[] { pt == 7 ? "Asc" : "MC", Zodiac.Glyphs[sign] + " " + Zodiac.Names[sign], from + to });
                     // The tolerance absorbs the rounding between AgeFor(90) and the clamp to
                     // maxAge.
                     if (aEnd >= maxAge - 1e-6) break;
-                    age0 = aEnd; so = (so + 1) % 12;
+                    age0 = aEnd; sign = (sign + 1) % 12;
                 }
             }
 
