@@ -461,32 +461,32 @@ namespace Astrograph.Systems
                 }
             }
             // columns: below — tension, above — harmony; a column is longer on a crowded age
-            var belUp = new List<double>();           // x of the last column on each level above
-            var belDn = new List<double>();           // x of the last column on each level below
+            var lastUp = new List<double>();          // x of the last column on each level above
+            var lastDn = new List<double>();          // x of the last column on each level below
             foreach (var h in all)
             {
-                bool below = !h.Tense;
+                bool above = !h.Tense;
                 double xi = x(h.Age);
-                var col = below ? belUp : belDn;
+                var col = above ? lastUp : lastDn;
                 int k = 0;
                 while (k < col.Count && xi - col[k] < 5) k++;
                 if (k == col.Count) col.Add(xi); else col[k] = xi;
                 // Levels above 6 are drawn at level 6's height, so long runs do not leave the
                 // canvas.
                 k = Math.Min(k, 6);
-                double hh = 14 + k * 8;
+                double len = 14 + k * 8;
                 var c = h.Asp == 0 ? Schemes.Azure : h.Soft ? Schemes.Gold : Schemes.Rose;
                 bool at = Math.Abs(h.Age - ageT) <= 1;
-                if (below) Schemes.Line(cv, xi, y - 8, xi, y - 8 - hh, Color.FromArgb(at ? (byte)255 : (byte)160, c.R, c.G, c.B), at ? 2.2 : 1.1);
-                else Schemes.Line(cv, xi, y + 40, xi, y + 40 + hh, Color.FromArgb(at ? (byte)255 : (byte)160, c.R, c.G, c.B), at ? 2.2 : 1.1);
+                if (above) Schemes.Line(cv, xi, y - 8, xi, y - 8 - len, Color.FromArgb(at ? (byte)255 : (byte)160, c.R, c.G, c.B), at ? 2.2 : 1.1);
+                else Schemes.Line(cv, xi, y + 40, xi, y + 40 + len, Color.FromArgb(at ? (byte)255 : (byte)160, c.R, c.G, c.B), at ? 2.2 : 1.1);
             }
             // The date line is drawn only when the date falls on the scale. Its label is held
             // between x = 60 and 580 so it stays readable near the edges.
             if (ageT <= span)
             {
-                double nxB = x(ageT);
-                Schemes.Line(cv, nxB, 18, nxB, 242, Schemes.Ink, 1.2, dash: true);
-                Schemes.T(cv, Math.Min(Math.Max(nxB, 60), 580), 2, "date: " + ageT.ToString("F1", Zodiac.En) + " yrs", 12, Schemes.Ink, bold: true, centerX: true);
+                double xDate = x(ageT);
+                Schemes.Line(cv, xDate, 18, xDate, 242, Schemes.Ink, 1.2, dash: true);
+                Schemes.T(cv, Math.Min(Math.Max(xDate, 60), 580), 2, "date: " + ageT.ToString("F1", Zodiac.En) + " yrs", 12, Schemes.Ink, bold: true, centerX: true);
             }
             Schemes.T(cv, 34, 22, "☌ conjunction", 13, Schemes.Azure);
             Schemes.T(cv, 154, 22, "⚹ △ harmony", 13, Schemes.Gold);
