@@ -54,7 +54,7 @@ namespace Astrograph.Systems
 
         private sealed class Ribbon
         {
-            public string Name, Gen, Short;
+            public string Name, OfName, Short;
             public double Lon;
             public int Lot;
             public List<Chapter> L1;
@@ -95,9 +95,9 @@ namespace Astrograph.Systems
             return r;
         }
 
-        private static Ribbon Build(string name, string gen, string shortName, double lon, double days, double minDays)
+        private static Ribbon Build(string name, string ofName, string shortName, double lon, double days, double minDays)
         {
-            var rb = new Ribbon { Name = name, Gen = gen, Short = shortName, Lon = lon, Lot = Zodiac.Sign(lon) };
+            var rb = new Ribbon { Name = name, OfName = ofName, Short = shortName, Lon = lon, Lot = Zodiac.Sign(lon) };
             rb.L1 = new List<Chapter>();
             double total = 0;
             int s = rb.Lot;
@@ -244,7 +244,7 @@ namespace Astrograph.Systems
         {
             // ---- calculation ----
             var calc = new StringBuilder();
-            calc.AppendLine("First level (from " + rb.Gen + ", sign " + TimeLordTools.G(rb.Lot) + "):");
+            calc.AppendLine("First level (from " + rb.OfName + ", sign " + TimeLordTools.G(rb.Lot) + "):");
             foreach (var ch in rb.L1)
                 calc.AppendLine(string.Format("  {0} {1,-12} {2,-8} years  {3}  {4}{5}",
                     TimeLordTools.G(ch.Sign), Zodiac.Names[ch.Sign], YearsSpan(ch), Span(ch, birth),
@@ -256,20 +256,20 @@ namespace Astrograph.Systems
             calc.AppendLine();
             calc.AppendLine("Third level of the subperiod " + TimeLordTools.G(rb.P.Sign) + "/" + TimeLordTools.G(rb.S.Sign) + " (2.5 days per year of the sign):");
             ListLevel(calc, rb.L3, rb.S, rb.D, rb, birth, "/");
-            r.Calc("Releasing from " + rb.Gen + (isSpirit ? ": chapters of active life" : ": chapters of bodily fate"), calc.ToString());
+            r.Calc("Releasing from " + rb.OfName + (isSpirit ? ": chapters of active life" : ": chapters of bodily fate"), calc.ToString());
 
             // ---- heading ----
             int place = rb.Place(rb.P.Sign), placeSb = rb.Place(rb.S.Sign), placeSbsb = rb.Place(rb.D.Sign);
             r.Head((isSpirit ? "Spirit" : "Fortune") + ": period of " + TimeLordTools.SignGen[rb.P.Sign] + ", subperiod of " + TimeLordTools.SignGen[rb.S.Sign],
-                "on " + TimeLordTools.D(at) + ": " + TimeLordTools.G(rb.P.Sign) + "/" + TimeLordTools.G(rb.S.Sign) + "/" + TimeLordTools.G(rb.D.Sign) + " — places " + place + "/" + placeSb + "/" + placeSbsb + " from " + rb.Gen);
+                "on " + TimeLordTools.D(at) + ": " + TimeLordTools.G(rb.P.Sign) + "/" + TimeLordTools.G(rb.S.Sign) + "/" + TimeLordTools.G(rb.D.Sign) + " — places " + place + "/" + placeSb + "/" + placeSbsb + " from " + rb.OfName);
 
             // ---- general principles ----
-            r.Card("Lot of " + rb.Gen + " — " + Zodiac.Long(rb.Lon),
-                   TimeLordTools.Para(b, "The Two Lots", "Lot of " + rb.Gen + "."), Tone.Rose);
-            r.Card(b.Entry("Sign as a Period from " + rb.Gen, TimeLordTools.SignKey(rb.P.Sign), null), Tone.Gold,
-                   "Period of " + TimeLordTools.G(rb.P.Sign) + " " + TimeLordTools.SignGen[rb.P.Sign] + " from " + rb.Gen + ", " + YearsSpan(rb.P) + " years (" + Span(rb.P, birth) + ")");
-            r.Card(b.Entry("Place of the Sign of the Period from the Lot", Words.Ord(place) + " place", "From the Lot of " + rb.Gen),
-                   Tone.Gold, "Sign of the period — " + PlaceLabel(place) + " from " + rb.Gen
+            r.Card("Lot of " + rb.OfName + " — " + Zodiac.Long(rb.Lon),
+                   TimeLordTools.Para(b, "The Two Lots", "Lot of " + rb.OfName + "."), Tone.Rose);
+            r.Card(b.Entry("Sign as a Period from " + rb.OfName, TimeLordTools.SignKey(rb.P.Sign), null), Tone.Gold,
+                   "Period of " + TimeLordTools.G(rb.P.Sign) + " " + TimeLordTools.SignGen[rb.P.Sign] + " from " + rb.OfName + ", " + YearsSpan(rb.P) + " years (" + Span(rb.P, birth) + ")");
+            r.Card(b.Entry("Place of the Sign of the Period from the Lot", Words.Ord(place) + " place", "From the Lot of " + rb.OfName),
+                   Tone.Gold, "Sign of the period — " + PlaceLabel(place) + " from " + rb.OfName
                    + (isSpirit ? " (from Fortune — " + PlaceLabel(other.Place(rb.P.Sign)) + ")" : ""));
             // Capitalizes the first letter of the place kind for the card title; place 10 gets its
             // own title instead.
@@ -283,7 +283,7 @@ namespace Astrograph.Systems
             // the chapter in which the bond is loosed — loosing of the bond
             var loose = rb.L2.FirstOrDefault(x => x.Loose);
             r.Card(b.Entry("Loosing of the Bond from Each Sign", TimeLordTools.SignKey(rb.P.Sign), null), Tone.Rose,
-                loose != null ? "Loosing of the bond in the period of " + TimeLordTools.SignGen[rb.P.Sign] + ": " + TimeLordTools.D(birth.AddDays(loose.D0)) + ", leap into " + TimeLordTools.G(loose.Sign) + " " + Zodiac.Names[loose.Sign] + " — " + PlaceLabel(rb.Place(loose.Sign)) + " from " + rb.Gen
+                loose != null ? "Loosing of the bond in the period of " + TimeLordTools.SignGen[rb.P.Sign] + ": " + TimeLordTools.D(birth.AddDays(loose.D0)) + ", leap into " + TimeLordTools.G(loose.Sign) + " " + Zodiac.Names[loose.Sign] + " — " + PlaceLabel(rb.Place(loose.Sign)) + " from " + rb.OfName
                 : "Period of " + TimeLordTools.SignGen[rb.P.Sign] + ": the bond is not loosed");
             if (rb.S.After)
             {
@@ -318,7 +318,7 @@ namespace Astrograph.Systems
 
             // all three levels in angular signs
             if (place % 3 == 1 && placeSb % 3 == 1 && placeSbsb % 3 == 1)
-                r.Card("All three levels at once in angular signs from " + rb.Gen,
+                r.Card("All three levels at once in angular signs from " + rb.OfName,
                     b.Section("Levels of Time"), Tone.Gold);
         }
 
