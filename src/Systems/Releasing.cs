@@ -182,21 +182,21 @@ namespace Astrograph.Systems
             calc.AppendLine(birth.ToString());
             calc.AppendLine("Birth is " + (day ? "DIURNAL" : "NOCTURNAL") + ": Ascendant — " + Zodiac.Long(c.Asc) + ", Sun — " + Zodiac.Long(c[Body.Sun]) + ", Moon — " + Zodiac.Long(c[Body.Moon]) + ".");
             calc.AppendLine((day ? "Day" : "Night") + " formulas:");
-            double asc = c.Asc, sun = c[Body.Sun], mon = c[Body.Moon];
+            double asc = c.Asc, sun = c[Body.Sun], moon = c[Body.Moon];
             if (day)
             {
-                calc.AppendLine("  Fortune = Asc + Moon − Sun = " + Abs(asc) + " + " + Abs(mon) + " − " + Abs(sun) + " = " + Raw(asc + mon - sun) + " = " + Zodiac.Short(fort));
-                calc.AppendLine("  Spirit  = Asc + Sun − Moon = " + Abs(asc) + " + " + Abs(sun) + " − " + Abs(mon) + " = " + Raw(asc + sun - mon) + " = " + Zodiac.Short(spir));
+                calc.AppendLine("  Fortune = Asc + Moon − Sun = " + DegMin(asc) + " + " + DegMin(moon) + " − " + DegMin(sun) + " = " + Raw(asc + moon - sun) + " = " + Zodiac.Short(fort));
+                calc.AppendLine("  Spirit  = Asc + Sun − Moon = " + DegMin(asc) + " + " + DegMin(sun) + " − " + DegMin(moon) + " = " + Raw(asc + sun - moon) + " = " + Zodiac.Short(spir));
             }
             else
             {
-                calc.AppendLine("  Fortune = Asc + Sun − Moon = " + Abs(asc) + " + " + Abs(sun) + " − " + Abs(mon) + " = " + Raw(asc + sun - mon) + " = " + Zodiac.Short(fort));
-                calc.AppendLine("  Spirit  = Asc + Moon − Sun = " + Abs(asc) + " + " + Abs(mon) + " − " + Abs(sun) + " = " + Raw(asc + mon - sun) + " = " + Zodiac.Short(spir));
+                calc.AppendLine("  Fortune = Asc + Sun − Moon = " + DegMin(asc) + " + " + DegMin(sun) + " − " + DegMin(moon) + " = " + Raw(asc + sun - moon) + " = " + Zodiac.Short(fort));
+                calc.AppendLine("  Spirit  = Asc + Moon − Sun = " + DegMin(asc) + " + " + DegMin(moon) + " − " + DegMin(sun) + " = " + Raw(asc + moon - sun) + " = " + Zodiac.Short(spir));
             }
             // A lot near a sign boundary is sensitive to the time of birth
-            double margin = Math.Min(spir % 30, 30 - spir % 30), margin2 = Math.Min(fort % 30, 30 - fort % 30);
-            if (margin < 1 || margin2 < 1)
-                calc.AppendLine("  Note: the Lot of " + (margin < 1 ? "Spirit" : "Fortune") + " is " + TimeLordTools.F(margin < 1 ? margin : margin2, "0.0") + "° from the sign boundary — check the time of birth.");
+            double spiritMargin = Math.Min(spir % 30, 30 - spir % 30), fortuneMargin = Math.Min(fort % 30, 30 - fort % 30);
+            if (spiritMargin < 1 || fortuneMargin < 1)
+                calc.AppendLine("  Note: the Lot of " + (spiritMargin < 1 ? "Spirit" : "Fortune") + " is " + TimeLordTools.F(spiritMargin < 1 ? spiritMargin : fortuneMargin, "0.0") + "° from the sign boundary — check the time of birth.");
             // Periods run in 360-day years, so the years shown are days / 360 rather than calendar
             // years.
             calc.AppendLine("Years of 360 days from " + TimeLordTools.D(t0) + "; by " + TimeLordTools.D(t1) + ", " + ((long)Math.Floor(days)).ToString("N0", Zodiac.En) + " days have passed = " + TimeLordTools.F(days / 360.0, "0.00") + " years of periods.");
@@ -212,7 +212,7 @@ namespace Astrograph.Systems
             return r;
         }
 
-        private static string Abs(double lon)
+        private static string DegMin(double lon)
         {
             // Rounds to whole arc minutes before splitting, so 29.9999° prints as 30°00′, not
             // 29°60′.
@@ -224,9 +224,9 @@ namespace Astrograph.Systems
         {
             // Values outside 0..360 show the raw sum first and then the normalized longitude, so
             // the reader can follow the formula.
-            if (v >= 0 && v < 360) return Abs(v);
+            if (v >= 0 && v < 360) return DegMin(v);
             int t = (int)Math.Round(Math.Abs(v) * 60);
-            return (v < 0 ? "−" : "") + (t / 60) + "°" + (t % 60).ToString("00") + "′ → " + Abs(v);
+            return (v < 0 ? "−" : "") + (t / 60) + "°" + (t % 60).ToString("00") + "′ → " + DegMin(v);
         }
 
         private static string Span(Chapter ch, DateTime birth)
@@ -259,9 +259,9 @@ namespace Astrograph.Systems
             r.Calc("Releasing from " + rb.OfName + (isSpirit ? ": chapters of active life" : ": chapters of bodily fate"), calc.ToString());
 
             // ---- heading ----
-            int place = rb.Place(rb.P.Sign), placeSb = rb.Place(rb.S.Sign), placeSbsb = rb.Place(rb.D.Sign);
+            int place = rb.Place(rb.P.Sign), placeSub = rb.Place(rb.S.Sign), placeThird = rb.Place(rb.D.Sign);
             r.Head((isSpirit ? "Spirit" : "Fortune") + ": period of " + TimeLordTools.SignGen[rb.P.Sign] + ", subperiod of " + TimeLordTools.SignGen[rb.S.Sign],
-                "on " + TimeLordTools.D(at) + ": " + TimeLordTools.G(rb.P.Sign) + "/" + TimeLordTools.G(rb.S.Sign) + "/" + TimeLordTools.G(rb.D.Sign) + " — places " + place + "/" + placeSb + "/" + placeSbsb + " from " + rb.OfName);
+                "on " + TimeLordTools.D(at) + ": " + TimeLordTools.G(rb.P.Sign) + "/" + TimeLordTools.G(rb.S.Sign) + "/" + TimeLordTools.G(rb.D.Sign) + " — places " + place + "/" + placeSub + "/" + placeThird + " from " + rb.OfName);
 
             // ---- general principles ----
             r.Card("Lot of " + rb.OfName + " — " + Zodiac.Long(rb.Lon),
@@ -276,9 +276,9 @@ namespace Astrograph.Systems
             r.Card((place == 10 ? "Peak — tenth place" : char.ToUpper(PlaceKind(place)[0]) + PlaceKind(place).Substring(1) + " place — " + PlaceWord[place]),
                    PlacePara(b, place), Tone.Azure);
             r.Card(b.Entry("Sign of the Period × Sign of the Subperiod", TimeLordTools.G(rb.P.Sign) + "/" + TimeLordTools.G(rb.S.Sign), "Period of " + TimeLordTools.SignGen[rb.P.Sign]), Tone.Gold,
-                   "Period × subperiod: " + TimeLordTools.G(rb.P.Sign) + "/" + TimeLordTools.G(rb.S.Sign) + " — " + Span(rb.S, birth) + ", " + PlaceLabel(placeSb) + (rb.S.After ? ", after the loosing of the bond" : ""));
+                   "Period × subperiod: " + TimeLordTools.G(rb.P.Sign) + "/" + TimeLordTools.G(rb.S.Sign) + " — " + Span(rb.S, birth) + ", " + PlaceLabel(placeSub) + (rb.S.After ? ", after the loosing of the bond" : ""));
             r.Card(b.Entry("Sign of the Period × Sign of the Subperiod", TimeLordTools.G(rb.S.Sign) + "/" + TimeLordTools.G(rb.D.Sign), "Period of " + TimeLordTools.SignGen[rb.S.Sign]), Tone.Azure,
-                   "Third level: " + TimeLordTools.G(rb.S.Sign) + "/" + TimeLordTools.G(rb.D.Sign) + " — " + Span(rb.D, birth) + ", " + PlaceLabel(placeSbsb) + " (on a smaller scale)");
+                   "Third level: " + TimeLordTools.G(rb.S.Sign) + "/" + TimeLordTools.G(rb.D.Sign) + " — " + Span(rb.D, birth) + ", " + PlaceLabel(placeThird) + " (on a smaller scale)");
 
             // the chapter in which the bond is loosed — loosing of the bond
             var loose = rb.L2.FirstOrDefault(x => x.Loose);
@@ -293,7 +293,7 @@ namespace Astrograph.Systems
 
             // the sign of the period and the planets in it
             var here = Planets.Seven.Where(x => c.Sign(x) == rb.P.Sign).ToList();
-            var plts = TimeLordTools.Paras(b, "Lords and Guests of the Periods");
+            var lordsAndGuests = TimeLordTools.Paras(b, "Lords and Guests of the Periods");
             if (here.Count > 0)
             {
                 foreach (var m in here)
@@ -304,7 +304,7 @@ namespace Astrograph.Systems
                     r.Card(b.Entry("Planet in the Sign of the Period", TimeLordTools.PlanetKey(m) + (own ? " of its own sect" : " of the other sect"), null), own ? Tone.Azure : Tone.Rose,
                         TimeLordTools.PlanetKey(m) + (own ? " of its own sect" : " of the other sect") + " in the sign of the period (" + Zodiac.Short(c[m]) + (m == Body.Mercury ? (TimeLordTools.Morning(c, m) ? ", morning" : ", evening") : "") + ")");
                 }
-                if (plts.Length > 0) r.Card("Guests of the period", plts[0], Tone.Azure);
+                if (lordsAndGuests.Length > 0) r.Card("Guests of the period", lordsAndGuests[0], Tone.Azure);
             }
             else
             {
@@ -312,12 +312,12 @@ namespace Astrograph.Systems
                 int dg = Planets.Dignity(rul, c.Sign(rul));
                 // The empty-sign card uses the second paragraph of the section, the guests card
                 // the first; each is shown only if that paragraph exists.
-                if (plts.Length > 1)
-                    r.Card("Sign of the period is empty — its ruler speaks: " + TimeLordTools.PlanetKey(rul) + " in " + Zodiac.In[c.Sign(rul)] + ", " + Words.Ord(c.WholeSignHouse(c[rul])) + " house" + (dg != 0 ? ", " + Planets.DignityName(dg) : "") + (Math.Abs(Ephemeris.Diff(c[rul], c[Body.Sun])) < 8.5 && rul != Body.Sun ? ", burnt by the Sun" : ""), plts[1], Tone.Azure);
+                if (lordsAndGuests.Length > 1)
+                    r.Card("Sign of the period is empty — its ruler speaks: " + TimeLordTools.PlanetKey(rul) + " in " + Zodiac.In[c.Sign(rul)] + ", " + Words.Ord(c.WholeSignHouse(c[rul])) + " house" + (dg != 0 ? ", " + Planets.DignityName(dg) : "") + (Math.Abs(Ephemeris.Diff(c[rul], c[Body.Sun])) < 8.5 && rul != Body.Sun ? ", burnt by the Sun" : ""), lordsAndGuests[1], Tone.Azure);
             }
 
             // all three levels in angular signs
-            if (place % 3 == 1 && placeSb % 3 == 1 && placeSbsb % 3 == 1)
+            if (place % 3 == 1 && placeSub % 3 == 1 && placeThird % 3 == 1)
                 r.Card("All three levels at once in angular signs from " + rb.OfName,
                     b.Section("Levels of Time"), Tone.Gold);
         }
