@@ -362,21 +362,21 @@ namespace Astrograph.Systems
             for (int k = 0; k < 12; k++)
             {
                 double b0 = ang(k * 30), b1 = b0 + 30, mid = b0 + 15;
-                bool own = k == sp.P.Sign, comp = k == fo.P.Sign;
+                bool spiritHere = k == sp.P.Sign, fortuneHere = k == fo.P.Sign;
                 int pl = sp.Place(k), plf = fo.Place(k);
-                var col = own ? Schemes.Gold : comp ? Schemes.Azure : Schemes.Ink;
+                var col = spiritHere ? Schemes.Gold : fortuneHere ? Schemes.Azure : Schemes.Ink;
                 // Gold outlines Spirit's current period sign, azure Fortune's; if both fall in one
                 // sign, gold wins.
-                var sec = TimeLordTools.Sector(cv, cx, cy, 204, 266, b0, b1, TimeLordTools.A((byte)(own || comp ? 80 : 16), col), TimeLordTools.A(128, Schemes.Gold), 1);
-                if (own || comp) TimeLordTools.Glow(sec, col, 16);
+                var sec = TimeLordTools.Sector(cv, cx, cy, 204, 266, b0, b1, TimeLordTools.A(spiritHere || fortuneHere ? 80 : 16, col), TimeLordTools.A(128, Schemes.Gold), 1);
+                if (spiritHere || fortuneHere) TimeLordTools.Glow(sec, col, 16);
 
                 // the place from Spirit and from Fortune — two rings
-                TimeLordTools.Sector(cv, cx, cy, 170, 204, b0, b1, TimeLordTools.A((byte)(pl == 10 ? 85 : pl % 3 == 1 ? 51 : pl % 3 == 0 ? 6 : 18), pl == 10 ? Schemes.Rose : Schemes.Gold), TimeLordTools.A(64, Schemes.Gold), 0.6);
-                TimeLordTools.Sector(cv, cx, cy, 136, 170, b0, b1, TimeLordTools.A((byte)(plf == 10 ? 85 : plf % 3 == 1 ? 51 : plf % 3 == 0 ? 6 : 18), plf == 10 ? Schemes.Rose : Schemes.Azure), TimeLordTools.A(64, Schemes.Gold), 0.6);
+                TimeLordTools.Sector(cv, cx, cy, 170, 204, b0, b1, TimeLordTools.A(pl == 10 ? 85 : pl % 3 == 1 ? 51 : pl % 3 == 0 ? 6 : 18, pl == 10 ? Schemes.Rose : Schemes.Gold), TimeLordTools.A(64, Schemes.Gold), 0.6);
+                TimeLordTools.Sector(cv, cx, cy, 136, 170, b0, b1, TimeLordTools.A(plf == 10 ? 85 : plf % 3 == 1 ? 51 : plf % 3 == 0 ? 6 : 18, plf == 10 ? Schemes.Rose : Schemes.Azure), TimeLordTools.A(64, Schemes.Gold), 0.6);
 
                 var pt = TimeLordTools.P(cx, cy, 235, mid);
-                TimeLordTools.C(cv, new Point(pt.X, pt.Y - 14), Zodiac.Glyphs[k], 22, own ? Schemes.Gold : comp ? Schemes.Azure : Schemes.Ink, false, "Segoe UI Symbol");
-                TimeLordTools.C(cv, new Point(pt.X, pt.Y + 12), Planets.Glyph(Zodiac.Ruler[k]) + " " + SignYears[k], 13, own || comp ? Schemes.Ink : Schemes.Dim, own || comp, null);
+                TimeLordTools.C(cv, new Point(pt.X, pt.Y - 14), Zodiac.Glyphs[k], 22, spiritHere ? Schemes.Gold : fortuneHere ? Schemes.Azure : Schemes.Ink, false, "Segoe UI Symbol");
+                TimeLordTools.C(cv, new Point(pt.X, pt.Y + 12), Planets.Glyph(Zodiac.Ruler[k]) + " " + SignYears[k], 13, spiritHere || fortuneHere ? Schemes.Ink : Schemes.Dim, spiritHere || fortuneHere, null);
                 TimeLordTools.C(cv, TimeLordTools.P(cx, cy, 187, mid), pl.ToString(), 13, pl == 10 ? Schemes.Rose : Schemes.Gold, pl % 3 == 1, null);
                 TimeLordTools.C(cv, TimeLordTools.P(cx, cy, 153, mid), plf.ToString(), 13, plf == 10 ? Schemes.Rose : Schemes.Azure, plf % 3 == 1, null);
             }
@@ -435,7 +435,7 @@ namespace Astrograph.Systems
                     double a0 = x(ch.D0), a1 = x(ch.D1);
                     bool cur = ch == rb.P;
                     var seg = new Rectangle { Width = Math.Max(1, a1 - a0 - 1), Height = 44,
-                        Fill = TimeLordTools.A((byte)(cur ? 102 : pl % 3 == 1 ? 64 : pl % 3 == 2 ? 28 : 8), pl == 10 ? Schemes.Rose : col),
+                        Fill = TimeLordTools.A(cur ? 102 : pl % 3 == 1 ? 64 : pl % 3 == 2 ? 28 : 8, pl == 10 ? Schemes.Rose : col),
                         Stroke = TimeLordTools.A(144, col), StrokeThickness = cur ? 1.6 : 0.8, RadiusX = 3, RadiusY = 3 };
                     Canvas.SetLeft(seg, a0); Canvas.SetTop(seg, y); cv.Children.Add(seg);
                     // Glyph and place label are drawn only on segments wider than 22 pixels, where
@@ -457,8 +457,7 @@ namespace Astrograph.Systems
                 TimeLordTools.C(cv, new Point(xx, ax + 10), yr.ToString(), 10, Schemes.Dim, false, null);
             }
             double nx = x(days);
-            var now = new Line { X1 = nx, Y1 = 14, X2 = nx, Y2 = ax, Stroke = new SolidColorBrush(Schemes.Rose), StrokeThickness = 2 };
-            cv.Children.Add(now);
+            cv.Children.Add(new Line { X1 = nx, Y1 = 14, X2 = nx, Y2 = ax, Stroke = new SolidColorBrush(Schemes.Rose), StrokeThickness = 2 });
             // The marker is labelled with the target year, recovered as birth plus the elapsed
             // days.
             TimeLordTools.C(cv, new Point(nx, 9), birth.AddDays(days).Year.ToString(), 10, Schemes.Rose, true, null);
