@@ -38,7 +38,7 @@ namespace Astrograph.Systems
         static readonly int[] PeriodYears = { 10, 9, 13, 8, 7, 12, 11, 3, 2 };
 
         /// <summary>The genitive name each lord gives its period to ("Period of the Sun").</summary>
-        static readonly string[] Gen = { "the Sun", "the Moon", "Mercury", "Venus", "Mars", "Jupiter", "Saturn", "the North Node", "the South Node" };
+        static readonly string[] OfName = { "the Sun", "the Moon", "Mercury", "Venus", "Mars", "Jupiter", "Saturn", "the North Node", "the South Node" };
         /// <summary>
         /// Only seven entries, one per subperiod. The calculation text indexes it with subIdx,
         /// which is 0..6 only for non-node periods.
@@ -129,7 +129,7 @@ namespace Astrograph.Systems
             var bk = Book;
 
             var r = new Reading();
-            var arc = cur.Node ? Glyph(cur.Lord) : Glyph(cur.Lord) + "/" + Glyph(sub);
+            var lordPair = cur.Node ? Glyph(cur.Lord) : Glyph(cur.Lord) + "/" + Glyph(sub);
             var ps = AtAge(from, cur.Start);
             var pe = AtAge(from, cur.End);
             // Subperiod dates come from the age offsets turned into calendar dates. For a node the
@@ -139,7 +139,7 @@ namespace Astrograph.Systems
             r.Tiles(new Tile("Birth", day ? "diurnal" : "nocturnal", day ? "first lord — the Sun" : "first lord — the Moon"),
                 new Tile("Age", F(age, "0.0"), "years on " + D(to)),
                 new Tile("Period", Glyph(cur.Lord) + " " + LordName(cur.Lord), "age " + Ages(cur) + ", " + ps.Year + "–" + pe.Year),
-                new Tile("Subperiod", arc, cur.Node ? "the nodes are not divided" : MonthYear(ss) + " — " + MonthYear(se)));
+                new Tile("Subperiod", lordPair, cur.Node ? "the nodes are not divided" : MonthYear(ss) + " — " + MonthYear(se)));
 
             // the current cycle on a wheel — the lit arc is the subperiod
             var cycleNo = cur.Cycle;
@@ -174,19 +174,18 @@ namespace Astrograph.Systems
                 calc.AppendLine("  (" + F(age, "0.00") + " − " + cur.Start + ") / " + F(subLen, "0.0000") + " = " + F(frac, "0.00") + " → whole part " + subIdx + " → the " + Ordinal[subIdx] + " subperiod.");
                 // Lists the subperiods up to and including the current one, with their age spans.
                 calc.AppendLine("  " + string.Join(" · ", Enumerable.Range(0, subIdx + 1).Select(i => Glyph(cur.Sub(i)) + " " + F(cur.Start + i * subLen, "0.00") + "–" + F(cur.Start + (i + 1) * subLen, "0.00"))));
-                calc.AppendLine("  Result: " + arc + " — " + InstrName(cur.Lord) + ", coloured by " + InstrName(sub) + " (" + MonthYear(ss) + " — " + MonthYear(se) + ").");
+                calc.AppendLine("  Result: " + lordPair + " — " + TextName(cur.Lord) + ", coloured by " + TextName(sub) + " (" + MonthYear(ss) + " — " + MonthYear(se) + ").");
             }
             r.Calc("Calculation", calc.ToString());
 
-            r.Head("Era of " + Gen[(int)cur.Lord] + ", age " + Ages(cur), D(ps) + " – " + D(pe) + (cur.Cycle > 0 ? ", " + Words.Ord(cur.Cycle + 1) + " cycle" : ""));
+            r.Head("Era of " + OfName[(int)cur.Lord] + ", age " + Ages(cur), D(ps) + " – " + D(pe) + (cur.Cycle > 0 ? ", " + Words.Ord(cur.Cycle + 1) + " cycle" : ""));
             AddPeriodCard(r, bk, cur, day, Tone.Gold, true);
             if (!cur.Node)
             {
                 var pair = Glyph(cur.Lord) + "/" + Glyph(sub);
-                var p81 = bk.Entry("Major Period × Subperiod", pair, "Period of " + Gen[(int)cur.Lord]);
-                r.Card(p81, Tone.Gold, arc + " — now, " + MonthYear(ss) + " — " + MonthYear(se));
+                r.Card(bk.Entry("Major Period × Subperiod", pair, "Period of " + OfName[(int)cur.Lord]), Tone.Gold, lordPair + " — now, " + MonthYear(ss) + " — " + MonthYear(se));
             }
-            AddPoreCard(r, bk, cur, day);
+            AddSeasonCard(r, bk, cur, day);
             var specialH = "Special Cases";
             if (cur.Node)
             {
@@ -217,21 +216,21 @@ namespace Astrograph.Systems
             // the seven subperiods of the major period, then all eras of life
             if (!cur.Node)
             {
-                r.Head("Seven chapters of the era of " + Gen[(int)cur.Lord], "subperiods of " + F(subLen, "0.0000") + " years, in the Chaldean order from the lord");
+                r.Head("Seven chapters of the era of " + OfName[(int)cur.Lord], "subperiods of " + F(subLen, "0.0000") + " years, in the Chaldean order from the lord");
                 var rows = new List<string[]>();
                 for (int i = 0; i < 7; i++)
                 {
-                    var sb = cur.Sub(i);
+                    var subLord = cur.Sub(i);
                     double a0 = cur.Start + i * subLen, a1 = a0 + subLen;
-                    rows.Add(new[] { (i + 1).ToString(), Glyph(cur.Lord) + "/" + Glyph(sb), F(a0, "0.00") + "–" + F(a1, "0.00"),
+                    rows.Add(new[] { (i + 1).ToString(), Glyph(cur.Lord) + "/" + Glyph(subLord), F(a0, "0.00") + "–" + F(a1, "0.00"),
                         MonthYear(AtAge(from, a0)) + " — " + MonthYear(AtAge(from, a1)), i == subIdx ? "◄ now" : "" });
                     // The current subperiod already has its own gold card above, so it is skipped
                     // here.
                     if (i != subIdx)
-                        r.Card(bk.Entry("Major Period × Subperiod", Glyph(cur.Lord) + "/" + Glyph(sb), "Period of " + Gen[(int)cur.Lord]), Tone.Dim,
-                            (i + 1) + ". " + Glyph(cur.Lord) + "/" + Glyph(sb) + " — " + MonthYear(AtAge(from, a0)) + " — " + MonthYear(AtAge(from, a1)));
+                        r.Card(bk.Entry("Major Period × Subperiod", Glyph(cur.Lord) + "/" + Glyph(subLord), "Period of " + OfName[(int)cur.Lord]), Tone.Dim,
+                            (i + 1) + ". " + Glyph(cur.Lord) + "/" + Glyph(subLord) + " — " + MonthYear(AtAge(from, a0)) + " — " + MonthYear(AtAge(from, a1)));
                 }
-                r.Visual("Subperiods of the era of " + Gen[(int)cur.Lord], () => Vis.Table(new[] { "No.", "Lords", "Age", "Dates", "" }, rows));
+                r.Visual("Subperiods of the era of " + OfName[(int)cur.Lord], () => Vis.Table(new[] { "No.", "Lords", "Age", "Dates", "" }, rows));
                 r.Card("How to Read an Era as a Whole", bk.Section("How to Read an Era as a Whole"), Tone.Rose);
             }
             r.Head("All eras of life", (day ? "diurnal" : "nocturnal") + " order; in the second cycle the lords speak the language of old age");
@@ -248,16 +247,16 @@ namespace Astrograph.Systems
 
         static string Ages(Period x) { return x.Start + "–" + x.End; }
         static string MonthYear(DateTime d) { return TimeLordTools.MonthYear(d); }
-        static string InstrName(Body b)
+        static string TextName(Body b)
         {
             string[] a = { "the Sun", "the Moon", "Mercury", "Venus", "Mars", "Jupiter", "Saturn" };
-            // The seven planets use their instrumental names by enum value. Nodes, at 7 and up,
+            // The seven planets use their text names by enum value. Nodes, at 7 and up,
             // fall back to LordName.
             return (int)b < 7 ? a[(int)b] : LordName(b);
         }
         static void AddPeriodCard(Reading r, Astrograph.Core.Book bk, Period x, bool day, Tone tone, bool main)
         {
-            string head = Glyph(x.Lord) + " Period of " + Gen[(int)x.Lord];
+            string head = Glyph(x.Lord) + " Period of " + OfName[(int)x.Lord];
             var e = bk.Entry("Major Periods", head, null);
             // A missing book entry means no card at all, not an empty card.
             if (e == null) return;
@@ -268,13 +267,13 @@ namespace Astrograph.Systems
             // the first and second cycles have their own day/night readings;
             // later cycles get the introduction only
             var want = x.Cycle == 0 ? (day ? "Born by day" : "Born by night") : (day ? "In the second cycle, born by day" : "In the second cycle, born by night");
-            // From the third cycle on, pe stays null and only intro is shown.
-            var pe = x.Cycle <= 1 ? parts.Where(kv => kv.Key == want).Select(kv => kv.Value).FirstOrDefault() : null;
-            var text = pe == null ? intro : intro + "\n\n" + pe;
+            // From the third cycle on, part stays null and only intro is shown.
+            var part = x.Cycle <= 1 ? parts.Where(kv => kv.Key == want).Select(kv => kv.Value).FirstOrDefault() : null;
+            var text = part == null ? intro : intro + "\n\n" + part;
             r.Card(text == null ? null : Glyph(x.Lord) + " " + LordName(x.Lord) + ", age " + Ages(x) + (x.Cycle > 0 ? " (" + Words.Ord(x.Cycle + 1) + " cycle)" : "") + (main ? " — now" : ""), text, tone);
         }
 
-        static void AddPoreCard(Reading r, Astrograph.Core.Book bk, Period x, bool day)
+        static void AddSeasonCard(Reading r, Astrograph.Core.Book bk, Period x, bool day)
         {
             var e = bk.Entry("Nine Lords in the Three Seasons of Life", Glyph(x.Lord) + " ", null);
             if (e == null) return;
@@ -282,9 +281,9 @@ namespace Astrograph.Systems
             SplitParts(e.Text, @"(Early years|Maturity|Old age) \(", out parts);
             // Any cycle after the first, or a period starting at 63 or later, counts as old age. A
             // start of 20 or less is early years. Anything between is maturity.
-            var pore = x.Cycle > 0 || x.Start >= 63 ? "Old age" : x.Start <= 20 ? "Early years" : "Maturity";
-            var text = parts.Where(kv => kv.Key == pore).Select(kv => kv.Value).FirstOrDefault();
-            r.Card(LordName(x.Lord) + " in the three seasons of life: " + pore.ToLower(), text, Tone.Rose);
+            var season = x.Cycle > 0 || x.Start >= 63 ? "Old age" : x.Start <= 20 ? "Early years" : "Maturity";
+            var text = parts.Where(kv => kv.Key == season).Select(kv => kv.Value).FirstOrDefault();
+            r.Card(LordName(x.Lord) + " in the three seasons of life: " + season.ToLower(), text, Tone.Rose);
         }
 
         static void AddNodeHouseCard(Reading r, Astrograph.Core.Book bk, Chart chart, Body node)
