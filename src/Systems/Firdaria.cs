@@ -254,7 +254,7 @@ namespace Astrograph.Systems
             // fall back to LordName.
             return (int)b < 7 ? a[(int)b] : LordName(b);
         }
-        static void AddPeriodCard(Reading r, Astrograph.Core.Book bk, Period x, bool day, Tone tone, bool main)
+        static void AddPeriodCard(Reading r, Book bk, Period x, bool day, Tone tone, bool main)
         {
             string head = Glyph(x.Lord) + " Period of " + OfName[(int)x.Lord];
             var e = bk.Entry("Major Periods", head, null);
@@ -273,7 +273,7 @@ namespace Astrograph.Systems
             r.Card(text == null ? null : Glyph(x.Lord) + " " + LordName(x.Lord) + ", age " + Ages(x) + (x.Cycle > 0 ? " (" + Words.Ord(x.Cycle + 1) + " cycle)" : "") + (main ? " — now" : ""), text, tone);
         }
 
-        static void AddSeasonCard(Reading r, Astrograph.Core.Book bk, Period x, bool day)
+        static void AddSeasonCard(Reading r, Book bk, Period x, bool day)
         {
             var e = bk.Entry("Nine Lords in the Three Seasons of Life", Glyph(x.Lord) + " ", null);
             if (e == null) return;
@@ -286,7 +286,7 @@ namespace Astrograph.Systems
             r.Card(LordName(x.Lord) + " in the three seasons of life: " + season.ToLower(), text, Tone.Rose);
         }
 
-        static void AddNodeHouseCard(Reading r, Astrograph.Core.Book bk, Chart chart, Body node)
+        static void AddNodeHouseCard(Reading r, Book bk, Chart chart, Body node)
         {
             var house = chart.WholeSignHouse(chart[node]);
             foreach (var row in Rows(bk, "Nodes in All Houses of the Birth Chart"))
@@ -350,7 +350,7 @@ namespace Astrograph.Systems
                 // e0 to s0.
                 double e0 = ang(x.End), s0 = ang(x.Start), mid = (e0 + s0) / 2;
                 var arc = Sector(c, 290, 290, 206, 270, e0, s0,
-                    A(main ? (byte)90 : x.Node ? (byte)12 : (byte)30, main ? Schemes.Gold : co), A(144, Schemes.Gold), 1);
+                    A(main ? 90 : x.Node ? 12 : 30, main ? Schemes.Gold : co), A(144, Schemes.Gold), 1);
                 if (main) Glow(arc, Schemes.Gold, 18);
                 // the Dragon's Head and Tail are without subperiods — dotted
                 if (x.Node)
@@ -376,10 +376,10 @@ namespace Astrograph.Systems
                         // of the outer ring.
                         double a1 = ang(x.Start + (i + 1) * sLen), a2 = ang(x.Start + i * sLen);
                         bool on = main && i == subIdx;
-                        var sb = x.Sub(i);
-                        Sector(c, 290, 290, 150, 206, a1, a2, A(on ? (byte)102 : (byte)14, on ? Schemes.Gold : LordColor(sb)), A(64, Schemes.Gold), 0.6);
+                        var subLord = x.Sub(i);
+                        Sector(c, 290, 290, 150, 206, a1, a2, A(on ? 102 : 14, on ? Schemes.Gold : LordColor(subLord)), A(64, Schemes.Gold), 0.6);
                         var sm = P(290, 290, 178, (a1 + a2) / 2);
-                        C(c, sm, Planets.Glyph(sb), on ? 17 : 13, on ? Schemes.Gold : LordColor(sb), on, "Segoe UI Symbol");
+                        C(c, sm, Planets.Glyph(subLord), on ? 17 : 13, on ? Schemes.Gold : LordColor(subLord), on, "Segoe UI Symbol");
                     }
                 }
             }
@@ -388,10 +388,10 @@ namespace Astrograph.Systems
             // the start of the cycle, the current age
             Schemes.Line(c, 290, 144, 290, 10, A(192, Schemes.Gold).Color, 1.4);
             C(c, new Point(314, 10), c0 + " · " + (c0 + 75), 11, Schemes.Gold, true, null);
-            var ahead = ang(age);
-            var q0 = P(290, 290, 142, ahead); var q1 = P(290, 290, 206, ahead); var q2 = P(290, 290, 279, ahead);
+            var ageAngle = ang(age);
+            var q0 = P(290, 290, 142, ageAngle); var q1 = P(290, 290, 206, ageAngle); var q2 = P(290, 290, 279, ageAngle);
             Schemes.Disk(c, q2.X, q2.Y, 6, Schemes.Gold, false);
-            var pen = new Line { X1 = q0.X, Y1 = q0.Y, X2 = q1.X, Y2 = q1.Y, Stroke = new System.Windows.Media.SolidColorBrush(Schemes.Gold), StrokeThickness = 2.4 };
+            var pen = new Line { X1 = q0.X, Y1 = q0.Y, X2 = q1.X, Y2 = q1.Y, Stroke = new SolidColorBrush(Schemes.Gold), StrokeThickness = 2.4 };
             Glow(pen, Schemes.Gold, 10);
             c.Children.Add(pen);
             C(c, new Point(290, 228), (day ? "diurnal" : "nocturnal") + " birth" + (cur.Cycle > 0 ? " · " + Words.Ord(cur.Cycle + 1) + " cycle" : ""), 12, Schemes.Dim, false, null);
