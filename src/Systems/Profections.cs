@@ -23,7 +23,7 @@ namespace Astrograph.Systems
         public override Field[] Fields { get { return new[] { Field.Date, Field.Time, Field.Place, Field.Lat, Field.Lon, Field.Zone, From, Field.Target, Field.TargetTime }; } }
 
         static readonly Body[] Lords = { Body.Sun, Body.Moon, Body.Mercury, Body.Venus, Body.Mars, Body.Jupiter, Body.Saturn };
-        static readonly string[] Instr = { "the Sun", "the Moon", "Mercury", "Venus", "Mars", "Jupiter", "Saturn" };
+        static readonly string[] LordNames = { "the Sun", "the Moon", "Mercury", "Venus", "Mars", "Jupiter", "Saturn" };
         static readonly string[] HouseTheme = { "", "life and body", "wealth", "brothers, short journeys", "father's house", "children and joy",
             "illness and service", "marriage and opponents", "death and others' goods", "long journeys and faith", "work and fame", "friends and hopes", "sorrow and secret enemies" };
 
@@ -115,16 +115,16 @@ namespace Astrograph.Systems
             r.Calc("Calculation", calc.ToString());
 
             // ---------------- Interpretation ---------------------------------
-            string loreSex = lord == Body.Moon || lord == Body.Venus ? "lady" : "lord";
+            string lordWord = lord == Body.Moon || lord == Body.Venus ? "lady" : "lord";
             string heading = "Year of the " + TimeLordTools.Ord(house) + " house";
-            r.Head(heading + " under " + Instr[(int)lord], "age " + age + ", sign of the year " + Zodiac.Names[ys] + ", " + loreSex + " of the year — " + Planets.Name(lord));
+            r.Head(heading + " under " + LordNames[(int)lord], "age " + age + ", sign of the year " + Zodiac.Names[ys] + ", " + lordWord + " of the year — " + Planets.Name(lord));
             r.Card(book.Entry("The Twelve Houses of the Year", heading), Tone.Gold, heading + " — " + Zodiac.Names[ys] + ", age " + age);
-            r.Card(book.Entry("The Seven Lords of the Year", TimeLordTools.PlanetKey(lord)), Tone.Gold, TimeLordTools.PlanetKey(lord) + " — " + loreSex + " of the year");
+            r.Card(book.Entry("The Seven Lords of the Year", TimeLordTools.PlanetKey(lord)), Tone.Gold, TimeLordTools.PlanetKey(lord) + " — " + lordWord + " of the year");
 
             r.Card("In short: " + TimeLordTools.Ord(house) + " house and " + Planets.Glyph(lord), Phrase(book, house, lord), Tone.Rose);
             r.Card(book.Entry("House of the Year × Lord of the Year", Planets.Glyph(lord), heading),
                 Tone.Azure, "House of the year × lord of the year: " + TimeLordTools.Ord(house) + " house, " + Planets.Glyph(lord) + " " + Planets.Name(lord));
-            r.Card(Planets.Glyph(lord) + " " + Planets.Name(lord) + ", " + loreSex + " of the year, at birth in the " + TimeLordTools.Ord(lordHouse) + " house"
+            r.Card(Planets.Glyph(lord) + " " + Planets.Name(lord) + ", " + lordWord + " of the year, at birth in the " + TimeLordTools.Ord(lordHouse) + " house"
                 + (fi == 2 ? " (houses from the Moon)" : fi == 0 ? " (solar houses)" : ""),
                 LordInHouse(book, lord, lordHouse), Tone.Rose);
 
@@ -199,9 +199,9 @@ namespace Astrograph.Systems
             var months = new List<string[]>();
             for (int k = 0; k < 12; k++)
             {
-                int so = (ys + k) % 12;
+                int sign = (ys + k) % 12;
                 months.Add(new[] { (k + 1).ToString(), TimeLordTools.D(yStart.AddMonths(k)),
-                    Zodiac.Glyphs[so] + " " + Zodiac.Names[so], Planets.Glyph(Zodiac.Ruler[so]) + (k == m ? "  ◄" : "") });
+                    Zodiac.Glyphs[sign] + " " + Zodiac.Names[sign], Planets.Glyph(Zodiac.Ruler[sign]) + (k == m ? "  ◄" : "") });
             }
             r.Visual("Monthly profections of the year of age " + age,
                 () => Vis.Table(new[] { "Month", "From", "Sign", "Lord" }, months));
@@ -213,9 +213,9 @@ namespace Astrograph.Systems
         static void AddPoint(List<string[]> rows, string name, string theme, double lon, int age, bool main)
         {
             // Same sign-per-year rule as the year itself, applied to each point's own birth sign.
-            int so = (Zodiac.Sign(lon) + age) % 12;
+            int sign = (Zodiac.Sign(lon) + age) % 12;
             rows.Add(new[] { name + (main ? " ◄" : ""), theme, Zodiac.Short(lon),
-                Zodiac.Glyphs[so] + " " + Zodiac.Names[so], Planets.Glyph(Zodiac.Ruler[so]) + " " + Planets.Name(Zodiac.Ruler[so]) });
+                Zodiac.Glyphs[sign] + " " + Zodiac.Names[sign], Planets.Glyph(Zodiac.Ruler[sign]) + " " + Planets.Name(Zodiac.Ruler[sign]) });
         }
 
         // The whole history by circles: each year stands in its own padded cell.
@@ -224,20 +224,20 @@ namespace Astrograph.Systems
             int cur = age / 12 + 1;
             // At least eight circle columns are always shown, ending at the current circle; e.g.
             // age 100 gives cur = 9, columns for circles II–IX; age 30 gives columns I–VIII.
-            int from = Math.Max(8, cur), lo = Math.Max(0, from - 8);
+            int end = Math.Max(8, cur), lo = Math.Max(0, end - 8);
             var sb = new StringBuilder();
             sb.Append("Circle:              ");
-            for (int c = lo; c < from; c++) sb.Append(Roman(c + 1).PadLeft(6));
+            for (int c = lo; c < end; c++) sb.Append(Roman(c + 1).PadLeft(6));
             sb.AppendLine();
             sb.Append("Circle begins:       ");
             // Each circle begins 12 years after the previous one, counted from the birth year.
-            for (int c = lo; c < from; c++) sb.Append((birth.Year + 12 * c).ToString().PadLeft(6));
+            for (int c = lo; c < end; c++) sb.Append((birth.Year + 12 * c).ToString().PadLeft(6));
             sb.AppendLine();
             for (int i = 1; i <= 12; i++)
             {
-                int so = (start + i - 1) % 12;
-                sb.Append(string.Format("{0,4} {1} {2,-11} {3} ", TimeLordTools.Ord(i), Zodiac.Glyphs[so], Zodiac.Names[so], Planets.Glyph(Zodiac.Ruler[so])));
-                for (int c = lo; c < from; c++)
+                int sign = (start + i - 1) % 12;
+                sb.Append(string.Format("{0,4} {1} {2,-11} {3} ", TimeLordTools.Ord(i), Zodiac.Glyphs[sign], Zodiac.Names[sign], Planets.Glyph(Zodiac.Ruler[sign])));
+                for (int c = lo; c < end; c++)
                 {
                     // The age falling in house i of circle c; the current age is bracketed and
                     // every cell is padded to width 6 so the columns line up.
@@ -315,25 +315,25 @@ namespace Astrograph.Systems
             TimeLordTools.Halo(c, cx, cy, 280, Schemes.Gold);
             // The month's sign is turned into a house number counted from the starting sign, so
             // the month mark lands in the matching wedge.
-            int moS = (ms - start + 12) % 12 + 1;     // month profection inside the circle
+            int monthHouse = (ms - start + 12) % 12 + 1;     // month profection inside the circle
             SolidColorBrush border = TimeLordTools.A(112, Schemes.Gold);
             for (int i = 1; i <= 12; i++)
             {
                 // House 1 starts at 180° and the houses advance 30° each, so the 1st house sits
                 // next to the East line drawn at the left.
                 double a0 = 180 + 30 * (i - 1), a1 = a0 + 30, mid = a0 + 15;
-                int so = (start + i - 1) % 12;
+                int sign = (start + i - 1) % 12;
                 // The angular houses 1, 4, 7 and 10 are tinted rose unless one of them is the
                 // current house, which takes gold.
-                bool cur = i == house, env = i % 3 == 1;
-                Color hue = cur ? Schemes.Gold : env ? Schemes.Rose : Schemes.Azure;
-                var wedge = TimeLordTools.Sector(c, cx, cy, 188, 250, a0, a1, TimeLordTools.A(cur ? 85 : env ? 34 : 18, hue), border);
+                bool cur = i == house, angular = i % 3 == 1;
+                Color hue = cur ? Schemes.Gold : angular ? Schemes.Rose : Schemes.Azure;
+                var wedge = TimeLordTools.Sector(c, cx, cy, 188, 250, a0, a1, TimeLordTools.A(cur ? 85 : angular ? 34 : 18, hue), border);
                 TimeLordTools.Sector(c, cx, cy, 110, 188, a0, a1, TimeLordTools.A(cur ? 51 : 10, cur ? Schemes.Gold : Schemes.Ink), TimeLordTools.A(64, Schemes.Gold));
                 if (cur) TimeLordTools.Glow(wedge, Schemes.Gold);
-                if (i == moS) TimeLordTools.Sector(c, cx, cy, 244, 250, a0, a1, TimeLordTools.A(176, Schemes.Azure), null);   // month mark
-                TimeLordTools.C(c, TimeLordTools.P(cx, cy, 224, mid), Zodiac.Glyphs[so], 24, cur ? Schemes.Gold : Schemes.Ink, false, "Segoe UI Symbol");
-                TimeLordTools.C(c, TimeLordTools.P(cx, cy, 204, mid), Planets.Glyph(Zodiac.Ruler[so]), 15, cur ? Schemes.Gold : Schemes.Azure, false, "Segoe UI Symbol");
-                TimeLordTools.C(c, TimeLordTools.P(cx, cy, 266, mid), i.ToString(), 12, env ? Schemes.Rose : Schemes.Dim, true);
+                if (i == monthHouse) TimeLordTools.Sector(c, cx, cy, 244, 250, a0, a1, TimeLordTools.A(176, Schemes.Azure), null);   // month mark
+                TimeLordTools.C(c, TimeLordTools.P(cx, cy, 224, mid), Zodiac.Glyphs[sign], 24, cur ? Schemes.Gold : Schemes.Ink, false, "Segoe UI Symbol");
+                TimeLordTools.C(c, TimeLordTools.P(cx, cy, 204, mid), Planets.Glyph(Zodiac.Ruler[sign]), 15, cur ? Schemes.Gold : Schemes.Azure, false, "Segoe UI Symbol");
+                TimeLordTools.C(c, TimeLordTools.P(cx, cy, 266, mid), i.ToString(), 12, angular ? Schemes.Rose : Schemes.Dim, true);
 
                 // the years of the house — eight in two rows; from age 96 on only the four
                 // latest circles, split over two lines
