@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using ABrush = Astrograph.Controls.Schemes;
 
 namespace Astrograph.Systems
 {
@@ -470,7 +469,7 @@ namespace Astrograph.Systems
             // The circle area is 460 tall plus 40 of bottom margin; with three throws the canvas
             // is 956 tall.
             double h = ringTop + 460 + 40;
-            var cv = ABrush.New(640, h);
+            var cv = Schemes.New(640, h);
             // The centre sits 250 below ringTop, leaving 20 above the outer radius of 230.
             double cx = 320, cy = ringTop + 230 + 20;            // center of the circle of houses
 
@@ -509,14 +508,14 @@ namespace Astrograph.Systems
                 // Alpha falls by kind: angular 48, succedent 24, cadent 12, so angular houses
                 // stand out most.
                 byte al = (byte)(hse % 3 == 1 ? 48 : hse % 3 == 2 ? 24 : 12);
-                Astrograph.Controls.Wheel.Sector(cv, cx, cy, 70, 230, a, b, 0, Color.FromArgb(al, tone.R, tone.G, tone.B));
+                Wheel.Sector(cv, cx, cy, 70, 230, a, b, 0, Color.FromArgb(al, tone.R, tone.G, tone.B));
                 Point p1 = P(a, 70), p2 = P(a, 230);
-                ABrush.Line(cv, p1.X, p1.Y, p2.X, p2.Y, Color.FromArgb(128, Gold.R, Gold.G, Gold.B), 1, false);      // the border of the house
+                Schemes.Line(cv, p1.X, p1.Y, p2.X, p2.Y, Color.FromArgb(128, Gold.R, Gold.G, Gold.B), 1, false);      // the border of the house
                 if (hse % 3 == 0)                                           // hatching on cadent houses
                     for (double o = a + 5; o < b; o += 5)
                     {
                         Point q1 = P(o, 204), q2 = P(o + 3, 222);
-                        ABrush.Line(cv, q1.X, q1.Y, q2.X, q2.Y, Color.FromArgb(80, Ink.R, Ink.G, Ink.B), 0.8, false);
+                        Schemes.Line(cv, q1.X, q1.Y, q2.X, q2.Y, Color.FromArgb(80, Ink.R, Ink.G, Ink.B), 0.8, false);
                     }
                 Point mid = P(a + 15, 212);                              // the house number on the rim
                 // Cadent numbers use the dim tone, others their house tone; both branches give the
@@ -528,17 +527,17 @@ namespace Astrograph.Systems
                     Point sg = P(a + 15, 142);
                     // yearSigns is indexed 1…12 like z in YearReading, so hse reads it directly.
                     var tone2 = Zodiac.Element(yearSigns[hse]) % 2 == 0 ? Gold : Azure;
-                    Astrograph.Controls.Wheel.Glyph(cv, sg, Zodiac.Glyphs[yearSigns[hse]], 24, tone2, Zodiac.Names[yearSigns[hse]]);
+                    Wheel.Glyph(cv, sg, Zodiac.Glyphs[yearSigns[hse]], 24, tone2, Zodiac.Names[yearSigns[hse]]);
                     if (hse == rulerHouse)                              // the ruler of the year in its house
                     {
                         Point rp = P(a + 15, 96);
-                        ABrush.Disk(cv, rp.X, rp.Y, 17, Gold, true);
-                        Astrograph.Controls.Wheel.Glyph(cv, rp, PGlyph[ruler], 19, Gold, PName[ruler]);
+                        Schemes.Disk(cv, rp.X, rp.Y, 17, Gold, true);
+                        Wheel.Glyph(cv, rp, PGlyph[ruler], 19, Gold, PName[ruler]);
                     }
                 }
             }
-            ABrush.Ring(cv, cx, cy, 230, Color.FromArgb(176, Gold.R, Gold.G, Gold.B), 1.4);
-            ABrush.Ring(cv, cx, cy, 70, Color.FromArgb(128, Gold.R, Gold.G, Gold.B));
+            Schemes.Ring(cv, cx, cy, 230, Color.FromArgb(176, Gold.R, Gold.G, Gold.B), 1.4);
+            Schemes.Ring(cv, cx, cy, 70, Color.FromArgb(128, Gold.R, Gold.G, Gold.B));
             // Radius 246 is just outside the outer ring at 230, at angle 0 on the left.
             Point asc = P(0, 246);
             WestBookKit.Label(cv, asc.X - 6, asc.Y - 9, "ASC", 11, Gold, 40, true);
@@ -556,9 +555,9 @@ namespace Astrograph.Systems
                 // Colours follow throw order: first gold, second azure, third rose, matching the
                 // dice above.
                 var fill = i == 0 ? Gold : (i == 1 ? Azure : Rose);
-                ABrush.Disk(cv, p.X, p.Y, 27, fill, i == 0);
-                Astrograph.Controls.Wheel.Glyph(cv, new Point(p.X - 9, p.Y), PGlyph[c.Planet], 22, i == 0 ? Gold : (i == 1 ? Azure : Rose), PName[c.Planet]);
-                Astrograph.Controls.Wheel.Glyph(cv, new Point(p.X + 11, p.Y + 1), Zodiac.Glyphs[c.Sign], 17, Ink, Zodiac.Names[c.Sign]);
+                Schemes.Disk(cv, p.X, p.Y, 27, fill, i == 0);
+                Wheel.Glyph(cv, new Point(p.X - 9, p.Y), PGlyph[c.Planet], 22, i == 0 ? Gold : (i == 1 ? Azure : Rose), PName[c.Planet]);
+                Wheel.Glyph(cv, new Point(p.X + 11, p.Y + 1), Zodiac.Glyphs[c.Sign], 17, Ink, Zodiac.Names[c.Sign]);
             }
 
             WestBookKit.Label(cv, cx, cy - 10, yearSigns != null ? "year" : "houses", 14, Dim, 100, false);
