@@ -342,8 +342,8 @@ namespace Astrograph.Systems
 
             // The anchor is the whole triple in glyphs with the house number, e.g. "♅ ♒ 9", so
             // only an exact combination finds an entry.
-            BookEntry sep = WestBookKit.Find(b, "Twelve Special Combinations", anchor);
-            r.Card(sep, Tone.Gold, sep != null ? "Special combination: " + WestBookKit.Plain(sep.Key) : null);
+            BookEntry combo = WestBookKit.Find(b, "Twelve Special Combinations", anchor);
+            r.Card(combo, Tone.Gold, combo != null ? "Special combination: " + WestBookKit.Plain(combo.Key) : null);
             r.Card(WestBookKit.Find(b, "The Planet Die", PGlyph[pl] + " " + PName[pl]), Tone.Gold, "WHAT — " + PGlyph[pl] + " " + PName[pl]);
             r.Card(WestBookKit.Find(b, "The Sign Die", Zodiac.Glyphs[sign] + " " + Zodiac.Names[sign]), Tone.Azure, "HOW — " + Zodiac.Glyphs[sign] + " " + Zodiac.Names[sign]);
             r.Card(WestBookKit.Find(b, "The House Die", Words.Ord(h) + " house"), Tone.Azure);
@@ -406,8 +406,8 @@ namespace Astrograph.Systems
             }
             int pl = ParsePlanet(a[12]);
             if (pl < 0) throw new NeedInput("Cannot recognise the planet of the ruler of the year “" + a[12] + "”.");
-            int h13 = ParseHouse(a[13]);
-            if (h13 < 0) throw new NeedInput("The house of the ruler of the year is a number from 1 to 12.");
+            int rulerHouse = ParseHouse(a[13]);
+            if (rulerHouse < 0) throw new NeedInput("The house of the ruler of the year is a number from 1 to 12.");
 
             int[] kinds = new int[4];                       // fire, earth, air, water
             // Each of the twelve signs adds one to its element, so the four counts always sum to
@@ -415,11 +415,11 @@ namespace Astrograph.Systems
             for (int h = 1; h <= 12; h++) kinds[Zodiac.Element(z[h])]++;
 
             r.Tiles(
-                new Tile("Ruler of the year", PGlyph[pl] + " " + PName[pl], "works " + In(h13)),
-                new Tile("Kind of house", HouseKind(h13), HouseTerm(h13)),
+                new Tile("Ruler of the year", PGlyph[pl] + " " + PName[pl], "works " + In(rulerHouse)),
+                new Tile("Kind of house", HouseKind(rulerHouse), HouseTerm(rulerHouse)),
                 new Tile("Elements of the year", kinds[0] + " · " + kinds[1] + " · " + kinds[2] + " · " + kinds[3], "fire · earth · air · water"));
 
-            r.Portrait("Map of the year", () => Board(new List<Cast>(), z, pl, h13));
+            r.Portrait("Map of the year", () => Board(new List<Cast>(), z, pl, rulerHouse));
 
             StringBuilder calc = new StringBuilder();
             if (question.Length > 0) calc.AppendLine("Question: “" + question + "”");
@@ -428,17 +428,17 @@ namespace Astrograph.Systems
             string[] will = { "quickly and hotly", "slowly and solidly", "through people and conversations", "through feelings and changes" };   // 0 Fire, 1 Earth, 2 Air, 3 Water — index of Zodiac.Element
             for (int h = 1; h <= 12; h++)
                 calc.AppendLine("  " + Words.Ord(h).PadLeft(4) + " house: " + Zodiac.Glyphs[z[h]] + " " + Zodiac.Names[z[h]].PadRight(11) + " " + ElementWord[Zodiac.Element(z[h])].PadRight(5) + " — " + will[Zodiac.Element(z[h])]);
-            calc.Append("Ruler of the year: " + PGlyph[pl] + " " + PName[pl] + ", works hardest " + In(h13) + " (" + HouseKind(h13) + ")");
+            calc.Append("Ruler of the year: " + PGlyph[pl] + " " + PName[pl] + ", works hardest " + In(rulerHouse) + " (" + HouseKind(rulerHouse) + ")");
             r.Calc("Calculation", calc.ToString());
 
             r.Card("Spread: a throw for the year", Tail(WestBookKit.Para(b, "Spreads", "3.")), Tone.Azure);
-            r.Head("Ruler of the year", PName[pl] + " " + In(h13));
+            r.Head("Ruler of the year", PName[pl] + " " + In(rulerHouse));
             r.Card(WestBookKit.Find(b, "The Planet Die", PGlyph[pl] + " " + PName[pl]), Tone.Gold, "WHAT — " + PGlyph[pl] + " " + PName[pl]);
-            BookEntry pih = WestBookKit.Find(b, "Planet in a House", PGlyph[pl] + " " + In(h13));
+            BookEntry pih = WestBookKit.Find(b, "Planet in a House", PGlyph[pl] + " " + In(rulerHouse));
             r.Card(pih, Tone.Gold, pih != null ? "Planet in a house: " + WestBookKit.Plain(pih.Key) : null);
-            r.Card(WestBookKit.Find(b, "The House Die", Words.Ord(h13) + " house"), Tone.Azure);
-            if (OwnHouse[pl].Contains(h13))
-                WestBookKit.RowCard(r, WestBookKit.Row(b, "Planet in Its Own House", PGlyph[pl]), 2, Tone.Gold, "Planet in its own house: " + PName[pl] + " " + In(h13));
+            r.Card(WestBookKit.Find(b, "The House Die", Words.Ord(rulerHouse) + " house"), Tone.Azure);
+            if (OwnHouse[pl].Contains(rulerHouse))
+                WestBookKit.RowCard(r, WestBookKit.Row(b, "Planet in Its Own House", PGlyph[pl]), 2, Tone.Gold, "Planet in its own house: " + PName[pl] + " " + In(rulerHouse));
 
             // the 12 signs as the houses of the year: the sign that fell tells how its affairs will go this year
             r.Head("Twelve houses of the year", "the sign that fell to a house — how its affairs will go this year");
