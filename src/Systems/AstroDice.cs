@@ -526,8 +526,8 @@ namespace Astrograph.Systems
                 {
                     Point sg = P(a + 15, 142);
                     // yearSigns is indexed 1…12 like z in YearReading, so hse reads it directly.
-                    var tone2 = Zodiac.Element(yearSigns[hse]) % 2 == 0 ? Gold : Azure;
-                    Wheel.Glyph(cv, sg, Zodiac.Glyphs[yearSigns[hse]], 24, tone2, Zodiac.Names[yearSigns[hse]]);
+                    var signTone = Zodiac.Element(yearSigns[hse]) % 2 == 0 ? Gold : Azure;
+                    Wheel.Glyph(cv, sg, Zodiac.Glyphs[yearSigns[hse]], 24, signTone, Zodiac.Names[yearSigns[hse]]);
                     if (hse == rulerHouse)                              // the ruler of the year in its house
                     {
                         Point rp = P(a + 15, 96);
