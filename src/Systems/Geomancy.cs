@@ -136,7 +136,7 @@ namespace Astrograph.Systems
         static string HouseName(int h) { return "House " + WestBookKit.Roman[h]; }
 
         /// <summary>The house d steps from h.</summary>
-        static int Near(int h, int d) { return ((h - 1 + d + Rubeus) % Rubeus) + 1; }
+        static int Near(int h, int d) { return ((h - 1 + d + 12) % 12) + 1; }
 
         public override Reading Compute(Profile p)
         {
@@ -174,8 +174,8 @@ namespace Astrograph.Systems
             int judge = Fig(judgeR), rightF = Fig(rightW), leftF = Fig(leftW), rec = Fig(recR);
 
             // The figures of the twelve houses after Agrippa.
-            var house = new int[Rubeus + 1];
-            var origin = new string[Rubeus + 1];
+            var house = new int[13];
+            var origin = new string[13];
             // Mother i goes to house n1[i], daughter i to n2[i] and niece i to n3[i]. For example,
             // the first mother takes House X and the fourth takes VII. Shield's labels repeat this
             // mapping.
@@ -187,18 +187,18 @@ namespace Astrograph.Systems
                 house[n3[i]] = Fig(niece[i]); origin[n3[i]] = Words.Ord(i + 1) + " niece";
             }
             int sum = 0;
-            for (int h = 1; h <= Rubeus; h++) sum += Dots(house[h]);
+            for (int h = 1; h <= 12; h++) sum += Dots(house[h]);
             // A remainder of 0 means House XII, so fortune is always 1..12. Example: a sum of 70
             // gives 70 mod 12 = 10, so House X. A sum of 72 gives XII.
-            int fortune = sum % Rubeus == 0 ? Rubeus : sum % Rubeus;
+            int fortune = sum % 12 == 0 ? 12 : sum % 12;
             int qf = house[1], sf = house[qh];
             bool q = qf == Rubeus || qf == Cauda;
 
             var passReq = Enumerable.Range(2, 11).Where(h => house[h] == qf).ToList();
             // Every house except the question house, including House I.
-            var passMat = Enumerable.Range(1, Rubeus).Where(h => h != qh && house[h] == sf).ToList();
+            var passMat = Enumerable.Range(1, 12).Where(h => h != qh && house[h] == sf).ToList();
             // The samples of the judge in the houses.
-            var judgeHouses = Enumerable.Range(1, Rubeus).Where(h => house[h] == judge).ToList();
+            var judgeHouses = Enumerable.Range(1, 12).Where(h => house[h] == judge).ToList();
 
             // The question of perfection.
             string pf = null, poemText = null;
@@ -220,7 +220,7 @@ namespace Astrograph.Systems
 
                 // Conjunction: the querent's figure beside the house of the question, or the matter's figure
                 // beside House I, in XII or II.
-                int[] oppo = { Near(qh, -1), Near(qh, 1) }, plain = { Rubeus, 2 };
+                int[] oppo = { Near(qh, -1), Near(qh, 1) }, plain = { 12, 2 };
                 var cFirst = oppo.Where(h => h != 1 && house[h] == qf).ToList();
                 var cFar = plain.Where(h => h != qh && house[h] == sf).ToList();
                 bool conj = cFirst.Count > 0 || cFar.Count > 0;
@@ -234,7 +234,7 @@ namespace Astrograph.Systems
 
                 // Mutation. Both figures of the question stand in two neighbouring houses.
                 var mut = new List<string>();
-                for (int h = 1; h <= Rubeus; h++)
+                for (int h = 1; h <= 12; h++)
                     for (int d = -1; d <= 1; d += 2)
                     {
                         int hh = Near(h, d);
@@ -248,7 +248,7 @@ namespace Astrograph.Systems
                 if (mut.Count > 0 && pf == null) { pf = "mutation"; poemText = "Mutation."; }
 
                 // Translation. A third figure stands both next to House I and next to the house of the question.
-                var fromI = new[] { Rubeus, 2 }.Where(h => h != qh).Select(h => house[h]).ToList();
+                var fromI = new[] { 12, 2 }.Where(h => h != qh).Select(h => house[h]).ToList();
                 var fromQh = oppo.Where(h => h != 1).Select(h => house[h]).ToList();
                 var trl = fromI.Intersect(fromQh).Where(f => f != qf && f != sf).Distinct().ToList();
                 rules.AppendLine("Translation: " + (trl.Count > 0
@@ -310,7 +310,7 @@ namespace Astrograph.Systems
             calc.AppendLine("Dots: " + string.Join("  ", new[] { 10, 1, 4, 7, 11, 2, 5, 8, 12, 3, 6, 9 }.Select(h => WestBookKit.Roman[h] + " " + Dots(house[h]))));
             // This prints the raw remainder, which can be 0, while fortune shows the house it maps
             // to.
-            calc.AppendLine("Sum " + sum + "; " + sum + " : 12 = " + (sum / Rubeus) + ", remainder " + (sum % Rubeus) + " → Part of Fortune in " + HouseName(fortune) + " (" + Latin[house[fortune]] + ")");
+            calc.AppendLine("Sum " + sum + "; " + sum + " : 12 = " + (sum / 12) + ", remainder " + (sum % 12) + " → Part of Fortune in " + HouseName(fortune) + " (" + Latin[house[fortune]] + ")");
             calc.AppendLine();
             calc.AppendLine("First house: " + Full(qf) + (q ? " — RED OR TAIL: the figure is not judged" : " — the figure may be judged"));
             calc.AppendLine("Significators: querent — " + Full(qf) + ", matter — " + Full(sf) + " in " + HouseName(qh));
@@ -343,7 +343,7 @@ namespace Astrograph.Systems
             var wit = rightF == leftF ? WestBookKit.Find(book, "Witnesses", "Two identical witnesses", true) : null;
             wit = wit ?? WestBookKit.Find(book, "Witnesses", En[rightF] + " on the right, " + En[leftF] + " on the left", true)
                       ?? WestBookKit.Find(book, "Witnesses", En[leftF] + " on the right, " + En[rightF] + " on the left", true);
-            if (wit == null && judge == 0) wit = WestBookKit.Find(book, "Witnesses", "Opposite witnesses", true);
+            if (wit == null && judge == Via) wit = WestBookKit.Find(book, "Witnesses", "Opposite witnesses", true);
             r.Card(wit);
             // Book entries are numbered from 1, so figure f is looked up as f + 1.
             r.Card("Judge — " + Latin[judge] + ", " + En[judge], Body(WestBookKit.Para(book, (judge + 1) + ". " + Latin[judge], "As judge.")), Tone.Gold);
@@ -371,7 +371,7 @@ namespace Astrograph.Systems
                 r.Card("Judge repeated: House " + string.Join(", ", judgeHouses.Select(h => WestBookKit.Roman[h])), book.Section("The Judge in a House"), Tone.Gold);
 
             r.Head("Figures in the Twelve Houses", "the reading of each figure in its place on the chart");
-            foreach (int h in new[] { 1, qh }.Concat(Enumerable.Range(1, Rubeus)).Distinct())
+            foreach (int h in new[] { 1, qh }.Concat(Enumerable.Range(1, 12)).Distinct())
             {
                 int f = house[h];
                 var e = WestBookKit.Find(book, (f + 1) + ". " + Latin[f], WestBookKit.Roman[h]);
@@ -380,7 +380,7 @@ namespace Astrograph.Systems
             }
 
             r.Head("Neighbouring Houses", "two figures side by side colour the affairs of both houses");
-            for (int h = 1; h <= Rubeus; h++)
+            for (int h = 1; h <= 12; h++)
             {
                 // Near(h, 1) wraps XII onto I, so all twelve neighbouring pairs, including XII–I,
                 // are shown.
@@ -402,7 +402,7 @@ namespace Astrograph.Systems
 
             r.Visual("Shield", () => Shield(mother, daughter, niece, rightW, leftW, judgeR, recR));
             var rows = new List<string[]>();
-            for (int h = 1; h <= Rubeus; h++)
+            for (int h = 1; h <= 12; h++)
                 rows.Add(new[] { WestBookKit.Roman[h], Latin[house[h]] + " · " + En[house[h]], origin[h], "" + Dots(house[h]),
                     h == qh ? "house of the question" : AspectName(h, qh) });
             r.Visual("Twelve Houses", () => Vis.Table(new[] { "House", "Figure", "From", "Dots", "To the house of the question" }, rows));
@@ -422,7 +422,7 @@ namespace Astrograph.Systems
         {
             // This counts houses inclusively from the question house q to h. Example: h = 1 and q
             // = X gives (1 - 10 + 12) % 12 + 1 = 4, a square. Counts 2, 6, 8 and 12 do not see.
-            switch ((h - q + Rubeus) % Rubeus + 1)
+            switch ((h - q + 12) % 12 + 1)
             {
                 case 1: return "same house";
                 case 3: case 11: return "⚹ sextile";
@@ -436,7 +436,7 @@ namespace Astrograph.Systems
         /// <summary>The row of the Aspects of the Houses table for a house.</summary>
         static List<string> AspectRow(Book b, int h, int q)
         {
-            int n = (h - q + Rubeus) % Rubeus + 1;
+            int n = (h - q + 12) % 12 + 1;
             // The same house has no aspect row.
             if (n == 1) return null;
             foreach (var row in WestBookKit.Rows(b, "Aspects of the Houses"))
@@ -477,7 +477,7 @@ namespace Astrograph.Systems
             Func<double, double, Point> P = (x, y) => new Point(16 + x * 608, 16 + y * 608);
             int qf = house[1], quesHouse = house[qh];
 
-            for (int h = 1; h <= Rubeus; h++)
+            for (int h = 1; h <= 12; h++)
             {
                 var pl = HousePoly[h];
                 // h % 3 == 1 holds only for I, IV, VII and X.
@@ -494,7 +494,7 @@ namespace Astrograph.Systems
             // edges.
             WestBookKit.Poly(cv, new[] { P(.25, .25), P(.75, .25), P(.75, .75), P(.25, .75) }, Color.FromRgb(11, 14, 42), 112, Gold, 160, 1.2);
 
-            for (int h = 1; h <= Rubeus; h++)
+            for (int h = 1; h <= 12; h++)
             {
                 var pl = HousePoly[h];
                 // The centroid of the house triangle.
