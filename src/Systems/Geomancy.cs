@@ -192,7 +192,7 @@ namespace Astrograph.Systems
             // gives 70 mod 12 = 10, so House X. A sum of 72 gives XII.
             int fortune = sum % 12 == 0 ? 12 : sum % 12;
             int qf = house[1], sf = house[qh];
-            bool q = qf == Rubeus || qf == Cauda;
+            bool notJudged = qf == Rubeus || qf == Cauda;
 
             var passReq = Enumerable.Range(2, 11).Where(h => house[h] == qf).ToList();
             // Every house except the question house, including House I.
@@ -264,8 +264,8 @@ namespace Astrograph.Systems
             var r = new Reading();
             r.Tiles(
                 new Tile("Judge", En[judge], Latin[judge] + ", " + NatureWord(judge)),
-                new Tile("Perfection", q ? "not judged" : qh != 1 ? (pf ?? "none") : "—",
-                    q ? "House I holds " + En[qf] : qh == 1 ? "question about oneself" : pf != null ? "the matter will come to pass" : "the matter will not come to pass"),
+                new Tile("Perfection", notJudged ? "not judged" : qh != 1 ? (pf ?? "none") : "—",
+                    notJudged ? "House I holds " + En[qf] : qh == 1 ? "question about oneself" : pf != null ? "the matter will come to pass" : "the matter will not come to pass"),
                 new Tile("Querent", En[qf], "House I"),
                 new Tile("Matter", En[sf], HouseName(qh)),
                 new Tile("Part of Fortune", HouseName(fortune), En[house[fortune]]));
@@ -312,7 +312,7 @@ namespace Astrograph.Systems
             // to.
             calc.AppendLine("Sum " + sum + "; " + sum + " : 12 = " + (sum / 12) + ", remainder " + (sum % 12) + " → Part of Fortune in " + HouseName(fortune) + " (" + Latin[house[fortune]] + ")");
             calc.AppendLine();
-            calc.AppendLine("First house: " + Full(qf) + (q ? " — RED OR TAIL: the figure is not judged" : " — the figure may be judged"));
+            calc.AppendLine("First house: " + Full(qf) + (notJudged ? " — RED OR TAIL: the figure is not judged" : " — the figure may be judged"));
             calc.AppendLine("Significators: querent — " + Full(qf) + ", matter — " + Full(sf) + " in " + HouseName(qh));
             calc.AppendLine("Passings — " + En[qf] + ": " + (passReq.Count > 0 ? string.Join(", ", passReq.Select(h => WestBookKit.Roman[h])) : "none"));
             if (qh != 1) calc.AppendLine("Passings — " + En[sf] + ": " + (passMat.Count > 0 ? string.Join(", ", passMat.Select(h => WestBookKit.Roman[h])) : "none"));
@@ -327,7 +327,7 @@ namespace Astrograph.Systems
             calc.Append("Result: " + (qh == 1 ? "question about oneself" : pf != null ? "perfection (" + pf + ")" : "no perfection") + ", judge " + NatureWord(judge));
             r.Calc("Calculation", calc.ToString());
 
-            if (q)
+            if (notJudged)
             {
                 r.Head("The figure is not judged", "House I holds " + En[qf]);
                 r.Card("The Rule of the First House", book.Section("The Rule of the First House"), Tone.Rose);
