@@ -220,16 +220,16 @@ namespace Astrograph.Systems
 
                 // Conjunction: the querent's figure beside the house of the question, or the matter's figure
                 // beside House I, in XII or II.
-                int[] oppo = { Near(qh, -1), Near(qh, 1) }, plain = { 12, 2 };
-                var cFirst = oppo.Where(h => h != 1 && house[h] == qf).ToList();
-                var cFar = plain.Where(h => h != qh && house[h] == sf).ToList();
-                bool conj = cFirst.Count > 0 || cFar.Count > 0;
+                int[] besideQh = { Near(qh, -1), Near(qh, 1) }, besideI = { 12, 2 };
+                var querentBeside = besideQh.Where(h => h != 1 && house[h] == qf).ToList();
+                var matterBeside = besideI.Where(h => h != qh && house[h] == sf).ToList();
+                bool conj = querentBeside.Count > 0 || matterBeside.Count > 0;
                 rules.AppendLine("Conjunction: " + (conj
-                    ? "YES — " + (cFirst.Count > 0 ? En[qf] + " in House " + string.Join(" and ", cFirst.Select(h => WestBookKit.Roman[h])) + " next to " + HouseName(qh) : "") +
-                      (cFirst.Count > 0 && cFar.Count > 0 ? "; " : "") +
-                      (cFar.Count > 0 ? En[sf] + " in House " + string.Join(" and ", cFar.Select(h => WestBookKit.Roman[h])) + " next to House I" : "")
-                    : "no — " + En[qf] + " is not in House " + string.Join(" or ", oppo.Where(h => h != 1).Select(h => WestBookKit.Roman[h])) +
-                      ", " + En[sf] + " not in " + string.Join(" or ", plain.Where(h => h != qh).Select(h => WestBookKit.Roman[h]))));
+                    ? "YES — " + (querentBeside.Count > 0 ? En[qf] + " in House " + string.Join(" and ", querentBeside.Select(h => WestBookKit.Roman[h])) + " next to " + HouseName(qh) : "") +
+                      (querentBeside.Count > 0 && matterBeside.Count > 0 ? "; " : "") +
+                      (matterBeside.Count > 0 ? En[sf] + " in House " + string.Join(" and ", matterBeside.Select(h => WestBookKit.Roman[h])) + " next to House I" : "")
+                    : "no — " + En[qf] + " is not in House " + string.Join(" or ", besideQh.Where(h => h != 1).Select(h => WestBookKit.Roman[h])) +
+                      ", " + En[sf] + " not in " + string.Join(" or ", besideI.Where(h => h != qh).Select(h => WestBookKit.Roman[h]))));
                 if (conj && pf == null) { pf = "conjunction"; poemText = "Conjunction."; }
 
                 // Mutation. Both figures of the question stand in two neighbouring houses.
@@ -248,8 +248,8 @@ namespace Astrograph.Systems
                 if (mut.Count > 0 && pf == null) { pf = "mutation"; poemText = "Mutation."; }
 
                 // Translation. A third figure stands both next to House I and next to the house of the question.
-                var fromI = new[] { 12, 2 }.Where(h => h != qh).Select(h => house[h]).ToList();
-                var fromQh = oppo.Where(h => h != 1).Select(h => house[h]).ToList();
+                var fromI = besideI.Where(h => h != qh).Select(h => house[h]).ToList();
+                var fromQh = besideQh.Where(h => h != 1).Select(h => house[h]).ToList();
                 var trl = fromI.Intersect(fromQh).Where(f => f != qf && f != sf).Distinct().ToList();
                 rules.AppendLine("Translation: " + (trl.Count > 0
                     ? "YES — " + string.Join(", ", trl.Select(f => En[f])) + " stands both next to I and next to " + WestBookKit.Roman[qh]
