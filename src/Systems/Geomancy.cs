@@ -176,15 +176,15 @@ namespace Astrograph.Systems
             // The figures of the twelve houses after Agrippa.
             var house = new int[13];
             var origin = new string[13];
-            // Mother i goes to house n1[i], daughter i to n2[i] and niece i to n3[i]. For example,
+            // Mother i goes to house motherHouse[i], daughter i to daughterHouse[i] and niece i to nieceHouse[i]. For example,
             // the first mother takes House X and the fourth takes VII. Shield's labels repeat this
             // mapping.
-            int[] n1 = { 10, 1, 4, 7 }, n2 = { 11, 2, 5, 8 }, n3 = { 12, 3, 6, 9 };
+            int[] motherHouse = { 10, 1, 4, 7 }, daughterHouse = { 11, 2, 5, 8 }, nieceHouse = { 12, 3, 6, 9 };
             for (int i = 0; i < 4; i++)
             {
-                house[n1[i]] = Fig(mother[i]); origin[n1[i]] = Words.Ord(i + 1) + " mother";
-                house[n2[i]] = Fig(daughter[i]); origin[n2[i]] = Words.Ord(i + 1) + " daughter";
-                house[n3[i]] = Fig(niece[i]); origin[n3[i]] = Words.Ord(i + 1) + " niece";
+                house[motherHouse[i]] = Fig(mother[i]); origin[motherHouse[i]] = Words.Ord(i + 1) + " mother";
+                house[daughterHouse[i]] = Fig(daughter[i]); origin[daughterHouse[i]] = Words.Ord(i + 1) + " daughter";
+                house[nieceHouse[i]] = Fig(niece[i]); origin[nieceHouse[i]] = Words.Ord(i + 1) + " niece";
             }
             int sum = 0;
             for (int h = 1; h <= 12; h++) sum += Dots(house[h]);
