@@ -194,14 +194,14 @@ namespace Astrograph.Systems
             int qf = house[1], sf = house[qh];
             bool notJudged = qf == Rubeus || qf == Cauda;
 
-            var passReq = Enumerable.Range(2, 11).Where(h => house[h] == qf).ToList();
+            var passQuerent = Enumerable.Range(2, 11).Where(h => house[h] == qf).ToList();
             // Every house except the question house, including House I.
-            var passMat = Enumerable.Range(1, 12).Where(h => h != qh && house[h] == sf).ToList();
+            var passMatter = Enumerable.Range(1, 12).Where(h => h != qh && house[h] == sf).ToList();
             // The samples of the judge in the houses.
             var judgeHouses = Enumerable.Range(1, 12).Where(h => house[h] == judge).ToList();
 
             // The question of perfection.
-            string pf = null, poemText = null;
+            string pf = null, perfectionStart = null;
             var rules = new StringBuilder();
             if (qh == 1)
             {
@@ -216,7 +216,7 @@ namespace Astrograph.Systems
                 // Each rule below sets pf only while it is still null, so the first rule that
                 // holds names the perfection. The order is occupation, conjunction, mutation,
                 // translation.
-                if (occ) { pf = "occupation"; poemText = "Occupation."; }
+                if (occ) { pf = "occupation"; perfectionStart = "Occupation."; }
 
                 // Conjunction: the querent's figure beside the house of the question, or the matter's figure
                 // beside House I, in XII or II.
@@ -230,7 +230,7 @@ namespace Astrograph.Systems
                       (matterBeside.Count > 0 ? En[sf] + " in House " + string.Join(" and ", matterBeside.Select(h => WestBookKit.Roman[h])) + " next to House I" : "")
                     : "no — " + En[qf] + " is not in House " + string.Join(" or ", besideQh.Where(h => h != 1).Select(h => WestBookKit.Roman[h])) +
                       ", " + En[sf] + " not in " + string.Join(" or ", besideI.Where(h => h != qh).Select(h => WestBookKit.Roman[h]))));
-                if (conj && pf == null) { pf = "conjunction"; poemText = "Conjunction."; }
+                if (conj && pf == null) { pf = "conjunction"; perfectionStart = "Conjunction."; }
 
                 // Mutation. Both figures of the question stand in two neighbouring houses.
                 var mut = new List<string>();
@@ -245,7 +245,7 @@ namespace Astrograph.Systems
                 rules.AppendLine("Mutation: " + (mut.Count > 0
                     ? "YES — " + En[qf] + " and " + En[sf] + " side by side in houses " + string.Join(", ", mut)
                     : "no — " + En[qf] + " and " + En[sf] + " never stand in neighbouring houses"));
-                if (mut.Count > 0 && pf == null) { pf = "mutation"; poemText = "Mutation."; }
+                if (mut.Count > 0 && pf == null) { pf = "mutation"; perfectionStart = "Mutation."; }
 
                 // Translation. A third figure stands both next to House I and next to the house of the question.
                 var fromI = besideI.Where(h => h != qh).Select(h => house[h]).ToList();
@@ -256,7 +256,7 @@ namespace Astrograph.Systems
                     : "no — next to I: " + string.Join(", ", fromI.Select(f => En[f]).Distinct()) +
                       "; next to " + WestBookKit.Roman[qh] + ": " + string.Join(", ", fromQh.Select(f => En[f]).Distinct()) +
                       "; no common third figure"));
-                if (trl.Count > 0 && pf == null) { pf = "translation"; poemText = "Translation."; }
+                if (trl.Count > 0 && pf == null) { pf = "translation"; perfectionStart = "Translation."; }
             }
 
             // ---------- output ----------
@@ -314,13 +314,13 @@ namespace Astrograph.Systems
             calc.AppendLine();
             calc.AppendLine("First house: " + Full(qf) + (notJudged ? " — RED OR TAIL: the figure is not judged" : " — the figure may be judged"));
             calc.AppendLine("Significators: querent — " + Full(qf) + ", matter — " + Full(sf) + " in " + HouseName(qh));
-            calc.AppendLine("Passings — " + En[qf] + ": " + (passReq.Count > 0 ? string.Join(", ", passReq.Select(h => WestBookKit.Roman[h])) : "none"));
-            if (qh != 1) calc.AppendLine("Passings — " + En[sf] + ": " + (passMat.Count > 0 ? string.Join(", ", passMat.Select(h => WestBookKit.Roman[h])) : "none"));
+            calc.AppendLine("Passings — " + En[qf] + ": " + (passQuerent.Count > 0 ? string.Join(", ", passQuerent.Select(h => WestBookKit.Roman[h])) : "none"));
+            if (qh != 1) calc.AppendLine("Passings — " + En[sf] + ": " + (passMatter.Count > 0 ? string.Join(", ", passMatter.Select(h => WestBookKit.Roman[h])) : "none"));
             calc.Append(rules);
             if (qh != 1)
             {
                 calc.AppendLine("Aspects to " + HouseName(qh) + ":");
-                foreach (int h in new[] { 1 }.Concat(passReq))
+                foreach (int h in new[] { 1 }.Concat(passQuerent))
                     calc.AppendLine("  " + En[qf] + " in " + WestBookKit.Roman[h] + " → " + AspectName(h, qh));
             }
             calc.AppendLine("Judge in the houses: " + (judgeHouses.Count > 0 ? string.Join(", ", judgeHouses.Select(h => WestBookKit.Roman[h])) : "not repeated"));
@@ -356,11 +356,11 @@ namespace Astrograph.Systems
             if (sf != qf) r.Card("Matter — " + Full(sf), Body(WestBookKit.Para(book, (sf + 1) + ". " + Latin[sf], "General meaning.")), Tone.Azure);
             if (qh != 1)
             {
-                string pt = poemText != null ? WestBookKit.Para(book, "Perfection", poemText) : WestBookKit.Para(book, "Perfection", "If none");
+                string pt = perfectionStart != null ? WestBookKit.Para(book, "Perfection", perfectionStart) : WestBookKit.Para(book, "Perfection", "If none");
                 r.Card(pf != null ? "Perfection: " + pf : "No perfection", pt, pf != null ? Tone.Gold : Tone.Rose);
                 // The table rows for the aspects of the passings.
                 var asp = new List<string>();
-                foreach (int h in passReq)
+                foreach (int h in passQuerent)
                 {
                     var rw = AspectRow(book, h, qh);
                     if (rw != null) asp.Add(En[qf] + " in " + WestBookKit.Roman[h] + " — " + rw[1] + ": " + rw[2]);
