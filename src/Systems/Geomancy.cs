@@ -475,16 +475,16 @@ namespace Astrograph.Systems
             // This maps the unit square onto the 640 canvas with a 16-pixel margin: 0 goes to 16
             // and 1 goes to 624.
             Func<double, double, Point> P = (x, y) => new Point(16 + x * 608, 16 + y * 608);
-            int qf = house[1], quesHouse = house[qh];
+            int qf = house[1], sf = house[qh];
 
             for (int h = 1; h <= 12; h++)
             {
                 var pl = HousePoly[h];
                 // h % 3 == 1 holds only for I, IV, VII and X.
-                bool natural = h % 3 == 1;                                     // the angular houses I, IV, VII, X
+                bool angular = h % 3 == 1;                                     // the angular houses I, IV, VII, X
                 bool keyH = h == 1 || h == qh;
                 var poly = WestBookKit.Poly(cv, new[] { P(pl[0], pl[1]), P(pl[2], pl[3]), P(pl[4], pl[5]) },
-                    natural ? Gold : Azure, (byte)(natural ? 36 : 16), keyH ? Gold : Color.FromRgb(201, 178, 139), keyH ? (byte)224 : (byte)112, keyH ? 2 : 1);
+                    angular ? Gold : Azure, (byte)(angular ? 36 : 16), keyH ? Gold : Color.FromRgb(201, 178, 139), keyH ? (byte)224 : (byte)112, keyH ? 2 : 1);
                 // The glow marks the question house only when it differs from House I.
                 if (h == qh && qh != 1) poly.Effect = new DropShadowEffect { BlurRadius = 14, ShadowDepth = 0, Color = Gold, Opacity = 0.7 };
             }
@@ -505,9 +505,9 @@ namespace Astrograph.Systems
                 int f = house[h];
                 // The querent's figure is gold and the matter's figure rose, wherever either one
                 // appears. If the two are the same, gold wins.
-                Color want = f == qf ? Gold : f == quesHouse ? Rose : Color.FromArgb(230, Ink.R, Ink.G, Ink.B);
-                DrawFigure(cv, at.X, at.Y, f, 14, 4.3, want);
-                WestBookKit.Label(cv, at.X, at.Y + 30, En[f], 13, f == qf ? Gold : f == quesHouse ? Rose : Dim, 86);
+                Color tone = f == qf ? Gold : f == sf ? Rose : Color.FromArgb(230, Ink.R, Ink.G, Ink.B);
+                DrawFigure(cv, at.X, at.Y, f, 14, 4.3, tone);
+                WestBookKit.Label(cv, at.X, at.Y + 30, En[f], 13, f == qf ? Gold : f == sf ? Rose : Dim, 86);
                 var num = P(NumAt[h][0], NumAt[h][1]);
                 WestBookKit.Label(cv, num.X, num.Y - 9, WestBookKit.Roman[h], 13.5, (h % 3 == 1) ? Gold : Azure, 40, true);
                 if (h == fortune)
