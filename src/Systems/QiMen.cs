@@ -21,17 +21,17 @@ namespace Astrograph.Systems
         private static readonly Field Mode = ChinaAsk.Mode("qm.mode");
 
         private static readonly string[] Star = { "", "天蓬", "天芮", "天冲", "天辅", "天禽", "天心", "天柱", "天任", "天英" };
-        private static readonly string[] StarRu = { "", "Heavenly Canopy", "Heavenly Weed", "Heavenly Charge", "Heavenly Support",
+        private static readonly string[] StarEn = { "", "Heavenly Canopy", "Heavenly Weed", "Heavenly Charge", "Heavenly Support",
                                                     "Heavenly Bird", "Heavenly Heart", "Heavenly Pillar", "Heavenly Burden", "Heavenly Blossom" };
         private static readonly bool[] StarGood = { false, false, false, true, true, true, true, false, true, true };
         private static readonly string[] Door = { "", "休门", "死门", "伤门", "杜门", "", "开门", "惊门", "生门", "景门" };
-        private static readonly string[] DoorRu = { "", "Rest", "Death", "Wound", "Barrier", "", "Opening", "Fright", "Life", "View" };
+        private static readonly string[] DoorEn = { "", "Rest", "Death", "Wound", "Barrier", "", "Opening", "Fright", "Life", "View" };
         private static readonly bool[] DoorGood = { false, true, false, false, false, false, true, false, true, false };
         private static readonly string[] Tri = { "", "坎", "坤", "震", "巽", "", "乾", "兑", "艮", "离" };
         private static readonly string[] Side = { "", "north", "south-west", "east", "south-east", "centre", "north-west", "west", "north-east", "south" };
         private static readonly int[] PalPh = { -1, 4, 2, 0, 0, 2, 3, 3, 2, 1 }; // 木火土金水
         private static readonly string[] Spirit = { "值符", "螣蛇", "太阴", "六合", "白虎", "玄武", "九地", "九天" };
-        private static readonly string[] SpiritRu = { "Sign Holder", "Flying Serpent", "Great Shadow", "Six Unions", "White Tiger", "Dark Warrior", "Nine Earths", "Nine Heavens" };
+        private static readonly string[] SpiritEn = { "Sign Holder", "Flying Serpent", "Great Shadow", "Six Unions", "White Tiger", "Dark Warrior", "Nine Earths", "Nine Heavens" };
         private static readonly string[] SpiritOld = { "", "", "", "", "勾陈 Hook Array", "朱雀 Red Bird", "", "" };
         private static readonly bool[] SpiritGood = { true, false, true, true, false, false, true, true };
         private static readonly int[] RingP = { 1, 8, 3, 4, 9, 2, 7, 6 };              // ring of the outer palaces, clockwise from the north
@@ -107,7 +107,7 @@ namespace Astrograph.Systems
                 new Tile("Layout", juName, (d.Yang ? "yang-dun " : "yin-dun ") + d.JuNo + ", " + TermName(d.TermJ) + ", " + Yuan[d.Yuan].Split(' ')[0] + " yuan"),
                 new Tile("Day · hour", China.GanZhi(ri) + " · " + China.GanZhi(hi), "head of the decade of the hour " + China.GanZhi(d.HourHead) + " under " + St(d.Instr)),
                 new Tile("Sign Holder · Envoy", Star[d.ZhiFuStar] + " · " + Door[d.ZhiShiDoor],
-                    StarRu[d.ZhiFuStar] + ", door " + DoorRu[d.ZhiShiDoor]),
+                    StarEn[d.ZhiFuStar] + ", door " + DoorEn[d.ZhiShiDoor]),
                 new Tile(ask ? "Day stem" : "The person himself", "palace " + d.DayPal,
                     Star[d.StarIn(d.DayPal)] + " · " + Door[d.DoorIn(d.DayPal)] + " · " + Spirit[d.SpiritIn(d.DayPal)]),
                 new Tile(ask ? "Hour stem" : "Work and outcome", "palace " + d.HourPal,
@@ -323,13 +323,13 @@ namespace Astrograph.Systems
                 if (general) r.Card(b.Entry("Nine Stars", Star[star]), StarGood[star] ? Tone.Sage : Tone.Rose);
                 r.Card(b.Entry("Nine Stars in the Nine", pal.ToString(), Star[star]),
                     StarGood[star] ? Tone.Sage : Tone.Rose,
-                    Star[star] + " " + StarRu[star] + " " + where + (star == pal ? " — still" : star + pal == 10 ? " — reversed" : ""));
+                    Star[star] + " " + StarEn[star] + " " + where + (star == pal ? " — still" : star + pal == 10 ? " — reversed" : ""));
                 // The centre star is shown alongside 天芮 wherever 天芮 stands.
                 if (star == 2)   // 天芮 carries 天禽
                 {
                     if (general) r.Card(b.Entry("Nine Stars", Star[5]), Tone.Gold);
                     r.Card(b.Entry("Nine Stars in the Nine", pal.ToString(), Star[5]), Tone.Gold,
-                        Star[5] + " " + StarRu[5] + " " + where + " — travels with 天芮");
+                        Star[5] + " " + StarEn[5] + " " + where + " — travels with 天芮");
                 }
             }
             if (door > 0)
@@ -338,11 +338,11 @@ namespace Astrograph.Systems
                 if (general) r.Card(b.Entry("Eight Doors", Door[door]), DoorGood[door] ? Tone.Sage : Tone.Rose);
                 r.Card(b.Entry("Eight Doors in the Nine", pal.ToString(), Door[door]),
                     DoorGood[door] ? Tone.Sage : Tone.Rose,
-                    Door[door] + " " + DoorRu[door] + " " + where + " — " + rel);
+                    Door[door] + " " + DoorEn[door] + " " + where + " — " + rel);
             }
             if (spi >= 0)
             {
-                var spName = Spirit[spi] + " " + SpiritRu[spi]
+                var spName = Spirit[spi] + " " + SpiritEn[spi]
                     + (SpiritOld[spi].Length > 0 ? " · " + SpiritOld[spi] : "");
                 if (general) r.Card(b.Entry("Eight Spirits", Spirit[spi]), SpiritGood[spi] ? Tone.Azure : Tone.Rose);
                 r.Card(b.Entry("Eight Spirits in the Nine", pal.ToString(), Spirit[spi]),
@@ -413,7 +413,7 @@ namespace Astrograph.Systems
             t.AppendLine("Head of the decade of the hour: " + China.GanZhi(d.HourHead) + " → hidden under " + St(d.Instr) + " → " + St(d.Instr)
                 + " stands in palace " + d.P0 + (d.P0 == 5 ? " (centre)" : " (" + Tri[d.P0] + ")"));
             t.AppendLine("  Sign Holder 值符 = " + (d.P0 == 5 ? "天禽 (the instrument is in the centre)" : "star of palace " + d.P0 + " = " + Star[d.ZhiFuStar]));
-            t.AppendLine("  Envoy 值使 = " + (d.P0 == 5 ? "死门 (the centre is a guest in Kun)" : "door of palace " + d.P0 + " = " + Door[d.ZhiShiDoor] + " (" + DoorRu[d.ZhiShiDoor] + ")"));
+            t.AppendLine("  Envoy 值使 = " + (d.P0 == 5 ? "死门 (the centre is a guest in Kun)" : "door of palace " + d.P0 + " = " + Door[d.ZhiShiDoor] + " (" + DoorEn[d.ZhiShiDoor] + ")"));
             // The ring slot used here is the same one the Sign Holder took in Build.
             t.AppendLine("Hour stem " + St(d.HourStem) + (d.HourStem == 0 ? " → its instrument " + St(d.Instr) + " is taken" : "") + " → on the earth in palace " + d.Ph
                 + (d.StarShift == 0 ? " → the stars do NOT shift" : " → the Sign Holder moves to " + d.StarAt[d.ZhiFuStar == 5 ? 2 : d.ZhiFuStar] + ", shift around the ring by " + d.StarShift));
@@ -557,7 +557,7 @@ namespace Astrograph.Systems
                     // Two stems joined by a space need a smaller font to fit the cell width.
                     Schemes.T(sc, cx + cw / 2, cy + 50, heaven, heaven.Length > 1 ? 28 : 34, Schemes.Gold, true, true);
                     if (st > 0) Schemes.T(sc, cx + cw / 2, cy + 100, Star[st] + (st == 2 ? " 天禽" : ""), 17, StarGood[st] ? Schemes.Gold : Schemes.Rose, true);
-                    if (dr > 0) Schemes.T(sc, cx + cw / 2, cy + 126, Door[dr] + " " + DoorRu[dr], 15, DoorGood[dr] ? Schemes.Azure : Schemes.Rose, true);
+                    if (dr > 0) Schemes.T(sc, cx + cw / 2, cy + 126, Door[dr] + " " + DoorEn[dr], 15, DoorGood[dr] ? Schemes.Azure : Schemes.Rose, true);
                     Schemes.Line(sc, cx + 30, cy + 156, cx + cw - 30, cy + 156, Schemes.Hair);
                     Schemes.T(sc, cx + cw / 2, cy + 162, string.Join(" ", d.EarthIn[pal].Select(St)), 22, Schemes.Ink, true);
                     var role = new List<string>();
