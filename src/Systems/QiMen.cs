@@ -52,7 +52,7 @@ namespace Astrograph.Systems
         {
             public int[] Pillars;       // year month day hour as sexagesimal numbers
             public int TermJ;           // term index 0..23, 冬至=0
-            public int Yuan, JuNo, HeadDay, HourHead, Instr, P0, HourStem, Ph, StarShift, DoorShift, DoorPal, N;
+            public int Yuan, JuNo, HeadDay, HourHead, Instr, InstrPal, HourStem, HourEarthPal, StarShift, DoorShift, DoorPal, N;
             public bool Yang;
             public int DayStemEff, HourStemEff, DayPal, HourPal, ZhiFuStar, ZhiShiDoor;
             public int HorsePal;
@@ -218,21 +218,21 @@ namespace Astrograph.Systems
             // stem numbers placed by EarthOrder, so PalOfEarth always finds it.
             d.HourHead = hi - hi % 10;
             d.Instr = 4 + d.HourHead / 10;
-            d.P0 = d.PalOfEarth(d.Instr);
-            d.ZhiFuStar = d.P0;
+            d.InstrPal = d.PalOfEarth(d.Instr);
+            d.ZhiFuStar = d.InstrPal;
             // With the instrument in the centre, the Sign Holder stays 5 (天禽) but the Envoy
             // becomes door 2. Door index 5 has no name.
-            d.ZhiShiDoor = d.P0 == 5 ? 2 : d.P0;           // 死门 is a guest in 坤 (2)
+            d.ZhiShiDoor = d.InstrPal == 5 ? 2 : d.InstrPal;           // 死门 is a guest in 坤 (2)
 
             d.HourStem = hi % 10;
             // A 甲 hour has no stem of its own on the board, so it takes the instrument of its
             // decade.
             d.HourStemEff = d.HourStem == 0 ? d.Instr : d.HourStem;
-            d.Ph = d.PalOfEarth(d.HourStemEff);
+            d.HourEarthPal = d.PalOfEarth(d.HourStemEff);
             // This is the ring distance from the instrument's palace to the hour stem's palace.
-            // Pos maps 5 to Kun's slot. For example, P0 = 1 (slot 0) and Ph = 9 (slot 4) give a
+            // Pos maps 5 to Kun's slot. For example, InstrPal = 1 (slot 0) and HourEarthPal = 9 (slot 4) give a
             // shift of 4, which is 反吟.
-            d.StarShift = China.Mod(Pos(d.Ph) - Pos(d.P0), 8);
+            d.StarShift = China.Mod(Pos(d.HourEarthPal) - Pos(d.InstrPal), 8);
             // Every outer palace's star moves the same number of slots clockwise. StarAt is
             // indexed by star (its home palace), and the value is the palace it now stands in.
             for (int p = 1; p <= 9; p++) if (p != 5) d.StarAt[p] = RingP[(Pos(p) + d.StarShift) % 8];
@@ -243,11 +243,11 @@ namespace Astrograph.Systems
             // N is 0..9 hours since the decade head. The door counts through all nine numbers,
             // centre included, and only afterwards is the centre moved to Kun.
             d.N = hi - d.HourHead;
-            // For example, yang with P0 = 8 and N = 3 gives Wrap9(11) = 2. Yin with P0 = 3 and N =
+            // For example, yang with InstrPal = 8 and N = 3 gives Wrap9(11) = 2. Yin with InstrPal = 3 and N =
             // 4 gives Wrap9(-1) = 8.
-            int dp = Wrap9(d.P0 + (d.Yang ? d.N : -d.N));
+            int dp = Wrap9(d.InstrPal + (d.Yang ? d.N : -d.N));
             d.DoorPal = dp == 5 ? 2 : dp;
-            d.DoorShift = China.Mod(Pos(d.DoorPal) - Pos(d.P0), 8);
+            d.DoorShift = China.Mod(Pos(d.DoorPal) - Pos(d.InstrPal), 8);
             for (int p = 1; p <= 9; p++) if (p != 5) d.DoorAt[p] = RingP[(Pos(p) + d.DoorShift) % 8];
 
             // When the Sign Holder is 天禽, StarAt[5] equals StarAt[2] from above, so the spirits
@@ -277,7 +277,7 @@ namespace Astrograph.Systems
             d.DayStemEff = ri % 10 == 0 ? 4 + dayHead / 10 : ri % 10;
             int dpl = d.PalOfEarth(d.DayStemEff);
             d.DayPal = dpl == 5 ? 2 : dpl;
-            d.HourPal = d.Ph == 5 ? 2 : d.Ph;
+            d.HourPal = d.HourEarthPal == 5 ? 2 : d.HourEarthPal;
 
             int e0 = d.HourHead % 12;                                           // branch of the first hour of the decade
             // The two branches left over by a decade are the 11th and 12th after its first branch.
@@ -411,14 +411,14 @@ namespace Astrograph.Systems
             t.AppendLine("Earth board " + (d.Yang ? "yang" : "yin") + "-dun " + d.JuNo + " (戊 in " + d.JuNo + ", then " + (d.Yang ? "forward" : "backward") + " through the numbers):");
             t.AppendLine("  " + string.Join(" ", Enumerable.Range(1, 9).Select(p => p + " " + St(d.Earth[p]))));
             t.AppendLine("Head of the decade of the hour: " + China.GanZhi(d.HourHead) + " → hidden under " + St(d.Instr) + " → " + St(d.Instr)
-                + " stands in palace " + d.P0 + (d.P0 == 5 ? " (centre)" : " (" + Tri[d.P0] + ")"));
-            t.AppendLine("  Sign Holder 值符 = " + (d.P0 == 5 ? "天禽 (the instrument is in the centre)" : "star of palace " + d.P0 + " = " + Star[d.ZhiFuStar]));
-            t.AppendLine("  Envoy 值使 = " + (d.P0 == 5 ? "死门 (the centre is a guest in Kun)" : "door of palace " + d.P0 + " = " + Door[d.ZhiShiDoor] + " (" + DoorEn[d.ZhiShiDoor] + ")"));
+                + " stands in palace " + d.InstrPal + (d.InstrPal == 5 ? " (centre)" : " (" + Tri[d.InstrPal] + ")"));
+            t.AppendLine("  Sign Holder 值符 = " + (d.InstrPal == 5 ? "天禽 (the instrument is in the centre)" : "star of palace " + d.InstrPal + " = " + Star[d.ZhiFuStar]));
+            t.AppendLine("  Envoy 值使 = " + (d.InstrPal == 5 ? "死门 (the centre is a guest in Kun)" : "door of palace " + d.InstrPal + " = " + Door[d.ZhiShiDoor] + " (" + DoorEn[d.ZhiShiDoor] + ")"));
             // The ring slot used here is the same one the Sign Holder took in Build.
-            t.AppendLine("Hour stem " + St(d.HourStem) + (d.HourStem == 0 ? " → its instrument " + St(d.Instr) + " is taken" : "") + " → on the earth in palace " + d.Ph
+            t.AppendLine("Hour stem " + St(d.HourStem) + (d.HourStem == 0 ? " → its instrument " + St(d.Instr) + " is taken" : "") + " → on the earth in palace " + d.HourEarthPal
                 + (d.StarShift == 0 ? " → the stars do NOT shift" : " → the Sign Holder moves to " + d.StarAt[d.ZhiFuStar == 5 ? 2 : d.ZhiFuStar] + ", shift around the ring by " + d.StarShift));
             t.AppendLine("Hours from the head of the decade: " + China.GanZhi(hi) + " − " + China.GanZhi(d.HourHead) + " = " + d.N
-                + (d.N == 0 ? " → the door does NOT shift" : " → the Envoy from " + d.P0 + " by " + d.N + " " + (d.Yang ? "forward" : "backward") + " → palace " + d.DoorPal + ", door shift " + d.DoorShift));
+                + (d.N == 0 ? " → the door does NOT shift" : " → the Envoy from " + d.InstrPal + " by " + d.N + " " + (d.Yang ? "forward" : "backward") + " → palace " + d.DoorPal + ", door shift " + d.DoorShift));
             if (d.StarShift == 0 && d.DoorShift == 0)
                 t.AppendLine("→ all the stars and all the doors in their own palaces: 伏吟, complete stillness");
             else if (d.StarShift == 0) t.AppendLine("→ the stars in their own palaces: stillness of the stars 伏吟");
