@@ -155,11 +155,11 @@ namespace Astrograph.Systems
             else r.Note("The hour stem stands in the same palace " + Pal(d.HourPal) + ": the work and the outcome of life coincide with the person himself.");
             // A centre Sign Holder is looked up through Kun's slot, which gives the same palace as
             // StarAt[5].
-            int zhi = d.StarAt[d.ZhiFuStar == 5 ? 2 : d.ZhiFuStar];
-            if (!done.Contains(zhi))
+            int holderPal = d.StarAt[d.ZhiFuStar == 5 ? 2 : d.ZhiFuStar];
+            if (!done.Contains(holderPal))
             {
-                r.Head("Sign Holder — support and patrons", Star[d.ZhiFuStar] + " in palace " + Pal(zhi) + ", " + Side[zhi]);
-                PalaceCards(r, bk, d, zhi, false); done.Add(zhi);
+                r.Head("Sign Holder — support and patrons", Star[d.ZhiFuStar] + " in palace " + Pal(holderPal) + ", " + Side[holderPal]);
+                PalaceCards(r, bk, d, holderPal, false); done.Add(holderPal);
             }
             if (!done.Contains(d.DoorPal))
             {
@@ -202,11 +202,11 @@ namespace Astrograph.Systems
             // Stem index 0 is 甲 and 5 is 己. Taking ri % 10 % 5 steps back to the last of the two.
             // For ri = 17: 7 % 5 = 2, so the head is day 15.
             d.HeadDay = ri - ri % 10 % 5;                                       // the nearest day 甲 or 己
-            int r = China.Mod(d.HeadDay, 12);
+            int branch = China.Mod(d.HeadDay, 12);
             // This reads the branch of the head day. 0, 3, 6 and 9 give the upper yuan, 2, 5, 8
             // and 11 the middle, and the rest (1, 4, 7, 10) the lower. The result is the column
             // index into Ju.
-            d.Yuan = (r % 3 == 0) ? 0 : ((r == 2 || r == 8 || r == 5 || r == 11) ? 1 : 2);
+            d.Yuan = (branch % 3 == 0) ? 0 : ((branch == 2 || branch == 8 || branch == 5 || branch == 11) ? 1 : 2);
             d.JuNo = Ju[d.TermJ, d.Yuan];
 
             // 戊 lands in the palace of the layout number, and the following instruments and
@@ -379,10 +379,10 @@ namespace Astrograph.Systems
             // From 23:00 true solar time the 子 watch already counts toward the next day. The date
             // below moves with it.
             t.AppendLine("True solar time of the place: " + m.TrueSolar.ToString("dd.MM.yyyy HH:mm") + (m.TrueSolar.Hour >= 23 ? " — watch 子, the day is already the next one" : ""));
-            var rijiao = (m.TrueSolar.Hour >= 23 ? m.TrueSolar.Date.AddDays(1) : m.TrueSolar.Date);
+            var dayDate = (m.TrueSolar.Hour >= 23 ? m.TrueSolar.Date.AddDays(1) : m.TrueSolar.Date);
             // The JDN is taken at noon so that the floor gives the civil day number used by the
             // day-sign formula.
-            int jdn = (int)Math.Floor(Ephemeris.JD(rijiao.Year, rijiao.Month, rijiao.Day, 12));
+            int jdn = (int)Math.Floor(Ephemeris.JD(dayDate.Year, dayDate.Month, dayDate.Day, 12));
             t.AppendLine("Julian day: JDN = " + jdn.ToString("# ### ###").Trim());
             t.AppendLine("Day sign: (" + jdn + " + 49) mod 60 = " + ri + " → " + China.GanZhi(ri) + " (" + China.GanZhiRu(ri) + ")");
             t.AppendLine("Hour sign: branch " + ChinaAsk.Br(hi % 12) + "; by the five rats for the day " + St(ri % 10) + " → " + China.GanZhi(hi));
@@ -444,15 +444,15 @@ namespace Astrograph.Systems
                     // Tomb returns no palaces for stems outside 1..9, so those never mark 入墓.
                     if (Tomb(s).Contains(pp)) specials.Add("入墓 — " + St(s) + " in palace " + Pal(pp) + ", tomb");
                 }
-            var kill = new List<string>();
+            var pressed = new List<string>();
             for (int pp = 1; pp <= 9; pp++)
             {
                 int dd = d.DoorIn(pp);
-                if (dd != 0 && DoorRel(dd, pp, out _) == 1) kill.Add(Door[dd] + " in " + Pal(pp));
+                if (dd != 0 && DoorRel(dd, pp, out _) == 1) pressed.Add(Door[dd] + " in " + Pal(pp));
             }
             // Only type 1 from DoorRel counts as pressure. Doors at home return 0 and are never
             // listed.
-            specials.Add("门迫 — " + (kill.Count == 0 ? "none" + (d.DoorShift == 0 ? ": every door in its own palace" : "") : string.Join(", ", kill)));
+            specials.Add("门迫 — " + (pressed.Count == 0 ? "none" + (d.DoorShift == 0 ? ": every door in its own palace" : "") : string.Join(", ", pressed)));
             specials.Add("空亡 — decade " + China.GanZhi(d.HourHead) + ": empty " + ChinaAsk.Br(d.EmptyB[0]) + " " + ChinaAsk.Br(d.EmptyB[1])
                 + " → " + string.Join(", ", new[] { BranchPal[d.EmptyB[0]], BranchPal[d.EmptyB[1]] }.Distinct().Select(p => "palace " + Pal(p))));
             specials.Add("马星 — hour branch " + ChinaAsk.Br(hi % 12) + " → the horse in palace " + Pal(d.HorsePal));
