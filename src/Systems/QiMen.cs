@@ -571,8 +571,7 @@ namespace Astrograph.Systems
 
             double footY = y0 + 3 * ch + 14;
             string shift = d.StarShift == 0 && d.DoorShift == 0 ? " · 伏吟 — everything in its place" : d.StarShift == 4 ? " · 反吟" : "";
-            string line = "Sign Holder " + Star[d.ZhiFuStar] + " · Envoy " + Door[d.ZhiShiDoor] + shift;
-            Schemes.T(sc, w / 2, footY, line, 15, Schemes.Gold, true, true);
+            Schemes.T(sc, w / 2, footY, "Sign Holder " + Star[d.ZhiFuStar] + " · Envoy " + Door[d.ZhiShiDoor] + shift, 15, Schemes.Gold, true, true);
             Schemes.T(sc, w / 2, footY + 26, "in a cell: spirit, heavenly stem, star, door; below the line — earthly stem", 12, Schemes.Dim, true);
             Schemes.T(sc, w / 2, footY + 44, "日 — palace of the day stem, 时 — of the hour, 使 — Envoy, 马 — horse, 空 — emptiness", 12, Schemes.Dim, true);
             return sc;
