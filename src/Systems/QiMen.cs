@@ -351,9 +351,9 @@ namespace Astrograph.Systems
             foreach (var pair in Pairs(d, pal))
             {
                 var key = St(pair[0]) + " over " + St(pair[1]);
-                var en = b.Entry("Ten Stems", key, "Heavenly " + St(pair[0]));
+                var entry = b.Entry("Ten Stems", key, "Heavenly " + St(pair[0]));
                 // With no book entry the subtitle stays null and the card gets the tone alone.
-                r.Card(en, Tone.Azure, en == null ? null : "Stems " + where + ": " + en.Key);
+                r.Card(entry, Tone.Azure, entry == null ? null : "Stems " + where + ": " + entry.Key);
             }
         }
 
