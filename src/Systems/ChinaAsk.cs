@@ -132,7 +132,7 @@ namespace Astrograph.Systems
         public static BookEntry InGroup(Book b, string h3, Func<string, bool> isGroup, string key)
         {
             bool on = false;
-            string tog = null;
+            string term = null;
             foreach (var e in Under(b, h3))
             {
                 if (e.Kind == BlockKind.Para || e.Kind == BlockKind.Lead)
@@ -141,18 +141,18 @@ namespace Astrograph.Systems
                     // clears any pending term so a term from an earlier group is not paired with a
                     // later definition.
                     on = isGroup(e.Text);
-                    tog = null;
+                    term = null;
                     continue;
                 }
                 if (!on) continue;
-                if (e.Kind == BlockKind.Term) tog = e.Text;
-                else if (e.Kind == BlockKind.Def && tog != null)
+                if (e.Kind == BlockKind.Term) term = e.Text;
+                else if (e.Kind == BlockKind.Def && term != null)
                 {
-                    if (Book.Starts(tog, key))
-                        return new BookEntry { H3 = h3, Key = tog, Text = e.Text };
+                    if (Book.Starts(term, key))
+                        return new BookEntry { H3 = h3, Key = term, Text = e.Text };
                     // A definition whose term does not match uses up that term, so a second
                     // definition needs a new term before it can match.
-                    tog = null;
+                    term = null;
                 }
             }
             return null;
