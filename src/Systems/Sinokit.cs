@@ -211,7 +211,7 @@ namespace Astrograph.Systems
             head.Segments.Add(new LineSegment(p1 - d * 9 - n * 4.2, true));
             g.Figures.Add(head);
             var br = Br(tone, alpha);
-            var p = new System.Windows.Shapes.Path { Data = g, Stroke = br, Fill = br, StrokeThickness = thick,
+            var p = new Path { Data = g, Stroke = br, Fill = br, StrokeThickness = thick,
                 IsHitTestVisible = false };
             if (dash) p.StrokeDashArray = new DoubleCollection { 3, 3 };
             c.Children.Add(p);
