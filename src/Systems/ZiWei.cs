@@ -7,13 +7,13 @@ public sealed class ZiWei:NumSystem{
 public override int BookNo{get{return 13;}}public override string Name{get{return "Zi Wei Dou Shu";}}public override string Icon{get{return "";}}
 public override Field[] Fields{get{return new Field[]{Field.Date,Field.Time,Field.Place,Field.Lat,Field.Lon,Field.Zone,Field.Sex,Field.Target};}}
 static readonly string[] Han={"紫微","天机","太阳","武曲","天同","廉贞","天府","太阴","贪狼","巨门","天相","天梁","七杀","破军","文昌","文曲","左辅","右弼"};
-static readonly string[] Ru={"Zi-wei","Tian-ji","Tai-yang","Wu-qu","Tian-tong","Lian-zhen","Tian-fu","Tai-yin","Tan-lang","Ju-men","Tian-xiang","Tian-liang","Qi-sha","Po-jun","Wen-chang","Wen-qu","Zuo-fu","You-bi"};
+static readonly string[] Pinyin={"Zi-wei","Tian-ji","Tai-yang","Wu-qu","Tian-tong","Lian-zhen","Tian-fu","Tai-yin","Tan-lang","Ju-men","Tian-xiang","Tian-liang","Qi-sha","Po-jun","Wen-chang","Wen-qu","Zuo-fu","You-bi"};
 static readonly string[] Role={"the Emperor","the Sage","the Sun","the Treasurer-Warrior","the Child of Fortune","the Prisoner and Passion","the Treasury","the Moon","the Greedy Wolf","the Great Gate","the Minister with the Seal","the Elder Protector","the General","the Destroyer","Flourishing of Letters","Curve of Letters","Left Helper","Right Helper"};
 // The offsets of the fourteen main stars: the first six from Zi-wei, the other eight from Tian-fu.
 static readonly int[] Offset={0,-1,-3,-4,-5,-8,0,1,2,3,4,5,6,10};
 // The twelve palaces from Destiny, against the course of the branches:
 static readonly string[] PalHan={"命宫","兄弟宫","夫妻宫","子女宫","财帛宫","疾厄宫","迁移宫","交友宫","官禄宫","田宅宫","福德宫","父母宫"};
-static readonly string[] PalRu={"Destiny","Siblings","Spouse","Children","Wealth","Health","Travel (the outer world)","Friends (servants)","Career","Home and Property","Happiness (spirit)","Parents"};
+static readonly string[] PalName={"Destiny","Siblings","Spouse","Children","Wealth","Health","Travel (the outer world)","Friends (servants)","Career","Home and Property","Happiness (spirit)","Parents"};
 static readonly string[] PalShort={"Destiny","Siblings","Spouse","Children","Wealth","Health","Travel","Friends","Career","Home","Happiness","Parents"};
 static readonly string[] PalIn={null,"in Siblings","in Spouse","in Children","in Wealth","in Health","in Travel","in Friends","in Career","in Home","in Happiness","in Parents"};
 static readonly string[] PalEmpty={"Destiny empty","Siblings empty","Spouse empty","Children empty","Wealth empty","Health empty","Travel empty","Friends empty","Career empty","Home empty","Happiness empty","Parents empty"};
@@ -21,7 +21,7 @@ static readonly string[] PalEmpty={"Destiny empty","Siblings empty","Spouse empt
 static readonly int[,] Hua={{5,13,3,2},{1,11,0,7},{4,1,14,5},{7,4,1,9},{8,7,17,1},{3,8,11,15},{2,3,7,4},{9,2,15,14},{11,0,16,3},{13,9,7,8}};
 static readonly string[] HuaHan={"化禄","化权","化科","化忌"};
 static readonly string[] HuaShort={"禄","权","科","忌"};
-static readonly string[] HuaRu={"Prosperity","Power","Fame","Obstacle"};
+static readonly string[] HuaName={"Prosperity","Power","Fame","Obstacle"};
 // The thirty 纳音, one for each two of the sixty stem-branch pairs.
 static readonly string[] Nayin={"海中金 Metal in the Sea","炉中火 Fire in the Furnace","大林木 Wood of the Great Forest","路旁土 Earth by the Road","剑锋金 Metal of the Sword's Edge","山头火 Fire on the Mountain Top","涧下水 Water in the Mountain Stream","城头土 Earth of the City Wall","白蜡金 Metal of White Wax","杨柳木 Wood of the Willow","泉中水 Water in the Spring","屋上土 Earth on the Roof","霹雳火 Fire of Lightning","松柏木 Wood of Pine and Cypress","长流水 Water of the Long Stream","沙中金 Metal in the Sand","山下火 Fire under the Mountain","平地木 Wood of the Plain","壁上土 Earth on the Wall","金箔金 Metal of Gold Leaf","覆灯火 Fire of the Lamp","天河水 Water of the Heavenly River","大驿土 Earth of the Great Road","钗钏金 Metal of Hairpins and Bracelets","桑柘木 Wood of the Mulberry","大溪水 Water of the Great Torrent","沙中土 Earth in the Sand","天上火 Fire in the Sky","石榴木 Wood of the Pomegranate","大海水 Water of the Great Sea"};
 static readonly string[] BureauPhase={"","Wood","Metal","Water","Fire","Earth"};
@@ -140,16 +140,16 @@ public override Reading Compute(Profile p){
   // A palace with no main star is read through the main stars of the opposite branch, so stars may
   // come from another cell.
   int br=map.BranchOf(pi);var main=map.Main(br);var aux=map.Aux(br);bool borrowed=main.Count==0;var stars=borrowed?map.Main(M12(br+6)):main;
-  var title=PalHan[pi]+" "+PalRu[pi]+" — "+CN(map.StemOfBranch[br])+Br(br);
+  var title=PalHan[pi]+" "+PalName[pi]+" — "+CN(map.StemOfBranch[br])+Br(br);
   var desc=(borrowed?"empty, borrows from "+Br(br+6)+": "+StarList(stars,"—"):StarList(main,""))+(aux.Count>0?"; "+StarList(aux,""):"")+(br==map.Shen?"; the Body 身 is here":"");
   r.Head(title,desc);
-  r.Card(b.Entry("Twelve Palaces",PalHan[pi]),Tone.Gold,PalHan[pi]+" "+PalRu[pi]+" — meaning of the palace");
+  r.Card(b.Entry("Twelve Palaces",PalHan[pi]),Tone.Gold,PalHan[pi]+" "+PalName[pi]+" — meaning of the palace");
   if(borrowed)r.Card(SinoKit.Key(b,"Empty Palace",PalEmpty[pi]),Tone.Rose);
   string el=borrowed?" (borrowed from "+Br(br+6)+", read in a muted way)":"";
   foreach(int ss in stars){
    string ko=Han[ss]+" ";
-   if(pi==0){r.Card(Han[ss]+" "+Ru[ss]+" — "+Role[ss]+": nature",SinoKit.Para(b,ko,"Nature."),Tone.Azure);r.Card(Han[ss]+" "+Ru[ss]+" in the Destiny palace"+el,SinoKit.Para(b,ko,"In the Destiny palace."),Tone.Gold);}
-   else r.Card(b.Entry(ko,PalIn[pi]),Tone.Azure,Han[ss]+" "+Ru[ss]+" "+PalIn[pi]+el);
+   if(pi==0){r.Card(Han[ss]+" "+Pinyin[ss]+" — "+Role[ss]+": nature",SinoKit.Para(b,ko,"Nature."),Tone.Azure);r.Card(Han[ss]+" "+Pinyin[ss]+" in the Destiny palace"+el,SinoKit.Para(b,ko,"In the Destiny palace."),Tone.Gold);}
+   else r.Card(b.Entry(ko,PalIn[pi]),Tone.Azure,Han[ss]+" "+Pinyin[ss]+" "+PalIn[pi]+el);
    if(map.HuaOf[ss]>=0)HuaCard(r,b,map,ss,pi,borrowed?" (reflected from "+Br(br+6)+")":"");}
   // Star indices are below 14, so stars[0]*32+stars[1] gives each ordered pair its own key. The
   // general pair card appears once per chart and only for palaces that hold the pair themselves.
@@ -157,17 +157,17 @@ public override Reading Compute(Profile p){
   if(stars.Count==2){string pair=Han[stars[0]]+" "+Han[stars[1]];int key=stars[0]*32+stars[1];
    if(!borrowed&&done.Add(key))r.Card(SinoKit.Key(b,"Pairs of Main Stars",pair),Tone.Gold);
    var pe=SinoKit.Find(b,"Twenty-Four Pairs",pair+" —",PalHan[pi]);r.Card(pe,Tone.Gold,"Pair "+pair+" in the "+PalShort[pi]+" palace"+el);}
-  foreach(int s2 in aux){r.Card(SinoKit.Find(b,"Four Auxiliary Stars in the Twelve",Han[s2],PalHan[pi]),Tone.Rose,Han[s2]+" "+Ru[s2]+" in the "+PalShort[pi]+" palace");
+  foreach(int s2 in aux){r.Card(SinoKit.Find(b,"Four Auxiliary Stars in the Twelve",Han[s2],PalHan[pi]),Tone.Rose,Han[s2]+" "+Pinyin[s2]+" in the "+PalShort[pi]+" palace");
    if(map.HuaOf[s2]>=0)HuaCard(r,b,map,s2,pi,"");}
   if(br==map.Shen)r.Card("Body palace 身 — "+PalShort[pi]+(pi==0?" (coincides with Destiny)":""),SinoKit.Para(b,"Twelve Palaces","Besides the twelve"),Tone.Rose);}
  // The four transformations of the year.
  r.Head("Four transformations of the year "+CN(map.YStem),"four hands of destiny: where life gives, strengthens, adorns and binds");
  for(int k=0;k<4;k++){int s=Hua[map.YStem,k];int pi=map.PalaceOfBranch[map.Pos[s]];
-  r.Card(SinoKit.Key(b,"Four Transformations",HuaHan[k]),k==3?Tone.Rose:Tone.Gold,HuaHan[k]+" "+HuaRu[k]+" — on "+Han[s]+" "+Ru[s]+", the "+PalShort[pi]+" palace");
-  r.Card(SinoKit.Find(b,"Forty Combinations","Year with the stem "+CN(map.YStem),Han[s]+" "+HuaHan[k]),Tone.Azure,Han[s]+" "+Ru[s]+" + "+HuaHan[k]+" "+HuaRu[k]);}
+  r.Card(SinoKit.Key(b,"Four Transformations",HuaHan[k]),k==3?Tone.Rose:Tone.Gold,HuaHan[k]+" "+HuaName[k]+" — on "+Han[s]+" "+Pinyin[s]+", the "+PalShort[pi]+" palace");
+  r.Card(SinoKit.Find(b,"Forty Combinations","Year with the stem "+CN(map.YStem),Han[s]+" "+HuaHan[k]),Tone.Azure,Han[s]+" "+Pinyin[s]+" + "+HuaHan[k]+" "+HuaName[k]);}
  // The four auxiliary stars.
  r.Head("Four auxiliary stars","the literary ones by the hour, the helpers by the month");
- for(int s=14;s<18;s++)r.Card(SinoKit.Key(b,"Four Auxiliary Stars",Han[s]),Tone.Rose,Han[s]+" "+Ru[s]+" — "+Role[s]+" · in "+Br(map.Pos[s])+", "+PalShort[map.PalaceOfBranch[map.Pos[s]]]);
+ for(int s=14;s<18;s++)r.Card(SinoKit.Key(b,"Four Auxiliary Stars",Han[s]),Tone.Rose,Han[s]+" "+Pinyin[s]+" — "+Role[s]+" · in "+Br(map.Pos[s])+", "+PalShort[map.PalaceOfBranch[map.Pos[s]]]);
  // The great limits.
  r.Head("Great limits 大限","ten years each; "+(map.Forward?"forward":"backward")+" from the Destiny palace, the first from age "+map.Bureau);
  if(curK>=0){int br=map.DecadeBranch(curK);int pi=map.PalaceOfBranch[br];r.Card("Now (age "+age+" by the Chinese count): "+(map.Bureau+10*curK)+"–"+(map.Bureau+10*curK+9)+", "+Br(br)+" — "+PalShort[pi]+" ("+CellStars(map,br)+")",b.Section("How to Read the Decades"),Tone.Gold);}
@@ -184,7 +184,7 @@ public override Reading Compute(Profile p){
  return r;}
 // A card of one star in its transformation in its palace: 化禄 化权 化科 化忌.
 static void HuaCard(Reading r,Book b,Map x,int s,int pi,string mark){int k=x.HuaOf[s];
- r.Card(SinoKit.Key(b,"Four Transformations in the Twelve Palaces",HuaHan[k]+" in the palace "+PalHan[pi]),k==3?Tone.Rose:Tone.Gold,Han[s]+" "+HuaHan[k]+" "+HuaRu[k]+" in the "+PalShort[pi]+" palace"+mark);}
+ r.Card(SinoKit.Key(b,"Four Transformations in the Twelve Palaces",HuaHan[k]+" in the palace "+PalHan[pi]),k==3?Tone.Rose:Tone.Gold,Han[s]+" "+HuaHan[k]+" "+HuaName[k]+" in the "+PalShort[pi]+" palace"+mark);}
 // The names of the stars; in the table an empty palace refers to the stars of the opposite one.
 static string StarList(List<int> stars,string none){return stars.Count==0?none:string.Join(" ",stars.Select(s=>Han[s]));}
 static string CellStars(Map x,int br){var main=x.Main(br);return main.Count>0?StarList(main,""):"empty → "+StarList(x.Main(M12(br+6)),"—");}
@@ -205,7 +205,7 @@ static FrameworkElement DrawBoard(Map x,string title,int curK,int age){
   var main=x.Main(pi);
   double y=y0+50;
   if(main.Count==0){SinoKit.Text(c,x0+11,y+2,"empty",14,Dim);SinoKit.Text(c,x0+11,y+26,"← "+StarList(x.Main(M12(pi+6)),"—"),17,Dim,0,false,176);SinoKit.Text(c,x0+11,y+50,"from "+Br(M12(pi+6)),12,Dim,0,false,176);}
-  foreach(int s in main){SinoKit.Text(c,x0+11,y-3,Han[s],23,Ink);if(x.HuaOf[s]>=0)HuaBadge(c,x0+134-36,y+2,x.HuaOf[s]);SinoKit.Text(c,x0+12,y+27,Ru[s],12,Dim);y+=48;}
+  foreach(int s in main){SinoKit.Text(c,x0+11,y-3,Han[s],23,Ink);if(x.HuaOf[s]>=0)HuaBadge(c,x0+134-36,y+2,x.HuaOf[s]);SinoKit.Text(c,x0+12,y+27,Pinyin[s],12,Dim);y+=48;}
   double ax=x0+11,ay=y0+204-58;                              // the auxiliary stars along the bottom
   foreach(int s in x.Aux(pi)){SinoKit.Text(c,ax,ay,Han[s],16,Gold);ax+=SinoKit.Width(Han[s],16,false)+2;if(x.HuaOf[s]>=0){HuaBadge(c,ax,ay+1,x.HuaOf[s]);ax+=24;}ax+=8;}
   SinoKit.Text(c,x0+11,y0+204-31,CN(x.StemOfBranch[pi])+Br(pi),15,destiny?Gold:Dim,0,true);
