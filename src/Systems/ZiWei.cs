@@ -31,7 +31,7 @@ static readonly string[] BureauHan={"","木三局","金四局","水二局","火�
 static readonly int[,] Board={{3,2},{3,1},{3,0},{2,0},{1,0},{0,0},{0,1},{0,2},{0,3},{1,3},{2,3},{3,3}};
 static int M12(int a){return China.Mod(a,12);}
 static string Br(int b){return "子丑寅卯辰巳午未申酉戌亥"[M12(b)].ToString();}
-static string CN(int s){return "甲乙丙丁戊己庚辛壬癸"[s].ToString();}
+static string Stem(int s){return "甲乙丙丁戊己庚辛壬癸"[s].ToString();}
 sealed class Map{
  public int Year,YStem,YBranch,Month,Day,Hour;public LunarDate Lunar;public bool Male;
  public int[] Pos=new int[18];            // the branch index of each star (0–13 main, 14–17 auxiliary: 文昌 文曲 左辅 右弼)
@@ -102,7 +102,7 @@ public override Reading Compute(Profile p){
  var r=new Reading();
  // The summary tiles.
  r.Tiles(new[]{new Tile("Lunar date","month "+map.Month+", day "+map.Day,"year "+China.GanZhi(China.Index(map.YStem,map.YBranch))+", hour "+Br(hb)),
-         new Tile("Destiny palace",CN(map.StemOfBranch[map.Ming])+Br(map.Ming),StarList(map.Main(map.Ming),"empty")),
+         new Tile("Destiny palace",Stem(map.StemOfBranch[map.Ming])+Br(map.Ming),StarList(map.Main(map.Ming),"empty")),
          new Tile("Bureau",BureauPhase[map.BureauKey]+" "+map.Bureau,BureauHan[map.BureauKey]),
          new Tile("Limit on the date",curK<0?"before age "+map.Bureau:(map.Bureau+10*curK)+"–"+(map.Bureau+10*curK+9),curK<0?"the first limit has not begun yet":PalShort[map.PalaceOfBranch[map.DecadeBranch(curK)]]+", "+Br(map.DecadeBranch(curK)))});
  string head=moment.Local.ToString("dd.MM.yyyy HH:mm")+(string.IsNullOrEmpty(moment.Place)?"":", "+moment.Place);
@@ -113,13 +113,13 @@ public override Reading Compute(Profile p){
  cb.AppendLine("  true solar time "+sol.ToString("dd.MM.yyyy HH:mm")+" → hour "+Br(hb)+", h = "+map.Hour+(hh>=23?"; the hour 子 already belongs to the new day, "+day.ToString("dd.MM.yyyy"):""));
  cb.AppendLine("  Lunar calendar: the month began with the new moon of "+Ephemeris.FromJD(ld.MonthStartJd+China.ChinaZone(day.Year)/24.0).ToString("dd.MM.yyyy")+(ld.Leap?" (leap "+Words.Ord(ld.Month)+" month)":"")+"; "+day.ToString("dd.MM.yyyy")+" is the "+Words.Ord(ld.Day)+" day of the "+Words.Ord(ld.Month)+" month.");
  if(ld.Leap)cb.AppendLine("  Leap month: "+(ld.Day<=15?"the first 15 days count as the "+Words.Ord(ld.Month)+" month":"from the 16th day — the next, "+Words.Ord(month)+" month"));
- cb.AppendLine("  Year "+map.Year+": ("+map.Year+" − 4) mod 10 = "+map.YStem+" → "+CN(map.YStem)+"; ("+map.Year+" − 4) mod 12 = "+map.YBranch+" → "+Br(map.YBranch)+". Year "+CN(map.YStem)+Br(map.YBranch)+", "+yin+" stem.");
+ cb.AppendLine("  Year "+map.Year+": ("+map.Year+" − 4) mod 10 = "+map.YStem+" → "+Stem(map.YStem)+"; ("+map.Year+" − 4) mod 12 = "+map.YBranch+" → "+Br(map.YBranch)+". Year "+Stem(map.YStem)+Br(map.YBranch)+", "+yin+" stem.");
  cb.AppendLine("  m = "+map.Month+", d = "+map.Day+", h = "+map.Hour+". "+(map.Male?"Man.":"Woman."));
  cb.AppendLine("Step 2. Destiny = (2 + "+(map.Month-1)+" − "+(map.Hour-1)+") mod 12 = "+map.Ming+" → "+Br(map.Ming)+". Body = (2 + "+(map.Month-1)+" + "+(map.Hour-1)+") mod 12 = "+map.Shen+" → "+Br(map.Shen)+".");
  cb.AppendLine("Step 3. Palaces against the course from "+Br(map.Ming)+": "+string.Join(", ",Enumerable.Range(0,12).Select(i=>Br(map.BranchOf(i))+" "+PalShort[i]))+".");
- int jj=map.StemOfBranch[2];cb.AppendLine("Step 4. Year "+CN(map.YStem)+" → 寅 has the stem "+CN(jj)+": "+string.Join(" ",Enumerable.Range(0,12).Select(i=>Br(2+i)+CN(map.StemOfBranch[M12(2+i)])))+". Destiny palace — "+CN(map.StemOfBranch[map.Ming])+Br(map.Ming)+".");
+ int jj=map.StemOfBranch[2];cb.AppendLine("Step 4. Year "+Stem(map.YStem)+" → 寅 has the stem "+Stem(jj)+": "+string.Join(" ",Enumerable.Range(0,12).Select(i=>Br(2+i)+Stem(map.StemOfBranch[M12(2+i)])))+". Destiny palace — "+Stem(map.StemOfBranch[map.Ming])+Br(map.Ming)+".");
  // Each nayin covers two consecutive pairs of the sixty, hence the cycle index is divided by 2.
- int qsi=map.StemOfBranch[map.Ming],qA=qsi/2+1,qB=map.Ming %6/2+1;cb.AppendLine("Step 5. "+CN(qsi)+" = "+qA+", "+Br(map.Ming)+" = "+qB+", sum "+(qA+qB)+(qA+qB>5?" − 5 = "+(qA+qB-5):"")+" → "+BureauPhase[map.BureauKey]+" ("+Nayin[China.Index(qsi,map.Ming)/2]+"). Bureau "+map.Bureau+".");
+ int qsi=map.StemOfBranch[map.Ming],qA=qsi/2+1,qB=map.Ming %6/2+1;cb.AppendLine("Step 5. "+Stem(qsi)+" = "+qA+", "+Br(map.Ming)+" = "+qB+", sum "+(qA+qB)+(qA+qB>5?" − 5 = "+(qA+qB-5):"")+" → "+BureauPhase[map.BureauKey]+" ("+Nayin[China.Index(qsi,map.Ming)/2]+"). Bureau "+map.Bureau+".");
  int B3=map.Bureau,x3=(B3-map.Day%B3)%B3,q3=(map.Day+x3)/B3,a3=M12(2+q3-1);
  if(x3==0)cb.AppendLine("Step 6. d = "+map.Day+", B = "+B3+": "+map.Day+" is divisible by "+B3+", q = "+q3+". From 寅 "+Words.Count(q3,"step",null)+": → "+Br(a3)+". 紫微 in "+Br(map.Zw)+".");
  else cb.AppendLine("Step 6. d = "+map.Day+", B = "+B3+": not divisible, x = "+x3+", ("+map.Day+" + "+x3+") / "+B3+" = "+q3+" = q.\n  From 寅 "+Words.Count(q3,"step",null)+": → "+Br(a3)+". x = "+x3+(x3%2==1?" is odd → back":" is even → forward")+" by "+x3+": 紫微 in "+Br(map.Zw)+".");
@@ -127,7 +127,7 @@ public override Reading Compute(Profile p){
  cb.AppendLine("Step 8. "+string.Join(", ",Enumerable.Range(0,6).Select(si2=>Han[si2]+" "+Br(map.Pos[si2])))+".");
  cb.AppendLine("Step 9. "+string.Join(", ",Enumerable.Range(6,8).Select(si2=>Han[si2]+" "+Br(map.Pos[si2])))+".");
  cb.AppendLine("Step 10. 文昌 = (10 − "+(map.Hour-1)+") → "+Br(map.Pos[14])+"; 文曲 = (4 + "+(map.Hour-1)+") → "+Br(map.Pos[15])+"; 左辅 = (4 + "+(map.Month-1)+") → "+Br(map.Pos[16])+"; 右弼 = (10 − "+(map.Month-1)+") → "+Br(map.Pos[17])+".");
- cb.AppendLine("Step 11. Stem "+CN(map.YStem)+": "+string.Join(", ",Enumerable.Range(0,4).Select(k2=>{int m4=Hua[map.YStem,k2];return Han[m4]+" "+HuaShort[k2]+" ("+Br(map.Pos[m4])+", "+PalShort[map.PalaceOfBranch[map.Pos[m4]]]+")";}))+".");
+ cb.AppendLine("Step 11. Stem "+Stem(map.YStem)+": "+string.Join(", ",Enumerable.Range(0,4).Select(k2=>{int m4=Hua[map.YStem,k2];return Han[m4]+" "+HuaShort[k2]+" ("+Br(map.Pos[m4])+", "+PalShort[map.PalaceOfBranch[map.Pos[m4]]]+")";}))+".");
  // An empty palace borrows from the opposite branch, six steps away; Br wraps br+6 itself.
  var empty=new List<string>();for(int pi=0;pi<12;pi++){int br=map.BranchOf(pi);if(map.Main(br).Count==0)empty.Add(Br(br)+" ("+PalShort[pi]+") — borrows from "+Br(br+6)+" "+StarList(map.Main(M12(br+6)),"empty"));}
  cb.AppendLine("Step 12. "+(empty.Count==0?"There are no empty palaces.":"Empty: "+string.Join(";\n  ",empty)+"."));
@@ -140,7 +140,7 @@ public override Reading Compute(Profile p){
   // A palace with no main star is read through the main stars of the opposite branch, so stars may
   // come from another cell.
   int br=map.BranchOf(pi);var main=map.Main(br);var aux=map.Aux(br);bool borrowed=main.Count==0;var stars=borrowed?map.Main(M12(br+6)):main;
-  var title=PalHan[pi]+" "+PalName[pi]+" — "+CN(map.StemOfBranch[br])+Br(br);
+  var title=PalHan[pi]+" "+PalName[pi]+" — "+Stem(map.StemOfBranch[br])+Br(br);
   var desc=(borrowed?"empty, borrows from "+Br(br+6)+": "+StarList(stars,"—"):StarList(main,""))+(aux.Count>0?"; "+StarList(aux,""):"")+(br==map.Shen?"; the Body 身 is here":"");
   r.Head(title,desc);
   r.Card(b.Entry("Twelve Palaces",PalHan[pi]),Tone.Gold,PalHan[pi]+" "+PalName[pi]+" — meaning of the palace");
@@ -161,10 +161,10 @@ public override Reading Compute(Profile p){
    if(map.HuaOf[s2]>=0)HuaCard(r,b,map,s2,pi,"");}
   if(br==map.Shen)r.Card("Body palace 身 — "+PalShort[pi]+(pi==0?" (coincides with Destiny)":""),SinoKit.Para(b,"Twelve Palaces","Besides the twelve"),Tone.Rose);}
  // The four transformations of the year.
- r.Head("Four transformations of the year "+CN(map.YStem),"four hands of destiny: where life gives, strengthens, adorns and binds");
+ r.Head("Four transformations of the year "+Stem(map.YStem),"four hands of destiny: where life gives, strengthens, adorns and binds");
  for(int k=0;k<4;k++){int s=Hua[map.YStem,k];int pi=map.PalaceOfBranch[map.Pos[s]];
   r.Card(SinoKit.Key(b,"Four Transformations",HuaHan[k]),k==3?Tone.Rose:Tone.Gold,HuaHan[k]+" "+HuaName[k]+" — on "+Han[s]+" "+Pinyin[s]+", the "+PalShort[pi]+" palace");
-  r.Card(SinoKit.Find(b,"Forty Combinations","Year with the stem "+CN(map.YStem),Han[s]+" "+HuaHan[k]),Tone.Azure,Han[s]+" "+Pinyin[s]+" + "+HuaHan[k]+" "+HuaName[k]);}
+  r.Card(SinoKit.Find(b,"Forty Combinations","Year with the stem "+Stem(map.YStem),Han[s]+" "+HuaHan[k]),Tone.Azure,Han[s]+" "+Pinyin[s]+" + "+HuaHan[k]+" "+HuaName[k]);}
  // The four auxiliary stars.
  r.Head("Four auxiliary stars","the literary ones by the hour, the helpers by the month");
  for(int s=14;s<18;s++)r.Card(SinoKit.Key(b,"Four Auxiliary Stars",Han[s]),Tone.Rose,Han[s]+" "+Pinyin[s]+" — "+Role[s]+" · in "+Br(map.Pos[s])+", "+PalShort[map.PalaceOfBranch[map.Pos[s]]]);
@@ -179,7 +179,7 @@ public override Reading Compute(Profile p){
  // The palaces and the stars.
  var rows=new List<string[]>();
  for(int pi=0;pi<12;pi++){int br=map.BranchOf(pi);var hua=new List<string>();for(int s=0;s<18;s++)if(map.Pos[s]==br&&map.HuaOf[s]>=0)hua.Add(Han[s]+" "+HuaShort[map.HuaOf[s]]);
-  rows.Add(new[]{PalHan[pi]+" "+PalShort[pi]+(br==map.Shen?" 身":""),CN(map.StemOfBranch[br])+Br(br),CellStars(map,br),StarList(map.Aux(br),"—"),hua.Count==0?"—":string.Join(" ",hua)});}
+  rows.Add(new[]{PalHan[pi]+" "+PalShort[pi]+(br==map.Shen?" 身":""),Stem(map.StemOfBranch[br])+Br(br),CellStars(map,br),StarList(map.Aux(br),"—"),hua.Count==0?"—":string.Join(" ",hua)});}
  r.Visual("Palaces and stars",()=>Controls.Vis.Table(new[]{"Palace","Place","Main stars","Auxiliary","Transformations"},rows));
  return r;}
 // A card of one star in its transformation in its palace: 化禄 化权 化科 化忌.
@@ -208,7 +208,7 @@ static FrameworkElement DrawBoard(Map x,string title,int curK,int age){
   foreach(int s in main){SinoKit.Text(c,x0+11,y-3,Han[s],23,Ink);if(x.HuaOf[s]>=0)HuaBadge(c,x0+134-36,y+2,x.HuaOf[s]);SinoKit.Text(c,x0+12,y+27,Pinyin[s],12,Dim);y+=48;}
   double ax=x0+11,ay=y0+204-58;                              // the auxiliary stars along the bottom
   foreach(int s in x.Aux(pi)){SinoKit.Text(c,ax,ay,Han[s],16,Gold);ax+=SinoKit.Width(Han[s],16,false)+2;if(x.HuaOf[s]>=0){HuaBadge(c,ax,ay+1,x.HuaOf[s]);ax+=24;}ax+=8;}
-  SinoKit.Text(c,x0+11,y0+204-31,CN(x.StemOfBranch[pi])+Br(pi),15,destiny?Gold:Dim,0,true);
+  SinoKit.Text(c,x0+11,y0+204-31,Stem(x.StemOfBranch[pi])+Br(pi),15,destiny?Gold:Dim,0,true);
   // The number of decades from Destiny to this branch in the running direction. Its start age is
   // bureau + 10·dd, so Destiny always shows the first limit.
   int dd=x.Forward?M12(pi-x.Ming):M12(x.Ming-pi);            // the limit of each palace: the decade branch wears this palace
@@ -219,7 +219,7 @@ static FrameworkElement DrawBoard(Map x,string title,int curK,int age){
  double cx=hx+hs/2;
  SinoKit.Text(c,cx,hy+28,"紫微斗数",30,Gold,1,true);
  SinoKit.Text(c,cx,hy+76,title,13,Ink,1,false,208);
- SinoKit.Text(c,cx,hy+104,"year "+CN(x.YStem)+Br(x.YBranch)+" · "+Words.Ord(x.Month)+" month",14,Ink,1);
+ SinoKit.Text(c,cx,hy+104,"year "+Stem(x.YStem)+Br(x.YBranch)+" · "+Words.Ord(x.Month)+" month",14,Ink,1);
  // Hour is 1-based (子 = 1), so the branch is Hour−1.
  SinoKit.Text(c,cx,hy+126,Words.Ord(x.Day)+" day · hour "+Br(x.Hour-1)+" (h = "+x.Hour+")",14,Ink,1);
  SinoKit.Text(c,cx,hy+150,(x.Male?"man":"woman")+", "+(x.YStem%2==0?"yang":"yin")+" stem",13,Dim,1);
