@@ -117,17 +117,17 @@ public override Reading Compute(Profile p){
  cb.AppendLine("  m = "+map.Month+", d = "+map.Day+", h = "+map.Hour+". "+(map.Male?"Man.":"Woman."));
  cb.AppendLine("Step 2. Destiny = (2 + "+(map.Month-1)+" − "+(map.Hour-1)+") mod 12 = "+map.Ming+" → "+Br(map.Ming)+". Body = (2 + "+(map.Month-1)+" + "+(map.Hour-1)+") mod 12 = "+map.Shen+" → "+Br(map.Shen)+".");
  cb.AppendLine("Step 3. Palaces against the course from "+Br(map.Ming)+": "+string.Join(", ",Enumerable.Range(0,12).Select(i=>Br(map.BranchOf(i))+" "+PalShort[i]))+".");
- int jj=map.StemOfBranch[2];cb.AppendLine("Step 4. Year "+Stem(map.YStem)+" → 寅 has the stem "+Stem(jj)+": "+string.Join(" ",Enumerable.Range(0,12).Select(i=>Br(2+i)+Stem(map.StemOfBranch[M12(2+i)])))+". Destiny palace — "+Stem(map.StemOfBranch[map.Ming])+Br(map.Ming)+".");
+ cb.AppendLine("Step 4. Year "+Stem(map.YStem)+" → 寅 has the stem "+Stem(map.StemOfBranch[2])+": "+string.Join(" ",Enumerable.Range(0,12).Select(i=>Br(2+i)+Stem(map.StemOfBranch[M12(2+i)])))+". Destiny palace — "+Stem(map.StemOfBranch[map.Ming])+Br(map.Ming)+".");
  // Each nayin covers two consecutive pairs of the sixty, hence the cycle index is divided by 2.
- int qsi=map.StemOfBranch[map.Ming],qA=qsi/2+1,qB=map.Ming %6/2+1;cb.AppendLine("Step 5. "+Stem(qsi)+" = "+qA+", "+Br(map.Ming)+" = "+qB+", sum "+(qA+qB)+(qA+qB>5?" − 5 = "+(qA+qB-5):"")+" → "+BureauPhase[map.BureauKey]+" ("+Nayin[China.Index(qsi,map.Ming)/2]+"). Bureau "+map.Bureau+".");
- int B3=map.Bureau,x3=(B3-map.Day%B3)%B3,q3=(map.Day+x3)/B3,a3=M12(2+q3-1);
- if(x3==0)cb.AppendLine("Step 6. d = "+map.Day+", B = "+B3+": "+map.Day+" is divisible by "+B3+", q = "+q3+". From 寅 "+Words.Count(q3,"step",null)+": → "+Br(a3)+". 紫微 in "+Br(map.Zw)+".");
- else cb.AppendLine("Step 6. d = "+map.Day+", B = "+B3+": not divisible, x = "+x3+", ("+map.Day+" + "+x3+") / "+B3+" = "+q3+" = q.\n  From 寅 "+Words.Count(q3,"step",null)+": → "+Br(a3)+". x = "+x3+(x3%2==1?" is odd → back":" is even → forward")+" by "+x3+": 紫微 in "+Br(map.Zw)+".");
+ int mingStem=map.StemOfBranch[map.Ming],stemNo=mingStem/2+1,branchNo=map.Ming %6/2+1;cb.AppendLine("Step 5. "+Stem(mingStem)+" = "+stemNo+", "+Br(map.Ming)+" = "+branchNo+", sum "+(stemNo+branchNo)+(stemNo+branchNo>5?" − 5 = "+(stemNo+branchNo-5):"")+" → "+BureauPhase[map.BureauKey]+" ("+Nayin[China.Index(mingStem,map.Ming)/2]+"). Bureau "+map.Bureau+".");
+ int B=map.Bureau,x=(B-map.Day%B)%B,q=(map.Day+x)/B,reached=M12(2+q-1);
+ if(x==0)cb.AppendLine("Step 6. d = "+map.Day+", B = "+B+": "+map.Day+" is divisible by "+B+", q = "+q+". From 寅 "+Words.Count(q,"step",null)+": → "+Br(reached)+". 紫微 in "+Br(map.Zw)+".");
+ else cb.AppendLine("Step 6. d = "+map.Day+", B = "+B+": not divisible, x = "+x+", ("+map.Day+" + "+x+") / "+B+" = "+q+" = q.\n  From 寅 "+Words.Count(q,"step",null)+": → "+Br(reached)+". x = "+x+(x%2==1?" is odd → back":" is even → forward")+" by "+x+": 紫微 in "+Br(map.Zw)+".");
  cb.AppendLine("Step 7. 天府 = (4 − "+map.Zw+") mod 12 = "+map.Tf+" → "+Br(map.Tf)+".");
- cb.AppendLine("Step 8. "+string.Join(", ",Enumerable.Range(0,6).Select(si2=>Han[si2]+" "+Br(map.Pos[si2])))+".");
- cb.AppendLine("Step 9. "+string.Join(", ",Enumerable.Range(6,8).Select(si2=>Han[si2]+" "+Br(map.Pos[si2])))+".");
+ cb.AppendLine("Step 8. "+string.Join(", ",Enumerable.Range(0,6).Select(s=>Han[s]+" "+Br(map.Pos[s])))+".");
+ cb.AppendLine("Step 9. "+string.Join(", ",Enumerable.Range(6,8).Select(s=>Han[s]+" "+Br(map.Pos[s])))+".");
  cb.AppendLine("Step 10. 文昌 = (10 − "+(map.Hour-1)+") → "+Br(map.Pos[14])+"; 文曲 = (4 + "+(map.Hour-1)+") → "+Br(map.Pos[15])+"; 左辅 = (4 + "+(map.Month-1)+") → "+Br(map.Pos[16])+"; 右弼 = (10 − "+(map.Month-1)+") → "+Br(map.Pos[17])+".");
- cb.AppendLine("Step 11. Stem "+Stem(map.YStem)+": "+string.Join(", ",Enumerable.Range(0,4).Select(k2=>{int m4=Hua[map.YStem,k2];return Han[m4]+" "+HuaShort[k2]+" ("+Br(map.Pos[m4])+", "+PalShort[map.PalaceOfBranch[map.Pos[m4]]]+")";}))+".");
+ cb.AppendLine("Step 11. Stem "+Stem(map.YStem)+": "+string.Join(", ",Enumerable.Range(0,4).Select(k=>{int s=Hua[map.YStem,k];return Han[s]+" "+HuaShort[k]+" ("+Br(map.Pos[s])+", "+PalShort[map.PalaceOfBranch[map.Pos[s]]]+")";}))+".");
  // An empty palace borrows from the opposite branch, six steps away; Br wraps br+6 itself.
  var empty=new List<string>();for(int pi=0;pi<12;pi++){int br=map.BranchOf(pi);if(map.Main(br).Count==0)empty.Add(Br(br)+" ("+PalShort[pi]+") — borrows from "+Br(br+6)+" "+StarList(map.Main(M12(br+6)),"empty"));}
  cb.AppendLine("Step 12. "+(empty.Count==0?"There are no empty palaces.":"Empty: "+string.Join(";\n  ",empty)+"."));
@@ -145,18 +145,18 @@ public override Reading Compute(Profile p){
   r.Head(title,desc);
   r.Card(b.Entry("Twelve Palaces",PalHan[pi]),Tone.Gold,PalHan[pi]+" "+PalName[pi]+" — meaning of the palace");
   if(borrowed)r.Card(SinoKit.Key(b,"Empty Palace",PalEmpty[pi]),Tone.Rose);
-  string el=borrowed?" (borrowed from "+Br(br+6)+", read in a muted way)":"";
+  string mark=borrowed?" (borrowed from "+Br(br+6)+", read in a muted way)":"";
   foreach(int ss in stars){
-   string ko=Han[ss]+" ";
-   if(pi==0){r.Card(Han[ss]+" "+Pinyin[ss]+" — "+Role[ss]+": nature",SinoKit.Para(b,ko,"Nature."),Tone.Azure);r.Card(Han[ss]+" "+Pinyin[ss]+" in the Destiny palace"+el,SinoKit.Para(b,ko,"In the Destiny palace."),Tone.Gold);}
-   else r.Card(b.Entry(ko,PalIn[pi]),Tone.Azure,Han[ss]+" "+Pinyin[ss]+" "+PalIn[pi]+el);
+   string starHead=Han[ss]+" ";
+   if(pi==0){r.Card(Han[ss]+" "+Pinyin[ss]+" — "+Role[ss]+": nature",SinoKit.Para(b,starHead,"Nature."),Tone.Azure);r.Card(Han[ss]+" "+Pinyin[ss]+" in the Destiny palace"+mark,SinoKit.Para(b,starHead,"In the Destiny palace."),Tone.Gold);}
+   else r.Card(b.Entry(starHead,PalIn[pi]),Tone.Azure,Han[ss]+" "+Pinyin[ss]+" "+PalIn[pi]+mark);
    if(map.HuaOf[ss]>=0)HuaCard(r,b,map,ss,pi,borrowed?" (reflected from "+Br(br+6)+")":"");}
   // Star indices are below 14, so stars[0]*32+stars[1] gives each ordered pair its own key. The
   // general pair card appears once per chart and only for palaces that hold the pair themselves.
   // The per-palace pair card is added every time.
   if(stars.Count==2){string pair=Han[stars[0]]+" "+Han[stars[1]];int key=stars[0]*32+stars[1];
    if(!borrowed&&done.Add(key))r.Card(SinoKit.Key(b,"Pairs of Main Stars",pair),Tone.Gold);
-   var pe=SinoKit.Find(b,"Twenty-Four Pairs",pair+" —",PalHan[pi]);r.Card(pe,Tone.Gold,"Pair "+pair+" in the "+PalShort[pi]+" palace"+el);}
+   var pe=SinoKit.Find(b,"Twenty-Four Pairs",pair+" —",PalHan[pi]);r.Card(pe,Tone.Gold,"Pair "+pair+" in the "+PalShort[pi]+" palace"+mark);}
   foreach(int s2 in aux){r.Card(SinoKit.Find(b,"Four Auxiliary Stars in the Twelve",Han[s2],PalHan[pi]),Tone.Rose,Han[s2]+" "+Pinyin[s2]+" in the "+PalShort[pi]+" palace");
    if(map.HuaOf[s2]>=0)HuaCard(r,b,map,s2,pi,"");}
   if(br==map.Shen)r.Card("Body palace 身 — "+PalShort[pi]+(pi==0?" (coincides with Destiny)":""),SinoKit.Para(b,"Twelve Palaces","Besides the twelve"),Tone.Rose);}
