@@ -183,53 +183,53 @@ public override Reading Compute(Profile p){
  r.Visual("Palaces and stars",()=>Controls.Vis.Table(new[]{"Palace","Place","Main stars","Auxiliary","Transformations"},rows));
  return r;}
 // A card of one star in its transformation in its palace: 化禄 化权 化科 化忌.
-static void HuaCard(Reading r,Book b,Map x,int s,int pi,string mark){int k=x.HuaOf[s];
+static void HuaCard(Reading r,Book b,Map map,int s,int pi,string mark){int k=map.HuaOf[s];
  r.Card(SinoKit.Key(b,"Four Transformations in the Twelve Palaces",HuaHan[k]+" in the palace "+PalHan[pi]),k==3?Tone.Rose:Tone.Gold,Han[s]+" "+HuaHan[k]+" "+HuaName[k]+" in the "+PalShort[pi]+" palace"+mark);}
 // The names of the stars; in the table an empty palace refers to the stars of the opposite one.
 static string StarList(List<int> stars,string none){return stars.Count==0?none:string.Join(" ",stars.Select(s=>Han[s]));}
-static string CellStars(Map x,int br){var main=x.Main(br);return main.Count>0?StarList(main,""):"empty → "+StarList(x.Main(M12(br+6)),"—");}
+static string CellStars(Map map,int br){var main=map.Main(br);return main.Count>0?StarList(main,""):"empty → "+StarList(map.Main(M12(br+6)),"—");}
 // Drawing — a cell per branch with its palace, stars, stem and branch and its ten-year limit; the central square with the title, the year, the month, the day, the hour, the sex, the bureau, the Destiny and Body palaces and the limit.
 static Color Gold{get{return Schemes.Gold;}}static Color Azure{get{return Schemes.Azure;}}static Color Rose{get{return Schemes.Rose;}}static Color Ink{get{return Schemes.Ink;}}static Color Dim{get{return Schemes.Dim;}}
-static FrameworkElement DrawBoard(Map x,string title,int curK,int age){
+static FrameworkElement DrawBoard(Map map,string title,int curK,int age){
  const double w=556,h=836;var c=Schemes.New(w,h);
  SinoKit.Halo(c,w/2,h/2,w*0.50,Gold,28);
- int lb=curK>=0?x.DecadeBranch(curK):-1;
- // The loop variable here is a branch, used to look up its board cell; the local named branch
+ int lb=curK>=0?map.DecadeBranch(curK):-1;
+ // The loop variable here is a branch, used to look up its board cell; the local named palace
  // holds the palace that sits on it. Cells step 134 by 204 from a 10-pixel margin.
- for(int pi=0;pi<12;pi++){int row=Board[pi,0],col=Board[pi,1];double x0=10+col*134,y0=10+row*204;int branch=x.PalaceOfBranch[pi];bool destiny=pi==x.Ming,limit=pi==lb;
+ for(int br=0;br<12;br++){int row=Board[br,0],col=Board[br,1];double x0=10+col*134,y0=10+row*204;int palace=map.PalaceOfBranch[br];bool destiny=br==map.Ming,limit=br==lb;
   // Alpha of fill and stroke: Destiny strongest, then the current limit, then the rest.
   SinoKit.Cell(c,x0+3,y0+3,128,198,destiny?Gold:Azure,destiny?(byte)70:limit?(byte)48:(byte)26,destiny?(byte)255:limit?(byte)208:(byte)85,destiny||limit?1.8:1,destiny,8);
-  SinoKit.Text(c,x0+11,y0+8,PalShort[branch],15,destiny?Gold:Ink,0,true);
-  SinoKit.Text(c,x0+11,y0+29,PalHan[branch],12,Dim);
-  if(pi==x.Shen)SinoKit.Text(c,x0+134-11,y0+7,"身",18,Rose,2,true);
-  var main=x.Main(pi);
+  SinoKit.Text(c,x0+11,y0+8,PalShort[palace],15,destiny?Gold:Ink,0,true);
+  SinoKit.Text(c,x0+11,y0+29,PalHan[palace],12,Dim);
+  if(br==map.Shen)SinoKit.Text(c,x0+134-11,y0+7,"身",18,Rose,2,true);
+  var main=map.Main(br);
   double y=y0+50;
-  if(main.Count==0){SinoKit.Text(c,x0+11,y+2,"empty",14,Dim);SinoKit.Text(c,x0+11,y+26,"← "+StarList(x.Main(M12(pi+6)),"—"),17,Dim,0,false,176);SinoKit.Text(c,x0+11,y+50,"from "+Br(M12(pi+6)),12,Dim,0,false,176);}
-  foreach(int s in main){SinoKit.Text(c,x0+11,y-3,Han[s],23,Ink);if(x.HuaOf[s]>=0)HuaBadge(c,x0+134-36,y+2,x.HuaOf[s]);SinoKit.Text(c,x0+12,y+27,Pinyin[s],12,Dim);y+=48;}
+  if(main.Count==0){SinoKit.Text(c,x0+11,y+2,"empty",14,Dim);SinoKit.Text(c,x0+11,y+26,"← "+StarList(map.Main(M12(br+6)),"—"),17,Dim,0,false,176);SinoKit.Text(c,x0+11,y+50,"from "+Br(M12(br+6)),12,Dim,0,false,176);}
+  foreach(int s in main){SinoKit.Text(c,x0+11,y-3,Han[s],23,Ink);if(map.HuaOf[s]>=0)HuaBadge(c,x0+134-36,y+2,map.HuaOf[s]);SinoKit.Text(c,x0+12,y+27,Pinyin[s],12,Dim);y+=48;}
   double ax=x0+11,ay=y0+204-58;                              // the auxiliary stars along the bottom
-  foreach(int s in x.Aux(pi)){SinoKit.Text(c,ax,ay,Han[s],16,Gold);ax+=SinoKit.Width(Han[s],16,false)+2;if(x.HuaOf[s]>=0){HuaBadge(c,ax,ay+1,x.HuaOf[s]);ax+=24;}ax+=8;}
-  SinoKit.Text(c,x0+11,y0+204-31,Stem(x.StemOfBranch[pi])+Br(pi),15,destiny?Gold:Dim,0,true);
+  foreach(int s in map.Aux(br)){SinoKit.Text(c,ax,ay,Han[s],16,Gold);ax+=SinoKit.Width(Han[s],16,false)+2;if(map.HuaOf[s]>=0){HuaBadge(c,ax,ay+1,map.HuaOf[s]);ax+=24;}ax+=8;}
+  SinoKit.Text(c,x0+11,y0+204-31,Stem(map.StemOfBranch[br])+Br(br),15,destiny?Gold:Dim,0,true);
   // The number of decades from Destiny to this branch in the running direction. Its start age is
-  // bureau + 10·dd, so Destiny always shows the first limit.
-  int dd=x.Forward?M12(pi-x.Ming):M12(x.Ming-pi);            // the limit of each palace: the decade branch wears this palace
-  SinoKit.Text(c,x0+134-11,y0+204-29,(x.Bureau+10*dd)+"–"+(x.Bureau+10*dd+9),13,limit?Azure:Dim,2,limit);}
+  // bureau + 10·decades, so Destiny always shows the first limit.
+  int decades=map.Forward?M12(br-map.Ming):M12(map.Ming-br);            // the limit of each palace: the decade branch wears this palace
+  SinoKit.Text(c,x0+134-11,y0+204-29,(map.Bureau+10*decades)+"–"+(map.Bureau+10*decades+9),13,limit?Azure:Dim,2,limit);}
  // The central square with the data of the chart.
  double hx=144,hy=214,hs=w-2*hx;
  SinoKit.Cell(c,hx+8,hy+8,hs-16,h-2*hy-16,Gold,16,64,1,false,14);
  double cx=hx+hs/2;
  SinoKit.Text(c,cx,hy+28,"紫微斗数",30,Gold,1,true);
  SinoKit.Text(c,cx,hy+76,title,13,Ink,1,false,208);
- SinoKit.Text(c,cx,hy+104,"year "+Stem(x.YStem)+Br(x.YBranch)+" · "+Words.Ord(x.Month)+" month",14,Ink,1);
+ SinoKit.Text(c,cx,hy+104,"year "+Stem(map.YStem)+Br(map.YBranch)+" · "+Words.Ord(map.Month)+" month",14,Ink,1);
  // Hour is 1-based (子 = 1), so the branch is Hour−1.
- SinoKit.Text(c,cx,hy+126,Words.Ord(x.Day)+" day · hour "+Br(x.Hour-1)+" (h = "+x.Hour+")",14,Ink,1);
- SinoKit.Text(c,cx,hy+150,(x.Male?"man":"woman")+", "+(x.YStem%2==0?"yang":"yin")+" stem",13,Dim,1);
- SinoKit.Text(c,cx,hy+186,"Bureau "+BureauPhase[x.BureauKey]+" "+x.Bureau,17,Gold,1,true);SinoKit.Text(c,cx,hy+210,BureauHan[x.BureauKey],14,Gold,1,false,192);
- SinoKit.Text(c,cx,hy+240,"命 in "+Br(x.Ming)+" · 身 in "+Br(x.Shen),16,Rose,1);
- SinoKit.Text(c,cx,hy+270,"limits "+(x.Forward?"forward":"backward")+" from age "+x.Bureau,13,Dim,1);
- SinoKit.Text(c,cx,hy+292,curK<0?"now age "+age+": before the first limit":"now age "+age+": "+(x.Bureau+10*curK)+"–"+(x.Bureau+10*curK+9)+" in "+Br(lb),13,Azure,1,true);
+ SinoKit.Text(c,cx,hy+126,Words.Ord(map.Day)+" day · hour "+Br(map.Hour-1)+" (h = "+map.Hour+")",14,Ink,1);
+ SinoKit.Text(c,cx,hy+150,(map.Male?"man":"woman")+", "+(map.YStem%2==0?"yang":"yin")+" stem",13,Dim,1);
+ SinoKit.Text(c,cx,hy+186,"Bureau "+BureauPhase[map.BureauKey]+" "+map.Bureau,17,Gold,1,true);SinoKit.Text(c,cx,hy+210,BureauHan[map.BureauKey],14,Gold,1,false,192);
+ SinoKit.Text(c,cx,hy+240,"命 in "+Br(map.Ming)+" · 身 in "+Br(map.Shen),16,Rose,1);
+ SinoKit.Text(c,cx,hy+270,"limits "+(map.Forward?"forward":"backward")+" from age "+map.Bureau,13,Dim,1);
+ SinoKit.Text(c,cx,hy+292,curK<0?"now age "+age+": before the first limit":"now age "+age+": "+(map.Bureau+10*curK)+"–"+(map.Bureau+10*curK+9)+" in "+Br(lb),13,Azure,1,true);
  // The four badges are spaced 62 apart and centred on cx. Each shows the star that this year's
  // stem transforms.
- for(int k=0;k<4;k++){double kx=cx-122+k*62,ky=hy+322;HuaBadge(c,kx,ky,k);SinoKit.Text(c,kx+25,ky-1,Han[Hua[x.YStem,k]],14,Ink);}
+ for(int k=0;k<4;k++){double kx=cx-122+k*62,ky=hy+322;HuaBadge(c,kx,ky,k);SinoKit.Text(c,kx+25,ky-1,Han[Hua[map.YStem,k]],14,Ink);}
  SinoKit.Text(c,cx,hy+354,"禄 Prosperity · 权 Power",12,Dim,1);
  SinoKit.Text(c,cx,hy+372,"科 Fame · 忌 Obstacle",12,Dim,1);
  return c;}
