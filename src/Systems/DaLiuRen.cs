@@ -29,13 +29,13 @@ namespace Astrograph.Systems
         static readonly string[] MonthGen =
             { "神后", "大吉", "功曹", "太冲", "天罡", "太乙", "胜光", "小吉", "传送", "从魁", "河魁", "登明" };
 
-        static readonly string[] MonthGenRu =
+        static readonly string[] MonthGenName =
             { "Divine Queen", "Great Fortune", "Clerk of Merit", "Great Thrust", "Heavenly Dipper", "Great One",
               "Victorious Light", "Lesser Fortune", "Messenger", "Companion of the Chief", "Chief of the River", "Rising Light" };
 
         /// <summary>Heavenly generals, counted from the Noble: 贵 蛇 雀 合 勾 青 空 虎 常 玄 阴 后.</summary>
         static readonly string[] Gen = { "贵人", "螣蛇", "朱雀", "六合", "勾陈", "青龙", "天空", "白虎", "太常", "玄武", "太阴", "天后" };
-        static readonly string[] GenRu =
+        static readonly string[] GenName =
             { "Noble", "Serpent", "Red Bird", "Union", "Hook", "Green Dragon", "Heavenly Void", "White Tiger",
               "Great Constancy", "Dark Warrior", "Great Moon", "Heavenly Queen" };
 
@@ -55,7 +55,7 @@ namespace Astrograph.Systems
         static readonly int[] Birth = { 11, 2, 8, 5, 8 };
         static readonly int[] Tomb = { 7, 10, 4, 1, 4 };
 
-        static readonly string[] StrengthRu = { "flourishing 旺", "rising 相", "resting 休", "imprisoned 囚", "dead 死" };
+        static readonly string[] StrengthName = { "flourishing 旺", "rising 相", "resting 休", "imprisoned 囚", "dead 死" };
 
         static readonly string[] RelKey =
             { "父母 Parents", "兄弟 Brothers", "子孙 Children", "妻财 Wealth", "官 Office", "鬼 Ghost" };
@@ -206,7 +206,7 @@ namespace Astrograph.Systems
                 }
             }
 
-            r.Head("Month general", "Sun in " + Zodiac.In[b.Sign] + " → " + B(b.G) + " " + MonthGen[b.G] + " “" + MonthGenRu[b.G] + "”");
+            r.Head("Month general", "Sun in " + Zodiac.In[b.Sign] + " → " + B(b.G) + " " + MonthGen[b.G] + " “" + MonthGenName[b.G] + "”");
             r.Card(book.Entry("The Twelve Month Generals", B(b.G), null), Tone.Gold);
 
             r.Head("Three transmissions", "beginning → course → outcome; general and relation to the stem " + ChinaAsk.St(b.Stem));
@@ -218,7 +218,7 @@ namespace Astrograph.Systems
                     GenGood[gen] ? Tone.Gold : Tone.Rose,
                     Cap(PlaceNom[i]) + " transmission " + B(T[i])
                     + (b.IsEmpty(T[i]) ? " (空, empty)" : "")
-                    + ", " + StrengthRu[ChinaAsk.State(b.Ph(T[i]), b.Season)] + " — " + Gen[gen] + " " + GenRu[gen]);
+                    + ", " + StrengthName[ChinaAsk.State(b.Ph(T[i]), b.Season)] + " — " + Gen[gen] + " " + GenName[gen]);
                 r.Card(book.Entry("The Six Relatives in the Three Transmissions", RelKey[kin] + " in the " + PlaceWord[i], null), Tone.Azure,
                     Cap(PlaceNom[i]) + " transmission " + B(T[i]) + " — " + RelKey[kin]);
             }
@@ -236,7 +236,7 @@ namespace Astrograph.Systems
                 for (int i = 0; i < 4; i++) if (b.Up[i] == heaven) placed.Add("lesson " + (i + 1));
                 for (int i = 0; i < 3; i++) if (T[i] == heaven) placed.Add(PlaceNom[i] + " transmission");
                 r.Card(book.Entry("The Twelve Heavenly Generals on", Gen[k] + " on " + B(heaven), null), GenGood[k] ? Tone.Gold : Tone.Rose,
-                    Gen[k] + " " + GenRu[k] + " on " + B(heaven) + " (over earthly " + B(b.Under(heaven)) + ")"
+                    Gen[k] + " " + GenName[k] + " on " + B(heaven) + " (over earthly " + B(b.Under(heaven)) + ")"
                     + (placed.Count > 0 ? " · " + string.Join(", ", placed.ToArray()) : ""));
             }
 
@@ -897,9 +897,9 @@ namespace Astrograph.Systems
                 + string.Join(" → ", b.T.Select(x => B(x) + " " + Gen[b.GenAt(x)] + " " + RelKey[b.Kin(x)].Split(' ')[0] + (b.IsEmpty(x) ? " (空)" : "")).ToArray())
                 + ".");
             sb.AppendLine("Step 10. Month " + B(b.MonthB) + ": "
-                + string.Join(", ", Enumerable.Range(0, 5).Select(e => China.Phases[e] + " — " + StrengthRu[ChinaAsk.State(e, b.Season)].Split(' ')[0]).ToArray()) + ".");
-            sb.AppendLine("  Stem " + ChinaAsk.St(b.Stem) + " — " + StrengthRu[ChinaAsk.State(b.StemPh, b.Season)]
-                + "; initial " + B(b.Init) + " — " + StrengthRu[ChinaAsk.State(b.Ph(b.Init), b.Season)] + ".");
+                + string.Join(", ", Enumerable.Range(0, 5).Select(e => China.Phases[e] + " — " + StrengthName[ChinaAsk.State(e, b.Season)].Split(' ')[0]).ToArray()) + ".");
+            sb.AppendLine("  Stem " + ChinaAsk.St(b.Stem) + " — " + StrengthName[ChinaAsk.State(b.StemPh, b.Season)]
+                + "; initial " + B(b.Init) + " — " + StrengthName[ChinaAsk.State(b.Ph(b.Init), b.Season)] + ".");
             sb.Append("  Salary of " + ChinaAsk.St(b.Stem) + " — " + B(Salary[b.Stem]) + " (with " + Gen[b.GenAt(Salary[b.Stem])] + " on it); "
                 + "Virtue — " + B(Virtue[b.Stem]) + "; post horse of " + B(b.DayB) + " — " + B(Horse(b.DayB)) + "; year " + B(b.YearB) + ".");
             return sb.ToString();
@@ -924,8 +924,8 @@ namespace Astrograph.Systems
                 if (tk >= 0) notes.Add(PlaceNom[tk] + " transmission");
                 if (h == Horse(b.DayB)) notes.Add("post horse");
                 if (h == Salary[b.Stem]) notes.Add("禄");
-                rows.Add(new[] { B(k) + " " + China.BranchRu[k], B(h), Gen[b.GenAt(h)] + " " + GenRu[b.GenAt(h)],
-                    RelKey[b.Kin(h)], StrengthRu[ChinaAsk.State(b.Ph(h), b.Season)], string.Join(", ", notes.ToArray()) });
+                rows.Add(new[] { B(k) + " " + China.BranchRu[k], B(h), Gen[b.GenAt(h)] + " " + GenName[b.GenAt(h)],
+                    RelKey[b.Kin(h)], StrengthName[ChinaAsk.State(b.Ph(h), b.Season)], string.Join(", ", notes.ToArray()) });
             }
             return rows;
         }
@@ -983,7 +983,7 @@ namespace Astrograph.Systems
                     Schemes.T(c, cx + (r1 + r2) / 2 * cos + 17, cy + (r1 + r2) / 2 * sin - 2, "空", 11, Schemes.Rose, true, false);
                 double rm = (r2 + r3) / 2;
                 Schemes.T(c, cx + rm * cos, cy + rm * sin - 19, Gen[gen], 17, GenGood[gen] ? Schemes.Gold : Schemes.Rose, true, gen == 0);
-                Schemes.T(c, cx + rm * cos, cy + rm * sin + 2, Short(GenRu[gen]), 10, Schemes.Dim, true, false);
+                Schemes.T(c, cx + rm * cos, cy + rm * sin + 2, Short(GenName[gen]), 10, Schemes.Dim, true, false);
             }
 
             // the centre: the day, the hour, the shift
