@@ -61,10 +61,10 @@ namespace Astrograph.Systems
             { "父母 Parents", "兄弟 Brothers", "子孙 Children", "妻财 Wealth", "官 Office", "鬼 Ghost" };
 
         static readonly string[] PlaceWord = { "initial", "middle", "last" };
-        static readonly string[] PlaceNom = { "initial", "middle", "last" };
+        static readonly string[] PlaceName = { "initial", "middle", "last" };
 
         /// <summary>Names of the five phases.</summary>
-        static readonly string[] PhaseIns = { "Wood", "Fire", "Earth", "Metal", "Water" }; // indexed by China.Phases order
+        static readonly string[] PhaseNames = { "Wood", "Fire", "Earth", "Metal", "Water" }; // indexed by China.Phases order
 
         public override int BookNo { get { return 25; } }
         public override string Name { get { return "Da Liu Ren"; } }
@@ -216,11 +216,11 @@ namespace Astrograph.Systems
                 int gen = b.GenAt(T[i]), kin = b.Kin(T[i]);
                 r.Card(book.Entry("Generals in the Three Transmissions", Gen[gen] + " in the " + PlaceWord[i], null),
                     GenGood[gen] ? Tone.Gold : Tone.Rose,
-                    Cap(PlaceNom[i]) + " transmission " + B(T[i])
+                    Cap(PlaceName[i]) + " transmission " + B(T[i])
                     + (b.IsEmpty(T[i]) ? " (空, empty)" : "")
                     + ", " + StrengthName[ChinaAsk.State(b.Ph(T[i]), b.Season)] + " — " + Gen[gen] + " " + GenName[gen]);
                 r.Card(book.Entry("The Six Relatives in the Three Transmissions", RelKey[kin] + " in the " + PlaceWord[i], null), Tone.Azure,
-                    Cap(PlaceNom[i]) + " transmission " + B(T[i]) + " — " + RelKey[kin]);
+                    Cap(PlaceName[i]) + " transmission " + B(T[i]) + " — " + RelKey[kin]);
             }
 
             if (T.Any(b.IsEmpty))
@@ -234,7 +234,7 @@ namespace Astrograph.Systems
                 int heaven = b.Forward ? M12(b.NobleH + k) : M12(b.NobleH - k);
                 var placed = new List<string>();
                 for (int i = 0; i < 4; i++) if (b.Up[i] == heaven) placed.Add("lesson " + (i + 1));
-                for (int i = 0; i < 3; i++) if (T[i] == heaven) placed.Add(PlaceNom[i] + " transmission");
+                for (int i = 0; i < 3; i++) if (T[i] == heaven) placed.Add(PlaceName[i] + " transmission");
                 r.Card(book.Entry("The Twelve Heavenly Generals on", Gen[k] + " on " + B(heaven), null), GenGood[k] ? Tone.Gold : Tone.Rose,
                     Gen[k] + " " + GenName[k] + " on " + B(heaven) + " (over earthly " + B(b.Under(heaven)) + ")"
                     + (placed.Count > 0 ? " · " + string.Join(", ", placed.ToArray()) : ""));
@@ -865,7 +865,7 @@ namespace Astrograph.Systems
                 string how = b.Rel[i] == 1 ? "suppression from above" : b.Rel[i] == -1 ? "robbery from below"
                     : ChinaAsk.Gen(b.Ph(b.Up[i]), b.LowPh[i]) || ChinaAsk.Gen(b.LowPh[i], b.Ph(b.Up[i])) ? "generation, no suppression" : "no suppression";
                 sb.AppendLine("  lesson " + (i + 1) + ": " + B(b.Up[i]) + "/" + lo + "  " + China.Phases[b.Ph(b.Up[i])]
-                    + " over " + PhaseInstr(b.LowPh[i]) + " — " + how);
+                    + " over " + PhaseName(b.LowPh[i]) + " — " + how);
             }
             if (b.Lessons < 4)
                 sb.AppendLine("  Distinct lessons: " + b.Lessons + " — the lessons are incomplete (不备).");
@@ -905,7 +905,7 @@ namespace Astrograph.Systems
             return sb.ToString();
         }
 
-        static string PhaseInstr(int ph) { return PhaseIns[ph]; }
+        static string PhaseName(int ph) { return PhaseNames[ph]; }
 
         /// <summary>The rows of the board, for the table picture.</summary>
         static List<string[]> Rows(Board b)
@@ -921,7 +921,7 @@ namespace Astrograph.Systems
                 if (h == b.G) notes.Add("month general");
                 if (b.IsEmpty(h)) notes.Add("空");
                 int tk = Array.IndexOf(b.T, h);
-                if (tk >= 0) notes.Add(PlaceNom[tk] + " transmission");
+                if (tk >= 0) notes.Add(PlaceName[tk] + " transmission");
                 if (h == Horse(b.DayB)) notes.Add("post horse");
                 if (h == Salary[b.Stem]) notes.Add("禄");
                 rows.Add(new[] { B(k) + " " + China.BranchRu[k], B(h), Gen[b.GenAt(h)] + " " + GenName[b.GenAt(h)],
