@@ -344,9 +344,9 @@ namespace Astrograph.Systems
             {
                 // The partner stem is five stems on, the one paired with this stem (甲 with 己, 乙
                 // with 庚, and so on).
-                int a = (b.Stem + 5) % 10; // the partner stem
-                b.Init = b.H(Lodge[a]);
-                b.Why.Add("No suppressions, three lessons → 别责, yang day: the partner stem " + ChinaAsk.St(a) + " lodges in " + B(Lodge[a]) + ", heaven over it = " + B(b.Init));
+                int partner = (b.Stem + 5) % 10; // the partner stem
+                b.Init = b.H(Lodge[partner]);
+                b.Why.Add("No suppressions, three lessons → 别责, yang day: the partner stem " + ChinaAsk.St(partner) + " lodges in " + B(Lodge[partner]) + ", heaven over it = " + B(b.Init));
             }
             else
             {
@@ -521,36 +521,36 @@ namespace Astrograph.Systems
             }
 
             // 遥克: no suppressions in the lessons — a distant suppression
-            var kes = new List<int>(); // lesson tops suppressing the stem
-            var ej = new List<int>();  // lesson tops suppressed by the stem
+            var suppressing = new List<int>(); // lesson tops suppressing the stem
+            var suppressed = new List<int>();  // lesson tops suppressed by the stem
             // The loop starts at lesson 2 because lesson 1's bottom is the stem itself, and its
             // top was already tested against the stem in the lesson relations.
             for (int i = 1; i < 4; i++)
             {
                 int up = b.Up[i], ph = b.Ph(up);
-                if (ChinaAsk.Ke(ph, b.StemPh) && !kes.Contains(up)) kes.Add(up);
-                if (ChinaAsk.Ke(b.StemPh, ph) && !ej.Contains(up)) ej.Add(up);
+                if (ChinaAsk.Ke(ph, b.StemPh) && !suppressing.Contains(up)) suppressing.Add(up);
+                if (ChinaAsk.Ke(b.StemPh, ph) && !suppressed.Contains(up)) suppressed.Add(up);
             }
-            var far = kes.Count > 0 ? kes : ej;
+            var far = suppressing.Count > 0 ? suppressing : suppressed;
             // Returning false tells Choose that the standard steps did not decide the board, so it
             // tries 八专, 昂星 or 别责.
             if (far.Count == 0) return false;
             b.Kinds.Add("遥克");
-            b.Kinds.Add(kes.Count > 0 ? "蒿矢" : "弹射");
+            b.Kinds.Add(suppressing.Count > 0 ? "蒿矢" : "弹射");
             // With several distant candidates the first of the day's polarity wins; if none has
             // that polarity, the first in lesson order is kept.
-            int si = far[0];
+            int chosen = far[0];
             if (far.Count > 1)
             {
                 var same = far.Where(c => (c % 2 == 0) == b.YangDay).ToList();
-                if (same.Count > 0) si = same[0];
+                if (same.Count > 0) chosen = same[0];
             }
-            b.Init = si;
+            b.Init = chosen;
             b.Mid = b.H(b.Init);
             b.Last = b.H(b.Mid);
-            b.Why.Add("No suppressions in the lessons → distant suppression: " + (kes.Count > 0 ? "lesson tops suppressing the stem " : "lesson tops suppressed by the stem ") + ChinaAsk.St(b.Stem)
+            b.Why.Add("No suppressions in the lessons → distant suppression: " + (suppressing.Count > 0 ? "lesson tops suppressing the stem " : "lesson tops suppressed by the stem ") + ChinaAsk.St(b.Stem)
                 + " — " + string.Join(", ", far.Select(B).ToArray()) + (far.Count > 1 ? " (the one of the same polarity is taken)" : "")
-                + " → " + (kes.Count > 0 ? "蒿矢" : "弹射") + ", initial " + B(b.Init));
+                + " → " + (suppressing.Count > 0 ? "蒿矢" : "弹射") + ", initial " + B(b.Init));
             b.Why.Add("middle = heaven over " + B(b.Init) + " = " + B(b.Mid) + "; last = heaven over " + B(b.Mid) + " = " + B(b.Last));
             return true;
         }
@@ -605,8 +605,8 @@ namespace Astrograph.Systems
             Func<int, int> step = x => b.Forward ? M12(x - b.NobleEarth) : M12(b.NobleEarth - x); // 0 = first of the group
             // The wonder depends on the decade: decade heads 0 and 10 give 丑, 20 and 30 give 子, 40
             // and 50 give 亥.
-            int thirds = b.Head / 10 <= 1 ? 1 : (b.Head / 10 <= 3 ? 0 : 11); // 丑 子 亥 — 三奇, by the decade
-            int geng = M12(b.B0 + 3); // 丁 horse of the decade
+            int wonder = b.Head / 10 <= 1 ? 1 : (b.Head / 10 <= 3 ? 0 : 11); // 丑 子 亥 — 三奇, by the decade
+            int dingHorse = M12(b.B0 + 3); // 丁 horse of the decade
             int horse = Horse(dayb);
 
             // 三光 The Three Lights — the stem, the day branch and the initial strong,
@@ -626,8 +626,8 @@ namespace Astrograph.Systems
                 found.Add(new[] { "三阴", "the Noble goes backward, the stem and the branch stand behind him, the initial is weak or under a fierce general" });
 
             // 三奇 Three Wonders — the wonder of the decade in the transmissions
-            if (T.Contains(thirds))
-                found.Add(new[] { "三奇", "the wonder of the decade " + B(thirds) + " is in the transmissions" });
+            if (T.Contains(wonder))
+                found.Add(new[] { "三奇", "the wonder of the decade " + B(wonder) + " is in the transmissions" });
 
             // 六仪 Six Tricks — the initial is the branch of the head of the decade
             if (init == b.B0)
@@ -696,8 +696,8 @@ namespace Astrograph.Systems
             if ((b.H(b.B0) == closer && init == closer) || b.GenAt(b.B0) == 9)
                 found.Add(new[] { "闭口", (b.GenAt(b.B0) == 9 ? "the head of the decade " + B(b.B0) + " carries 玄武" : "the last branch of the decade is over the first and in the initial") });
             // 游子 — only earth branches in the transmissions, among them the 丁 horse
-            if (T.All(EarthB) && T.Contains(geng))
-                found.Add(new[] { "游子", "the transmissions are earth branches, among them the 丁 horse " + B(geng) });
+            if (T.All(EarthB) && T.Contains(dingHorse))
+                found.Add(new[] { "游子", "the transmissions are earth branches, among them the 丁 horse " + B(dingHorse) });
             // 三交 — the day, the hour and the transmissions are the middles of seasons
             if (Middle(dayb) && Middle(b.HourB) && Middle(b.Up[2]) && init == b.Up[2] && T.All(Middle))
                 found.Add(new[] { "三交", "the day, the hour and the transmissions are middles of seasons" });
@@ -825,9 +825,9 @@ namespace Astrograph.Systems
             int i0 = (int)(today / 45d), i1 = (int)(tomorrow / 45d);
             if (i0 == i1) return null;           // no mark crossed this day
             int milestone = (i1 * 45) % 360;
-            int self = China.Mod(b.DayIdx - 1, 60); // the previous day of the cycle
-            int lodge = Lodge[self % 10];        // the lodge of its stem
-            int db = self % 12;                  // its branch
+            int prev = China.Mod(b.DayIdx - 1, 60); // the previous day of the cycle
+            int lodge = Lodge[prev % 10];        // the lodge of its stem
+            int db = prev % 12;                  // its branch
             var cands = new[] { b.H(lodge), b.H(db) };
             if (!cands.Contains(b.Lodge) && !cands.Contains(b.DayB)) return null;
             // Marks at 45°, 135°, 225° and 315° give a remainder of 45 mod 90 and begin seasons;
