@@ -111,19 +111,19 @@ namespace Astrograph.Systems
             var b = new Board();
 
             // the day and the hour: the day turns at 23:00
-            double local = m.Local.TimeOfDay.TotalHours;
+            double hours = m.Local.TimeOfDay.TotalHours;
             DateTime dLocal = m.Local.Date;
             // After 23:00 the day pillar already belongs to the next civil day, so the date is
             // moved forward before the day number is taken; the hour branch still comes from the
             // unshifted time of day.
-            if (local >= 23) dLocal = dLocal.AddDays(1);
+            if (hours >= 23) dLocal = dLocal.AddDays(1);
             // The day number is read at noon of the chosen date, so flooring always lands on that
             // date's integer day and never on the day before.
             int jdn = (int)Math.Floor(Ephemeris.JD(dLocal.Year, dLocal.Month, dLocal.Day, 12d));
             b.DayIdx = China.DayIndex(jdn);
             b.Stem = b.DayIdx % 10;
             b.DayB = b.DayIdx % 12;
-            b.HourB = China.HourBranch(local);
+            b.HourB = China.HourBranch(hours);
 
             double sun = Ephemeris.Sun(m.JdUT);
             b.Sign = Zodiac.Sign(sun);
@@ -948,8 +948,8 @@ namespace Astrograph.Systems
                 int h = b.H(k);
                 // the earthly sector: the lodge, the day branch and the hour azure, the rest dim
                 Color tint = k == b.Lodge || k == b.DayB || k == b.HourB ? Schemes.Azure : Schemes.Dim;
-                bool ring = k == b.Lodge || k == b.DayB || k == b.HourB;
-                Ring(c, cx, cy, r0, r1, a0, a1, Color.FromArgb(ring ? (byte)64 : (byte)18, tint.R, tint.G, tint.B));
+                bool marked = k == b.Lodge || k == b.DayB || k == b.HourB;
+                Ring(c, cx, cy, r0, r1, a0, a1, Color.FromArgb(marked ? (byte)64 : (byte)18, tint.R, tint.G, tint.B));
                 // the heavenly sector: the month general gold, transmissions rose, the rest dim
                 Color heaven = h == b.G ? Schemes.Gold : (Array.IndexOf(b.T, h) >= 0 ? Schemes.Rose : Schemes.Dim);
                 Ring(c, cx, cy, r1, r2, a0, a1, Color.FromArgb(h == b.G || Array.IndexOf(b.T, h) >= 0 ? (byte)68 : (byte)18, heaven.R, heaven.G, heaven.B));
@@ -974,8 +974,8 @@ namespace Astrograph.Systems
                 double cos = Math.Cos(a), sin = Math.Sin(a);
                 int h = b.H(k);
                 int gen = b.GenAt(h);
-                bool corner = k == b.Lodge || k == b.DayB || k == b.HourB;
-                Schemes.T(c, cx + (r0 + r1) / 2 * cos, cy + (r0 + r1) / 2 * sin - 14, B(k), 20, corner ? Schemes.Azure : Schemes.Ink, true, corner);
+                bool marked = k == b.Lodge || k == b.DayB || k == b.HourB;
+                Schemes.T(c, cx + (r0 + r1) / 2 * cos, cy + (r0 + r1) / 2 * sin - 14, B(k), 20, marked ? Schemes.Azure : Schemes.Ink, true, marked);
                 int tk = Array.IndexOf(b.T, h);
                 Schemes.T(c, cx + (r1 + r2) / 2 * cos, cy + (r1 + r2) / 2 * sin - 16, B(h), 24,
                     h == b.G ? Schemes.Gold : (tk >= 0 ? Schemes.Rose : Schemes.Ink), true, true);
@@ -1017,13 +1017,13 @@ namespace Astrograph.Systems
             {
                 // The vertical position of each transmission box starts from the same top as the
                 // lessons (by), 52 pixels apart.
-                double x = by + i * 52;
+                double y = by + i * 52;
                 int gen = b.GenAt(T[i]);
-                Schemes.Box(c, 318, x, 214, 46, i == 0 ? Schemes.Gold : Schemes.Azure, Schemes.Hair, i == 0);
-                Schemes.T(c, 344, x + 5, B(T[i]), 26, b.IsEmpty(T[i]) ? Schemes.Dim : Schemes.Gold, true, true);
-                if (b.IsEmpty(T[i])) Schemes.T(c, 366, x + 4, "空", 11, Schemes.Rose, true, false);
-                Schemes.T(c, 376, x + 5, Gen[gen] + " · " + RelKey[b.Kin(T[i])].Split(' ')[0], 15, GenGood[gen] ? Schemes.Gold : Schemes.Rose, false, false);
-                Schemes.T(c, 376, x + 25, pl[i] + " · " + RelKey[b.Kin(T[i])].Split(' ')[1].ToLower(), 11, Schemes.Dim, false, false);
+                Schemes.Box(c, 318, y, 214, 46, i == 0 ? Schemes.Gold : Schemes.Azure, Schemes.Hair, i == 0);
+                Schemes.T(c, 344, y + 5, B(T[i]), 26, b.IsEmpty(T[i]) ? Schemes.Dim : Schemes.Gold, true, true);
+                if (b.IsEmpty(T[i])) Schemes.T(c, 366, y + 4, "空", 11, Schemes.Rose, true, false);
+                Schemes.T(c, 376, y + 5, Gen[gen] + " · " + RelKey[b.Kin(T[i])].Split(' ')[0], 15, GenGood[gen] ? Schemes.Gold : Schemes.Rose, false, false);
+                Schemes.T(c, 376, y + 25, pl[i] + " · " + RelKey[b.Kin(T[i])].Split(' ')[1].ToLower(), 11, Schemes.Dim, false, false);
             }
 
             Schemes.T(c, cx, height - 50, b.Kinds.Count > 0 ? "Kind: " + string.Join(" · ", b.Kinds.ToArray()) : "", 15, Schemes.Gold, true, true);
