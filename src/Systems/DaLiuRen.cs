@@ -1035,7 +1035,7 @@ namespace Astrograph.Systems
         static string Short(string s) { var p = s.Split(' '); return p[p.Length - 1]; }
 
         /// <summary>An annular sector between two radii and two bearings.</summary>
-        static void Ring(System.Windows.Controls.Canvas c, double cx, double cy, double r1, double r2, double a0, double a1, Color fill)
+        static void Ring(Canvas c, double cx, double cy, double r1, double r2, double a0, double a1, Color fill)
         {
             Func<double, double, Point> at = (r, a) => new Point(cx + r * Math.Cos(a * Math.PI / 180), cy + r * Math.Sin(a * Math.PI / 180));
             var f = new PathFigure { StartPoint = at(r1, a0), IsClosed = true };
