@@ -598,7 +598,7 @@ namespace Astrograph.Systems
             int init = b.Init, mid = b.Mid, last = b.Last;
             int[] T = b.T; // 初中末
             int gi = b.GenAt(init), gm = b.GenAt(mid), gl = b.GenAt(last);
-            var G = new[] { gi, gm, gl };
+            var gens = new[] { gi, gm, gl };
             int lodge = b.Lodge, dayb = b.DayB;
 
             // forward the group 亥…辰, backward 巳…戌; the Noble stands somewhere in the group
@@ -613,7 +613,7 @@ namespace Astrograph.Systems
             // the transmissions carrying good generals
             if (b.StemStrong && b.Strong(dayb) && b.Strong(init))
             {
-                if (G.All(g => GenGood[g]))
+                if (gens.All(g => GenGood[g]))
                     found.Add(new[] { "三光", "the stem, the day branch and the initial are strong, the transmissions carry good generals" });
             }
 
@@ -645,7 +645,7 @@ namespace Astrograph.Systems
             if (b.YearB == b.G && init == b.YearB && gi == 0)
                 found.Add(new[] { "龙德", "the year branch = the month general, in the initial, with the Noble" });
             // 官爵 — the post horse 驿马, the seal 戌 and 太常 in the transmissions
-            if (T.Contains(horse) && T.Contains(10) && G.Contains(8))
+            if (T.Contains(horse) && T.Contains(10) && gens.Contains(8))
                 found.Add(new[] { "官爵", "the horse " + B(horse) + ", the seal 戌 and 太常 are in the transmissions" });
             // 富贵 High Rank and Wealth — a strong Noble in the initial over the stem or the branch
             if (gi == 0 && b.Strong(init) && (b.Under(init) == lodge || b.Under(init) == dayb))
@@ -682,7 +682,7 @@ namespace Astrograph.Systems
             // 合欢 JOY — the transmissions carry unions (the triple union or the six unions)
             bool cross = T.Distinct().Count() == 3 && T.All(x => x % 4 == init % 4); // the triple union of the initial
             if (cross || Union6(init) == mid || Union6(mid) == last || Union6(init) == last || Union6(b.Up[0]) == b.Up[2])
-                if (G.Contains(3) || G.Contains(11)) // 六合 or 天后 in the transmissions
+                if (gens.Contains(3) || gens.Contains(11)) // 六合 or 天后 in the transmissions
                     found.Add(new[] { "合欢", "unions in the lessons and transmissions, with 六合 or 天后 on them" });
             // 和美 GREAT JOY — the unions cross between the stem and the branch
             if (Union6(lodge) == b.Up[2] && Union6(dayb) == b.Up[0])
@@ -786,7 +786,7 @@ namespace Astrograph.Systems
             if (ChinaAsk.Ke(b.Ph(b.HourB), stemph) && ChinaAsk.Ke(b.Ph(init), stemph))
                 found.Add(new[] { "天网", "the hour " + B(b.HourB) + " and the initial " + B(init) + " suppress the stem" });
             // 帷薄不修 — 八专 with 六合 and 天后 or 太阴 in the transmissions
-            if (b.Kinds.Contains("八专") && G.Contains(3) && (G.Contains(11) || G.Contains(10)))
+            if (b.Kinds.Contains("八专") && gens.Contains(3) && (gens.Contains(11) || gens.Contains(10)))
                 found.Add(new[] { "帷薄不修", "八专, with 六合 and 天后 or 太阴 in the transmissions" });
 
             return found;
