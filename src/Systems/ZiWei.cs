@@ -175,12 +175,12 @@ public override Reading Compute(Profile p){
  // The years are birth year + age − 1, matching the count in which the birth year is age 1.
  var dec=new List<string[]>();for(int k=0;k<10;k++){int a=map.Bureau+10*k,br=map.DecadeBranch(k),pi=map.PalaceOfBranch[br];
   dec.Add(new[]{a+"–"+(a+9)+(k==curK?" ◀":""),(map.Year+a-1)+"–"+(map.Year+a+8),Br(br),PalHan[pi]+" "+PalShort[pi],CellStars(map,br)});}
- r.Visual("Decades",()=>Controls.Vis.Table(new[]{"Age","Years","Branch","Palace","Stars"},dec));
+ r.Visual("Decades",()=>Vis.Table(new[]{"Age","Years","Branch","Palace","Stars"},dec));
  // The palaces and the stars.
  var rows=new List<string[]>();
  for(int pi=0;pi<12;pi++){int br=map.BranchOf(pi);var hua=new List<string>();for(int s=0;s<18;s++)if(map.Pos[s]==br&&map.HuaOf[s]>=0)hua.Add(Han[s]+" "+HuaShort[map.HuaOf[s]]);
   rows.Add(new[]{PalHan[pi]+" "+PalShort[pi]+(br==map.Shen?" 身":""),Stem(map.StemOfBranch[br])+Br(br),CellStars(map,br),StarList(map.Aux(br),"—"),hua.Count==0?"—":string.Join(" ",hua)});}
- r.Visual("Palaces and stars",()=>Controls.Vis.Table(new[]{"Palace","Place","Main stars","Auxiliary","Transformations"},rows));
+ r.Visual("Palaces and stars",()=>Vis.Table(new[]{"Palace","Place","Main stars","Auxiliary","Transformations"},rows));
  return r;}
 // A card of one star in its transformation in its palace: 化禄 化权 化科 化忌.
 static void HuaCard(Reading r,Book b,Map map,int s,int pi,string mark){int k=map.HuaOf[s];
