@@ -80,9 +80,9 @@ namespace Astrograph.Systems
             // sunrise.
             double jd0 = Ephemeris.JD(date.Year, date.Month, date.Day, 0) - m.Zone / 24;
             var nx = date.Date.AddDays(1); double jd1 = Ephemeris.JD(nx.Year, nx.Month, nx.Day, 0) - m.Zone / 24;
-            const double geo = -0.8333;
-            d.Rise = Ephemeris.SunRiseSet(jd0, m.Lat, m.Lon, true, geo); d.Set = Ephemeris.SunRiseSet(jd0, m.Lat, m.Lon, false, geo);
-            d.NextRise = Ephemeris.SunRiseSet(jd1, m.Lat, m.Lon, true, geo);
+            const double alt = -0.8333;
+            d.Rise = Ephemeris.SunRiseSet(jd0, m.Lat, m.Lon, true, alt); d.Set = Ephemeris.SunRiseSet(jd0, m.Lat, m.Lon, false, alt);
+            d.NextRise = Ephemeris.SunRiseSet(jd1, m.Lat, m.Lon, true, alt);
             // Any missing event (polar day or night), or events out of order, switches the whole
             // day to equal hours. This keeps Start strictly increasing, which IndexOf relies on.
             if (double.IsNaN(d.Rise) || double.IsNaN(d.Set) || double.IsNaN(d.NextRise) || d.Set <= d.Rise || d.NextRise <= d.Set)
@@ -183,17 +183,17 @@ namespace Astrograph.Systems
 
             // 1. At birth.
             var sb = new StringBuilder();
-            var dd = birth.Local;
+            var local = birth.Local;
             // This is built separately from bd because bd may be the previous date, while the
             // sunrise quoted is the civil date's own.
-            var birthday = Build(dd.Date, birth);   // sunrise and sunset of the local civil date of birth
+            var birthday = Build(local.Date, birth);   // sunrise and sunset of the local civil date of birth
             sb.AppendLine("BIRTH: " + birth);
             sb.AppendLine("1. The astrological day.");
             // The astrological day falls on an earlier date than the civil date only when the
             // birth was before that date's sunrise.
-            if (bd.Date < dd.Date)
+            if (bd.Date < local.Date)
             {
-                sb.AppendLine("   Birth before sunrise on " + dd.ToString("dd.MM") + " (" + Hm(birthday.Rise, birth) + ").");
+                sb.AppendLine("   Birth before sunrise on " + local.ToString("dd.MM") + " (" + Hm(birthday.Rise, birth) + ").");
                 sb.AppendLine("   So it is still the night of " + bd.Date.ToString("dd.MM") + " — " + WeekdayName[(int)bd.Date.DayOfWeek].ToUpper() + ". Lord of the day: " + G(bd.Lord) + " " + Planets.Name(bd.Lord) + ".");
             }
             else
@@ -300,7 +300,7 @@ namespace Astrograph.Systems
         /// <summary>One pair of the Forty-Nine Combinations: the lord of the day and the lord of the hour.</summary>
         static void Combination(Book b, Reading r, Body day, Body hour, Tone tone)
         {
-            string word, mine = Accord(day, hour, out word);
+            string word, accord = Accord(day, hour, out word);
             // The weekday name is found through the ruler array, because only the lord is passed
             // in.
             int wd = Array.IndexOf(Planets.WeekdayRuler, day);
@@ -311,8 +311,8 @@ namespace Astrograph.Systems
             // rules the day.
             Body lo = Ch(day) <= Ch(hour) ? day : hour, hi = Ch(day) <= Ch(hour) ? hour : day;
             var pair = WestBookKit.Row(b, "Friendship and Enmity of the Planets in Pairs", G(lo) + " " + G(hi), false, null, 0);
-            WestBookKit.RowCard(r, pair, 4, Tone.Azure, "Pair " + G(lo) + " " + G(hi) + ": " + mine);
-            r.Card("Accord: " + mine, WestBookKit.Lead(WestBookKit.Para(b, "Accord of the Lord of the Day and the Lord of the Hour", word + ".")), Tone.Azure);
+            WestBookKit.RowCard(r, pair, 4, Tone.Azure, "Pair " + G(lo) + " " + G(hi) + ": " + accord);
+            r.Card("Accord: " + accord, WestBookKit.Lead(WestBookKit.Para(b, "Accord of the Lord of the Day and the Lord of the Hour", word + ".")), Tone.Azure);
         }
 
         /// <summary>Lilly's rule: which hours agree with the rising sign.</summary>
@@ -352,7 +352,7 @@ namespace Astrograph.Systems
             const double cx = 310, cy = 316;
             // Hour of day (0..24) in the same clock the labels show, so sectors and time labels
             // agree.
-            Func<double, double> frac = jd => Show(jd, m).TimeOfDay.TotalHours;
+            Func<double, double> hourOf = jd => Show(jd, m).TimeOfDay.TotalHours;
             // Noon sits at the top and midnight at the bottom, with time running clockwise. 24
             // hours make a full turn, so 15° per hour.
             Func<double, double, Point> polar = (h, rr) => { double ang = (h - 12) / 24 * 2 * Math.PI; return new Point(cx + rr * Math.Sin(ang), cy - rr * Math.Cos(ang)); };
@@ -360,7 +360,7 @@ namespace Astrograph.Systems
             WestBookKit.Halo(cv, cx, cy, 302, Azure);
             for (int k = 0; k < 24; k++)
             {
-                double h0 = frac(d.Start[k]), h1 = frac(d.Start[k + 1]);
+                double h0 = hourOf(d.Start[k]), h1 = hourOf(d.Start[k + 1]);
                 // A sector that crosses midnight would end before it starts, so its end is carried
                 // past 24.
                 if (h1 < h0) h1 += 24;
@@ -370,8 +370,8 @@ namespace Astrograph.Systems
                 // The current hour is the most opaque, and day hours are stronger than night
                 // hours.
                 var fill = Color.FromArgb((byte)(cur ? 0x55 : (k < 12 ? 0x26 : 0x12)), tint.R, tint.G, tint.B);
-                var pw = Sector(cv, polar, h0, h1, 150, 262, fill, cur ? Gold : Color.FromArgb(0x70, Gold.R, Gold.G, Gold.B), cur ? 2 : .8);
-                if (cur) pw.Effect = new DropShadowEffect { BlurRadius = 16, ShadowDepth = 0, Color = Gold, Opacity = .75 };
+                var sector = Sector(cv, polar, h0, h1, 150, 262, fill, cur ? Gold : Color.FromArgb(0x70, Gold.R, Gold.G, Gold.B), cur ? 2 : .8);
+                if (cur) sector.Effect = new DropShadowEffect { BlurRadius = 16, ShadowDepth = 0, Color = Gold, Opacity = .75 };
                 var g = polar((h0 + h1) / 2, 218);
                 Wheel.Glyph(cv, g, G(l), k < 12 ? 24 : 19, tint, HourName(k) + " hour — " + Planets.Name(l));
                 var nb = polar((h0 + h1) / 2, 166);
@@ -384,9 +384,9 @@ namespace Astrograph.Systems
             Schemes.Ring(cv, cx, cy, 150, Color.FromArgb(0x90, Gold.R, Gold.G, Gold.B), 1);
             // The chord between the sunrise and sunset points on the outer ring splits the dial
             // into day and night.
-            var rise = polar(frac(d.Rise), 262); var set = polar(frac(d.Set), 262);   // line SUNRISE–SUNSET
+            var rise = polar(hourOf(d.Rise), 262); var set = polar(hourOf(d.Set), 262);   // line SUNRISE–SUNSET
             Schemes.Line(cv, rise.X, rise.Y, set.X, set.Y, Color.FromArgb(0x60, Azure.R, Azure.G, Azure.B), 1, true);
-            double hnow = frac(m.JdUT);                          // the needle stands on the current hour sector
+            double hnow = hourOf(m.JdUT);                        // the needle stands on the current hour sector
             var tip = polar(hnow, 264); var beg = polar(hnow, 96);
             Schemes.Line(cv, beg.X, beg.Y, tip.X, tip.Y, Rose, 2.6);
             WestBookKit.Dot(cv, tip.X, tip.Y, 5, Rose);
@@ -400,20 +400,20 @@ namespace Astrograph.Systems
         }
 
         // A ring sector drawn in one stroke: outer edge, then the inner arc back.
-        static System.Windows.Shapes.Path Sector(Canvas cv, Func<double, double, Point> at, double a, double e, double r1, double r2, Color fill, Color stroke, double thick)
+        static Path Sector(Canvas cv, Func<double, double, Point> at, double h0, double h1, double r1, double r2, Color fill, Color stroke, double thick)
         {
             // The large-arc flag is needed once a sector spans more than 12 hours, which is more
             // than half the dial.
-            bool big = e - a > 12;
+            bool big = h1 - h0 > 12;
             // The figure runs out along the start radius, clockwise on the outer arc, in along the
             // end radius, and back counterclockwise on the inner arc.
-            var fig = new PathFigure { StartPoint = at(a, r1), IsClosed = true };
-            fig.Segments.Add(new LineSegment(at(a, r2), true));
-            fig.Segments.Add(new ArcSegment(at(e, r2), new Size(r2, r2), 0, big, SweepDirection.Clockwise, true));
-            fig.Segments.Add(new LineSegment(at(e, r1), true));
-            fig.Segments.Add(new ArcSegment(at(a, r1), new Size(r1, r1), 0, big, SweepDirection.Counterclockwise, true));
+            var fig = new PathFigure { StartPoint = at(h0, r1), IsClosed = true };
+            fig.Segments.Add(new LineSegment(at(h0, r2), true));
+            fig.Segments.Add(new ArcSegment(at(h1, r2), new Size(r2, r2), 0, big, SweepDirection.Clockwise, true));
+            fig.Segments.Add(new LineSegment(at(h1, r1), true));
+            fig.Segments.Add(new ArcSegment(at(h0, r1), new Size(r1, r1), 0, big, SweepDirection.Counterclockwise, true));
             var geo = new PathGeometry(); geo.Figures.Add(fig);
-            var p = new System.Windows.Shapes.Path { Data = geo, Fill = new SolidColorBrush(fill), Stroke = new SolidColorBrush(stroke), StrokeThickness = thick };
+            var p = new Path { Data = geo, Fill = new SolidColorBrush(fill), Stroke = new SolidColorBrush(stroke), StrokeThickness = thick };
             cv.Children.Add(p); return p;
         }
     }
