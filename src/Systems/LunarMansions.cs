@@ -32,13 +32,13 @@ public sealed class LunarMansions : NumSystem
     /// </summary>
     static int Mansion(double lon) { return (int)(Ephemeris.Norm(lon) / Step) % 28 + 1; }
 
-    static string Rim(int n) { return ToRoman(n); }
+    static string Roman(int n) { return ToRoman(n); }
     static string ToRoman(int n)
     {
-        string[] o = { "", "I","II","III","IV","V","VI","VII","VIII","IX" };
+        string[] units = { "", "I","II","III","IV","V","VI","VII","VIII","IX" };
         // n must be 1..28: n/10 picks the tens part (0..2) and n%10 the units. An n of 30 or more
         // would index past the tens array.
-        return new[]{"","X","XX"}[n/10]+o[n%10];
+        return new[]{"","X","XX"}[n/10]+units[n%10];
     }
 
     static int SunByDate(DateTime date)
@@ -78,9 +78,9 @@ public sealed class LunarMansions : NumSystem
         var when = today ? "now" : "on " + target.Local.ToString("dd.MM.yyyy");
 
         r.Tiles(
-            new Tile("Moon at birth", Rim(birth.Mansion) + " · " + Names[birth.Mansion - 1], NatureText[birth.Mansion - 1] + (birth.Echo > 0 ? ", echo " + Rim(birth.Echo) : "")),
-            new Tile("Sun at birth", Rim(birth.SunMansion) + " · " + Names[birth.SunMansion - 1], NatureText[birth.SunMansion - 1]),
-            new Tile("Moon " + when, Rim(now.Mansion) + " · " + Names[now.Mansion - 1], (now.Waxing ? "waxing" : "waning") + ", " + NatureText[now.Mansion - 1]));
+            new Tile("Moon at birth", Roman(birth.Mansion) + " · " + Names[birth.Mansion - 1], NatureText[birth.Mansion - 1] + (birth.Echo > 0 ? ", echo " + Roman(birth.Echo) : "")),
+            new Tile("Sun at birth", Roman(birth.SunMansion) + " · " + Names[birth.SunMansion - 1], NatureText[birth.SunMansion - 1]),
+            new Tile("Moon " + when, Roman(now.Mansion) + " · " + Names[now.Mansion - 1], (now.Waxing ? "waxing" : "waning") + ", " + NatureText[now.Mansion - 1]));
 
         r.Portrait("The Circle of the Twenty-Eight Mansions", () => Circle(birth, now, when));
 
@@ -94,7 +94,7 @@ public sealed class LunarMansions : NumSystem
 
         // ---- Moon at birth ------------------------------------------------
         string key1 = birth.Mansion + ". " + Names[birth.Mansion - 1];
-        r.Head("Moon at birth — " + Rim(birth.Mansion) + " " + Names[birth.Mansion - 1], NatureText[birth.Mansion - 1] + "; the Moon is " + (birth.Waxing ? "waxing" : "waning") + ", " + birth.Age.ToString("0.0", Zodiac.En) + " days from the new moon");
+        r.Head("Moon at birth — " + Roman(birth.Mansion) + " " + Names[birth.Mansion - 1], NatureText[birth.Mansion - 1] + "; the Moon is " + (birth.Waxing ? "waxing" : "waning") + ", " + birth.Age.ToString("0.0", Zodiac.En) + " days from the new moon");
         r.Card(WestBookKit.Find(book, key1, "Born with the Moon", false), Tone.Gold, "Born with the Moon in " + Names[birth.Mansion - 1]);
         r.Card(WestBookKit.Find(book, key1, "What to begin", false), Tone.Azure, "What to begin when the Moon is in " + Names[birth.Mansion - 1]);
         r.Card(WestBookKit.Find(book, key1, "What to beware of", false), Tone.Rose, "What to beware of");
@@ -103,13 +103,13 @@ public sealed class LunarMansions : NumSystem
         WaxWane(r, book, birth);
         if (birth.Echo > 0)
             r.Card(WestBookKit.Find(book, birth.Echo + ". " + Names[birth.Echo - 1], "Born with the Moon", false), Tone.Rose,
-                "Echo of the neighbouring mansion " + Rim(birth.Echo) + " " + Names[birth.Echo - 1]
+                "Echo of the neighbouring mansion " + Roman(birth.Echo) + " " + Names[birth.Echo - 1]
                 + " (the Moon in the " + (birth.Frac < .5 ? "first" : "last") + " degree of her own)");
         Kinds(book, r, birth.Mansion, "Twelve kinds of affairs with the Moon of birth");
 
         // ---- Moon at the target time --------------------------------------
         string key2 = now.Mansion + ". " + Names[now.Mansion - 1];
-        r.Head("Moon " + when + " — " + Rim(now.Mansion) + " " + Names[now.Mansion - 1], NatureText[now.Mansion - 1] + "; " + (now.Waxing ? "waxing" : "waning") + ", " + now.Age.ToString("0.0", Zodiac.En) + " days from the new moon" + (now.Echo > 0 ? "; at the threshold of " + Rim(now.Echo) : ""));
+        r.Head("Moon " + when + " — " + Roman(now.Mansion) + " " + Names[now.Mansion - 1], NatureText[now.Mansion - 1] + "; " + (now.Waxing ? "waxing" : "waning") + ", " + now.Age.ToString("0.0", Zodiac.En) + " days from the new moon" + (now.Echo > 0 ? "; at the threshold of " + Roman(now.Echo) : ""));
         r.Card(WestBookKit.Find(book, key2, "What to begin", false), Tone.Gold, "What to begin " + when);
         r.Card(WestBookKit.Find(book, key2, "What to beware of", false), Tone.Rose, "What to beware of " + when);
         r.Card(WestBookKit.Find(book, key2, "Answer to a question", false), Tone.Azure, "Answer to a question asked " + when);
@@ -119,7 +119,7 @@ public sealed class LunarMansions : NumSystem
 
         var rows = new List<string[]>();
         for (int n = 1; n <= 28; n++)
-            rows.Add(new[] { Rim(n), Names[n - 1], Bounds(n), NatureText[n - 1], (n == birth.Mansion ? "☽ birth " : "") + (n == birth.SunMansion ? "☉ birth " : "") + (n == now.Mansion ? "☽ " + when : "") });
+            rows.Add(new[] { Roman(n), Names[n - 1], Bounds(n), NatureText[n - 1], (n == birth.Mansion ? "☽ birth " : "") + (n == birth.SunMansion ? "☉ birth " : "") + (n == now.Mansion ? "☽ " + when : "") });
         r.Visual("Bounds of the Mansions", () => Vis.Table(new[] { "No.", "Mansion", "Bounds", "Nature", "" }, rows));
         return r;
     }
@@ -183,25 +183,25 @@ public sealed class LunarMansions : NumSystem
         calc.AppendLine("  Moon " + Zodiac.Deg(a.Moon) + " " + Zodiac.Names[sign] + " → " + (sign * 30) + " + " + lon30.ToString("0.0", Zodiac.En) + " = " + Ephemeris.Norm(a.Moon).ToString("0.0", Zodiac.En) + "°");
         double x = Ephemeris.Norm(a.Moon) / Step;
         calc.AppendLine("  " + Ephemeris.Norm(a.Moon).ToString("0.0", Zodiac.En) + " : 12.857 = " + x.ToString("0.00", Zodiac.En) + " → " + (int)x + " + 1 = " + a.Mansion);
-        calc.AppendLine("  Mansion " + Rim(a.Mansion) + " — " + Names[a.Mansion - 1] + " (" + Bounds(a.Mansion) + "), Moon " + Deg(a.Moon) + " into it");
-        if (a.Echo > 0) calc.AppendLine("  Fractional part " + a.Frac.ToString("0.00", Zodiac.En) + (a.Frac < .08 ? " < 0.08" : " > 0.92") + " → echo of the neighbouring mansion: " + Rim(a.Echo) + " " + Names[a.Echo - 1]);
+        calc.AppendLine("  Mansion " + Roman(a.Mansion) + " — " + Names[a.Mansion - 1] + " (" + Bounds(a.Mansion) + "), Moon " + Deg(a.Moon) + " into it");
+        if (a.Echo > 0) calc.AppendLine("  Fractional part " + a.Frac.ToString("0.00", Zodiac.En) + (a.Frac < .08 ? " < 0.08" : " > 0.92") + " → echo of the neighbouring mansion: " + Roman(a.Echo) + " " + Names[a.Echo - 1]);
         var thirds = new[] { "first", "second", "third" }; int th = Math.Min(2, (int)(lon30 / 10));
         calc.AppendLine("PAPER METHOD");
         calc.AppendLine("  Moon in " + Zodiac.In[sign] + ", " + ((int)lon30) + "° — " + thirds[th] + " third → " + a.Paper + (a.Paper == a.Mansion ? ". It agrees." : " — differs by one: at the edge of a third we take the exact count."));
         calc.AppendLine("METHOD BY THE SUN");
-        calc.AppendLine("  " + a.M.Local.ToString("dd.MM") + " → the Sun's mansion " + Rim(a.SunDate) + ", " + Names[a.SunDate - 1] + (a.SunDate != a.SunMansion ? " (by the Sun's degree — " + Rim(a.SunMansion) + ")" : ""));
+        calc.AppendLine("  " + a.M.Local.ToString("dd.MM") + " → the Sun's mansion " + Roman(a.SunDate) + ", " + Names[a.SunDate - 1] + (a.SunDate != a.SunMansion ? " (by the Sun's degree — " + Roman(a.SunMansion) + ")" : ""));
         int days = (int)Math.Floor(a.Age);
         calc.AppendLine("  Since the new moon " + Words.Count(days, "whole day") + " have passed (" + a.Age.ToString("0.00", Zodiac.En) + ").");
         // This line repeats the arithmetic of Make so that the shown sum matches the stored BySun.
         calc.AppendLine("  " + a.SunDate + " + " + days + (a.Age > 19 ? " − 1 (more than 19 days)" : "") + " = " + (a.SunDate + days - (a.Age > 19 ? 1 : 0)) + (a.SunDate + days - (a.Age > 19 ? 1 : 0) > 28 ? " − 28 = " + a.BySun : "") + "; " + (a.BySun == a.Mansion ? "it agrees." : "differs from the exact one (" + a.Mansion + ") — read the neighbouring one as an echo."));
-        calc.AppendLine("RESULT: the Moon is in mansion " + Rim(a.Mansion) + ", " + Names[a.Mansion - 1] + ".");
+        calc.AppendLine("RESULT: the Moon is in mansion " + Roman(a.Mansion) + ", " + Names[a.Mansion - 1] + ".");
     }
 
     static void WaxWane(Reading r, Book b, At a)
     {
-        var head = WestBookKit.Row(b, "Waxing and Waning Moon", a.Mansion.ToString(), false);
+        var row = WestBookKit.Row(b, "Waxing and Waning Moon", a.Mansion.ToString(), false);
         // The row card is read from column 2 for a waxing Moon and column 3 for a waning one.
-        WestBookKit.RowCard(r, head, a.Waxing ? 2 : 3, Tone.Azure, (a.Waxing ? "Waxing" : "Waning") + " Moon in " + Names[a.Mansion - 1]);
+        WestBookKit.RowCard(r, row, a.Waxing ? 2 : 3, Tone.Azure, (a.Waxing ? "Waxing" : "Waning") + " Moon in " + Names[a.Mansion - 1]);
     }
 
     static void Kinds(Book b, Reading r, int n, string title)
@@ -225,7 +225,7 @@ public sealed class LunarMansions : NumSystem
     static Color Rose => Schemes.Rose;
     static Color Ink => Schemes.Ink;
     static Color Dim => Schemes.Dim;
-    static FrameworkElement Circle(At bA, At tA, string when)
+    static FrameworkElement Circle(At birth, At now, string when)
     {
         const double Cx = 330, Cy = 330;
         var cv = Schemes.New(660, 660);
@@ -245,19 +245,19 @@ public sealed class LunarMansions : NumSystem
         // the twenty-eight mansions, names printed radially
         for (int i = 1; i <= 28; i++)
         {
-            double A = (i - 1) * Step, B = i * Step;
+            double start = (i - 1) * Step, end = i * Step;
             var tone = Nature[i - 1] > 0 ? Gold : Nature[i - 1] < 0 ? Rose : Azure;
-            bool inside = i == bA.Mansion || i == tA.Mansion;
+            bool inside = i == birth.Mansion || i == now.Mansion;
             // The mansions holding the birth Moon or the target Moon are filled more strongly.
-            Wheel.Sector(cv, Cx, Cy, 134, 282, A, B, 0, Color.FromArgb(inside ? (byte)80 : (byte)22, tone.R, tone.G, tone.B));
+            Wheel.Sector(cv, Cx, Cy, 134, 282, start, end, 0, Color.FromArgb(inside ? (byte)80 : (byte)22, tone.R, tone.G, tone.B));
             // boundary lines
-            var b1 = at(A, 84); var b2 = at(A, 282);
+            var b1 = at(start, 84); var b2 = at(start, 282);
             Schemes.Line(cv, b1.X, b1.Y, b2.X, b2.Y, Color.FromArgb(96, Ink.R, Ink.G, Ink.B), .7, false);
             // number, ordinal, radially outward
-            var e1 = at(A + Step / 2, 264);
-            WestBookKit.Label(cv, e1.X, e1.Y - 9, Rim(i), 12, inside ? Gold : tone, 50, true);
+            var e1 = at(start + Step / 2, 264);
+            WestBookKit.Label(cv, e1.X, e1.Y - 9, Roman(i), 12, inside ? Gold : tone, 50, true);
             // name, reading outward: rotate the text so its baseline follows the radius
-            var e2 = at(A + Step / 2, 194);
+            var e2 = at(start + Step / 2, 194);
             var txt = Names[i - 1];
             // Names longer than 14 characters use a smaller font so they fit within the ring band.
             double fs = txt.Length > 14 ? 9.5 : 11;
@@ -268,7 +268,7 @@ public sealed class LunarMansions : NumSystem
             double tw = tb.DesiredSize.Width, th = tb.DesiredSize.Height;
             // A negative angle is needed because the canvas rotation runs clockwise while
             // longitudes on this wheel run counter-clockwise.
-            double ang = -(180 + (A + Step / 2));
+            double ang = -(180 + (start + Step / 2));
             // keep the whole name upright and readable — never printed upside down
             var norm = ((ang % 360) + 360) % 360;
             // Names whose angle falls in the lower half of the turn are turned 180° so that no
@@ -287,19 +287,19 @@ public sealed class LunarMansions : NumSystem
         Schemes.Ring(cv, Cx, Cy, 84, Color.FromArgb(80, Azure.R, Azure.G, Azure.B), .8);
 
         // ---- where the Moon stands -------------------------------------
-        Marker(cv, at, bA.Sun, 108, 134, "☉", "Sun at birth " + Zodiac.Short(bA.Sun), Gold, false);
-        Marker(cv, at, bA.Moon, 108, 134, "☽", "Moon at birth " + Zodiac.Short(bA.Moon), Gold, true);
-        Marker(cv, at, tA.Moon, 108, 134, "☽", "Moon " + when + " " + Zodiac.Short(tA.Moon), Azure, false);
+        Marker(cv, at, birth.Sun, 108, 134, "☉", "Sun at birth " + Zodiac.Short(birth.Sun), Gold, false);
+        Marker(cv, at, birth.Moon, 108, 134, "☽", "Moon at birth " + Zodiac.Short(birth.Moon), Gold, true);
+        Marker(cv, at, now.Moon, 108, 134, "☽", "Moon " + when + " " + Zodiac.Short(now.Moon), Azure, false);
         // dots along the Moon's elongation from the Sun at birth
-        double gib = Ephemeris.Norm(bA.Moon - bA.Sun);
+        double elong = Ephemeris.Norm(birth.Moon - birth.Sun);
         // One dot per 3° of elongation. A new moon at 0° draws none.
-        for (double g = 0; g < gib; g += 3)
-        { var a2 = at(bA.Sun + g, 84); WestBookKit.Dot(cv, a2.X, a2.Y, 1.3, Color.FromArgb(144, Gold.R, Gold.G, Gold.B)); }
+        for (double g = 0; g < elong; g += 3)
+        { var a2 = at(birth.Sun + g, 84); WestBookKit.Dot(cv, a2.X, a2.Y, 1.3, Color.FromArgb(144, Gold.R, Gold.G, Gold.B)); }
 
         // ---- the center ----------------------------------------------------
         WestBookKit.Label(cv, Cx, 300, "Moon at birth", 12, Dim, 150, false);
-        WestBookKit.Label(cv, Cx, 318, Rim(bA.Mansion) + " " + Names[bA.Mansion - 1], 15, Gold, 150, true);
-        WestBookKit.Label(cv, Cx, 360, bA.Age.ToString("0.0", Zodiac.En) + " days from new moon", 11, Dim, 150, false);
+        WestBookKit.Label(cv, Cx, 318, Roman(birth.Mansion) + " " + Names[birth.Mansion - 1], 15, Gold, 150, true);
+        WestBookKit.Label(cv, Cx, 360, birth.Age.ToString("0.0", Zodiac.En) + " days from new moon", 11, Dim, 150, false);
         return cv;
     }
 
