@@ -24,7 +24,7 @@ namespace Astrograph.Systems
         public override Field[] Fields => Field.Birth;
 
         static readonly string[] RomanD = { "I", "II", "III" };
-        static readonly string[] SignGen = { "Aries", "Taurus", "Gemini", "Cancer", "Leo", "Virgo",
+        static readonly string[] SignNames = { "Aries", "Taurus", "Gemini", "Cancer", "Leo", "Virgo",
             "Libra", "Scorpio", "Sagittarius", "Capricorn", "Aquarius", "Pisces" };
         // Хальдейский пояс декан: Марс–Солнце–Венера–Меркурий–Луна–Сатурн–Юпитер (халдейский порядок).
         static readonly Body[] Band = { Body.Mars, Body.Sun, Body.Venus, Body.Mercury, Body.Moon, Body.Saturn, Body.Jupiter };
@@ -112,7 +112,7 @@ namespace Astrograph.Systems
             int sign = kSun / 3;
             sb.AppendLine("1. Sign of the Sun: " + mt.Local.ToString("dd.MM") + " → " + Zodiac.Names[Zodiac.Sign(dSun)] + ".");
             sb.AppendLine("2. Decan by date: the table gives " + RomanD[kDt % 3]
-                + " decan of " + SignGen[kDt / 3] + ", " + from.ToString("dd.MM") + "–" + to.ToString("dd.MM") + ".");
+                + " decan of " + SignNames[kDt / 3] + ", " + from.ToString("dd.MM") + "–" + to.ToString("dd.MM") + ".");
             // The search starts before birth so the Sun's entry into its current decan is found;
             // the Sun moves about a degree a day, so ten degrees take roughly ten days.
             double j1 = Ephemeris.SunReaches(kSun * 10, mt.JdUT - 12);
@@ -127,7 +127,7 @@ namespace Astrograph.Systems
             // off is the degree within the sign, 0..30; off % 10 is the degree within the decan.
             double off = Ephemeris.Norm(dSun) % 30;
             sb.AppendLine("3. Decan by degree: " + off.ToString("0.0", Zodiac.En) + "° "
-                + SignGen[sign] + " → " + kSun % 3 * 10 + "°–" + (kSun % 3 * 10 + 10) + "° → "
+                + SignNames[sign] + " → " + kSun % 3 * 10 + "°–" + (kSun % 3 * 10 + 10) + "° → "
                 + RomanD[kSun % 3] + " decan." + (kDt == kSun ? " They agree." : " It differs from the date."));
             sb.AppendLine("4. Chaldean ruler: " + Zodiac.Names[sign] + " — "
                 + string.Join(" ", Enumerable.Range(0, 3).Select(i => G(Chaldean(sign * 3 + i))))
@@ -152,7 +152,7 @@ namespace Astrograph.Systems
                     + " → " + Title(k).PadRight(18) + " Chald. " + G(Chaldean(k))
                     + ", tripl. " + Zodiac.Glyphs[TripSign(k)] + " " + G(TripRuler(k)));
             }
-            sb.Append("RESULT: " + RomanD[kSun % 3] + " decan of " + SignGen[sign] + " — " + Planets.Name(Chaldean(kSun)) + " and " + Zodiac.Names[TripSign(kSun)] + ".");
+            sb.Append("RESULT: " + RomanD[kSun % 3] + " decan of " + SignNames[sign] + " — " + Planets.Name(Chaldean(kSun)) + " and " + Zodiac.Names[TripSign(kSun)] + ".");
             r.Calc("Calculation", sb.ToString());
 
             // Декан Солнца: образ, два правителя, характер и судьба
@@ -195,7 +195,7 @@ namespace Astrograph.Systems
             rows.Add(new[] { "Ascendant", Zodiac.Short(ch.Asc), Title(kAsc),
                 G(Chaldean(kAsc)) + " " + Planets.Name(Chaldean(kAsc)),
                 Glyphs[TripSign(kAsc)] + " " + G(TripRuler(kAsc)) });
-            r.Visual("Decans of the chart", () => Controls.Vis.Table(new[] { "Light", "Place", "Decan", "Chaldean", "Tripl." }, rows));
+            r.Visual("Decans of the chart", () => Vis.Table(new[] { "Light", "Place", "Decan", "Chaldean", "Tripl." }, rows));
             return r;
         }
 
@@ -252,11 +252,11 @@ namespace Astrograph.Systems
                 // and Saturn ink.
                 Color tone = ruler == Body.Sun || ruler == Body.Jupiter ? Gold
                     : ruler == Body.Mars ? Rose : ruler == Body.Moon || ruler == Body.Venus ? Azure : Ink;
-                bool mine = k == kSun || k == kAsc;
+                bool marked = k == kSun || k == kAsc;
                 // The Sun's and Ascendant's decans get a much stronger fill; others alternate
                 // faintly.
-                Wheel.Sector(cv, 330, 330, 232, 280, lo, hi, 0, Color.FromArgb(mine ? (byte)85 : k % 2 == 0 ? (byte)26 : (byte)12, tone.R, tone.G, tone.B));
-                Wheel.Sector(cv, 330, 330, 186, 232, lo, hi, 0, Color.FromArgb(mine ? (byte)48 : (byte)8, Azure.R, Azure.G, Azure.B));
+                Wheel.Sector(cv, 330, 330, 232, 280, lo, hi, 0, Color.FromArgb(marked ? (byte)85 : k % 2 == 0 ? (byte)26 : (byte)12, tone.R, tone.G, tone.B));
+                Wheel.Sector(cv, 330, 330, 186, 232, lo, hi, 0, Color.FromArgb(marked ? (byte)48 : (byte)8, Azure.R, Azure.G, Azure.B));
                 var p1 = pt(lo, 186); var p2 = pt(lo, 280);
                 // Lines at sign starts (every third decan) are brighter and thicker.
                 Schemes.Line(cv, p1.X, p1.Y, p2.X, p2.Y, Color.FromArgb(k % 3 == 0 ? (byte)160 : (byte)72, Gold.R, Gold.G, Gold.B), k % 3 == 0 ? 1.1 : 0.6);
