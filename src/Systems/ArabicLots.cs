@@ -141,41 +141,40 @@ namespace Astrograph.Systems
 
             // Fortune: day — Asc + ☽ − ☉; night — Asc + ☉ − ☽; Spirit — the converse
             x.Fortune = day ? L(x, c[Body.Moon], c[Body.Sun]) : L(x, c[Body.Sun], c[Body.Moon]);
-            // Fortune and Spirit must be set before Val and HouseLots are evaluated, because
+            // Fortune and Spirit must be set before values and HouseLots are evaluated, because
             // several lots read them from the context.
             x.Spirit  = day ? L(x, c[Body.Sun], c[Body.Moon]) : L(x, c[Body.Moon], c[Body.Sun]);
-            double lXB = c[Body.Saturn];
-            double lSB = c[Body.Sun];
+            double sunLon = c[Body.Sun];
             // Saturn within 15° of the Sun on either side counts as under the beams; the Father
             // lot then swaps in Jupiter, though its formula text still shows ♄.
-            x.SaturnUnderBeams = Math.Abs(Diff(lXB, lSB)) < 15;
+            x.SaturnUnderBeams = Math.Abs(Diff(c[Body.Saturn], sunLon)) < 15;
 
             // prenatal syzygy: the last phase before birth; a full moon is taken by the Sun by day, by the Moon at night; the lord by the sign of the syzygy
-            double nm = NewMoonBefore(m.JdUT);
-            double pm = Phase(180, nm + 14.77);
+            double newMoon = NewMoonBefore(m.JdUT);
+            double fullMoon = Phase(180, newMoon + 14.77);
             // If the full moon found after the preceding new moon falls after birth, the one
-            // before that new moon is used instead, so pm always precedes birth.
-            if (pm > m.JdUT) pm = Phase(180, nm - 14.77);
+            // before that new moon is used instead, so fullMoon always precedes birth.
+            if (fullMoon > m.JdUT) fullMoon = Phase(180, newMoon - 14.77);
             // The later of the two phases is the prenatal syzygy: a new moon nearer to birth than
             // the full moon wins.
-            bool isNew = nm > pm;
-            double syz = isNew ? nm : pm;
+            bool isNew = newMoon > fullMoon;
+            double syz = isNew ? newMoon : fullMoon;
             // A new moon takes the Moon's longitude at either time of day; only a full moon
             // switches between Sun and Moon by the day flag.
             x.Syzygy = isNew ? MoonLon(syz) : (day ? Sun(syz) : MoonLon(syz));
             x.SyzygyLord = Zodiac.Ruler[Zodiac.Sign(x.Syzygy)];
 
-            // Order must match Hermetic and Txt index for index; positions 0 and 1 are Fortune and
-            // Spirit and are drawn and toned gold.
-            double[] Val = { x.Fortune, x.Spirit,
+            // Order must match Hermetic and formulas index for index; positions 0 and 1 are
+            // Fortune and Spirit and are drawn and toned gold.
+            double[] values = { x.Fortune, x.Spirit,
                 day ? L(x, x.Spirit, x.Fortune) : L(x, x.Fortune, x.Spirit),
                 day ? L(x, x.Fortune, x.Spirit) : L(x, x.Spirit, x.Fortune),
                 day ? L(x, x.Fortune, c[Body.Mars]) : L(x, c[Body.Mars], x.Fortune),
                 day ? L(x, c[Body.Jupiter], x.Spirit) : L(x, x.Spirit, c[Body.Jupiter]),
                 day ? L(x, x.Fortune, c[Body.Saturn]) : L(x, c[Body.Saturn], x.Fortune) };
-            // Txt only describes the formulas in Val; changing a formula in one array without the
-            // other makes the log disagree with the value.
-            string[] Txt = day
+            // formulas only describes the formulas in values; changing a formula in one array
+            // without the other makes the log disagree with the value.
+            string[] formulas = day
                 ? new[] { "Asc + ☽ − ☉", "Asc + ☉ − ☽", "Asc + Spirit − Fortune", "Asc + Fortune − Spirit", "Asc + Fortune − ♂", "Asc + ♃ − Spirit", "Asc + Fortune − ♄" }
                 : new[] { "Asc + ☉ − ☽", "Asc + ☽ − ☉", "Asc + Fortune − Spirit", "Asc + Spirit − Fortune", "Asc + ♂ − Fortune", "Asc + Spirit − ♃", "Asc + ♄ − Fortune" };
 
@@ -195,21 +194,21 @@ namespace Astrograph.Systems
             // The wheel label is the first letter of each name, so the two lots starting with N
             // share one letter.
             for (int i = 0; i < 7; i++)
-                lots.Add(new WheelPoint(Val[i], Hermetic[i].Substring(0, 1),
-                    Hermetic[i] + " " + Short(Val[i]), i < 2 ? Schemes.Gold : Schemes.Rose, i < 2));
+                lots.Add(new WheelPoint(values[i], Hermetic[i].Substring(0, 1),
+                    Hermetic[i] + " " + Short(values[i]), i < 2 ? Schemes.Gold : Schemes.Rose, i < 2));
             r.Portrait("Chart and the seven lots", () => Wheel.Chart(c, "whole", lots, true, false));
 
             StringBuilder sb = new StringBuilder();
             sb.AppendLine(m.ToString());
             // The house of the Sun shown here is only informative; the day or night flag itself
             // comes from the chart.
-            sb.AppendLine("Sun " + Short(lSB) + " in the " + Words.Ord(c.WholeSignHouse(lSB)) + " sign from Asc → " + (day ? "DAY" : "NIGHT") + " birth");
-            foreach (Body b2 in Planets.Seven)
-                sb.AppendLine("  " + Planets.Glyph(b2) + " " + Short(c[b2]) + " = " + Dec(c[b2]) + (c.Retro(b2) ? " R" : ""));
+            sb.AppendLine("Sun " + Short(sunLon) + " in the " + Words.Ord(c.WholeSignHouse(sunLon)) + " sign from Asc → " + (day ? "DAY" : "NIGHT") + " birth");
+            foreach (Body pl in Planets.Seven)
+                sb.AppendLine("  " + Planets.Glyph(pl) + " " + Short(c[pl]) + " = " + Dec(c[pl]) + (c.Retro(pl) ? " R" : ""));
             sb.AppendLine("  Asc " + Short(c.Asc) + " = " + Dec(c.Asc));
             sb.AppendLine();
             for (int i = 0; i < 7; i++)
-                sb.AppendLine(Hermetic[i].PadRight(14) + Txt[i].PadRight(24) + " = " + Short(Val[i]) + ", " + Words.Ord(c.WholeSignHouse(Val[i])) + " sign");
+                sb.AppendLine(Hermetic[i].PadRight(14) + formulas[i].PadRight(24) + " = " + Short(values[i]) + ", " + Words.Ord(c.WholeSignHouse(values[i])) + " sign");
             // The leading newline leaves a blank line after the lot list.
             if (x.SaturnUnderBeams) sb.AppendLine("\n♄ under the beams of ☉ (closer than 15°) → the father's lot uses ♃ for ♄");
             sb.AppendLine("Prenatal syzygy: " + (isNew ? "new moon " : "full moon ") + FromJD(syz).ToString("dd.MM.yyyy") + " in " + In[Sign(x.Syzygy)] + " → ruler: " + Planets.Name(x.SyzygyLord));
@@ -218,9 +217,9 @@ namespace Astrograph.Systems
             r.Head("The Seven Hermetic Lots", "after Paul of Alexandria; the house is a whole sign from the Ascendant");
             for (int i = 0; i < 7; i++)
             {
-                int h = c.WholeSignHouse(Val[i]);
+                int h = c.WholeSignHouse(values[i]);
                 r.Card(book.Entry("Lot of " + Hermetic[i], Hermetic[i] + " " + InHouse(h), null), i < 2 ? Tone.Gold : Tone.Rose,
-                    Hermetic[i] + " — " + Long(Val[i]) + ", " + Words.Ord(h) + " house");
+                    Hermetic[i] + " — " + Long(values[i]) + ", " + Words.Ord(h) + " house");
             }
             r.Card(book.Entry("Part of Fortune in the Twelve Signs", "Fortune in " + In[Sign(x.Fortune)], null), Tone.Gold, null);
 
@@ -234,7 +233,7 @@ namespace Astrograph.Systems
 
             // --- Lots of the houses ---
             r.Head("Lots of the Houses", "strong or weak — by the house of the lot, the condition of its lord and whether the lord sees the lot");
-            List<string[]> t = new List<string[]>();
+            List<string[]> rows = new List<string[]>();
             // Iterating houses 1 to 12 and filtering keeps table and cards in house order, and
             // within a house in declaration order.
             for (int h = 1; h <= 12; h++)
@@ -243,29 +242,29 @@ namespace Astrograph.Systems
                     // The night formula is always set, since New copies the day one when none is
                     // given.
                     double v = day ? l.Day(x) : l.Night(x);
-                    int sh2 = c.WholeSignHouse(v);
+                    int lotHouse = c.WholeSignHouse(v);
                     Body ld = Zodiac.Ruler[Sign(v)];
                     bool sees = Planets.Sees(Sign(v), c.Sign(ld));
                     int dig = Dignity(ld, c.Sign(ld));
                     // angular houses strengthen the lot, the 6th, 8th and 12th weaken it
-                    int sc = (sees ? 1 : -1) + (sh2 % 3 == 1 ? 1 : new[] { 6, 8, 12 }.Contains(sh2) ? -1 : 0) + Math.Sign(dig);
+                    int score = (sees ? 1 : -1) + (lotHouse % 3 == 1 ? 1 : new[] { 6, 8, 12 }.Contains(lotHouse) ? -1 : 0) + Math.Sign(dig);
                     // Jupiter or Venus in the lot's sign adds one; both together still add only
                     // one.
-                    if (Sign(c[Body.Jupiter]) == Sign(v) || Sign(c[Body.Venus]) == Sign(v)) sc++;
+                    if (Sign(c[Body.Jupiter]) == Sign(v) || Sign(c[Body.Venus]) == Sign(v)) score++;
                     // Saturn or Mars in the lot's sign subtracts one unless that planet is itself
                     // the lot's lord; both present still subtract only one.
-                    if ((Sign(c[Body.Saturn]) == Sign(v) && ld != Body.Saturn) || (Sign(c[Body.Mars]) == Sign(v) && ld != Body.Mars)) sc--;
+                    if ((Sign(c[Body.Saturn]) == Sign(v) && ld != Body.Saturn) || (Sign(c[Body.Mars]) == Sign(v) && ld != Body.Mars)) score--;
                     // A score of zero counts as weak.
-                    bool strong = sc > 0;
-                    t.Add(new[] { l.Short, Short(v), sh2.ToString(), Glyph(ld) + " in the " + Words.Ord(c.WholeSignHouse(c[ld])) + ", " + (sees ? "sees" : "does not see"), strong ? "strong" : "weak" });
+                    bool strong = score > 0;
+                    rows.Add(new[] { l.Short, Short(v), lotHouse.ToString(), Glyph(ld) + " in the " + Words.Ord(c.WholeSignHouse(c[ld])) + ", " + (sees ? "sees" : "does not see"), strong ? "strong" : "weak" });
 
                     // The entry may be null when the book has no matching entry; Card receives it
                     // as found.
                     BookEntry be = FindHouseLot(book, h, l.Name, strong);
-                    string why = (sees ? "the lord sees the lot" : "the lord is in aversion") + (dig != 0 ? ", " + Planets.Name(ld) + " " + DignityName(dig) : "") + ", " + Words.Ord(sh2) + " house";
+                    string why = (sees ? "the lord sees the lot" : "the lord is in aversion") + (dig != 0 ? ", " + Planets.Name(ld) + " " + DignityName(dig) : "") + ", " + Words.Ord(lotHouse) + " house";
                     r.Card(be, strong ? Tone.Rose : Tone.Muted, "Lot of " + l.Name + " — " + Long(v) + " · " + (strong ? "strong" : "weak") + " (" + why + ")");
                 }
-            r.Visual("All lots of the houses", () => Vis.Table(new[] { "Lot", "Place", "House", "Lord", "Condition" }, t));
+            r.Visual("All lots of the houses", () => Vis.Table(new[] { "Lot", "Place", "House", "Lord", "Condition" }, rows));
             return r;
         }
 
@@ -281,15 +280,15 @@ namespace Astrograph.Systems
         /// </summary>
         private static BookEntry FindHouseLot(Book b, int house, string name, bool strong)
         {
-            string h = "Lots of the " + HouseWord[house] + " House";
-            string part = name.StartsWith("the ") ? "the " : "";
-            string rest = name.Substring(part.Length);
+            string section = "Lots of the " + HouseWord[house] + " House";
+            string article = name.StartsWith("the ") ? "the " : "";
+            string rest = name.Substring(article.Length);
             // For "the Death of Brothers" the fallback key is "Lot of the Death", which may also
             // match other lots in the same house section.
-            string key1 = "Lot of " + part + rest.Split(' ')[0];
+            string fallbackKey = "Lot of " + article + rest.Split(' ')[0];
             string tail = strong ? "strong" : "weak";
-            return b.In(h).FirstOrDefault(e => e.Key.StartsWith("Lot of " + name, StringComparison.OrdinalIgnoreCase) && e.Key.EndsWith(tail))
-                ?? b.In(h).FirstOrDefault(e => Book.Starts(e.Key, key1) && e.Key.EndsWith(tail));
+            return b.In(section).FirstOrDefault(e => e.Key.StartsWith("Lot of " + name, StringComparison.OrdinalIgnoreCase) && e.Key.EndsWith(tail))
+                ?? b.In(section).FirstOrDefault(e => Book.Starts(e.Key, fallbackKey) && e.Key.EndsWith(tail));
         }
 
         /// <summary>
