@@ -44,15 +44,15 @@ namespace Astrograph.Systems
             return f;
         }
 
-        private static readonly Field Q = MakeChoice();
-        private static readonly Field B1 = Field.Throw("spi.b1", "Throw at the King", "6-3-1", Roll, "three dice, for example 6-3-1", "Throw the dice");
-        private static readonly Field B2 = Field.Throw("spi.b2", "Throw at the Sphere", "5-5-2", Roll, "three dice", "Throw the dice");
-        private static readonly Field B3 = Field.Throw("spi.b3", "Throw at the Prophet", "4-4-1", Roll, "three dice", "Throw the dice");
+        private static readonly Field QuestionField = MakeChoice();
+        private static readonly Field KingThrow = Field.Throw("spi.b1", "Throw at the King", "6-3-1", Roll, "three dice, for example 6-3-1", "Throw the dice");
+        private static readonly Field SphereThrow = Field.Throw("spi.b2", "Throw at the Sphere", "5-5-2", Roll, "three dice", "Throw the dice");
+        private static readonly Field ProphetThrow = Field.Throw("spi.b3", "Throw at the Prophet", "4-4-1", Roll, "three dice", "Throw the dice");
 
         public override int BookNo => 6;
         public override string Name => "Book of Fortune";
         public override string Icon => "\uE8B1";
-        public override Field[] Fields => new[] { Q, B1, B2, B3 };
+        public override Field[] Fields => new[] { QuestionField, KingThrow, SphereThrow, ProphetThrow };
 
         private static string Roll(Random rnd)
         {
@@ -92,8 +92,8 @@ namespace Astrograph.Systems
             var b = Book;
             // A choice that matches no option falls back to question 20, the same rule the field's
             // hint gives.
-            int q = Array.IndexOf(Options, p.Text(Q.Key)) + 1; if (q <= 0) q = 20;
-            int[] d1 = ParseDice(p, B1), d2 = ParseDice(p, B2), d3 = ParseDice(p, B3);
+            int q = Array.IndexOf(Options, p.Text(QuestionField.Key)) + 1; if (q <= 0) q = 20;
+            int[] d1 = ParseDice(p, KingThrow), d2 = ParseDice(p, SphereThrow), d3 = ParseDice(p, ProphetThrow);
             int c1 = Combo(d1[0], d1[1], d1[2]), c2 = Combo(d2[0], d2[1], d2[2]), c3 = Combo(d3[0], d3[1], d3[2]);
 
             // Sign runs 1–12 and prophet 1–20. For example, q = 3 with c1 = 10 gives (13 mod 12) +
@@ -181,12 +181,12 @@ namespace Astrograph.Systems
         /// </summary>
         private static string QuestionKind(Book b, int q, string kind)
         {
-            int qq = 0;
+            int current = 0;
             foreach (var row in WestLetters.Rows(b, "Question and Kind of Answer"))
             {
                 if (row.Any(c => c.Header)) continue;
-                if (row.Count >= 4) { int.TryParse(row[0].Text, out qq); if (qq == q && row[2].Text == kind) return row[3].Text; }
-                else if (row.Count == 2 && qq == q && row[0].Text == kind) return row[1].Text;
+                if (row.Count >= 4) { int.TryParse(row[0].Text, out current); if (current == q && row[2].Text == kind) return row[3].Text; }
+                else if (row.Count == 2 && current == q && row[0].Text == kind) return row[1].Text;
             }
             return null;
         }
@@ -196,12 +196,12 @@ namespace Astrograph.Systems
         /// </summary>
         private static string ProphetKind(Book b, int prophet, string kind)
         {
-            int pp = 0;
+            int current = 0;
             foreach (var row in WestLetters.Rows(b, "Prophet and Kind of Answer"))
             {
                 if (row.Any(c => c.Header)) continue;
-                if (row.Count >= 4) { int.TryParse(row[0].Text, out pp); if (pp == prophet && row[2].Text == kind) return row[3].Text; }
-                else if (row.Count == 2 && pp == prophet && row[0].Text == kind) return row[1].Text;
+                if (row.Count >= 4) { int.TryParse(row[0].Text, out current); if (current == prophet && row[2].Text == kind) return row[3].Text; }
+                else if (row.Count == 2 && current == prophet && row[0].Text == kind) return row[1].Text;
             }
             return null;
         }
@@ -227,8 +227,8 @@ namespace Astrograph.Systems
                 WestLetters.Sector(cv, 310, cy, inner, outer, (i - 1) * 30, i * 30,
                     on ? WestLetters.A(0x66, Schemes.Gold) : WestLetters.A(0x18, Schemes.Ink),
                     WestLetters.A(0x70, Schemes.Gold));
-                var ang = WestLetters.At(310, cy, (inner + outer) / 2 + 6, (i - 0.5) * 30);
-                WestLetters.Mid(cv, ang.X, ang.Y, Zodiac.Glyphs[i - 1], 24, on ? Schemes.Gold : WestLetters.A(0xC8, Schemes.Ink),
+                var glyphAt = WestLetters.At(310, cy, (inner + outer) / 2 + 6, (i - 0.5) * 30);
+                WestLetters.Mid(cv, glyphAt.X, glyphAt.Y, Zodiac.Glyphs[i - 1], 24, on ? Schemes.Gold : WestLetters.A(0xC8, Schemes.Ink),
                     false, "Segoe UI Symbol");
                 var num = WestLetters.At(310, cy, inner + 11, (i - 0.5) * 30);
                 WestLetters.Mid(cv, num.X, num.Y, i.ToString(), 11, on ? Schemes.Gold : Schemes.Dim, on);
@@ -265,14 +265,14 @@ namespace Astrograph.Systems
 
         private static void DiceRow(Canvas cv, double cx, double y, int[] d, int combo, string formula, Color tone)
         {
-            double ds = 38;
-            Schemes.Line(cv, cx, y - 14, cx, y + ds + 16, WestLetters.A(0x60, tone), 1.2, true);
-            for (int i = 0; i < 3; i++) WestLetters.Die(cv, cx - 200 + i * (ds + 8), y, ds, d[i], tone);
+            double size = 38;
+            Schemes.Line(cv, cx, y - 14, cx, y + size + 16, WestLetters.A(0x60, tone), 1.2, true);
+            for (int i = 0; i < 3; i++) WestLetters.Die(cv, cx - 200 + i * (size + 8), y, size, d[i], tone);
             // The label is created at x = 0 and then moved to the right of the three dice, each 38
             // wide with an 8 gap, plus 6.
             var t = WestLetters.Mid(cv, 0, y + 10, "No. " + combo, 18, tone, true);
-            Canvas.SetLeft(t, cx - 200 + 3 * (ds + 8) + 6);
-            var f = WestLetters.Mid(cv, 0, y + ds / 2, formula, 15, Schemes.Ink);
+            Canvas.SetLeft(t, cx - 200 + 3 * (size + 8) + 6);
+            var f = WestLetters.Mid(cv, 0, y + size / 2, formula, 15, Schemes.Ink);
             Canvas.SetLeft(f, cx + 24);
         }
     }
