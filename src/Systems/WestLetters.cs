@@ -125,13 +125,13 @@ namespace Astrograph.Systems
             // Hour 24 puts the moment at the end of the local day, and subtracting zone/24 turns
             // local time into Universal time, so a new moon any time that day counts as that
             // day's.
-            var now = Ephemeris.JD(date.Year, date.Month, date.Day, 24) - zone / 24;
-            newMoonJd = Ephemeris.NewMoonBefore(now);
+            var dayEnd = Ephemeris.JD(date.Year, date.Month, date.Day, 24) - zone / 24;
+            newMoonJd = Ephemeris.NewMoonBefore(dayEnd);
             // The new moon is moved back to local time before its calendar date is taken, so the
             // count follows local dates.
-            var running = Ephemeris.FromJD(newMoonJd + zone / 24);
+            var newMoonLocal = Ephemeris.FromJD(newMoonJd + zone / 24);
             // The new moon's own date is day 1; the next date is day 2.
-            return (int)(date.Date - running.Date).TotalDays + 1;
+            return (int)(date.Date - newMoonLocal.Date).TotalDays + 1;
         }
 
         /// <summary>The day of the lunar month at a moment, to the hour, in true Universal time.</summary>
@@ -253,7 +253,7 @@ namespace Astrograph.Systems
             // straight lines.
             var fig = new PathFigure { StartPoint = pts[0], IsClosed = closed, IsFilled = fill != null };
             for (int i = 1; i < pts.Count; i++) fig.Segments.Add(new LineSegment(pts[i], true));
-            var g = new System.Windows.Media.PathGeometry(); g.Figures.Add(fig);
+            var g = new PathGeometry(); g.Figures.Add(fig);
             var p = new Path { Data = g, Stroke = new SolidColorBrush(stroke), StrokeThickness = thick, StrokeLineJoin = PenLineJoin.Round };
             if (fill != null) p.Fill = new SolidColorBrush(fill.Value);
             if (dash != null) p.StrokeDashArray = dash;
@@ -280,7 +280,7 @@ namespace Astrograph.Systems
             fig.Segments.Add(new ArcSegment(at(a2, r2), new Size(r2, r2), 0, big, SweepDirection.Clockwise, true));
             fig.Segments.Add(new LineSegment(at(a2, r1), true));
             fig.Segments.Add(new ArcSegment(at(a1, r1), new Size(r1, r1), 0, big, SweepDirection.Counterclockwise, true));
-            var g = new System.Windows.Media.PathGeometry(); g.Figures.Add(fig);
+            var g = new PathGeometry(); g.Figures.Add(fig);
             var p = new Path { Data = g, Fill = new SolidColorBrush(fill) };
             if (stroke != null) { p.Stroke = new SolidColorBrush(stroke.Value); p.StrokeThickness = 0.8; }
             c.Children.Add(p);
@@ -298,9 +298,9 @@ namespace Astrograph.Systems
         /// </summary>
         public static void Die(Canvas c, double x, double y, double s, int n, Color tone)
         {
-            var b = new Rectangle { Width = s, Height = s, RadiusX = s * 0.18, RadiusY = s * 0.18,
+            var face = new Rectangle { Width = s, Height = s, RadiusX = s * 0.18, RadiusY = s * 0.18,
                 Fill = new SolidColorBrush(A(48, tone)), Stroke = new SolidColorBrush(A(208, tone)), StrokeThickness = 1.2 };
-            Canvas.SetLeft(b, x); Canvas.SetTop(b, y); c.Children.Add(b);
+            Canvas.SetLeft(face, x); Canvas.SetTop(face, y); c.Children.Add(face);
             // The face is a four-by-four grid: pips sit at one, two or three quarters across, so
             // corners are a quarter in from each edge.
             double u = s / 4;
@@ -321,7 +321,7 @@ namespace Astrograph.Systems
             if (n == 6) { pips.Add(ML); pips.Add(MR); }
             foreach (var p in pips)
             {
-                var e = new Ellipse { Width = s * 0.16, Height = s * 0.16, Fill = new SolidColorBrush(WestLetters.Ink) };
+                var e = new Ellipse { Width = s * 0.16, Height = s * 0.16, Fill = new SolidColorBrush(Ink) };
                 // Each pip is 16% of the face wide, so half of that, 8%, is taken off to centre it
                 // on its point.
                 Canvas.SetLeft(e, p.X - s * .08); Canvas.SetTop(e, p.Y - s * .08); c.Children.Add(e);
