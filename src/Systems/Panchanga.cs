@@ -40,7 +40,7 @@ static readonly int[] DagdhaTithi={12,11,5,3,6,8,9};   // tithi numbers within t
 static readonly int[] Hutashana={12,6,7,8,9,10,11};
 static readonly int[] Visha={4,6,7,2,8,9,7};
 static readonly System.Windows.Media.Color[] GroupTone={Color.FromRgb(0xf2,0xc9,0x6b),Color.FromRgb(0x8f,0xb8,0xff),Color.FromRgb(0x9f,0xe0,0xb0),Color.FromRgb(0xf0,0xa0,0xd0),Color.FromRgb(0xe0,0xd8,0xff)};
-sealed class Part5{
+sealed class Limbs{
  public Moment M; public double Jd,SunTrop,MoonTrop,SunSid,MoonSid,Elong,Sum,Ay;
  public int T,K,N,Pada,Y,Vara,CivilDow;
  public double VaraStart,VaraEnd,Sunrise=double.NaN; public bool Polar;
@@ -76,8 +76,8 @@ static string KaranaGod(int k)=>k==1?"Vayu":k>=58?(k==58?"Kali":k==59?"Rudra":"S
 /// </summary>
 static int NatureOf(int nak){for(int i=0;i<7;i++)if(NatureStars[i].Contains(nak+1)) return i;return 3;}
 
-static Part5 Make(Moment m){
- Part5 x=new(){M=m,Jd=m.JdUT}; double jd=m.JdUT;
+static Limbs Make(Moment m){
+ Limbs x=new(){M=m,Jd=m.JdUT}; double jd=m.JdUT;
  x.Ay=Ephemeris.Ayanamsa(jd);x.SunTrop=Ephemeris.Sun(jd);x.MoonTrop=Ephemeris.MoonLon(jd);
  x.SunSid=Ephemeris.Norm(x.SunTrop-x.Ay);x.MoonSid=Ephemeris.Norm(x.MoonTrop-x.Ay);
  x.Elong=Ephemeris.Norm(x.MoonTrop-x.SunTrop);x.Sum=Ephemeris.Norm(x.SunSid+x.MoonSid);
@@ -110,7 +110,7 @@ static Part5 Make(Moment m){
  x.Month=(s0+1)%12;x.Adhika=(s0==s1);
  Special(x);return x;}
 
-static void Special(Part5 x){
+static void Special(Limbs x){
  int v=x.Vara,nak=x.N+1,half=x.InHalf;
  if(Amrita[v]==nak)x.Good.Add(DayCap[v]+" + "+IndiaSky.Nakshatras[x.N]+" → Amrita-siddhi");
  if(Sarvartha[v].Contains(nak))x.Good.Add(DayCap[v]+" + "+IndiaSky.Nakshatras[x.N]+" → Sarvartha-siddhi");
@@ -181,9 +181,9 @@ public override Reading Compute(Profile p){
  Cards(r,book,z,"Undertaking");
  return r;}
 
-static string MonthText(Part5 x)=>(x.Adhika?"adhika ":"")+Months[x.Month]+", "+(x.Light?"shukla":"krishna")+"-paksha";
+static string MonthText(Limbs x)=>(x.Adhika?"adhika ":"")+Months[x.Month]+", "+(x.Light?"shukla":"krishna")+"-paksha";
 
-static void Cards(Reading r,Book b,Part5 x,string word){
+static void Cards(Reading r,Book b,Limbs x,string word){
  // The birth flag is taken from the word passed in, so callers must pass exactly "Birth".
  bool birth=word=="Birth";
  var ruler=Planets.WeekdayRuler[x.Vara];
@@ -214,7 +214,7 @@ static void Cards(Reading r,Book b,Part5 x,string word){
  r.Note((x.Good.Count>0?"Good: "+string.Join("; ",x.Good)+". ":"")+(x.Bad.Count>0?"Bad: "+string.Join("; ",x.Bad)+".":""));
 }
 
-static string CalcText(Part5 x,bool birth){
+static string CalcText(Limbs x,bool birth){
  var m=x.M;var sb=new System.Text.StringBuilder();
  sb.AppendLine(m.ToString());
  sb.AppendLine("sidereal Sun "+IndiaSky.SidText(x.SunSid)+"   sidereal Moon "+IndiaSky.SidText(x.MoonSid));
@@ -256,7 +256,7 @@ static string CalcText(Part5 x,bool birth){
  return sb.ToString().TrimEnd();}
 
 //════════ the wheel ════════
-static FrameworkElement DrawWheel(Part5 x,Part5 z){
+static FrameworkElement DrawWheel(Limbs x,Limbs z){
  var c=Schemes.New(620,650);
  IndiaSky.Halo(c,310,322,300,Schemes.Azure);
  // angle: new moon at top, clockwise to the full moon at the bottom
