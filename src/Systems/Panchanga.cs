@@ -39,7 +39,7 @@ static readonly int[] DagdhaTithi={12,11,5,3,6,8,9};   // tithi numbers within t
 /// </summary>
 static readonly int[] Hutashana={12,6,7,8,9,10,11};
 static readonly int[] Visha={4,6,7,2,8,9,7};
-static readonly System.Windows.Media.Color[] GroupTone={Color.FromRgb(0xf2,0xc9,0x6b),Color.FromRgb(0x8f,0xb8,0xff),Color.FromRgb(0x9f,0xe0,0xb0),Color.FromRgb(0xf0,0xa0,0xd0),Color.FromRgb(0xe0,0xd8,0xff)};
+static readonly Color[] GroupTone={Color.FromRgb(0xf2,0xc9,0x6b),Color.FromRgb(0x8f,0xb8,0xff),Color.FromRgb(0x9f,0xe0,0xb0),Color.FromRgb(0xf0,0xa0,0xd0),Color.FromRgb(0xe0,0xd8,0xff)};
 sealed class Limbs{
  public Moment M; public double Jd,SunTrop,MoonTrop,SunSid,MoonSid,Elong,Sum,Ay;
  public int T,K,N,Pada,Y,Vara,CivilDow;
@@ -267,7 +267,7 @@ static FrameworkElement DrawWheel(Limbs x,Limbs z){
   IndiaSky.Sector(c,310,322,202,292,A((i-1)*12),A(i*12),IndiaSky.A((byte)(i==x.T?80:i<=15?34:18),t),IndiaSky.A(112,Schemes.Ink),.6);
   // Takes the last child because Sector has just added this tithi's sector as a Path. The
   // highlight depends on that order.
-  if(i==x.T){var sup=(System.Windows.Shapes.Path)c.Children[c.Children.Count-1];sup.Effect=new System.Windows.Media.Effects.DropShadowEffect{BlurRadius=14,ShadowDepth=0,Color=Schemes.Gold,Opacity=.8};sup.StrokeThickness=2.2;sup.Stroke=new System.Windows.Media.SolidColorBrush(Schemes.Gold);}
+  if(i==x.T){var sup=(System.Windows.Shapes.Path)c.Children[c.Children.Count-1];sup.Effect=new System.Windows.Media.Effects.DropShadowEffect{BlurRadius=14,ShadowDepth=0,Color=Schemes.Gold,Opacity=.8};sup.StrokeThickness=2.2;sup.Stroke=new SolidColorBrush(Schemes.Gold);}
   // Outlines the chosen date's tithi only when it differs from the birth tithi, so the gold
   // highlight is not covered.
   if(i==z.T && z.T!=x.T)IndiaSky.Sector(c,310,322,202,292,A((i-1)*12),A(i*12),Colors.Transparent,Schemes.Azure,2.2);}
@@ -307,13 +307,13 @@ static FrameworkElement DrawWheel(Limbs x,Limbs z){
  Schemes.Disk(c,18,634,7,Schemes.Azure,false);Schemes.T(c,32,624,"on the date — "+z.TithiFull+"; ring of karanas: pink — Vishti",14,Schemes.Azure,false);
  return c;}
 
-static void Arc(Canvas c,double cx,double cy,double r,double a1,double a2,System.Windows.Media.Color tone,double thick){
+static void Arc(Canvas c,double cx,double cy,double r,double a1,double a2,Color tone,double thick){
  // Skips arcs under 0.2°, where start and end points nearly coincide. Sweeps over 180° need the
  // large-arc flag set.
  if(a2-a1<.2)return;
  var p=IndiaSky.At(cx,cy,r,a1);var q=IndiaSky.At(cx,cy,r,a2);
- var fig=new System.Windows.Media.PathFigure{StartPoint=p};
- fig.Segments.Add(new System.Windows.Media.ArcSegment(q,new Size(r,r),0,a2-a1>180,System.Windows.Media.SweepDirection.Clockwise,true));
- var geo=new System.Windows.Media.PathGeometry();geo.Figures.Add(fig);
- c.Children.Add(new System.Windows.Shapes.Path{Data=geo,Stroke=new System.Windows.Media.SolidColorBrush(tone),StrokeThickness=thick});}
+ var fig=new PathFigure{StartPoint=p};
+ fig.Segments.Add(new ArcSegment(q,new Size(r,r),0,a2-a1>180,SweepDirection.Clockwise,true));
+ var geo=new PathGeometry();geo.Figures.Add(fig);
+ c.Children.Add(new System.Windows.Shapes.Path{Data=geo,Stroke=new SolidColorBrush(tone),StrokeThickness=thick});}
 }}
