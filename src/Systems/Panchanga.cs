@@ -90,8 +90,8 @@ static Limbs Make(Moment m){
  IndiaSky.Bounds(IndiaSky.Elongation,(x.T-1)*12,12,jd,12.19,out x.TStart,out x.TEnd);
  IndiaSky.Bounds(IndiaSky.Elongation,(x.K-1)*6,6,jd,12.19,out x.KStart,out x.KEnd);
  // N is already 0-based, so its span starts at N×13.333 where the others use (count−1).
- IndiaSky.Bounds(IndiaSky.MoonSid,x.N*13.333333333333334,13.333333333333334,jd,13.18,out x.NStart,out x.NEnd);
- IndiaSky.Bounds(IndiaSky.YogaSum,(x.Y-1)*13.333333333333334,13.333333333333334,jd,14.17,out x.YStart,out x.YEnd);
+ IndiaSky.Bounds(IndiaSky.MoonSid,x.N*(360.0/27),360.0/27,jd,13.18,out x.NStart,out x.NEnd);
+ IndiaSky.Bounds(IndiaSky.YogaSum,(x.Y-1)*(360.0/27),360.0/27,jd,14.17,out x.YStart,out x.YEnd);
  //vara by sunrise, with the calendar day as fallback
  DateTime civil=m.Local.Date; x.CivilDow=(int)civil.DayOfWeek;
  double sr=IndiaSky.Sunrise(civil,m);
@@ -228,9 +228,9 @@ static string CalcText(Limbs x,bool birth){
  // Fixed karanas (1 and 58..60) skip the mod-7 line because they are outside the cycle.
  sb.AppendLine("KARANA   "+IndiaSky.Num(x.Elong,"0.000")+" : 6 = "+IndiaSky.Num(x.Elong/6,"0.000")+" → "+Words.Ord(x.K)+" half"+(x.K>=2 && x.K<=57?Environment.NewLine+"         ("+x.K+" − 2) mod 7 = "+((x.K-2)%7)+" → "+Words.Ord((x.K-2)%7+1)+" movable: "+x.Karana:Environment.NewLine+"         fixed karana: "+x.Karana));
  sb.AppendLine("NAKSHATRA "+IndiaSky.Num(x.MoonSid,"0.000")+" : 13.333 = "+IndiaSky.Num(x.MoonSid/(360.0/27),"0.000")+" → "+Words.Ord(x.N+1)+": "+IndiaSky.Nakshatras[x.N]+" (lord: "+Planets.Name(IndiaSky.Lord(x.N))+")");
- double pf=(x.MoonSid-x.N*13.333333333333334)/13.333333333333334;
+ double pf=(x.MoonSid-x.N*(360.0/27))/(360.0/27);
  sb.AppendLine("         pada: "+IndiaSky.Num(pf,"0.000")+" × 4 = "+IndiaSky.Num(pf*4,"0.00")+" → "+Words.Ord(x.Pada)+" pada");
- double yf=(x.Sum-(x.Y-1)*13.333333333333334)/13.333333333333334;
+ double yf=(x.Sum-(x.Y-1)*(360.0/27))/(360.0/27);
  sb.AppendLine("YOGA     "+IndiaSky.Num(x.SunSid,"0.000")+" + "+IndiaSky.Num(x.MoonSid,"0.000")+" = "+IndiaSky.Num(x.Sum,"0.000")+" = "+IndiaSky.Dm(x.Sum));
  sb.AppendLine("         "+IndiaSky.Num(x.Sum,"0.000")+" : 13.333 = "+IndiaSky.Num(x.Sum/(360.0/27),"0.000")+" → "+Words.Ord(x.Y)+" yoga: "+Yoga[x.Y-1]+"; "+Math.Round(yf*100)+" % passed");
  if(x.Polar)sb.AppendLine("VARA     the Sun does not rise on this day — vara by the civil count: "+Vara[x.Vara]+", "+Day[x.Vara]);
