@@ -118,9 +118,9 @@ static void Special(Limbs x){
  if(DagdhaNak[v]==nak)x.Bad.Add(DayCap[v]+" + "+IndiaSky.Nakshatras[x.N]+" → Dagdha");
  if(Yamaghanta[v]==nak)x.Bad.Add(DayCap[v]+" + "+IndiaSky.Nakshatras[x.N]+" → Yamaghanta");
  if(Utpata[v]==nak)x.Bad.Add(DayCap[v]+" + "+IndiaSky.Nakshatras[x.N]+" → Utpata");
- string vt=DayCap[v]+" + "+Group[x.GroupIdx]+" ("+x.TithiName+")";
- if(SiddhaGroup[v]==x.GroupIdx)x.Good.Add(vt+" → Siddha-yoga");
- if(MrityuGroup[v]==x.GroupIdx)x.Bad.Add(vt+" → Mrityu-yoga");
+ string vgroup=DayCap[v]+" + "+Group[x.GroupIdx]+" ("+x.TithiName+")";
+ if(SiddhaGroup[v]==x.GroupIdx)x.Good.Add(vgroup+" → Siddha-yoga");
+ if(MrityuGroup[v]==x.GroupIdx)x.Bad.Add(vgroup+" → Mrityu-yoga");
  string vtithi=DayCap[v]+" + "+Words.Ord(half)+" tithi";
  if(DagdhaTithi[v]==half)x.Bad.Add(vtithi+" → Dagdha");
  if(v==3 && half==2)x.Bad.Add(vtithi+" → Dagdha (by other authors)"); //Wednesday + Dvitiya only
@@ -193,11 +193,11 @@ static void Cards(Reading r,Book b,Limbs x,string word){
  r.Card("Tithi — "+IndiaSky.Term(b,"Thirty Tithis",x.TithiKey),IndiaSky.Part(td,word),Tone.Azure);
  //nature of the nakshatra from the book's own list
  int nat=NatureOf(x.N);
- var nat2=IndiaSky.Row(b,"Nakshatra — the Mansion of the Moon",NatureWord[nat]);
+ var natRow=IndiaSky.Row(b,"Nakshatra — the Mansion of the Moon",NatureWord[nat]);
  // The row needs at least four cells because cells 0, 2 and 3 are read. Nature indexes follow the
  // same Sunday-first order as the vara, so equal indexes mean the kindred day.
- if(nat2!=null&&nat2.Count>=4){bool with=nat==x.Vara;
-  r.Card("Nakshatra — "+IndiaSky.NakLabel(x.N)+": "+nat2[0].Text+", kindred day — "+nat2[2].Text+(with?" (matches the vara)":""),"Good for: "+nat2[3].Text+".",Tone.Azure);}
+ if(natRow!=null&&natRow.Count>=4){bool with=nat==x.Vara;
+  r.Card("Nakshatra — "+IndiaSky.NakLabel(x.N)+": "+natRow[0].Text+", kindred day — "+natRow[2].Text+(with?" (matches the vara)":""),"Good for: "+natRow[3].Text+".",Tone.Azure);}
  var pair=b.Entry("Weekday and Nakshatra",DayCap[x.Vara]+" — "+IndiaSky.Nakshatras[x.N]);
  r.Card(pair,pair!=null && (pair.Key.Contains("Mrityu")|| pair.Key.Contains("Dagdha")||pair.Key.Contains("Yamaghanta")||pair.Key.Contains("Utpata"))?Tone.Rose:Tone.Azure,pair!=null?"Vara and nakshatra: "+pair.Key:null);
  string yogaKey=x.Y+". "+Yoga[x.Y-1];
@@ -267,7 +267,7 @@ static FrameworkElement DrawWheel(Limbs x,Limbs z){
   IndiaSky.Sector(c,310,322,202,292,A((i-1)*12),A(i*12),IndiaSky.A((byte)(i==x.T?80:i<=15?34:18),t),IndiaSky.A(112,Schemes.Ink),.6);
   // Takes the last child because Sector has just added this tithi's sector as a Path. The
   // highlight depends on that order.
-  if(i==x.T){var sup=(System.Windows.Shapes.Path)c.Children[c.Children.Count-1];sup.Effect=new System.Windows.Media.Effects.DropShadowEffect{BlurRadius=14,ShadowDepth=0,Color=Schemes.Gold,Opacity=.8};sup.StrokeThickness=2.2;sup.Stroke=new SolidColorBrush(Schemes.Gold);}
+  if(i==x.T){var sector=(System.Windows.Shapes.Path)c.Children[c.Children.Count-1];sector.Effect=new System.Windows.Media.Effects.DropShadowEffect{BlurRadius=14,ShadowDepth=0,Color=Schemes.Gold,Opacity=.8};sector.StrokeThickness=2.2;sector.Stroke=new SolidColorBrush(Schemes.Gold);}
   // Outlines the chosen date's tithi only when it differs from the birth tithi, so the gold
   // highlight is not covered.
   if(i==z.T && z.T!=x.T)IndiaSky.Sector(c,310,322,202,292,A((i-1)*12),A(i*12),Colors.Transparent,Schemes.Azure,2.2);}
