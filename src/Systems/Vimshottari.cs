@@ -424,7 +424,7 @@ namespace Astrograph.Systems
         };
         static string RelWord(int rel) => rel > 0 ? "friend" : rel < 0 ? "enemy" : "neutral";
 
-        static void Judgement(Reading r, Astrograph.Core.Book x, Sky s, Body lord, string who)
+        static void Judgement(Reading r, Book x, Sky s, Body lord, string who)
         {
             var e = x.Entry("Dasha Lord in the Twelve Houses",
                 Planets.Glyph(lord) + " " + Planets.Name(lord) + " " + Planets.InHouse(s.House(lord)), null);
@@ -438,7 +438,7 @@ namespace Astrograph.Systems
             }
         }
 
-        static void SpecialCases(Reading r, Astrograph.Core.Book x, Sky s, Moment m, Period maha,
+        static void SpecialCases(Reading r, Book x, Sky s, Moment m, Period maha,
             Period antar, List<Period> mahas, double jd, double passed, double start0)
         {
             if (passed < 0.02 || passed > 0.98)
@@ -571,10 +571,10 @@ namespace Astrograph.Systems
         {
             var p1 = IndiaSky.At(cx, cy, r, a1);
             var p2 = IndiaSky.At(cx, cy, r, a2);
-            var f = new System.Windows.Media.PathFigure { StartPoint = p1 };
+            var f = new PathFigure { StartPoint = p1 };
             f.Segments.Add(new ArcSegment(p2, new Size(r, r), 0, a2 - a1 > 180,
                 SweepDirection.Clockwise, true));
-            var g = new System.Windows.Media.PathGeometry();
+            var g = new PathGeometry();
             g.Figures.Add(f);
             c.Children.Add(new Path { Data = g, Stroke = new SolidColorBrush(IndiaSky.A(192, Schemes.Azure)), StrokeThickness = 3 });
         }
