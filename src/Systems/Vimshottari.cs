@@ -336,7 +336,7 @@ namespace Astrograph.Systems
                     q.Start <= Math.Max(targetJd, start0 + 120 * Year - 1)))
                     rows.Add(new[]
                     {
-                        ((object)pr == (object)maha ? "▸ " : "") + IndiaSky.GlyphName(pr.Lord) +
+                        (pr == maha ? "▸ " : "") + IndiaSky.GlyphName(pr.Lord) +
                             (pr.Cycle > 1 ? " (" + Words.Ord(pr.Cycle) + " circle)" : ""),
                         span(pr), IndiaSky.Num(age(Math.Max(pr.Start, m.JdUT)), "0.0") + " – " +
                             IndiaSky.Num(age(pr.End), "0.0"),
@@ -353,7 +353,7 @@ namespace Astrograph.Systems
                     int pl = (s.Sign(a.Lord) - s.Sign(maha.Lord) + 12) % 12 + 1;
                     return new[]
                     {
-                        ((object)a == (object)antar ? "▸ " : "") + Planets.Glyph(maha.Lord) + " / " +
+                        (a == antar ? "▸ " : "") + Planets.Glyph(maha.Lord) + " / " +
                             IndiaSky.GlyphName(a.Lord),
                         a.End <= m.JdUT ? "before birth" : span(a), Ymd(a.Years),
                         Words.Ord(pl) + " place, " + PlaceWord(pl), RelWord(Relation(maha.Lord, a.Lord))
@@ -364,7 +364,7 @@ namespace Astrograph.Systems
                         new[] { "Antardasha", "Term", "Length", "From the mahadasha lord", "Friendship" }, arows), 620));
                 var prows = pratys.Select(a => new[]
                 {
-                    ((object)a == (object)prat ? "▸ " : "") + IndiaSky.GlyphName(a.Lord),
+                    (a == prat ? "▸ " : "") + IndiaSky.GlyphName(a.Lord),
                     a.End <= m.JdUT ? "before birth" : span(a), Math.Round(a.Years * Year) + " days"
                 }).ToList();
                 r.Visual("Pratyantardashas of the antardasha " + Planets.Name(maha.Lord) + " / " + Planets.Name(antar.Lord),
