@@ -210,7 +210,7 @@ namespace Astrograph.Systems
                 "The calculation date is earlier than birth. In the field “" +
                 Field.Target.Label + "” enter a date after " + m.Local.ToString("dd.MM.yyyy") +
                 " or leave it empty.");
-            var x = Book;
+            var book = Book;
             var s = new Sky();
             s.C = Chart.Of(m);
             s.Ay = s.C.Ayanamsa;
@@ -375,40 +375,40 @@ namespace Astrograph.Systems
             r.Head("Now: " + Planets.Name(maha.Lord) + " / " + Planets.Name(antar.Lord) + " / " + Planets.Name(prat.Lord),
                 "on " + tm.Local.ToString("dd.MM.yyyy") + "; mahadasha " + span(maha));
 
-            string head = x.Section(Planets.Glyph(maha.Lord) + " " + Planets.Name(maha.Lord) + ",");
+            string head = book.Section(Planets.Glyph(maha.Lord) + " " + Planets.Name(maha.Lord) + ",");
             r.Card("Mahadasha of " + Of(maha.Lord) + ", " + YearWord[IndiaSky.OrderIndex(maha.Lord)] + " years",
                 head, Tone.Gold);
 
-            Judgement(r, x, s, maha.Lord, "Lord of the mahadasha");
+            Judgement(r, book, s, maha.Lord, "Lord of the mahadasha");
             if (antar.Lord != maha.Lord)
-                Judgement(r, x, s, antar.Lord, "Lord of the antardasha");
+                Judgement(r, book, s, antar.Lord, "Lord of the antardasha");
 
-            SpecialCases(r, x, s, m, maha, antar, mahas, targetJd, passed, start0);
+            SpecialCases(r, book, s, m, maha, antar, mahas, targetJd, passed, start0);
 
             r.Head("Antardashas of the mahadasha of " + Of(maha.Lord),
                 "nine subperiods in circular order, beginning with the lord himself");
             foreach (var a in antars)
             {
-                var e = x.Entry("Mahadasha and Antardasha",
+                var e = book.Entry("Mahadasha and Antardasha",
                     Planets.Glyph(maha.Lord) + " " + Planets.Name(maha.Lord) + " — " + Planets.Glyph(a.Lord) +
                         " " + Planets.Name(a.Lord), null);
                 string when = a.End <= m.JdUT ? "before birth" : span(a);
                 r.Card(e, a == antar ? Tone.Gold : Tone.Azure, (a == antar ? "▸ " : "") + (e != null ? e.Key : "") + " · " + when);
             }
 
-            r.Note(x.Section("Houses, Dignities and the Bond of the Two Lords"));
+            r.Note(book.Section("Houses, Dignities and the Bond of the Two Lords"));
             r.Head("Dasha lords in the birth chart", "house from the lagna and dignity of each lord — in the order of life");
             foreach (var pr in mahas.Take(9))
             {
                 var lord = pr.Lord;
                 string when = span(pr);
-                var e = x.Entry("Dasha Lord in the Twelve Houses",
+                var e = book.Entry("Dasha Lord in the Twelve Houses",
                     Planets.Glyph(lord) + " " + Planets.Name(lord) + " " + Planets.InHouse(s.House(lord)), null);
                 r.Card(e, pr == maha ? Tone.Gold : Tone.Azure, (e != null ? e.Key : "") + " · dasha " + when);
                 int d = s.Dig(lord);
                 if (d != 0)
                 {
-                    e = x.Entry("Dasha Lord in the Five Dignities",
+                    e = book.Entry("Dasha Lord in the Five Dignities",
                         Planets.Glyph(lord) + " " + Planets.Name(lord) + " " + DignityWord(d), null);
                     r.Card(e, d < 0 ? Tone.Rose : Tone.Gold, (e != null ? e.Key : "") + " — " + Zodiac.Names[s.Sign(lord)]);
                 }
@@ -424,27 +424,27 @@ namespace Astrograph.Systems
         };
         static string RelWord(int rel) => rel > 0 ? "friend" : rel < 0 ? "enemy" : "neutral";
 
-        static void Judgement(Reading r, Book x, Sky s, Body lord, string who)
+        static void Judgement(Reading r, Book book, Sky s, Body lord, string who)
         {
-            var e = x.Entry("Dasha Lord in the Twelve Houses",
+            var e = book.Entry("Dasha Lord in the Twelve Houses",
                 Planets.Glyph(lord) + " " + Planets.Name(lord) + " " + Planets.InHouse(s.House(lord)), null);
             r.Card(e, Tone.Azure, who + ": " + (e != null ? e.Key : "") + " — " + Judge(s, lord));
             int d = s.Dig(lord);
             if (d != 0)
             {
-                e = x.Entry("Dasha Lord in the Five Dignities",
+                e = book.Entry("Dasha Lord in the Five Dignities",
                     Planets.Glyph(lord) + " " + Planets.Name(lord) + " " + DignityWord(d), null);
                 r.Card(e, d < 0 ? Tone.Rose : Tone.Gold, who + ": " + (e != null ? e.Key : ""));
             }
         }
 
-        static void SpecialCases(Reading r, Book x, Sky s, Moment m, Period maha,
+        static void SpecialCases(Reading r, Book book, Sky s, Moment m, Period maha,
             Period antar, List<Period> mahas, double jd, double passed, double start0)
         {
             if (passed < 0.02 || passed > 0.98)
                 r.Card("The Moon at the border of a nakshatra (passed " +
                     IndiaSky.Num(passed * 100, "0.0") + " %)",
-                    IndiaSky.Paragraph(x, "Special Cases", "Moon at the border"), Tone.Rose);
+                    IndiaSky.Paragraph(book, "Special Cases", "Moon at the border"), Tone.Rose);
             // Months from the target to the nearer edge of the current mahadasha; the start edge
             // is taken no earlier than birth.
             double junction = Math.Min(jd - Math.Max(maha.Start, m.JdUT), maha.End - jd) / Year * 12;
@@ -452,10 +452,10 @@ namespace Astrograph.Systems
                 if (!(maha == mahas[0] && jd - m.JdUT < maha.End - jd))
                     r.Card("Junction of dashas: to or from the change of mahadasha — " +
                         IndiaSky.Num(junction, "0.0") + " months",
-                        IndiaSky.Paragraph(x, "Special Cases", "Sandhi"), Tone.Rose);
+                        IndiaSky.Paragraph(book, "Special Cases", "Sandhi"), Tone.Rose);
             if (maha.Lord == Body.Rahu || maha.Lord == Body.Ketu || antar.Lord == Body.Rahu || antar.Lord == Body.Ketu)
                 r.Card("The nodes among the lords of the date",
-                    IndiaSky.Paragraph(x, "Special Cases", "Nodes"), Tone.Azure);
+                    IndiaSky.Paragraph(book, "Special Cases", "Nodes"), Tone.Azure);
             var marakas = new List<string>();
             // Distinct avoids repeating a card when the antardasha lord equals the mahadasha lord.
             foreach (var lord in new[] { maha.Lord, antar.Lord }.Distinct())
@@ -464,14 +464,14 @@ namespace Astrograph.Systems
                     marakas.Add(Planets.Name(lord) + " stands " + Planets.InHouse(s.House(lord)));
             if (marakas.Count > 0)
                 r.Card("Marakas: " + string.Join("; ", marakas),
-                    IndiaSky.Paragraph(x, "Special Cases", "Marakas"), Tone.Rose);
+                    IndiaSky.Paragraph(book, "Special Cases", "Marakas"), Tone.Rose);
             foreach (var lord in new[] { maha.Lord, antar.Lord }.Distinct())
                 if (s.NichaBhanga(lord))
                     r.Card(Planets.Name(lord) + " in fall, but the sign lord is in a kendra — the fall is cancelled",
-                        IndiaSky.Paragraph(x, "Special Cases", "Dignity cancelled"), Tone.Gold);
+                        IndiaSky.Paragraph(book, "Special Cases", "Dignity cancelled"), Tone.Gold);
             if (jd > start0 + 120 * Year) r.Card("The circle of one hundred and twenty years is complete: the " +
                 Words.Ord(maha.Cycle) + " circle is running",
-                IndiaSky.Paragraph(x, "Special Cases", "The dashas do not repeat"), Tone.Azure);
+                IndiaSky.Paragraph(book, "Special Cases", "The dashas do not repeat"), Tone.Azure);
         }
 
         // ---- рисунок ------------------------------------------------------------------
