@@ -125,16 +125,16 @@ namespace Astrograph.Systems
         static string Houses(List<int> h) => string.Join(" and ", h.Select(x => Words.Ord(x)));
         static string Judge(Sky s, Body b)
         {
-            int sgnDeg = s.Sign(b);
-            var lord = Zodiac.Ruler[sgnDeg];
+            int sign = s.Sign(b);
+            var lord = Zodiac.Ruler[sign];
             string place = Words.Ord(s.House(b)) + " house, " +
-                Zodiac.Glyphs[sgnDeg] + " " + Zodiac.Names[sgnDeg];
+                Zodiac.Glyphs[sign] + " " + Zodiac.Names[sign];
             // For the nodes, dignity is not computed; the text lists the seven planets sharing the
             // sign and refers to the sign lord instead.
             if (b == Body.Rahu || b == Body.Ketu)
             {
                 var with = string.Join(", ", Planets.Seven
-                    .Where(p => s.Sign(p) == sgnDeg).Select(p => Of(p)));
+                    .Where(p => s.Sign(p) == sign).Select(p => Of(p)));
                 return place + (with.Length > 0 ? ", with " + with : "") +
                     "; gives the fruits of the sign lord — " + Of(lord);
             }
@@ -218,14 +218,14 @@ namespace Astrograph.Systems
             foreach (var b in Planets.Nine)
                 s.Sid[(int)b] = s.C.Sid(b);
 
-            double mj = s.Sid[(int)Body.Moon];
-            int na = IndiaSky.Nakshatra(mj);
+            double moonSid = s.Sid[(int)Body.Moon];
+            int na = IndiaSky.Nakshatra(moonSid);
             var mlord = IndiaSky.Lord(na);
             int years0 = IndiaSky.Years(mlord);
             // Fraction of the Moon's nakshatra already traversed, in [0,1). Each nakshatra spans
             // 360/27 = 13.333°; e.g. Moon at 20.0° is in nakshatra 1 (13.333–26.667), passed =
             // 6.667/13.333 = 0.5.
-            double passed = (mj - na * (360.0 / 27)) / (360.0 / 27);
+            double passed = (moonSid - na * (360.0 / 27)) / (360.0 / 27);
             // Years of the first mahadasha still to run after birth; with passed 0.5 and a 10-year
             // lord, rem = 5 years.
             double rem = (1 - passed) * years0;
@@ -295,13 +295,13 @@ namespace Astrograph.Systems
                     Zodiac.Short(s.Sid[(int)b]).PadRight(10) + Words.Ord(s.House(b)).PadLeft(4) +
                     " house" + (s.C.Retro(b) ? "  R" : ""));
             sb.AppendLine();
-            sb.AppendLine("sidereal Moon " + Zodiac.Short(mj) + " = " + IndiaSky.Num(mj, "0.000") + "°");
-            sb.AppendLine(IndiaSky.Num(mj, "0.000") + " : 13.333 = " + IndiaSky.Num(mj / (360.0 / 27), "0.000") +
+            sb.AppendLine("sidereal Moon " + Zodiac.Short(moonSid) + " = " + IndiaSky.Num(moonSid, "0.000") + "°");
+            sb.AppendLine(IndiaSky.Num(moonSid, "0.000") + " : 13.333 = " + IndiaSky.Num(moonSid / (360.0 / 27), "0.000") +
                 " → whole part " + na + ", nakshatra No. " + (na + 1) + " — " + IndiaSky.Nakshatras[na]);
             sb.AppendLine(IndiaSky.Nakshatras[na] + ": " + IndiaSky.Dm(na * (360.0 / 27)) + " – " +
                 IndiaSky.Dm((na + 1) * (360.0 / 27)) + " (" + Zodiac.Short(na * (360.0 / 27)) + " – " +
                 Zodiac.Short((na + 1) * (360.0 / 27) - 1e-9) + "), lord — " + Planets.Name(mlord) + ", " + years0 + " years");
-            sb.AppendLine("passed (" + IndiaSky.Num(mj, "0.000") + " − " + IndiaSky.Num(na * (360.0 / 27), "0.000") + ") : 13.333 = " +
+            sb.AppendLine("passed (" + IndiaSky.Num(moonSid, "0.000") + " − " + IndiaSky.Num(na * (360.0 / 27), "0.000") + ") : 13.333 = " +
                 IndiaSky.Num(passed, "0.0000") + " (" + IndiaSky.Num(passed * 100, "0.0") + " % of the nakshatra)");
             sb.AppendLine("remainder (1 − " + IndiaSky.Num(passed, "0.0000") + ") × " + years0 + " = " +
                 IndiaSky.Num(rem, "0.000") + " years = " + Math.Round(rem * Year) + " days");
@@ -529,12 +529,12 @@ namespace Astrograph.Systems
             Schemes.Ring(c, 310, 316, 256, IndiaSky.A(176, Schemes.Gold), 1.2);
             Schemes.Ring(c, 310, 316, 188, IndiaSky.A(144, Schemes.Gold), 1);
             // жизнь — дополнительная дуга внутри колец
-            double ageB = ang(birth), ageT = ang(target);
+            double birthAng = ang(birth), targetAng = ang(target);
             // The lived arc is drawn in pieces of under 360°, because a single ArcSegment cannot
             // draw a full circle; lives past 120 years wrap around again.
-            for (double a = ageB; a < ageT - 1e-6; )
+            for (double a = birthAng; a < targetAng - 1e-6; )
             {
-                double b = Math.Min(ageT, a + 359.9);
+                double b = Math.Min(targetAng, a + 359.9);
                 LifeArc(c, 310, 316, 170, a, b);
                 a = b + .1;
             }
@@ -549,8 +549,8 @@ namespace Astrograph.Systems
                 var t = IndiaSky.At(310, 316, 150, a);
                 Schemes.T(c, t.X, t.Y - 8, IndiaSky.Local(pr.Start, m).Year.ToString(), 11.5, Schemes.Azure, true);
             }
-            var gb = IndiaSky.At(310, 316, 170, ageB);
-            var gt = IndiaSky.At(310, 316, 170, ageT);
+            var gb = IndiaSky.At(310, 316, 170, birthAng);
+            var gt = IndiaSky.At(310, 316, 170, targetAng);
             Schemes.Disk(c, gb.X, gb.Y, 8, Schemes.Gold);
             Schemes.Disk(c, gt.X, gt.Y, 9, Schemes.Azure, true);
             // центр
@@ -589,24 +589,24 @@ namespace Astrograph.Systems
             end = fin.End;
             double total = end - birth;
             // Maps a date to x in 10–890 px, clamping dates outside birth..end to the edges.
-            Func<double, double> x0 = jd => 10 + 880 * (Math.Max(birth, Math.Min(end, jd)) - birth) / total;
+            Func<double, double> xOf = jd => 10 + 880 * (Math.Max(birth, Math.Min(end, jd)) - birth) / total;
             var c = Schemes.New(900, 150);
             foreach (var pr in mahas.Where(x => x.End > birth && x.Start < end))
             {
-                double xa = x0(pr.Start), xb = x0(pr.End);
+                double xa = xOf(pr.Start), xb = xOf(pr.End);
                 var tone = ToneOf(pr.Lord);
                 bool mine = pr.Has(target);
                 Schemes.Box(c, xa + 1, 34, Math.Max(2, xb - xa - 2), 42, tone, IndiaSky.A(144, tone), false);
                 if (mine) Schemes.Line(c, xa + 1, 77, xb - 1, 77, Schemes.Gold, 2.5);
-                string all = xb - xa > 70 ? Planets.Glyph(pr.Lord) + " " + Planets.Name(pr.Lord)
+                string label = xb - xa > 70 ? Planets.Glyph(pr.Lord) + " " + Planets.Name(pr.Lord)
                     : xb - xa > 18 ? Planets.Glyph(pr.Lord) : "";
-                Schemes.T(c, (xa + xb) / 2, 45, all, 14, tone, true, true);
+                Schemes.T(c, (xa + xb) / 2, 45, label, 14, tone, true, true);
                 double s = pr.Start; int i0 = IndiaSky.OrderIndex(pr.Lord);
                 for (int k = 0; k < 9; k++)
                 {
                     var lord = IndiaSky.DashaOrder[(i0 + k) % 9];
                     double y = IndiaSky.Years(pr.Lord) * IndiaSky.Years(lord) / 120.0 * Year;
-                    double a = x0(s), b = x0(s + y);
+                    double a = xOf(s), b = xOf(s + y);
                     // Skips antardashas that fall entirely before birth or after the end, or are
                     // narrower than half a pixel.
                     if (s + y > birth && s < end && b - a > 0.5)
@@ -628,11 +628,11 @@ namespace Astrograph.Systems
                 // Local midnight of 1 January is converted to UT by subtracting the zone offset in
                 // days.
                 double jd = Ephemeris.JD(y, 1, 1, 0) - m.Zone / 24.0;
-                double xx = x0(jd);
+                double xx = xOf(jd);
                 Schemes.Line(c, xx, 112, xx, 118, Schemes.Dim, 1);
                 Schemes.T(c, xx, 120, y.ToString(), 12, Schemes.Dim, true);
             }
-            double xm = x0(target);
+            double xm = xOf(target);
             Schemes.Line(c, xm, 26, xm, 112, Schemes.Gold, 2);
             Schemes.T(c, Math.Min(840, Math.Max(40, xm)), 4, IndiaSky.Local(target, m).ToString("dd.MM.yyyy"), 13, Schemes.Gold, true, true);
             return c;
