@@ -147,8 +147,7 @@ namespace Astrograph.Systems
                 _ => "neutral sign (" + Planets.Name(lord) + ")"
             };
             if (InMula(b, s.Sid[(int)b])) dig += ", mulatrikona";
-            var own = s.Owns(b);
-            return place + ", " + dig + "; lord of the " + Houses(own) +
+            return place + ", " + dig + "; lord of the " + Houses(s.Owns(b)) +
                 (s.Maraka(b) ? " (maraka)" : "");
         }
 
@@ -375,9 +374,8 @@ namespace Astrograph.Systems
             r.Head("Now: " + Planets.Name(maha.Lord) + " / " + Planets.Name(antar.Lord) + " / " + Planets.Name(prat.Lord),
                 "on " + tm.Local.ToString("dd.MM.yyyy") + "; mahadasha " + span(maha));
 
-            string head = book.Section(Planets.Glyph(maha.Lord) + " " + Planets.Name(maha.Lord) + ",");
             r.Card("Mahadasha of " + Of(maha.Lord) + ", " + YearWord[IndiaSky.OrderIndex(maha.Lord)] + " years",
-                head, Tone.Gold);
+                book.Section(Planets.Glyph(maha.Lord) + " " + Planets.Name(maha.Lord) + ","), Tone.Gold);
 
             Judgement(r, book, s, maha.Lord, "Lord of the mahadasha");
             if (antar.Lord != maha.Lord)
