@@ -495,7 +495,7 @@ namespace Astrograph.Systems
         static void Mark(Canvas c, double cx, double cy, double r1, double r2, double a1, double a2, Color tone)
         {
             IndiaSky.Sector(c, cx, cy, r1, r2, a1, a2, IndiaSky.A(64, tone), tone, 2.2);
-            ((System.Windows.Shapes.Path)c.Children[c.Children.Count - 1]).Effect = new DropShadowEffect { BlurRadius = 14, ShadowDepth = 0, Color = tone, Opacity = 0.8 };
+            ((Path)c.Children[c.Children.Count - 1]).Effect = new DropShadowEffect { BlurRadius = 14, ShadowDepth = 0, Color = tone, Opacity = 0.8 };
         }
 
         static void Legend(Canvas c, double x, double y, Color tone, string text)
