@@ -89,9 +89,9 @@ namespace Astrograph.Systems
             double aya = Ephemeris.Ayanamsa(b.JdUT);
             // Tropical longitude minus ayanamsa, normalised so that the result stays within one
             // turn before it is split into nakshatras.
-            double r = Ephemeris.Norm(moon - aya);
-            int R = IndiaSky.Nakshatra(r);
-            int pada = IndiaSky.Pada(r);
+            double birthSid = Ephemeris.Norm(moon - aya);
+            int R = IndiaSky.Nakshatra(birthSid);
+            int pada = IndiaSky.Pada(birthSid);
             Body lord = IndiaSky.Lord(R);
 
             double dSid = IndiaSky.MoonSid(tm.JdUT);
@@ -108,7 +108,7 @@ namespace Astrograph.Systems
             bool waxing = IndiaSky.Elongation(tm.JdUT) < 180;
             // Sign count is inclusive, 1..12, in the same way as the nakshatra count. The same
             // sign gives 1.
-            int signDelta = ((Zodiac.Sign(dSid) - Zodiac.Sign(r)) % 12 + 12) % 12 + 1;
+            int signDelta = ((Zodiac.Sign(dSid) - Zodiac.Sign(birthSid)) % 12 + 12) % 12 + 1;
 
             // ---- second person: from their date, or set by hand ----
             DateTime? b2 = p.Date(Field.Date2.Key);
@@ -137,9 +137,9 @@ namespace Astrograph.Systems
                 {
                     // Solves for the moment the Moon reaches the start of nakshatra y1, which is
                     // the time of the change.
-                    double x = IndiaSky.Solve(IndiaSky.MoonSid, y1 * 13.333333333333334, jd2, 13.18);
+                    double changeJd = IndiaSky.Solve(IndiaSky.MoonSid, y1 * 13.333333333333334, jd2, 13.18);
                     note = "on this day the Moon passed from " + IndiaSky.Nakshatras[y0] + " into "
-                         + IndiaSky.Nakshatras[y1] + " at about " + Ephemeris.FromJD(x).ToString("HH:mm")
+                         + IndiaSky.Nakshatras[y1] + " at about " + Ephemeris.FromJD(changeJd).ToString("HH:mm")
                          + " Greenwich time; without the hour of birth the nakshatra of noon is taken — " + IndiaSky.Nakshatras[S];
                 }
                 // The date-based star is kept so it can be compared with a star entered by hand.
@@ -165,13 +165,13 @@ namespace Astrograph.Systems
             tiles.Add(new Tile("Star of birth", IndiaSky.NakLabel(R), "lord " + Planets.Name(lord) + ", " + Words.Ord(pada) + " pada"));
             tiles.Add(new Tile("Nakshatra of the day", IndiaSky.NakLabel(D), tm.Local.ToString("dd.MM.yyyy HH:mm")));
             tiles.Add(new Tile("Tara of the day", Taras[t - 1], Words.Ord(count) + " from birth, " + CircleName[cd - 1]));
-            int agesT = 0, agesC = 0;
+            int countFwd = 0, countBack = 0;
             if (S >= 0)
             {
                 // Both directions are needed because the counts are not symmetric: forward count
                 // plus backward count is 29 when the stars differ.
-                agesT = Count(R, S); agesC = Count(S, R);
-                tiles.Add(new Tile(ShortName(name) + " → " + ShortName(name2), Taras[TaraOf(agesT) - 1], "back — " + Taras[TaraOf(agesC) - 1] + (star2.Length > 0 ? "; the second person's star entered by hand" : "")));
+                countFwd = Count(R, S); countBack = Count(S, R);
+                tiles.Add(new Tile(ShortName(name) + " → " + ShortName(name2), Taras[TaraOf(countFwd) - 1], "back — " + Taras[TaraOf(countBack) - 1] + (star2.Length > 0 ? "; the second person's star entered by hand" : "")));
             }
             rd.Tiles(tiles.ToArray());
 
@@ -180,10 +180,10 @@ namespace Astrograph.Systems
             // ---- calculation ----
             var sb = new StringBuilder();
             sb.AppendLine("Birth: " + b);
-            sb.AppendLine("Moon tropical " + Zodiac.Short(moon) + " − ayanamsa " + IndiaSky.Dm(aya) + " = sidereal " + IndiaSky.SidText(r));
-            sb.AppendLine(IndiaSky.Num(r, "0.00") + "° ÷ 13°20′ = " + IndiaSky.Num(r / 13.333333333333334, "0.00") + " → whole part " + R + ", number " + R + " + 1 = " + (R + 1));
+            sb.AppendLine("Moon tropical " + Zodiac.Short(moon) + " − ayanamsa " + IndiaSky.Dm(aya) + " = sidereal " + IndiaSky.SidText(birthSid));
+            sb.AppendLine(IndiaSky.Num(birthSid, "0.00") + "° ÷ 13°20′ = " + IndiaSky.Num(birthSid / 13.333333333333334, "0.00") + " → whole part " + R + ", number " + R + " + 1 = " + (R + 1));
             sb.AppendLine((R + 1) + " — " + IndiaSky.Nakshatras[R] + " (from " + IndiaSky.Dm(R * 13.333333333333334) + " to " + IndiaSky.Dm((R + 1) * 13.333333333333334) + "), lord — " + Planets.Name(lord));
-            sb.AppendLine("pada: " + IndiaSky.Num(r, "0.00") + "° − " + IndiaSky.Num(R * 13.333333333333334, "0.00") + "° = " + IndiaSky.Num(r - R * 13.333333333333334, "0.00") + "° ; ÷ 3°20′ = " + IndiaSky.Num((r - R * 13.333333333333334) / 3.3333333333333335, "0.00") + " → " + Words.Ord(pada) + " pada");
+            sb.AppendLine("pada: " + IndiaSky.Num(birthSid, "0.00") + "° − " + IndiaSky.Num(R * 13.333333333333334, "0.00") + "° = " + IndiaSky.Num(birthSid - R * 13.333333333333334, "0.00") + "° ; ÷ 3°20′ = " + IndiaSky.Num((birthSid - R * 13.333333333333334) / 3.3333333333333335, "0.00") + " → " + Words.Ord(pada) + " pada");
             sb.AppendLine();
             sb.AppendLine("Day: " + tm);
             sb.AppendLine("Moon sidereal " + IndiaSky.SidText(dSid) + " → " + IndiaSky.NakLabel(D) + ", " + Words.Ord(dPada) + " pada");
@@ -202,15 +202,15 @@ namespace Astrograph.Systems
                 sb.AppendLine(ShortName(name) + " = " + IndiaSky.NakLabel(R) + " (lord " + Planets.Name(lord) + ")");
                 sb.AppendLine(ShortName(name2) + " = " + IndiaSky.NakLabel(S) + " (lord " + Planets.Name(IndiaSky.Lord(S)) + ")");
                 if (note != null) sb.AppendLine("  " + note);
-                sb.AppendLine("from the first to the second: (" + (S + 1) + " − " + (R + 1) + ") mod 27 + 1 = " + agesT + " → " + Taras[TaraOf(agesT) - 1] + ", " + CircleWord[CircleOf(agesT) - 1] + " circle");
-                sb.AppendLine("from the second to the first: (" + (R + 1) + " − " + (S + 1) + ") mod 27 + 1 = " + agesC + " → " + Taras[TaraOf(agesC) - 1] + ", " + CircleWord[CircleOf(agesC) - 1] + " circle");
+                sb.AppendLine("from the first to the second: (" + (S + 1) + " − " + (R + 1) + ") mod 27 + 1 = " + countFwd + " → " + Taras[TaraOf(countFwd) - 1] + ", " + CircleWord[CircleOf(countFwd) - 1] + " circle");
+                sb.AppendLine("from the second to the first: (" + (R + 1) + " − " + (S + 1) + ") mod 27 + 1 = " + countBack + " → " + Taras[TaraOf(countBack) - 1] + ", " + CircleWord[CircleOf(countBack) - 1] + " circle");
                 // Scores one point per direction whose tara is not bad, giving 0, 1 or 2. The
                 // message maps this to 0, 1½ or 3 of 3.
-                int gs = (Bad(TaraOf(agesT)) ? 0 : 1) + (Bad(TaraOf(agesC)) ? 0 : 1);
+                int goodCount = (Bad(TaraOf(countFwd)) ? 0 : 1) + (Bad(TaraOf(countBack)) ? 0 : 1);
                 // The same star is checked first, because both counts are then 1 (Janma) and
                 // neither is bad.
-                string vm = R == S ? "one star for both — each is Janma for the other" : gs == 2 ? "both counts good → 3 points out of 3" : gs == 1 ? "one count good, the other bad → 1½ points out of 3" : "both counts bad → 0 points out of 3";
-                sb.AppendLine("tara kuta: " + vm);
+                string verdict = R == S ? "one star for both — each is Janma for the other" : goodCount == 2 ? "both counts good → 3 points out of 3" : goodCount == 1 ? "one count good, the other bad → 1½ points out of 3" : "both counts bad → 0 points out of 3";
+                sb.AppendLine("tara kuta: " + verdict);
             }
             rd.Calc("Calculation", sb.ToString());
 
@@ -255,37 +255,36 @@ namespace Astrograph.Systems
             rd.Card(book.Entry(key, "Day"), Tone.Azure, Taras[t - 1] + " as a day");
             rd.Card(book.Entry(key, "Beginnings"), Tone.Azure, Taras[t - 1] + " for beginnings");
             rd.Card(book.Entry(key, "Three Circles"), Tone.Azure, Taras[t - 1] + " in the three circles — now the " + CircleWord[cd - 1]);
-            var state = book.Entry("The Twenty-Seven Nakshatras", (D + 1) + ". " + IndiaSky.Nakshatras[D]);
-            if (state != null) rd.Card(state.Key + " — nakshatra of the day", Split(state.Text, false), Tone.Gold);
-            var lord2 = LordRow(book, t, IndiaSky.Lord(D));
-            if (lord2 != null) rd.Card(Taras[t - 1] + " under the lord of the day: " + lord2[0].Text, lord2[1].Text, Bad(t) ? Tone.Rose : Tone.Sage);
-            var rem = IndiaSky.Row(book, "Remedies for the Bad Taras", Taras[t - 1]);
-            if (rem != null && rem.Count >= 3) rd.Card("Remedy for the tara " + Taras[t - 1], "Gift: " + rem[1].Text + ".\nDeed: " + rem[2].Text + ".", Tone.Rose);
+            var dayStar = book.Entry("The Twenty-Seven Nakshatras", (D + 1) + ". " + IndiaSky.Nakshatras[D]);
+            if (dayStar != null) rd.Card(dayStar.Key + " — nakshatra of the day", Split(dayStar.Text, false), Tone.Gold);
+            var lordRow = LordRow(book, t, IndiaSky.Lord(D));
+            if (lordRow != null) rd.Card(Taras[t - 1] + " under the lord of the day: " + lordRow[0].Text, lordRow[1].Text, Bad(t) ? Tone.Rose : Tone.Sage);
+            var remedy = IndiaSky.Row(book, "Remedies for the Bad Taras", Taras[t - 1]);
+            if (remedy != null && remedy.Count >= 3) rd.Card("Remedy for the tara " + Taras[t - 1], "Gift: " + remedy[1].Text + ".\nDeed: " + remedy[2].Text + ".", Tone.Rose);
 
             // ---- two people ----
             if (S >= 0)
             {
                 rd.Head("Two people: " + ShortName(name) + " and " + ShortName(name2), "the mutual count and the shared day");
-                int i1 = agesT;
                 // A count and its reverse add up to 29, so counts above 14 are folded back to 29 −
                 // count. The table then only needs keys 1..14. Example: count 20 becomes 9.
-                int ki = i1 <= 14 ? i1 : 29 - i1;
+                int ki = countFwd <= 14 ? countFwd : 29 - countFwd;
                 // With the same star the count is 1 in both directions, so it is keyed as 1
                 // directly.
                 if (R == S) ki = 1;
                 var mutual = IndiaSky.Row(book, "Two People: the Mutual Count", ki + " (" + Taras[TaraOf(ki) - 1] + ")");
                 // The heading says which person counts as "first" in the table row, depending on
                 // whether the count was folded.
-                if (mutual != null) rd.Card(R == S ? "One star for both" : i1 <= 14 ? "Count " + agesT + " / " + agesC + ": the first is " + ShortName(name) + ", the second " + ShortName(name2) : "Count " + agesC + " / " + agesT + ": here the first is " + ShortName(name2) + ", the second " + ShortName(name), mutual[1].Text, Tone.Gold);
-                int taraOf1 = TaraOf(agesT), taraOf2 = TaraOf(agesC);
+                if (mutual != null) rd.Card(R == S ? "One star for both" : countFwd <= 14 ? "Count " + countFwd + " / " + countBack + ": the first is " + ShortName(name) + ", the second " + ShortName(name2) : "Count " + countBack + " / " + countFwd + ": here the first is " + ShortName(name2) + ", the second " + ShortName(name), mutual[1].Text, Tone.Gold);
+                int taraOf1 = TaraOf(countFwd), taraOf2 = TaraOf(countBack);
                 rd.Card(book.Entry(taraOf1 + ". " + Taras[taraOf1 - 1], "People"), Bad(taraOf1) ? Tone.Rose : Tone.Sage,
-                    ShortName(name) + " → " + ShortName(name2) + ": " + Taras[taraOf1 - 1] + ", " + CircleName[CircleOf(agesT) - 1] + " — what the second is to the first");
+                    ShortName(name) + " → " + ShortName(name2) + ": " + Taras[taraOf1 - 1] + ", " + CircleName[CircleOf(countFwd) - 1] + " — what the second is to the first");
                 rd.Card(book.Entry(taraOf2 + ". " + Taras[taraOf2 - 1], "People"), Bad(taraOf2) ? Tone.Rose : Tone.Sage,
-                    ShortName(name2) + " → " + ShortName(name) + ": " + Taras[taraOf2 - 1] + ", " + CircleName[CircleOf(agesC) - 1] + " — what the first is to the second");
+                    ShortName(name2) + " → " + ShortName(name) + ": " + Taras[taraOf2 - 1] + ", " + CircleName[CircleOf(countBack) - 1] + " — what the first is to the second");
                 // The second person's tara for the same target day.
-                int tmv = TaraOf(Count(S, D));
-                rd.Card(book.Entry("Two People: the Shared Day", "for the second — " + Taras[tmv - 1], "For the first — " + Taras[t - 1]), Tone.Gold,
-                    "Shared day " + tm.Local.ToString("dd.MM.yyyy") + ": " + ShortName(name) + " — " + Taras[t - 1] + ", " + ShortName(name2) + " — " + Taras[tmv - 1]);
+                int tara2 = TaraOf(Count(S, D));
+                rd.Card(book.Entry("Two People: the Shared Day", "for the second — " + Taras[tara2 - 1], "For the first — " + Taras[t - 1]), Tone.Gold,
+                    "Shared day " + tm.Local.ToString("dd.MM.yyyy") + ": " + ShortName(name) + " — " + Taras[t - 1] + ", " + ShortName(name2) + " — " + Taras[tara2 - 1]);
             }
 
             // ---- the nine taras and the periods of their lords ----
@@ -370,19 +369,19 @@ namespace Astrograph.Systems
                 double next = IndiaSky.Sunrise(d.AddDays(1), tm);
                 // Without a next sunrise, a one-day window is assumed.
                 if (double.IsNaN(next)) next = rise + 1;
-                int day = IndiaSky.Nakshatra(IndiaSky.MoonSid(rise));
+                int nak = IndiaSky.Nakshatra(IndiaSky.MoonSid(rise));
                 double a, end;
-                IndiaSky.Bounds(IndiaSky.MoonSid, day * 13.333333333333334, 13.333333333333334, rise, 13.18, out a, out end);
-                int c = Count(R, day);
+                IndiaSky.Bounds(IndiaSky.MoonSid, nak * 13.333333333333334, 13.333333333333334, rise, 13.18, out a, out end);
+                int c = Count(R, nak);
                 int t = TaraOf(c);
                 int cd = CircleOf(c);
                 // A change is reported only if the Moon leaves the star before the next sunrise.
                 // At most one change per day is shown.
-                string change = end < next ? " until " + IndiaSky.Hm(end, tm) + ", then " + IndiaSky.NakshatrasShort[(day + 1) % 27] : "";
+                string change = end < next ? " until " + IndiaSky.Hm(end, tm) + ", then " + IndiaSky.NakshatrasShort[(nak + 1) % 27] : "";
                 // Short form of Nature() for a table cell; it has no pada of the Moon.
                 string nat = t == 1 ? (cd == 2 ? "star of work" : cd == 1 ? "guard the body" : "star of conception") : !Bad(t) ? "good" : (cd == 2 ? Words.Ord(HarmPada(t)) + " pada bad" : cd == 1 ? "bad" : "weakened");
                 rows.Add(new[] { d.ToString("dd.MM.yyyy"), Weekday[(int)d.DayOfWeek],
-                    (day + 1) + " " + IndiaSky.NakshatrasShort[day] + change + (fallback ? " (no sunrise — 6:00)" : ""),
+                    (nak + 1) + " " + IndiaSky.NakshatrasShort[nak] + change + (fallback ? " (no sunrise — 6:00)" : ""),
                     c.ToString(), Taras[t - 1] + ", " + CircleName[cd - 1], nat });
             }
             return rows;
