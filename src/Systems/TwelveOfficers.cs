@@ -211,7 +211,7 @@ public sealed class TwelveOfficers : NumSystem
         int yi = YearIndex(year);
         int yb = yi % 12;
         // The clashing branch is the one opposite the year branch. Year 子 = 0 clashes with 午 = 6.
-        int fennu = (yb + 6) % 12;
+        int clash = (yb + 6) % 12;
 
         DayInfo t = Day(moment.Local.Date, moment.Zone);
         DateTime tTrue = moment.TrueSolar;
@@ -238,13 +238,13 @@ public sealed class TwelveOfficers : NumSystem
             + hourDragon + " → " + Br(hourDragon) + ".");
         c.AppendLine("  Spirit of the hour: (" + hour + " − " + hourDragon + ") mod 12 = " + hourSpirit + " → "
             + SpiritFull(hourSpirit) + ", " + Road(hourSpirit) + ".");
-        c.AppendLine("  Year of birth " + GanZhi(yi) + " (" + Animals[yb] + "): the days " + Br(fennu) + " clash with it.");
+        c.AppendLine("  Year of birth " + GanZhi(yi) + " (" + Animals[yb] + "): the days " + Br(clash) + " clash with it.");
         c.AppendLine();
         c.AppendLine("For the date: " + moment);
         AppendDay(c, t, moment.Zone, "day branch");
         c.AppendLine("  True solar time " + tTrue.ToString("HH:mm") + " → hour " + Br(tHour) + "; spirit of the hour: ("
             + tHour + " − " + tHourDragon + ") mod 12 = " + tHourSpirit + " → " + SpiritFull(tHourSpirit) + ".");
-        if (t.DayBranch == fennu)
+        if (t.DayBranch == clash)
         {
             c.AppendLine("  The day branch " + Br(t.DayBranch) + " clashes with the birth year " + Br(yb)
                 + " (冲) — the day is not for this person.");
@@ -266,7 +266,7 @@ public sealed class TwelveOfficers : NumSystem
 
         r.Head("Day for the date: " + t.Date.ToString("dd.MM.yyyy") + " — " + OffName[t.Officer] + " and " + SpiritName[t.Spirit],
             "day " + GanZhi(t.DayIndex) + ", month " + Br(t.MonthBranch) + " · rank “" + OffRank[t.Officer] + "”, "
-            + Road(t.Spirit) + (t.DayBranch == fennu ? " · clashes with the birth year" : ""));
+            + Road(t.Spirit) + (t.DayBranch == clash ? " · clashes with the birth year" : ""));
         if (t.TermDay)
         {
             // JieGlyph is indexed by month branch, so index 0, 大雪, opens month 子. On a term day
@@ -275,7 +275,7 @@ public sealed class TwelveOfficers : NumSystem
             r.Note("On this day the term " + JieGlyph[t.MonthBranch] + " “" + JieName[t.MonthBranch]
                 + "” begins: the officer repeats yesterday's, and the road spirit moves two branches on.");
         }
-        if (t.DayBranch == fennu)
+        if (t.DayBranch == clash)
         {
             r.Note("The day branch " + Br(t.DayBranch) + " clashes with the branch of the birth year " + Br(yb)
                 + ": however good the day may be for others, it is not suitable for this person.");
@@ -327,7 +327,7 @@ public sealed class TwelveOfficers : NumSystem
         List<string[]> days = [];
         foreach (DayInfo d in calendar)
         {
-            string mark = d.DayBranch == fennu ? "冲 with the birth year" : "";
+            string mark = d.DayBranch == clash ? "冲 with the birth year" : "";
             if (d.TermDay)
             {
                 mark = (mark.Length > 0 ? mark + "; " : "") + "term " + JieGlyph[d.MonthBranch];
@@ -347,9 +347,9 @@ public sealed class TwelveOfficers : NumSystem
                 BookEntry e = Group(book, "The Twelve Officers and the Twenty Affairs", Off[d.Officer]).FirstOrDefault(x => Book.Starts(x.Key, deed))!;
                 // A day counts as good for the affair only on a yellow-road spirit and only when
                 // its branch does not clash with the birth year.
-                bool good = SpiritYellow[d.Spirit] && d.DayBranch != fennu;
+                bool good = SpiritYellow[d.Spirit] && d.DayBranch != clash;
                 r.Card(e, good ? Tone.Gold : Tone.Rose, d.Date.ToString("dd.MM.yyyy") + " — " + deed + ": "
-                    + OffFull(d.Officer) + " · " + SpiritName[d.Spirit] + (d.DayBranch == fennu ? " · 冲" : ""));
+                    + OffFull(d.Officer) + " · " + SpiritName[d.Spirit] + (d.DayBranch == clash ? " · 冲" : ""));
             }
         }
         r.Visual("Circle of the month " + Br(t.MonthBranch) + " for the date", () => Circle(t, tHourSpirit, "for the date"));
