@@ -135,18 +135,18 @@ public sealed class TwelveOfficers : NumSystem
         d.DayBranch = d.DayIndex % 12;
         // This is the end of the local day converted to UT. Taking the month at that instant
         // assigns a term that begins at any time during the day to that whole day.
-        double rise = JD(date.Year, date.Month, date.Day, 24) - zone / 24.0;
-        d.MonthBranch = MonthBranchAt(rise);
+        double dayEnd = JD(date.Year, date.Month, date.Day, 24) - zone / 24.0;
+        d.MonthBranch = MonthBranchAt(dayEnd);
         // One day earlier, at the same instant, the month branch differs only on the day a term
         // begins.
-        d.TermDay = MonthBranchAt(rise - 1) != d.MonthBranch;
+        d.TermDay = MonthBranchAt(dayEnd - 1) != d.MonthBranch;
         // This is the solar longitude at which the current month began. Branch 寅 = 2 gives 315°, 卯
         // = 3 gives 345°, and 子 = 0 gives Norm(315 + 300) = 255°.
         double longitude = Norm(315 + (30 * Mod(d.MonthBranch - 2, 12)));
         // The search starts 34 days before the end of the day, which is earlier than the start of
         // any solar month, since the month holding this day is under 31 days long.
-        d.TermJd = SunReaches(longitude, rise - 34);
-        d.NextTermJd = SunReaches(Norm(longitude + 30), rise);
+        d.TermJd = SunReaches(longitude, dayEnd - 34);
+        d.NextTermJd = SunReaches(Norm(longitude + 30), dayEnd);
 
         // The officer is the day branch counted from the month branch. A day whose branch equals
         // the month's is 建 (0). For example, month 寅 = 2 and day 卯 = 3 give 1, 除.
