@@ -427,7 +427,7 @@ public sealed class TwelveOfficers : NumSystem
 
     static FrameworkElement Fit(FrameworkElement e)
     {
-        return new System.Windows.Controls.Border { MinWidth = 580, Child = e };
+        return new Border { MinWidth = 580, Child = e };
     }
 
     /* --- Круг: двенадцать секторов ветвей; снаружи — ветви дней, в середине — чиновники месяца,
@@ -472,7 +472,7 @@ public sealed class TwelveOfficers : NumSystem
 
             Point pb = At(310, 316, 266, a0);
             Schemes.T(cv, pb.X, pb.Y - 27, "子丑寅卯辰巳午未申酉戌亥"[b].ToString(), 27, hi ? Gold : Ink);
-            Schemes.T(cv, pb.X, pb.Y + 6, China.BranchRu[b], 13, Dim);
+            Schemes.T(cv, pb.X, pb.Y + 6, BranchRu[b], 13, Dim);
 
             Point po = At(310, 316, 206, a0);
             Schemes.T(cv, po.X, po.Y - 29, Off[off], 28, hi ? Gold : oc, true, hi);
