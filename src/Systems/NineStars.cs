@@ -223,8 +223,8 @@ namespace Astrograph.Systems
 
       // These values are copied into locals before they are used in the lambdas, so each drawing
       // captures plain values and not the Person objects.
-      int by = you.YearStar, bmStar = you.MonthStar;
-      r.Portrait("Year square " + now.Year, () => DrawYear(now.Year, yc, by, bmStar,
+      int birthStar = you.YearStar, bmStar = you.MonthStar;
+      r.Portrait("Year square " + now.Year, () => DrawYear(now.Year, yc, birthStar, bmStar,
         fivePal, breaker, yearBranch));
 
       #region Calculation
@@ -239,19 +239,19 @@ namespace Astrograph.Systems
           " → by the Nine Stars the year is " + you.Year);
       sb.AppendLine();
       sb.AppendLine("Year star: " + you.YearSteps);
-      sb.AppendLine("  → " + Ordinal[by] + ", " + Star[by] + ", trigram " + Trigram[by]);
-      sb.AppendLine("Month star: year of star " + by + " → group " + GroupText(by));
+      sb.AppendLine("  → " + Ordinal[birthStar] + ", " + Star[birthStar] + ", trigram " + Trigram[birthStar]);
+      sb.AppendLine("Month star: year of star " + birthStar + " → group " + GroupText(birthStar));
       sb.AppendLine("  " + MonthRu[you.K] + " (from " + LocalDate(you.MonthTerm, zone) + ") → " + bmStar + ", " + Star[bmStar]);
       sb.AppendLine();
-      sb.AppendLine("Natal square (centre " + by + "):");
-      sb.Append(SquareText(by));
+      sb.AppendLine("Natal square (centre " + birthStar + "):");
+      sb.Append(SquareText(birthStar));
       sb.AppendLine();
       sb.AppendLine("For the date " + forDate.ToString("dd.MM.yyyy") + (target == null ? " (today)" : "") + ": Nine Star year " + now.Year +
         (forDate.Year != now.Year ? " — still before the Start of Spring " + forDate.Year : ""));
       string yearSteps; YearStar(now.Year, out yearSteps);
       sb.AppendLine("  " + yearSteps + " → " + Ordinal[yc] + " in the centre");
       sb.AppendLine("  Flight: " + string.Join(", ", Enumerable.Range(0, 9).Select(i => PalaceShort[i] + " " + StarAt(i, yc))));
-      sb.AppendLine("  Star " + by + " → " + PalaceName[myPal].ToUpper() + (myPal > 0 ? " (" + PalaceTrigram[myPal] + ")" : ""));
+      sb.AppendLine("  Star " + birthStar + " → " + PalaceName[myPal].ToUpper() + (myPal > 0 ? " (" + PalaceTrigram[myPal] + ")" : ""));
       // This is a cross-check of myPal. Each year the year star drops by one, so the birth star's
       // palace is (target year − birth year) mod 9. For example, a 1984 birth in 1990 gives 6 mod
       // 9, the south-west.
@@ -266,40 +266,40 @@ namespace Astrograph.Systems
         PalaceShort[AnimalSide[yearBranch]] + ") → Year Breaker — " + PalaceName[breaker] + ".");
       if (myPal != 0) sb.AppendLine("  Personal: birth star — " + PalaceName[myPal] + ", opposite — " + PalaceName[Opp(myPal)] + ".");
       var bad = BadMarks(myPal, fivePal, breaker);
-      sb.AppendLine("  " + (bad.Count == 0 ? "The palace of star " + by + " is clear of the unlucky marks of the year."
-        : "The palace of star " + by + ": " + string.Join(", ", bad) + "."));
+      sb.AppendLine("  " + (bad.Count == 0 ? "The palace of star " + birthStar + " is clear of the unlucky marks of the year."
+        : "The palace of star " + birthStar + ": " + string.Join(", ", bad) + "."));
       sb.AppendLine("Month: " + MonthRu[now.K] + " of the year " + now.Year + " (from " + LocalDate(now.MonthTerm, zone) + "), group " +
         GroupText(yc) + " → month star " + mc);
-      sb.AppendLine("  in the month square the " + Ordinal[by] + " stands: " + PalaceName[myMonthPal] +
+      sb.AppendLine("  in the month square the " + Ordinal[birthStar] + " stands: " + PalaceName[myMonthPal] +
         (monthFivePal == 0 ? "" : "; Five Yellow of the month — " + PalaceName[monthFivePal]));
       r.Calc("Calculation", sb.ToString());
 
       #endregion
 
-      r.Head("Birth Stars", by + "–" + bmStar + " · the year star is the face, the month star is the heart");
-      r.Card(book.Entry("The Nine Birth Stars", by + " · " + Star[by]), Tone.Gold,
-        by + " · " + Star[by] + " · " + Japanese[by] + " · " + Trigram[by] + " · "
-        + (by == 5 ? "centre" : PalaceName[PalaceOf(by, 5)]));
-      r.Note("Element — " + SinoKit.PhaseLower[Phase[by]] + "; in the family — " + Family[by] +
-        "; body — " + BodyPart[by] + ".");
-      if (by == 5)
+      r.Head("Birth Stars", birthStar + "–" + bmStar + " · the year star is the face, the month star is the heart");
+      r.Card(book.Entry("The Nine Birth Stars", birthStar + " · " + Star[birthStar]), Tone.Gold,
+        birthStar + " · " + Star[birthStar] + " · " + Japanese[birthStar] + " · " + Trigram[birthStar] + " · "
+        + (birthStar == 5 ? "centre" : PalaceName[PalaceOf(birthStar, 5)]));
+      r.Note("Element — " + SinoKit.PhaseLower[Phase[birthStar]] + "; in the family — " + Family[birthStar] +
+        "; body — " + BodyPart[birthStar] + ".");
+      if (birthStar == 5)
         r.Card("The Fifth as birth star", SinoKit.Para(book, "Special Cases", "The Fifth as birth star"), Tone.Rose);
       r.Card("The Month Star — the Inner Nature", SinoKit.FirstPara(book, "The Month Star — the Inner Nature"),
         Tone.Azure);
       r.Card(book.Entry("The Month Star — the Inner Nature", "Month star " + bmStar), Tone.Azure);
-      r.Card(book.Entry("Year Star × Month Star", by + "–" + bmStar), Tone.Gold,
-        "Combination " + by + "–" + bmStar + ": year star " + Star[by] + ", month star " + Star[bmStar]);
+      r.Card(book.Entry("Year Star × Month Star", birthStar + "–" + bmStar), Tone.Gold,
+        "Combination " + birthStar + "–" + bmStar + ": year star " + Star[birthStar] + ", month star " + Star[bmStar]);
       // These windows are in days: within 2 days of Start of Spring, or 1.5 days of the month
       // term, the star could change with a small error in time or zone.
       if (Math.Abs(you.Jd - you.Lichun) < 2 || Math.Abs(you.Jd - you.MonthTerm) < 1.5)
         r.Card("Birth on the boundary of a term",
           SinoKit.Para(book, "Special Cases", "Birth on the boundary of the year"), Tone.Rose);
 
-      r.Head("Year " + now.Year + ": " + PalaceName[myPal], "star " + by +
+      r.Head("Year " + now.Year + ": " + PalaceName[myPal], "star " + birthStar +
         " in the palace of “" + PalaceMeaning[myPal] + "” of the year square with " + yc + " in the centre");
       r.Card(book.Entry("The Nine Palaces of the Year", PalaceEntry[myPal]), Tone.Gold);
-      r.Card(book.Entry("Birth Star in the Palace of the Year", PalaceKey[myPal], by + " · " + Star[by]),
-        Tone.Azure, Star[by] + " in the “" + PalaceName[myPal] + "” palace");
+      r.Card(book.Entry("Birth Star in the Palace of the Year", PalaceKey[myPal], birthStar + " · " + Star[birthStar]),
+        Tone.Azure, Star[birthStar] + " in the “" + PalaceName[myPal] + "” palace");
       if (myPal == 0)
         r.Card("Year of return", SinoKit.Para(book, "Special Cases",
           "The birth star in the centre of the current year"), Tone.Rose);
@@ -323,10 +323,10 @@ namespace Astrograph.Systems
           "), month star " + him.MonthStar + " · " + him.YearStar + "–" + him.MonthStar);
         r.Card("Compatibility", book.Section("Compatibility"), Tone.Gold);
         var rows = SinoKit.TableRows(book, "Compatibility: 45 Pairs");
-        AddPair(r, rows, by, him.YearStar, "By year stars", Tone.Azure);
+        AddPair(r, rows, birthStar, him.YearStar, "By year stars", Tone.Azure);
         AddPair(r, rows, bmStar, him.MonthStar, "By month stars — for close relationships", Tone.Rose);
         // This compares year stars only; matching month stars alone does not add this card.
-        if (by == him.YearStar)
+        if (birthStar == him.YearStar)
           r.Card("The same star for two people",
             SinoKit.Para(book, "Special Cases", "The same star for two people"), Tone.Azure);
         var s = new System.Text.StringBuilder();
@@ -335,12 +335,12 @@ namespace Astrograph.Systems
         s.AppendLine("  year star: " + him.YearSteps + " → " + Ordinal[him.YearStar] + ", " + Star[him.YearStar]);
         s.AppendLine("  month star: group " + GroupText(him.YearStar) + "; " + MonthRu[him.K] + " → " +
           him.MonthStar + ", " + Star[him.MonthStar]);
-        s.AppendLine("Years: " + Rel(by, him.YearStar));
+        s.AppendLine("Years: " + Rel(birthStar, him.YearStar));
         s.AppendLine("Months: " + Rel(bmStar, him.MonthStar));
         r.Calc("Stars of the second person", s.ToString());
       }
 
-      int nsYear = now.Year, meStar = by;
+      int nsYear = now.Year, meStar = birthStar;
       r.Visual("Natal square and month square", () => DrawPair(meStar, mc, MonthRu[now.K] + " " + nsYear));
 
       // nine-year cycle from the last return of the birth star to the centre
@@ -349,23 +349,23 @@ namespace Astrograph.Systems
       for (int yy = y0; yy <= y0 + 9; yy++)
       {
         string steps; int st = YearStar(yy, out steps);
-        int pal = PalaceOf(by, st);
+        int pal = PalaceOf(birthStar, st);
         cycle.Add(new[] { yy + (yy == now.Year ? "  ◀" : ""), st + " " + Star[st], PalaceName[pal], PalaceMeaning[pal] });
       }
       r.Visual("Nine-year cycle " + y0 + "–" + (y0 + 9), () => Vis.Table(
-        new[] { "Year", "In the centre", "Palace of star " + by, "Meaning" }, cycle));
+        new[] { "Year", "In the centre", "Palace of star " + birthStar, "Meaning" }, cycle));
       var months = new List<string[]>();
       for (int k = 0; k < 12; k++)
       {
         // The months table uses the target year's star, and MonthTermJd(now.Year, k) gives the
         // start of each of its twelve months.
         int st = MonthStar(yc, k);
-        int pal = PalaceOf(by, st);
+        int pal = PalaceOf(birthStar, st);
         months.Add(new[] { MonthRu[k] + (k == now.K ? "  ◀" : ""), "from " + LocalDate(MonthTermJd(now.Year, k), zone), st.ToString(),
           PalaceName[pal], PalaceMeaning[pal] });
       }
       r.Visual("Months of the year " + now.Year, () => Vis.Table(
-        new[] { "Month", "Start", "Star", "Palace of star " + by, "Meaning" }, months));
+        new[] { "Month", "Start", "Star", "Palace of star " + birthStar, "Meaning" }, months));
       var life = new List<string[]>();
       for (int pal = 0; pal < 9; pal++)
       {
