@@ -340,8 +340,8 @@ namespace Astrograph.Systems
         r.Calc("Stars of the second person", s.ToString());
       }
 
-      int nsYear = now.Year, meStar = birthStar;
-      r.Visual("Natal square and month square", () => DrawPair(meStar, mc, MonthRu[now.K] + " " + nsYear));
+      int nsYear = now.Year;
+      r.Visual("Natal square and month square", () => DrawPair(birthStar, mc, MonthRu[now.K] + " " + nsYear));
 
       // nine-year cycle from the last return of the birth star to the centre
       int y0 = now.Year - China.Mod(now.Year - you.Year, 9);
