@@ -161,7 +161,7 @@ namespace Astrograph.Systems
 
     #region Calculation
 
-    static readonly string[] MonthRu = { "February", "March", "April", "May", "June", "July", "August",
+    static readonly string[] MonthName = { "February", "March", "April", "May", "June", "July", "August",
       "September", "October", "November", "December", "January" };
     /// <summary>earthly branch of the year → palace of its animal in the square</summary>
     static readonly int[] AnimalSide = { 5, 3, 3, 7, 8, 8, 4, 6, 6, 2, 1, 1 };
@@ -218,7 +218,7 @@ namespace Astrograph.Systems
       r.Tiles(new Tile("Birth star", you.YearStar.ToString(), Star[you.YearStar]),
         new Tile("Month star", you.MonthStar.ToString(), Star[you.MonthStar]),
         new Tile("Year " + now.Year, PalaceName[myPal], "palace of " + PalaceMeaning[myPal]),
-        new Tile("Month: " + MonthRu[now.K], PalaceName[myMonthPal],
+        new Tile("Month: " + MonthName[now.K], PalaceName[myMonthPal],
           "in the month square"));
 
       // These values are copied into locals before they are used in the lambdas, so each drawing
@@ -241,7 +241,7 @@ namespace Astrograph.Systems
       sb.AppendLine("Year star: " + you.YearSteps);
       sb.AppendLine("  → " + Ordinal[birthStar] + ", " + Star[birthStar] + ", trigram " + Trigram[birthStar]);
       sb.AppendLine("Month star: year of star " + birthStar + " → group " + GroupText(birthStar));
-      sb.AppendLine("  " + MonthRu[you.K] + " (from " + LocalDate(you.MonthTerm, zone) + ") → " + bmStar + ", " + Star[bmStar]);
+      sb.AppendLine("  " + MonthName[you.K] + " (from " + LocalDate(you.MonthTerm, zone) + ") → " + bmStar + ", " + Star[bmStar]);
       sb.AppendLine();
       sb.AppendLine("Natal square (centre " + birthStar + "):");
       sb.Append(SquareText(birthStar));
@@ -268,7 +268,7 @@ namespace Astrograph.Systems
       var bad = BadMarks(myPal, fivePal, breaker);
       sb.AppendLine("  " + (bad.Count == 0 ? "The palace of star " + birthStar + " is clear of the unlucky marks of the year."
         : "The palace of star " + birthStar + ": " + string.Join(", ", bad) + "."));
-      sb.AppendLine("Month: " + MonthRu[now.K] + " of the year " + now.Year + " (from " + LocalDate(now.MonthTerm, zone) + "), group " +
+      sb.AppendLine("Month: " + MonthName[now.K] + " of the year " + now.Year + " (from " + LocalDate(now.MonthTerm, zone) + "), group " +
         GroupText(yc) + " → month star " + mc);
       sb.AppendLine("  in the month square the " + Ordinal[birthStar] + " stands: " + PalaceName[myMonthPal] +
         (monthFivePal == 0 ? "" : "; Five Yellow of the month — " + PalaceName[monthFivePal]));
@@ -333,7 +333,7 @@ namespace Astrograph.Systems
         s.AppendLine(hisName + ": " + date2.Value.ToString("dd.MM.yyyy") + " → year " + him.Year +
           (date2.Value.Year != him.Year ? " (before the Start of Spring)" : " (after the Start of Spring)"));
         s.AppendLine("  year star: " + him.YearSteps + " → " + Ordinal[him.YearStar] + ", " + Star[him.YearStar]);
-        s.AppendLine("  month star: group " + GroupText(him.YearStar) + "; " + MonthRu[him.K] + " → " +
+        s.AppendLine("  month star: group " + GroupText(him.YearStar) + "; " + MonthName[him.K] + " → " +
           him.MonthStar + ", " + Star[him.MonthStar]);
         s.AppendLine("Years: " + Rel(birthStar, him.YearStar));
         s.AppendLine("Months: " + Rel(bmStar, him.MonthStar));
@@ -341,7 +341,7 @@ namespace Astrograph.Systems
       }
 
       int nsYear = now.Year;
-      r.Visual("Natal square and month square", () => DrawPair(birthStar, mc, MonthRu[now.K] + " " + nsYear));
+      r.Visual("Natal square and month square", () => DrawPair(birthStar, mc, MonthName[now.K] + " " + nsYear));
 
       // nine-year cycle from the last return of the birth star to the centre
       int y0 = now.Year - China.Mod(now.Year - you.Year, 9);
@@ -361,7 +361,7 @@ namespace Astrograph.Systems
         // start of each of its twelve months.
         int st = MonthStar(yc, k);
         int pal = PalaceOf(birthStar, st);
-        months.Add(new[] { MonthRu[k] + (k == now.K ? "  ◀" : ""), "from " + LocalDate(MonthTermJd(now.Year, k), zone), st.ToString(),
+        months.Add(new[] { MonthName[k] + (k == now.K ? "  ◀" : ""), "from " + LocalDate(MonthTermJd(now.Year, k), zone), st.ToString(),
           PalaceName[pal], PalaceMeaning[pal] });
       }
       r.Visual("Months of the year " + now.Year, () => Vis.Table(
