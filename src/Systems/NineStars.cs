@@ -476,8 +476,8 @@ namespace Astrograph.Systems
           // The cells are 150 units square, starting at (34, 92). Row 0 is the south row, which
           // matches the SOUTH label placed above it.
           double x0 = 34 + col * 150, y0 = 92 + row * 150;
-          bool mine = p == pal, five2 = five != 0 && p == five, dark = five != 0 && p == Opp(five), bb = p == breaker;
-          Color tone = mine ? Gold : (five2 || dark || bb) ? Rose : Azure;
+          bool mine = p == pal, yellow = five != 0 && p == five, dark = five != 0 && p == Opp(five), breaking = p == breaker;
+          Color tone = mine ? Gold : (yellow || dark || breaking) ? Rose : Azure;
           SinoKit.Cell(c, x0 + 4, y0 + 4, 142, 142, tone, mine ? (byte)80 : (byte)34, mine ? (byte)255 : (byte)112, mine ? 2.0 : 1.0, mine, 8);
           SinoKit.Text(c, x0 + 12, y0 + 10, PalaceShort[p], 12, Dim, 0, true, 255);
           if (p != 0) SinoKit.Text(c, x0 + 150 - 12, y0 + 9, PalaceTrigram[p], 13, Dim, 2, false, 255);
@@ -485,20 +485,20 @@ namespace Astrograph.Systems
           SinoKit.Text(c, x0 + 75, y0 + 88, Star[s], 12, mine ? Gold : Ink, 1, false, 200);
           var marks = new List<string>();
           if (mine) marks.Add("your star");
-          if (five2) marks.Add("Five Yellow");
+          if (yellow) marks.Add("Five Yellow");
           if (dark) marks.Add("Dark Sword");
-          if (bb) marks.Add("Breaker");
+          if (breaking) marks.Add("Breaker");
           if (marks.Count > 0) SinoKit.Text(c, x0 + 75, y0 + 108, string.Join(" · ", marks), 11, mine ? Gold : Rose, 1, true, 255);
         }
       double ycap = 578;
       SinoKit.Text(c, 259, ycap, "Birth star " + birthStar + " · " + Star[birthStar] + "  →  " +
         PalaceName[pal] + ", palace of “" + PalaceMeaning[pal] + "”", 14, Gold, 1, true, 255);
       SinoKit.Text(c, 259, ycap + 24, "birth month star " + monthStar + " · " + Star[monthStar], 13, Ink, 1, false, 192);
-      var marks2 = new List<string> { "Breaker — " + PalaceName[breaker] };
+      var yearMarks = new List<string> { "Breaker — " + PalaceName[breaker] };
       // The two entries are inserted at the front in reverse order, so the line reads Five Yellow,
       // Dark Sword, Breaker. In a year with 5 in the centre, only the Breaker is shown.
-      if (five != 0) { marks2.Insert(0, "Dark Sword — " + PalaceName[Opp(five)]); marks2.Insert(0, "Five Yellow — " + PalaceName[five]); }
-      SinoKit.Text(c, 259, ycap + 48, string.Join(" · ", marks2), 12, Rose, 1, false, 208);
+      if (five != 0) { yearMarks.Insert(0, "Dark Sword — " + PalaceName[Opp(five)]); yearMarks.Insert(0, "Five Yellow — " + PalaceName[five]); }
+      SinoKit.Text(c, 259, ycap + 48, string.Join(" · ", yearMarks), 12, Rose, 1, false, 208);
       return c;
     }
 
