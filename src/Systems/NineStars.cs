@@ -440,11 +440,11 @@ namespace Astrograph.Systems
       // The table key lists the smaller star first, so the order of the arguments does not matter.
       // If a pair is missing from the rows, the card is skipped without an error.
       string key = Math.Min(s1, s2) + " and " + Math.Max(s1, s2);
-      var f = rows.FirstOrDefault(x => x.Length >= 3 && x[0] == key);
-      if (f == null) return;
+      var row = rows.FirstOrDefault(x => x.Length >= 3 && x[0] == key);
+      if (row == null) return;
       // This keeps only the text after the first colon of Rel, which means the sign and its
       // description.
-      r.Card(what + ": " + key + " — " + f[1] + " · " + Rel(s1, s2).Split(':')[1].Trim(), f[2], tone);
+      r.Card(what + ": " + key + " — " + row[1] + " · " + Rel(s1, s2).Split(':')[1].Trim(), row[2], tone);
     }
 
     static Color Gold { get { return Schemes.Gold; } }
