@@ -219,7 +219,7 @@ namespace Astrograph.Systems
             // A sum divisible by 28 becomes key 28 rather than 0. Since (num + 28 − 1) % 28 + 1 =
             // num, key 28 returns each drawn letter unchanged, which the note on key 28 further
             // down relies on.
-            int S1 = rS == 0 ? 28 : rS;
+            int K = rS == 0 ? 28 : rS;
             // If D exceeds n, the start wraps into 1..n, with an exact multiple mapping to n
             // rather than 0. Example: D = 9, n = 4 gives start 1; D = 8, n = 4 gives start 4.
             int start = dor <= n ? dor : ((dor % n == 0) ? n : dor % n); // D — the start of the letters of the question
@@ -232,9 +232,9 @@ namespace Astrograph.Systems
                 // pos is 1-based, hence the − 1.
                 QLetter ql = letters[pos - 1];
                 int num = Ordinal(ql.Value);                            // the number of the letter among the 28
-                // Results fall in 1..28, never 0. Example: num = 20, S1 = 15 gives (20 + 15 − 1) %
+                // Results fall in 1..28, never 0. Example: num = 20, K = 15 gives (20 + 15 − 1) %
                 // 28 + 1 = 7.
-                int ans = (num + S1 - 1) % 28 + 1;                      // closed into one of 28    §4.4
+                int ans = (num + K - 1) % 28 + 1;                       // closed into one of 28    §4.4
                 int val = ql.Value;
                 picks.Add(new Pick { Place = t, Pos = pos, Letter = ql, Value = val, Ord = num, Answer = ans });
                 // The walk advances by D positions round the closed ring of n letters, so
@@ -258,7 +258,7 @@ namespace Astrograph.Systems
             {
                 new Tile("Element of the result", element, "“" + ResultAnswer[rem4] + "”"),
                 new Tile("Dor", Zodiac.Glyphs[dor - 1] + " " + Zodiac.Names[dor - 1], "sign of the hour, No. " + dor),
-                new Tile("Key", S1 + "", "S = " + S + ", n = " + n),
+                new Tile("Key", K + "", "S = " + S + ", n = " + n),
                 new Tile("Answer letters", string.Join("\u2009", picks.Select(x => Ar(x.Answer))), "from Saturn to the Moon: " + string.Join(" · ", picks.Select(x => x.Answer))),
             });
             reading.Portrait("Zairja — the instrument", () => DrawInstrument(dor, picks, rem4, mansions));
@@ -293,17 +293,17 @@ namespace Astrograph.Systems
                 + "; steps = " + steps + (steps < 0 ? " (question before sunrise — backwards round the circle)" : ""));
             cs.AppendLine("  D = " + sign + (steps < 0 ? " − " + (-steps) : " + " + steps) + " → " + dor + " (" + Zodiac.Names[dor - 1] + ")");
             cs.AppendLine();
-            cs.AppendLine("Key: K = " + S + " mod 28 = " + (S % 28 == 0 ? "0 → 28" : S + " − 28 × " + (S / 28) + " = " + S1));
+            cs.AppendLine("Key: K = " + S + " mod 28 = " + (S % 28 == 0 ? "0 → 28" : S + " − 28 × " + (S / 28) + " = " + K));
             cs.AppendLine();
             cs.AppendLine("Drawing: start — letter No. " + start + (dor > n ? " (D = " + dor + " is greater than n = " + n + ")" : "") + ", step " + dor);
             cs.AppendLine("  positions: " + string.Join(" → ", picks.Select(x => x.Pos)));
             // Fewer than seven distinct positions means the walk has come back to a letter already
             // taken.
             if (picks.Select(x => x.Pos).Distinct().Count() < 7) cs.AppendLine("  (the round has closed — repeated letters are taken again)");
-            cs.AppendLine("place     pos.  letter     v  No.  (No. + " + S1 + " − 1) mod 28 + 1   answer");
+            cs.AppendLine("place     pos.  letter     v  No.  (No. + " + K + " − 1) mod 28 + 1   answer");
             foreach (var x in picks)
                 cs.AppendLine(" " + (x.Place + 1) + " " + Planets.Glyph(Chaldean[x.Place]) + "   " + x.Pos.ToString().PadLeft(4) + "   " + x.Letter.Both.PadRight(8) + x.Value.ToString().PadLeft(5) + x.Ord.ToString().PadLeft(4)
-                    + "   " + (x.Ord + S1 - 1).ToString().PadLeft(3) + " mod 28 + 1 = " + x.Answer.ToString().PadLeft(2) + "   " + Ar(x.Answer) + " " + LetterName[x.Answer - 1] + " " + WestLetters.AbjadValues[x.Answer - 1]);
+                    + "   " + (x.Ord + K - 1).ToString().PadLeft(3) + " mod 28 + 1 = " + x.Answer.ToString().PadLeft(2) + "   " + Ar(x.Answer) + " " + LetterName[x.Answer - 1] + " " + WestLetters.AbjadValues[x.Answer - 1]);
             cs.AppendLine();
             cs.AppendLine("Answer letters: " + string.Join(" ", picks.Select(x => Ar(x.Answer))));
             cs.AppendLine("Sum = " + string.Join(" + ", picks.Select(x => WestLetters.AbjadValues[x.Answer - 1])) + " = " + ansSum);
