@@ -235,8 +235,7 @@ namespace Astrograph.Systems
                 // Results fall in 1..28, never 0. Example: num = 20, K = 15 gives (20 + 15 − 1) %
                 // 28 + 1 = 7.
                 int ans = (num + K - 1) % 28 + 1;                       // closed into one of 28    §4.4
-                int val = ql.Value;
-                picks.Add(new Pick { Place = t, Pos = pos, Letter = ql, Value = val, Ord = num, Answer = ans });
+                picks.Add(new Pick { Place = t, Pos = pos, Letter = ql, Value = ql.Value, Ord = num, Answer = ans });
                 // The walk advances by D positions round the closed ring of n letters, so
                 // positions can repeat once the round closes. Example: n = 5, D = 3, start 3 gives
                 // 3, 1, 4, 2, 5, 3, 1.
