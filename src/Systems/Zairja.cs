@@ -179,7 +179,7 @@ namespace Astrograph.Systems
             if (!Moment.TryZone(p.Text(Zone.Key), lon, out zone, out lmt)) throw new NeedInput("Could not read the time zone. Write −5, +3, UTC+5:30 or LMT.");
             // With no hour given, the current time is taken in the entered zone. The date moves to
             // that local date only when the date field is empty.
-            if (asked == null) { DateTime u0 = DateTime.UtcNow, l0 = u0.AddHours(zone); if (p.Text(Date.Key).Length == 0) date = l0.Date; asked = l0.TimeOfDay; }
+            if (asked == null) { DateTime localNow = DateTime.UtcNow.AddHours(zone); if (p.Text(Date.Key).Length == 0) date = localNow.Date; asked = localNow.TimeOfDay; }
             double D0 = asked.Value.TotalHours;
             TimeSpan? given = p.Clock(Rise.Key);
             if (p.Text(Rise.Key).Length > 0 && given == null)
