@@ -180,7 +180,7 @@ namespace Astrograph.Systems
             // With no hour given, the current time is taken in the entered zone. The date moves to
             // that local date only when the date field is empty.
             if (asked == null) { DateTime localNow = DateTime.UtcNow.AddHours(zone); if (p.Text(Date.Key).Length == 0) date = localNow.Date; asked = localNow.TimeOfDay; }
-            double D0 = asked.Value.TotalHours;
+            double askedHour = asked.Value.TotalHours;
             TimeSpan? given = p.Clock(Rise.Key);
             if (p.Text(Rise.Key).Length > 0 && given == null)
                 throw new NeedInput("Could not read the sunrise time. Write HH:MM, for example 4:30, or leave the field empty.");
@@ -204,7 +204,7 @@ namespace Astrograph.Systems
             }
 
             int sign = SunSign(date);                                   // 1..12, Zairja.cs.txt §3.2
-            double dt = D0 - sunrise;                                   // hours from sunrise to the question (negative — before sunrise)
+            double dt = askedHour - sunrise;                            // hours from sunrise to the question (negative — before sunrise)
             // Floor, not truncation, so that 0.5 hours before sunrise counts as step −1 rather
             // than 0. The 1e-9 keeps an exact two-hour boundary such as 4.0 hours from rounding
             // down to step 1.
@@ -287,8 +287,8 @@ namespace Astrograph.Systems
             cs.AppendLine("n = " + n + " letters,  S = " + S);
             cs.AppendLine();
             cs.AppendLine("Dor: " + date.ToString("dd.MM.yyyy") + " → Sun in " + Zodiac.In[sign - 1] + " (No. " + sign + ")");
-            cs.AppendLine("  " + riseText + ": " + Hm(sunrise) + ";  question at " + Hm(D0));
-            cs.AppendLine("  hours from sunrise = " + Hm(D0) + " − " + Hm(sunrise) + " = " + dt.ToString("0.00", Zodiac.En).Replace("-", "−")
+            cs.AppendLine("  " + riseText + ": " + Hm(sunrise) + ";  question at " + Hm(askedHour));
+            cs.AppendLine("  hours from sunrise = " + Hm(askedHour) + " − " + Hm(sunrise) + " = " + dt.ToString("0.00", Zodiac.En).Replace("-", "−")
                 + "; steps = " + steps + (steps < 0 ? " (question before sunrise — backwards round the circle)" : ""));
             cs.AppendLine("  D = " + sign + (steps < 0 ? " − " + (-steps) : " + " + steps) + " → " + dor + " (" + Zodiac.Names[dor - 1] + ")");
             cs.AppendLine();
