@@ -191,15 +191,15 @@ namespace Astrograph.Systems
             {
                 // This is the Julian day of local midnight, shifted by the zone so that the
                 // sunrise comes back in local hours.
-                double j = Ephemeris.JD(date.Year, date.Month, date.Day, 0) - zone / 24.0;
+                double midnight = Ephemeris.JD(date.Year, date.Month, date.Day, 0) - zone / 24.0;
                 // The −0.8333° altitude is the usual sunrise standard, allowing for refraction and
                 // the Sun's semi-diameter. NaN means there is no rise or set on this day.
-                double r = Ephemeris.SunRiseSet(j, lat, lon, true, -0.8333);
-                if (double.IsNaN(r))
+                double riseJd = Ephemeris.SunRiseSet(midnight, lat, lon, true, -0.8333);
+                if (double.IsNaN(riseJd))
                     throw new NeedInput("On this day the Sun does not rise or does not set at this latitude. Write the sunrise time in the field “" + Rise.Label + "” from a local calendar.");
                 // This converts the fraction of a day after local midnight into hours. Example:
                 // 0.1875 → 4.5 (04:30).
-                sunrise = (r - j) * 24.0;
+                sunrise = (riseJd - midnight) * 24.0;
                 riseText = "sunrise calculated for " + (p.Text(Place.Key).Length > 0 ? p.Text(Place.Key) : "the place of the question");
             }
 
