@@ -420,7 +420,7 @@ namespace Astrograph.Systems
             var c = Controls.Schemes.New(680, 680);
             WestLetters.Halo(c, center, center, 330, Azure, 34);
             // The set of distinct answer numbers, used to highlight cells in the ring of 28.
-            var seven = new HashSet<int>(picks.Select(x => x.Answer));
+            var answered = new HashSet<int>(picks.Select(x => x.Answer));
             for (int s = 1; s <= 12; s++)
             {
                 double a0 = (s - 1) * 30, a1 = s * 30;
@@ -434,7 +434,7 @@ namespace Astrograph.Systems
             for (int n = 0; n < 28; n++)
             {
                 double a0 = n * 360.0 / 28, a1 = (n + 1) * 360.0 / 28, am = (a0 + a1) / 2;
-                bool hit = seven.Contains(n + 1);
+                bool hit = answered.Contains(n + 1);
                 WestLetters.Sector(c, center, center, 206, 290, a0, a1, hit ? WestLetters.A(85, Rose) : WestLetters.A(14, Ink), WestLetters.A(80, Gold));
                 var p1 = WestLetters.At(center, center, 270, am);
                 WestLetters.Mid(c, p1.X, p1.Y, (n + 1) + "", 13, hit ? Ink : Dim, hit);
@@ -458,11 +458,11 @@ namespace Astrograph.Systems
             {
                 // picks always holds exactly seven entries, one for each place.
                 var pk = picks[k];
-                // The name “moon” marks the first and seventh places, Saturn and the Moon, not the
+                // The name “ends” marks the first and seventh places, Saturn and the Moon, not the
                 // Moon alone.
-                bool moon = k == 0 || k == 6;       // first and seventh — the essence and the outcome            Zairja.cs.txt §4.5
-                Schemes.Disk(c, star[k].X, star[k].Y, 25, moon ? Gold : Azure, moon);
-                WestLetters.Mid(c, star[k].X, star[k].Y - 1, Planets.Glyph(Chaldean[k]), 22, moon ? Gold : Azure, false, "Segoe UI Symbol");
+                bool ends = k == 0 || k == 6;       // first and seventh — the essence and the outcome            Zairja.cs.txt §4.5
+                Schemes.Disk(c, star[k].X, star[k].Y, 25, ends ? Gold : Azure, ends);
+                WestLetters.Mid(c, star[k].X, star[k].Y - 1, Planets.Glyph(Chaldean[k]), 22, ends ? Gold : Azure, false, "Segoe UI Symbol");
                 var p = WestLetters.At(center, center, 100, k * 360.0 / 7);
                 WestLetters.Mid(c, p.X, p.Y, Ar(pk.Answer), 24, Rose, true, "Segoe UI, Arial");
             }
