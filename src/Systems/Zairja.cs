@@ -417,7 +417,7 @@ namespace Astrograph.Systems
         static FrameworkElement DrawInstrument(int D, List<Pick> picks, int rem4, string[] mansions)
         {
             const double center = 340;
-            var c = Controls.Schemes.New(680, 680);
+            var c = Schemes.New(680, 680);
             WestLetters.Halo(c, center, center, 330, Azure, 34);
             // The set of distinct answer numbers, used to highlight cells in the ring of 28.
             var answered = new HashSet<int>(picks.Select(x => x.Answer));
@@ -488,7 +488,7 @@ namespace Astrograph.Systems
         {
             int n = letters.Count;
             const double cx = 280, cy = 280, L = 222;
-            var c = Controls.Schemes.New(560, 560);
+            var c = Schemes.New(560, 560);
             WestLetters.Halo(c, cx, cy, 250, Gold, 28);
             Schemes.Ring(c, cx, cy, L, WestLetters.A(80, Gold), 0.8);
             // Positions are placed at equal angles, with position 1 at angle 0, matching the
