@@ -34,17 +34,17 @@ namespace Astrograph.Systems
         static readonly Field Rise = new Field("zai.rise", "Sunrise", "", "HH:MM from a calendar; empty — calculate") { Width = 80 };
 
         // ———— Instrument data ————————————————————————————————————————
-        // Arabic names of the letters (Zairja.cs.txt §1.1)
+        // Arabic names of the letters
         static readonly string[] LetterName = { "alif", "ba", "jim", "dal", "ha", "waw", "zay", "ḥa", "ṭa", "ya", "kaf", "lam", "mim", "nun", "sin", "ayn", "fa", "ṣad", "qaf", "ra", "shin", "ta", "tha", "kha", "dhal", "ḍad", "ẓa", "ghayn" };
-        // the elements of the letters (Zairja.cs.txt §1.5)
+        // the elements of the letters
         static readonly string[] LetterElement = { "fire", "air", "water", "earth" };
-        // the seven places of the answer: from Saturn to the Moon         §4.5
+        // the seven places of the answer: from Saturn to the Moon
         static readonly Body[] Chaldean = { Body.Saturn, Body.Jupiter, Body.Mars, Body.Sun, Body.Venus, Body.Mercury, Body.Moon };
         static readonly string[] PlaceRole = { "the essence", "the patron", "the adversary", "the querent", "desire and price", "news", "the outcome" };
-        // the four answers: element of the result = remainder of the common sum mod 4 (Zairja.cs.txt §4.6)
+        // the four answers: element of the result = remainder of the common sum mod 4
         static readonly string[] ResultElement = { "Water", "Fire", "Earth", "Air" };
         static readonly string[] ResultAnswer = { "no, hidden, the matter will slip away", "yes, soon and openly", "yes, but slowly and with labour", "depends on people, through intermediaries, doubtful" };
-        // the eleven model roots of the treatise (Zairja.cs.txt §4.7)
+        // the eleven model roots of the treatise
         static readonly string[][] Roots =
         {
             new[] { "نصر", "n-ṣ-r", "help, victory" },
@@ -81,7 +81,7 @@ namespace Astrograph.Systems
             public QLetter Letter;
         }
 
-        // the number of a letter among the 28 from its abjad value (1–9, 10–90, 100–900, from 1000 — 28)    Zairja.cs.txt §4.3
+        // the number of a letter among the 28 from its abjad value (1–9, 10–90, 100–900, from 1000 — 28)
         static int Ordinal(int v)
         {
             // Units map to 1–9, tens to 10–18, and hundreds to 19–27. Anything else, including
@@ -92,7 +92,7 @@ namespace Astrograph.Systems
             return 28;
         }
 
-        // the sign of the Sun, 1–12: Aries = 1 from 21 March            §3.2
+        // the sign of the Sun, 1–12: Aries = 1 from 21 March
         static int SunSign(DateTime d)
         {
             // The month and day are packed as MMDD so that sign starts compare as plain integers.
@@ -112,7 +112,7 @@ namespace Astrograph.Systems
         }
 
         // The question's letters. The instrument counts letters by SOUND in its own alphabet:
-        // English ones (or their clusters) go by the Arabic letter of the same sound.    Zairja.cs.txt §1.3
+        // English ones (or their clusters) go by the Arabic letter of the same sound.
         static List<QLetter> QuestionLetters(string q)
         {
             var letters = new List<QLetter>();
@@ -164,7 +164,7 @@ namespace Astrograph.Systems
             int n = letters.Count;
             int S = letters.Sum(l => l.Value);
 
-            // the hour at which the question is put, and the sunrise                       Zairja.cs.txt §3.1, §4.1
+            // the hour at which the question is put, and the sunrise
             DateTime date = p.Date(Date.Key) ?? DateTime.Today;
             // An entered date that cannot be read is an error. Only an empty field falls back to
             // today.
@@ -203,7 +203,7 @@ namespace Astrograph.Systems
                 riseText = "sunrise calculated for " + (p.Text(Place.Key).Length > 0 ? p.Text(Place.Key) : "the place of the question");
             }
 
-            int sign = SunSign(date);                                   // 1..12, Zairja.cs.txt §3.2
+            int sign = SunSign(date);                                   // 1..12
             double dt = askedHour - sunrise;                            // hours from sunrise to the question (negative — before sunrise)
             // Floor, not truncation, so that 0.5 hours before sunrise counts as step −1 rather
             // than 0. The 1e-9 keeps an exact two-hour boundary such as 4.0 hours from rounding
@@ -212,9 +212,9 @@ namespace Astrograph.Systems
             // A negative dt gives negative steps; the double modulo keeps dor in 1..12. Example:
             // Sun sign 4, question 3 hours before sunrise, steps = −2, ((4 − 1 − 2) % 12 + 12) %
             // 12 + 1 = 2.
-            int dor = (((sign - 1 + steps) % 12) + 12) % 12 + 1;        // No. of the dor: the sign of the Sun moved by the steps    §3.3
+            int dor = (((sign - 1 + steps) % 12) + 12) % 12 + 1;        // No. of the dor: the sign of the Sun moved by the steps
 
-            // the key over the whole sum                                      Zairja.cs.txt §4.1–4.3
+            // the key over the whole sum
             int rS = S % 28;
             // A sum divisible by 28 becomes key 28 rather than 0. Since (num + 28 − 1) % 28 + 1 =
             // num, key 28 returns each drawn letter unchanged, which the note on key 28 further
@@ -224,7 +224,7 @@ namespace Astrograph.Systems
             // rather than 0. Example: D = 9, n = 4 gives start 1; D = 8, n = 4 gives start 4.
             int start = dor <= n ? dor : ((dor % n == 0) ? n : dor % n); // D — the start of the letters of the question
 
-            // seven steps, each closed through 28 (repeated letters are taken again)         §4.4
+            // seven steps, each closed through 28 (repeated letters are taken again)
             var picks = new List<Pick>();
             int pos = start;
             for (int t = 0; t < 7; t++)
@@ -234,17 +234,17 @@ namespace Astrograph.Systems
                 int num = Ordinal(ql.Value);                            // the number of the letter among the 28
                 // Results fall in 1..28, never 0. Example: num = 20, K = 15 gives (20 + 15 − 1) %
                 // 28 + 1 = 7.
-                int ans = (num + K - 1) % 28 + 1;                       // closed into one of 28    §4.4
+                int ans = (num + K - 1) % 28 + 1;                       // closed into one of 28
                 picks.Add(new Pick { Place = t, Pos = pos, Letter = ql, Value = ql.Value, Ord = num, Answer = ans });
                 // The walk advances by D positions round the closed ring of n letters, so
                 // positions can repeat once the round closes. Example: n = 5, D = 3, start 3 gives
                 // 3, 1, 4, 2, 5, 3, 1.
-                pos = (pos - 1 + dor) % n + 1;                          // next step: (No. − 1 + D) mod n        §4.3
+                pos = (pos - 1 + dor) % n + 1;                          // next step: (No. − 1 + D) mod n
             }
             // The answer sum uses the abjad value of each answer letter, not its number among the
             // 28, so the element depends on those values.
             int ansSum = picks.Sum(x => WestLetters.AbjadValues[x.Answer - 1]);
-            int rem4 = ansSum % 4;                                      // element of the result            §4.6
+            int rem4 = ansSum % 4;                                      // element of the result
             // ResultElement is indexed by the remainder directly: 0 Water, 1 Fire, 2 Earth, 3 Air.
             // The drawing's element boxes list the same pairs in another order, so the two tables
             // must be kept in agreement.
@@ -351,7 +351,7 @@ namespace Astrograph.Systems
                     + " (" + string.Join(", ", rep.Select(x => Planets.Name(Chaldean[x.Place]))) + ")", r, Tone.Rose);
             }
 
-            // ———— model roots of the treatise (Zairja.cs.txt §4.7): a root is found when all its letters are among the answer letters
+            // ———— model roots of the treatise: a root is found when all its letters are among the answer letters
             var found = new List<string>();
             var pool = picks.Select(x => x.Answer).ToList();
             foreach (var rt in Roots)
@@ -460,13 +460,13 @@ namespace Astrograph.Systems
                 var pk = picks[k];
                 // The name “ends” marks the first and seventh places, Saturn and the Moon, not the
                 // Moon alone.
-                bool ends = k == 0 || k == 6;       // first and seventh — the essence and the outcome            Zairja.cs.txt §4.5
+                bool ends = k == 0 || k == 6;       // first and seventh — the essence and the outcome
                 Schemes.Disk(c, star[k].X, star[k].Y, 25, ends ? Gold : Azure, ends);
                 WestLetters.Mid(c, star[k].X, star[k].Y - 1, Planets.Glyph(Chaldean[k]), 22, ends ? Gold : Azure, false, "Segoe UI Symbol");
                 var p = WestLetters.At(center, center, 100, k * 360.0 / 7);
                 WestLetters.Mid(c, p.X, p.Y, Ar(pk.Answer), 24, Rose, true, "Segoe UI, Arial");
             }
-            // the four elements of the result                                       Zairja.cs.txt §4.6
+            // the four elements of the result
             double s4 = 50;
             string[] ele = { "fire", "earth", "air", "water" };     // remainders 1, 2, 3, 0 mod 4
             int[] rem = { 1, 2, 3, 0 };
@@ -483,7 +483,7 @@ namespace Astrograph.Systems
             return c;
         }
 
-        // the walk around the round of the question letters                                Zairja.cs.txt §4.3–4.4
+        // the walk around the round of the question letters
         static FrameworkElement DrawWalk(List<QLetter> letters, List<Pick> picks, int D)
         {
             int n = letters.Count;
