@@ -402,11 +402,11 @@ namespace Astrograph.Systems
                 // This uses the same element cycle as the check in AppendPerson, indexing
                 // elColour.
                 int el = (k - 1) % 4;
-                bool fireEl = el == 0 || el == 2;          // Aries, Leo, Sag · Gemini, Libra, Aqu
+                bool hot = el == 0 || el == 2;          // Aries, Leo, Sag · Gemini, Libra, Aqu
                 bool own = k == a.Sign, other = b != null && k == b.Sign;
                 // The first person's colour wins when both share a sign.
                 Color wedge = own ? WestLetters.A(85, Schemes.Gold) : other ? WestLetters.A(80, Schemes.Azure)
-                    : fireEl ? WestLetters.A(36, Schemes.Ink) : Color.FromArgb(96, 4, 5, 24);
+                    : hot ? WestLetters.A(36, Schemes.Ink) : Color.FromArgb(96, 4, 5, 24);
                 WestLetters.Sector(c, 320, 320, 190, 300, a0, a1, wedge, WestLetters.A(112, Schemes.Gold));
                 Point pn = WestLetters.At(320, 320, 281, k * 30);      // the arabic numeral, 1..12
                 WestLetters.Mid(c, pn.X, pn.Y, k.ToString(), 21, own ? Schemes.Gold : other ? Schemes.Azure : WestLetters.A(216, Schemes.Ink), own || other);
