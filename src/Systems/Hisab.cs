@@ -412,8 +412,7 @@ namespace Astrograph.Systems
                 WestLetters.Mid(c, pn.X, pn.Y, k.ToString(), 21, own ? Schemes.Gold : other ? Schemes.Azure : WestLetters.A(216, Schemes.Ink), own || other);
                 Point pg = WestLetters.At(320, 320, 228, k * 30);      // the zodiac figure, in its element's colour
                 WestLetters.Mid(c, pg.X, pg.Y - 4, Zodiac.Glyphs[k - 1], 25, elColour[el], false, "Segoe UI Symbol");
-                Point pl = new Point(pg.X, pg.Y + 24);
-                WestLetters.Mid(c, pl.X, pl.Y, Zodiac.Names[k - 1], 13, WestLetters.A(232, Schemes.Ink));
+                WestLetters.Mid(c, pg.X, pg.Y + 24, Zodiac.Names[k - 1], 13, WestLetters.A(232, Schemes.Ink));
             }
             Schemes.Ring(c, 320, 320, 300, WestLetters.A(192, Schemes.Gold), 1.6);
             Schemes.Ring(c, 320, 320, 262, WestLetters.A(144, Schemes.Gold));
