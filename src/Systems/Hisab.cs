@@ -453,8 +453,7 @@ namespace Astrograph.Systems
             Schemes.Line(c, o1.X, o1.Y, o4.X, o4.Y, WestLetters.A(160, Schemes.Gold), 1.2, true);
             Schemes.Line(c, o3.X, o3.Y, o2.X, o2.Y, WestLetters.A(160, Schemes.Gold), 1.2, true);
             Schemes.Line(c, o1.X, o1.Y, o2.X, o2.Y, WestLetters.A(192, WestLetters.Red), 1.6);
-            var d1 = new Line { X1 = o4.X, Y1 = o4.Y, X2 = o3.X, Y2 = o3.Y, Stroke = new SolidColorBrush(WestLetters.A(176, Schemes.Gold)), StrokeThickness = 1.4, StrokeDashArray = new DoubleCollection { 1, 3 } };
-            c.Children.Add(d1);
+            c.Children.Add(new Line { X1 = o4.X, Y1 = o4.Y, X2 = o3.X, Y2 = o3.Y, Stroke = new SolidColorBrush(WestLetters.A(176, Schemes.Gold)), StrokeThickness = 1.4, StrokeDashArray = new DoubleCollection { 1, 3 } });
 
             // The order pairs each disk with ElementName by index: top Fire, left Earth, right
             // Air, bottom Water.
