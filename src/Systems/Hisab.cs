@@ -447,17 +447,17 @@ namespace Astrograph.Systems
 
             // the diamond of the four elements
             double r = 96;
-            Point o1 = new Point(320, 320 - r), o2 = new Point(320, 320 + r), o3 = new Point(320 + r, 320), o4 = new Point(320 - r, 320);
-            Schemes.Line(c, o1.X, o1.Y, o3.X, o3.Y, WestLetters.A(192, Schemes.Gold), 1.6, false);
-            Schemes.Line(c, o4.X, o4.Y, o2.X, o2.Y, WestLetters.A(192, Schemes.Gold), 1.6, false);
-            Schemes.Line(c, o1.X, o1.Y, o4.X, o4.Y, WestLetters.A(160, Schemes.Gold), 1.2, true);
-            Schemes.Line(c, o3.X, o3.Y, o2.X, o2.Y, WestLetters.A(160, Schemes.Gold), 1.2, true);
-            Schemes.Line(c, o1.X, o1.Y, o2.X, o2.Y, WestLetters.A(192, WestLetters.Red), 1.6);
-            c.Children.Add(new Line { X1 = o4.X, Y1 = o4.Y, X2 = o3.X, Y2 = o3.Y, Stroke = new SolidColorBrush(WestLetters.A(176, Schemes.Gold)), StrokeThickness = 1.4, StrokeDashArray = new DoubleCollection { 1, 3 } });
+            Point top = new Point(320, 320 - r), bottom = new Point(320, 320 + r), right = new Point(320 + r, 320), left = new Point(320 - r, 320);
+            Schemes.Line(c, top.X, top.Y, right.X, right.Y, WestLetters.A(192, Schemes.Gold), 1.6, false);
+            Schemes.Line(c, left.X, left.Y, bottom.X, bottom.Y, WestLetters.A(192, Schemes.Gold), 1.6, false);
+            Schemes.Line(c, top.X, top.Y, left.X, left.Y, WestLetters.A(160, Schemes.Gold), 1.2, true);
+            Schemes.Line(c, right.X, right.Y, bottom.X, bottom.Y, WestLetters.A(160, Schemes.Gold), 1.2, true);
+            Schemes.Line(c, top.X, top.Y, bottom.X, bottom.Y, WestLetters.A(192, WestLetters.Red), 1.6);
+            c.Children.Add(new Line { X1 = left.X, Y1 = left.Y, X2 = right.X, Y2 = right.Y, Stroke = new SolidColorBrush(WestLetters.A(176, Schemes.Gold)), StrokeThickness = 1.4, StrokeDashArray = new DoubleCollection { 1, 3 } });
 
             // The order pairs each disk with ElementName by index: top Fire, left Earth, right
             // Air, bottom Water.
-            var pts = new[] { o1, o4, o3, o2 };
+            var pts = new[] { top, left, right, bottom };
             for (int i = 0; i < 4; i++)
             {
                 bool own = a.Element - 1 == i, other = b != null && b.Element - 1 == i;
