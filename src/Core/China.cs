@@ -24,12 +24,12 @@ namespace Astrograph.Core
         }
 
         /// <summary>The pair of the sixty in pinyin: 0 → Jia-zi.</summary>
-        public static string GanZhiRu(int i)
+        public static string GanZhiPinyin(int i)
         {
-            return StemRu[Mod(i, 10)] + "-" + BranchRu[Mod(i, 12)].ToLowerInvariant();
+            return StemPinyin[Mod(i, 10)] + "-" + BranchPinyin[Mod(i, 12)].ToLowerInvariant();
         }
 
-        static readonly string[] StemRu = { "Jia", "Yi", "Bing", "Ding", "Wu", "Ji", "Geng", "Xin", "Ren", "Gui" };
+        static readonly string[] StemPinyin = { "Jia", "Yi", "Bing", "Ding", "Wu", "Ji", "Geng", "Xin", "Ren", "Gui" };
 
         /// <summary>The five phases in generating order, the order of every phase index.</summary>
         public static readonly string[] Phases = ChinaAsk.PhaseGen;
@@ -223,7 +223,7 @@ namespace Astrograph.Core
         };
 
         /// <summary>The English names of the terms, in the order of Terms.</summary>
-        public static readonly string[] TermsRu =
+        public static readonly string[] TermsEn =
         {
             "Minor Cold", "Major Cold", "Start of Spring", "Rain Water", "Awakening of Insects", "Spring Equinox",
             "Pure Brightness", "Grain Rain", "Start of Summer", "Grain Buds", "Grain in Ear", "Summer Solstice",
@@ -251,7 +251,7 @@ namespace Astrograph.Core
             { "Rat", "Ox", "Tiger", "Rabbit", "Dragon", "Snake", "Horse", "Goat", "Monkey", "Rooster", "Dog", "Pig" };
 
         /// <summary>The branches in pinyin.</summary>
-        public static readonly string[] BranchRu =
+        public static readonly string[] BranchPinyin =
             { "Zi", "Chou", "Yin", "Mao", "Chen", "Si", "Wu", "Wei", "Shen", "You", "Xu", "Hai" };
     }
 }

@@ -924,7 +924,7 @@ namespace Astrograph.Systems
                 if (tk >= 0) notes.Add(PlaceName[tk] + " transmission");
                 if (h == Horse(b.DayB)) notes.Add("post horse");
                 if (h == Salary[b.Stem]) notes.Add("禄");
-                rows.Add(new[] { B(k) + " " + China.BranchRu[k], B(h), Gen[b.GenAt(h)] + " " + GenName[b.GenAt(h)],
+                rows.Add(new[] { B(k) + " " + China.BranchPinyin[k], B(h), Gen[b.GenAt(h)] + " " + GenName[b.GenAt(h)],
                     RelKey[b.Kin(h)], StrengthName[ChinaAsk.State(b.Ph(h), b.Season)], string.Join(", ", notes.ToArray()) });
             }
             return rows;

@@ -182,7 +182,7 @@ namespace Astrograph.Systems
             // Term index j maps to the China.Terms entry one before it, so 冬至 (j = 0) reads entry
             // 23. The mod also keeps j + 1 = 24 in range.
             int t = (j + 23) % 24;
-            return China.Terms[t] + " " + China.TermsRu[t];
+            return China.Terms[t] + " " + China.TermsEn[t];
         }
 
         // ----- the board -----
@@ -384,7 +384,7 @@ namespace Astrograph.Systems
             // day-sign formula.
             int jdn = (int)Math.Floor(Ephemeris.JD(dayDate.Year, dayDate.Month, dayDate.Day, 12));
             t.AppendLine("Julian day: JDN = " + jdn.ToString("# ### ###").Trim());
-            t.AppendLine("Day sign: (" + jdn + " + 49) mod 60 = " + ri + " → " + China.GanZhi(ri) + " (" + China.GanZhiRu(ri) + ")");
+            t.AppendLine("Day sign: (" + jdn + " + 49) mod 60 = " + ri + " → " + China.GanZhi(ri) + " (" + China.GanZhiPinyin(ri) + ")");
             t.AppendLine("Hour sign: branch " + ChinaAsk.Br(hi % 12) + "; by the five rats for the day " + St(ri % 10) + " → " + China.GanZhi(hi));
             t.AppendLine();
 

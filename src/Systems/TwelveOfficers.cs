@@ -310,7 +310,7 @@ public sealed class TwelveOfficers : NumSystem
             // Each double hour starts one clock hour before 2h. 子 (h = 0) wraps to 23:00–01:00,
             // and 丑 gives 01:00–03:00.
             int span = Mod(2 * h - 1, 24);
-            hours.Add([Br(h) + " " + BranchRu[h], span.ToString("00") + ":00–" + ((span + 2) % 24).ToString("00") + ":00",
+            hours.Add([Br(h) + " " + BranchPinyin[h], span.ToString("00") + ":00–" + ((span + 2) % 24).ToString("00") + ":00",
                 SpiritFull(hs), SpiritYellow[hs] ? "yellow, good" : "black", h == tHour ? "◀ now" : ""]);
         }
         r.Visual("Hours of the day " + t.Date.ToString("dd.MM.yyyy") + " (by true solar time)", () =>
@@ -472,7 +472,7 @@ public sealed class TwelveOfficers : NumSystem
 
             Point pb = At(310, 316, 266, a0);
             Schemes.T(cv, pb.X, pb.Y - 27, "子丑寅卯辰巳午未申酉戌亥"[b].ToString(), 27, hi ? Gold : Ink);
-            Schemes.T(cv, pb.X, pb.Y + 6, BranchRu[b], 13, Dim);
+            Schemes.T(cv, pb.X, pb.Y + 6, BranchPinyin[b], 13, Dim);
 
             Point po = At(310, 316, 206, a0);
             Schemes.T(cv, po.X, po.Y - 29, Off[off], 28, hi ? Gold : oc, true, hi);
