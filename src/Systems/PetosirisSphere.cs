@@ -214,22 +214,22 @@ namespace Astrograph.Systems
 
             // (1) The question of life — as the person is at the moment of their birth.
             //     The day of the Moon is taken at the hour of birth, if it is known, otherwise for the day of birth.
-            string moonExpl;
-            int moonToday;
+            string birthMoonExpl;
+            int birthMoonDay;
             TimeSpan? birthClk = p.Clock(Field.Time.Key);
             if (birthClk != null)
             {
                 double nm, age;
                 // The local clock time is turned into UT by subtracting zone/24 days. Example:
                 // 12:00 at zone +3 is 09:00 UT. LunarDayAt then receives a UT Julian day.
-                moonToday = WestLetters.LunarDayAt(Ephemeris.JD(birth.Year, birth.Month, birth.Day, birthClk.Value.TotalHours) - zone / 24.0, out nm, out age);
-                moonExpl = "new moon " + Ephemeris.FromJD(nm + zone / 24.0).ToString("dd.MM.yyyy HH:mm") +
+                birthMoonDay = WestLetters.LunarDayAt(Ephemeris.JD(birth.Year, birth.Month, birth.Day, birthClk.Value.TotalHours) - zone / 24.0, out nm, out age);
+                birthMoonExpl = "new moon " + Ephemeris.FromJD(nm + zone / 24.0).ToString("dd.MM.yyyy HH:mm") +
                            "; at the moment of birth the Moon is " + age.ToString("0.0", Zodiac.En) +
-                           " days old → " + Words.Ord(moonToday) + " day";
+                           " days old → " + Words.Ord(birthMoonDay) + " day";
             }
             else
-                moonToday = MoonDay(birth, zone, out moonExpl);
-            int lifeNo = Rem(nc.Total + moonToday);
+                birthMoonDay = MoonDay(birth, zone, out birthMoonExpl);
+            int lifeNo = Rem(nc.Total + birthMoonDay);
 
             // (2) The question of the event — the date of the event and, if one is written, the day of the Moon of that date
             DateTime? evDate = p.Date(Day.Key);
@@ -239,7 +239,7 @@ namespace Astrograph.Systems
                 throw new NeedInput("Could not read the date in the field “" + Day.Label + "”. Write DD.MM.YYYY, for example 07.01.1943.");
             string moonRaw = p.Text(Moon.Key);
             int moonDay = 0;
-            string moonExpl2 = null;
+            string eventMoonExpl = null;
             // Any kind other than life and death forces the event question. For kind 0 it is asked
             // only if an event date or a Moon day was entered.
             bool eventAsked = kindNo > 0 || evDate != null || moonRaw.Length > 0;
@@ -252,13 +252,13 @@ namespace Astrograph.Systems
                     if (!int.TryParse(moonRaw, out moonDay) || moonDay < 1 || moonDay > 30)
                         throw new NeedInput("In the field “" + Moon.Label + "” write the number of the day from the new moon: 1…30 " +
                                             "(or leave it empty — it will be counted from the date).");
-                    moonExpl2 = "day of the Moon entered by hand: " + Words.Ord(moonDay);
+                    eventMoonExpl = "day of the Moon entered by hand: " + Words.Ord(moonDay);
                 }
                 else
                 {
                     // No event date means today is taken, by the machine's local date.
-                    moonDay = MoonDay(evDate ?? DateTime.Today, zone, out moonExpl2);
-                    if (evDate == null) moonExpl2 += "\n  (no date given — the day of the question, today, is taken)";
+                    moonDay = MoonDay(evDate ?? DateTime.Today, zone, out eventMoonExpl);
+                    if (evDate == null) eventMoonExpl += "\n  (no date given — the day of the question, today, is taken)";
                 }
             }
             // evNo stays 0 when no event is asked. 0 is in no belt, so every use of evNo below is
@@ -289,7 +289,7 @@ namespace Astrograph.Systems
             var r = new Reading();
             var tiles = new List<Tile>();
             tiles.Add(new Tile("Name number", nc.Total.ToString(), firstOnly ? "first name only" : "name and surname"));
-            tiles.Add(new Tile("Life by birth", lifeNo.ToString(), BeltName[BeltOf(lifeNo)] + " · " + Words.Ord(moonToday) + " day of the Moon"));
+            tiles.Add(new Tile("Life by birth", lifeNo.ToString(), BeltName[BeltOf(lifeNo)] + " · " + Words.Ord(birthMoonDay) + " day of the Moon"));
             if (eventAsked)
                 tiles.Add(new Tile(kindNo == 0 ? "Death" : "Question: " + Kinds[kindNo], evNo.ToString(), BeltName[BeltOf(evNo)] + " · " + Words.Ord(moonDay) + " day of the Moon"));
             if (nc2 != null) tiles.Add(new Tile(dispute ? "Opponent" : "Second", evNo2.ToString(), BeltName[BeltOf(evNo2)]));
@@ -314,13 +314,13 @@ namespace Astrograph.Systems
             if (nc.Sums.Count > 1) calc.AppendLine("Full name: " + string.Join(" + ", nc.Sums) + " = " + nc.Total);
             calc.AppendLine();
             calc.AppendLine("Question of life (by the day of birth " + birth.ToString("dd.MM.yyyy") + "):");
-            calc.AppendLine("  " + moonExpl);
-            AppendDivision(calc, nc.Total, moonToday, lifeNo);
+            calc.AppendLine("  " + birthMoonExpl);
+            AppendDivision(calc, nc.Total, birthMoonDay, lifeNo);
             if (eventAsked)
             {
                 calc.AppendLine();
                 calc.AppendLine((kindNo == 0 ? "Question of death" : "Question: " + Kinds[kindNo]) + " (" + DayWord[kindNo] + "):");
-                calc.AppendLine("  " + moonExpl2);
+                calc.AppendLine("  " + eventMoonExpl);
                 AppendDivision(calc, nc.Total, moonDay, evNo);
             }
             if (nc2 != null)
@@ -339,8 +339,8 @@ namespace Astrograph.Systems
             {
                 calc.AppendLine();
                 calc.AppendLine("For comparison — " + (firstOnly ? "first name with surname" : "first name only") + " (" + shortNc.Total + "):");
-                int shortLife = Rem(shortNc.Total + moonToday);
-                calc.AppendLine("  by the day of birth " + shortNc.Total + " + " + moonToday + " = " + (shortNc.Total + moonToday) + " → " + shortLife + " — " + BeltName[BeltOf(shortLife)]);
+                int shortLife = Rem(shortNc.Total + birthMoonDay);
+                calc.AppendLine("  by the day of birth " + shortNc.Total + " + " + birthMoonDay + " = " + (shortNc.Total + birthMoonDay) + " → " + shortLife + " — " + BeltName[BeltOf(shortLife)]);
                 if (eventAsked)
                 {
                     int shortEv = Rem(shortNc.Total + moonDay);
@@ -370,7 +370,7 @@ namespace Astrograph.Systems
             // For life and death the birth reading comes first. For every other kind it is placed
             // after the event cards (see below).
             if (kindNo == 0)
-                LifeBlock(r, book, lifeNo, moonToday);
+                LifeBlock(r, book, lifeNo, birthMoonDay);
             if (eventAsked)
             {
                 int belt = BeltOf(evNo);
@@ -404,7 +404,7 @@ namespace Astrograph.Systems
                 }
             }
             if (kindNo != 0)
-                LifeBlock(r, book, lifeNo, moonToday);
+                LifeBlock(r, book, lifeNo, birthMoonDay);
             return r;
         }
 
