@@ -210,7 +210,7 @@ namespace Astrograph.Systems
             // The opposite form is counted only for the comparison block. It is shown only when
             // its total differs from nc.Total, which is always the case if the name has a single
             // word.
-            var shortNc = Count(words, !firstOnly, Field.Name.Label);     // the other reading, for comparison
+            var otherNc = Count(words, !firstOnly, Field.Name.Label);     // the other reading, for comparison
 
             // (1) The question of life — as the person is at the moment of their birth.
             //     The day of the Moon is taken at the hour of birth, if it is known, otherwise for the day of birth.
@@ -335,16 +335,16 @@ namespace Astrograph.Systems
             }
             // The comparison repeats the division with the other name form on the same two Moon
             // days, without a new Moon computation.
-            if (shortNc.Total != nc.Total)
+            if (otherNc.Total != nc.Total)
             {
                 calc.AppendLine();
-                calc.AppendLine("For comparison — " + (firstOnly ? "first name with surname" : "first name only") + " (" + shortNc.Total + "):");
-                int shortLife = Rem(shortNc.Total + birthMoonDay);
-                calc.AppendLine("  by the day of birth " + shortNc.Total + " + " + birthMoonDay + " = " + (shortNc.Total + birthMoonDay) + " → " + shortLife + " — " + BeltName[BeltOf(shortLife)]);
+                calc.AppendLine("For comparison — " + (firstOnly ? "first name with surname" : "first name only") + " (" + otherNc.Total + "):");
+                int otherLife = Rem(otherNc.Total + birthMoonDay);
+                calc.AppendLine("  by the day of birth " + otherNc.Total + " + " + birthMoonDay + " = " + (otherNc.Total + birthMoonDay) + " → " + otherLife + " — " + BeltName[BeltOf(otherLife)]);
                 if (eventAsked)
                 {
-                    int shortEv = Rem(shortNc.Total + moonDay);
-                    calc.AppendLine("  by the day of the event " + shortNc.Total + " + " + moonDay + " = " + (shortNc.Total + moonDay) + " → " + shortEv + " — " + BeltName[BeltOf(shortEv)]);
+                    int otherEv = Rem(otherNc.Total + moonDay);
+                    calc.AppendLine("  by the day of the event " + otherNc.Total + " + " + moonDay + " = " + (otherNc.Total + moonDay) + " → " + otherEv + " — " + BeltName[BeltOf(otherEv)]);
                 }
             }
             calc.AppendLine("New moon times — " + place);
