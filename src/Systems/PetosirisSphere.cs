@@ -462,35 +462,35 @@ namespace Astrograph.Systems
         }
 
         // (3) The dispute of two — the upper half wins over the lower; within one half the belt decides.
-        static string DisputeVerdict(int a, int bb)
+        static string DisputeVerdict(int a, int b)
         {
-            // Equal numbers are handled first, so the tie-breaking "a < bb" below never needs to
+            // Equal numbers are handled first, so the tie-breaking "a < b" below never needs to
             // handle equality.
-            if (a == bb) return "Both received the same number " + a + ": the dispute will end in peace or stay unresolved — neither will win.";
-            bool up1 = Life(a), up2 = Life(bb);
-            int b1 = BeltOf(a), b2 = BeltOf(bb);
+            if (a == b) return "Both received the same number " + a + ": the dispute will end in peace or stay unresolved — neither will win.";
+            bool up1 = Life(a), up2 = Life(b);
+            int b1 = BeltOf(a), b2 = BeltOf(b);
             // The smaller belt index is the higher belt. In the lower half, the same rule picks
             // Lesser Death over Great Death, the "lighter" loss.
-            bool first = b1 < b2 || (b1 == b2 && a < bb);      // the higher belt, or in one belt the smaller number
-            if (up1 && !up2) return "The inquirer is in the upper half (" + a + "), the opponent in the lower (" + bb + "): the one above wins — the inquirer.";
-            if (!up1 && up2) return "The inquirer is in the lower half (" + a + "), the opponent in the upper (" + bb + "): the one above wins — the opponent.";
+            bool first = b1 < b2 || (b1 == b2 && a < b);      // the higher belt, or in one belt the smaller number
+            if (up1 && !up2) return "The inquirer is in the upper half (" + a + "), the opponent in the lower (" + b + "): the one above wins — the inquirer.";
+            if (!up1 && up2) return "The inquirer is in the lower half (" + a + "), the opponent in the upper (" + b + "): the one above wins — the opponent.";
             if (up1)
-                return b1 == b2 ? "Both are in the same belt — " + BeltName[b1] + ": the smaller number wins — " + (first ? "the inquirer (" + a + ")" : "the opponent (" + bb + ")") + "."
+                return b1 == b2 ? "Both are in the same belt — " + BeltName[b1] + ": the smaller number wins — " + (first ? "the inquirer (" + a + ")" : "the opponent (" + b + ")") + "."
                                 : "Both are in the upper half: the one whose belt is higher wins — " + (first ? "the inquirer (" + BeltName[b1] + ")" : "the opponent (" + BeltName[b2] + ")") + ".";
-            return b1 == b2 ? "Both are in the lower half, in the same belt — " + BeltName[b1] + ": both suffer loss; the smaller number loses less — " + (first ? "the inquirer (" + a + ")" : "the opponent (" + bb + ")") + "."
+            return b1 == b2 ? "Both are in the lower half, in the same belt — " + BeltName[b1] + ": both suffer loss; the smaller number loses less — " + (first ? "the inquirer (" + a + ")" : "the opponent (" + b + ")") + "."
                             : "Both are in the lower half: the dispute profits neither; the one whose belt is lighter loses less — " + (first ? "the inquirer (" + BeltName[b1] + ")" : "the opponent (" + BeltName[b2] + ")") + ".";
         }
 
         // (4) A marriage — both above: a happy union; one above and one below: the lower one suffers; both below: a hard marriage.
-        static string MarriageVerdict(int a, int bb)
+        static string MarriageVerdict(int a, int b)
         {
-            bool up1 = Life(a), up2 = Life(bb);
-            int b1 = BeltOf(a), b2 = BeltOf(bb);
+            bool up1 = Life(a), up2 = Life(b);
+            int b1 = BeltOf(a), b2 = BeltOf(b);
             // In the upper half, b1 < b2 means the first partner's belt is higher, e.g. Great Life
             // (0) is above Lesser Life (2).
-            if (up1 && up2) return "Both are in the upper half (" + a + " and " + bb + "): the union is happy; the head of the house will be " + (b1 == b2 ? "neither — the belts are equal (" + BeltName[b1] + ")" : "the one whose belt is higher — the " + (b1 < b2 ? "first" : "second")) + ".";
-            if (up1 != up2) return "One is in the upper half, the other in the lower (" + a + " and " + bb + "): the house will have a master and a subordinate, and the one below — the " + (up1 ? "second" : "first") + " — will suffer.";
-            return "Both are in the lower half (" + a + " and " + bb + "): the marriage is hard for both and is better not made.";
+            if (up1 && up2) return "Both are in the upper half (" + a + " and " + b + "): the union is happy; the head of the house will be " + (b1 == b2 ? "neither — the belts are equal (" + BeltName[b1] + ")" : "the one whose belt is higher — the " + (b1 < b2 ? "first" : "second")) + ".";
+            if (up1 != up2) return "One is in the upper half, the other in the lower (" + a + " and " + b + "): the house will have a master and a subordinate, and the one below — the " + (up1 ? "second" : "first") + " — will suffer.";
+            return "Both are in the lower half (" + a + " and " + b + "): the marriage is hard for both and is better not made.";
         }
 
         // ============================================================ the Sphere of Petosiris
@@ -624,7 +624,7 @@ namespace Astrograph.Systems
         }
 
         // the ladder of the six belts with the two numbers marked on it
-        static FrameworkElement DrawLadder(int a, int bb, string la, string lb)
+        static FrameworkElement DrawLadder(int a, int b, string la, string lb)
         {
             var cv = Schemes.New(540, 316);
             for (int k = 0; k < 6; k++)
@@ -642,9 +642,9 @@ namespace Astrograph.Systems
                 double mid = y + 19;
                 // When both numbers are in one belt, they are split 10 px above and below the
                 // row's centre so they do not overlap.
-                bool both = BeltOf(a) == k && BeltOf(bb) == k;
+                bool both = BeltOf(a) == k && BeltOf(b) == k;
                 if (BeltOf(a) == k) Tag(cv, 290 + k * 18, both ? mid - 10 : mid, a + " — " + la, Schemes.Gold);
-                if (BeltOf(bb) == k) Tag(cv, 290 + k * 18, both ? mid + 10 : mid, bb + " — " + lb, Schemes.Azure);
+                if (BeltOf(b) == k) Tag(cv, 290 + k * 18, both ? mid + 10 : mid, b + " — " + lb, Schemes.Azure);
             }
             double hy = 154;
             Schemes.Line(cv, 10, hy, 530, hy, WestLetters.Red, 2);
