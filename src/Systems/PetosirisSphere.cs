@@ -498,9 +498,9 @@ namespace Astrograph.Systems
         // with the horizon between them, the Sun on the left and the Moon on the right.
         static FrameworkElement DrawSphere(List<Mark> marks)
         {
-            // The legend of belts takes 3 rows × 30 starting at box. Then there is a 16 gap, and
+            // The legend of belts takes 3 rows × 30 starting at legendTop. Then there is a 16 gap, and
             // 30 per mark for the reading legend, so the canvas height grows with marks.Count.
-            double box = 664, height = box + 90 + 16 + marks.Count * 30 + 10;
+            double legendTop = 664, height = legendTop + 90 + 16 + marks.Count * 30 + 10;
             var cv = Schemes.New(660, height);
             double cx = 330, cy = 326, r = 268;
             WestLetters.Halo(cv, cx, cy, r + 40, Schemes.Gold, 32);
@@ -572,7 +572,7 @@ namespace Astrograph.Systems
             // the legend of the belts
             for (int belt = 0; belt < 6; belt++)
             {
-                double x1 = belt < 3 ? 40 : 350, y1 = box + (belt % 3) * 30;
+                double x1 = belt < 3 ? 40 : 350, y1 = legendTop + (belt % 3) * 30;
                 var c = belt < 3 ? Schemes.Gold : Schemes.Rose;
                 // Mid is placed at x 0 and then moved by SetLeft, so x1 is the element's left edge
                 // rather than its centre.
@@ -600,7 +600,7 @@ namespace Astrograph.Systems
             }
 
             // legend of the readings
-            double yL = box + 90 + 16;
+            double yL = legendTop + 90 + 16;
             foreach (var m in marks)
             {
                 cv.Children.Add(new Ellipse { Width = 14, Height = 14, Fill = new SolidColorBrush(WestLetters.A(144, m.Tone)), Stroke = new SolidColorBrush(m.Tone), StrokeThickness = 1.2 });
