@@ -355,8 +355,7 @@ namespace Astrograph.Systems
             {
                 // The verdicts compare the event numbers of both people (same Moon day), not the
                 // birth numbers.
-                string verdict = dispute ? DisputeVerdict(evNo, evNo2) : MarriageVerdict(evNo, evNo2);
-                r.Note(verdict);
+                r.Note(dispute ? DisputeVerdict(evNo, evNo2) : MarriageVerdict(evNo, evNo2));
                 r.Visual("Ladder of belts", () => DrawLadder(evNo, evNo2, dispute ? "inquirer" : "first", dispute ? "opponent" : "second"));
                 if (dispute)
                 {
@@ -606,8 +605,7 @@ namespace Astrograph.Systems
                 cv.Children.Add(new Ellipse { Width = 14, Height = 14, Fill = new SolidColorBrush(WestLetters.A(144, m.Tone)), Stroke = new SolidColorBrush(m.Tone), StrokeThickness = 1.2 });
                 Canvas.SetLeft(cv.Children[cv.Children.Count - 1], 40);
                 Canvas.SetTop(cv.Children[cv.Children.Count - 1], yL - 7);
-                var tb = WestLetters.Mid(cv, 0, yL, m.No + " — " + m.Label, 18, Schemes.Ink);
-                Canvas.SetLeft(tb, 64);
+                Canvas.SetLeft(WestLetters.Mid(cv, 0, yL, m.No + " — " + m.Label, 18, Schemes.Ink), 64);
                 yL += 30;
             }
             return cv;
