@@ -42,7 +42,7 @@ namespace Astrograph.Systems
 
         // Ten gods, in the order of God()
         static readonly string[] GodHan = { "比肩", "劫财", "食神", "伤官", "偏财", "正财", "七杀", "正官", "偏印", "正印" };
-        static readonly string[] GodRu = { "Bi-jian", "Jie-cai", "Shi-shen", "Shang-guan", "Pian-cai", "Zheng-cai", "Qi-sha", "Zheng-guan", "Pian-yin", "Zheng-yin" };
+        static readonly string[] GodPinyin = { "Bi-jian", "Jie-cai", "Shi-shen", "Shang-guan", "Pian-cai", "Zheng-cai", "Qi-sha", "Zheng-guan", "Pian-yin", "Zheng-yin" };
         static readonly string[] GodMeaning =
         {
             "shoulder to shoulder", "robber of wealth", "god of food", "wounder of the officer",
@@ -54,7 +54,7 @@ namespace Astrograph.Systems
             // Ten-god index: a is how many steps s's element lies after the master's in the cycle
             // StemPhase gives (0..4), doubled, plus 1 when the yin/yang parity differs. Example:
             // dm=0 (甲), s=3 (丁): a=1, parity differs → 3 伤官. The result always falls in 0..9 and
-            // indexes GodHan, GodRu and GodMeaning.
+            // indexes GodHan, GodPinyin and GodMeaning.
             var a = China.Mod(China.StemPhase(s) - China.StemPhase(dm), 5);
             return 2 * a + (dm % 2 == s % 2 ? 0 : 1);
         }
@@ -78,7 +78,7 @@ namespace Astrograph.Systems
 
         // The five states: reigns 旺, strengthens 相, rests 休, imprisoned 囚, dead 死
         static readonly string[] StateHan = { "旺", "相", "休", "囚", "死" };
-        static readonly string[] StateRu = { "reigns", "strengthens", "rests", "imprisoned", "dead" };
+        static readonly string[] StateWord = { "reigns", "strengthens", "rests", "imprisoned", "dead" };
         static readonly double[] StateScore = { 2, 1, 0, -1, -2 };
 
         static int State(int e, int monthBranch)
@@ -87,7 +87,7 @@ namespace Astrograph.Systems
             var r = China.Mod(e - s, 5);
             // r is the element's distance from the season's element. Mapping: r=0 → reigns, 1 →
             // strengthens, 4 → rests, 3 → imprisoned, 2 → dead; the result indexes StateHan,
-            // StateRu and StateScore.
+            // StateWord and StateScore.
             return r == 4 ? 2 : r == 1 ? 1 : r == 0 ? 0 : r == 3 ? 3 : 4;
         }
 
@@ -337,7 +337,7 @@ namespace Astrograph.Systems
                 new Tile("Year and month", Gz(pil[0]) + " " + Gz(pil[1]), China.Animals[br[0]] + "; month " + Bn(MonthBr)),
                 new Tile("Day and hour", Gz(pil[2]) + " " + Gz(pil[3]), "hour " + Bn(br[3])),
                 new Tile("Master of the day", S(dm) + " " + StemName[dm], China.Phases[dmPhase] + (dm % 2 == 0 ? ", yang" : ", yin") + " — " + StemImage[dm]),
-                new Tile("Strength", verdict, StateHan[dmState] + " " + StateRu[dmState] + " in the month " + Bn(MonthBr)),
+                new Tile("Strength", verdict, StateHan[dmState] + " " + StateWord[dmState] + " in the month " + Bn(MonthBr)),
                 new Tile("Luck from " + Years(years) + " " + Months(months), curLuck < 0 ? "month pillar" : Gz(lpil), (fwd ? "forward" : "backward") + "; year " + atYear + " — " + Gz(yearPil)));
 
             // The drawing runs later through a closure, so it gets its own copy of the pillar
@@ -372,7 +372,7 @@ namespace Astrograph.Systems
             for (int e = 0; e < 5; e++)
                 if (!((st.Any(s => China.StemPhase(s) == e)) || br.Any(x => Hidden[x].Any(h => China.StemPhase(h) == e)))) allStems.Add(China.Phases[e]);
             if (allStems.Count > 0) sb.AppendLine("  Missing from the chart: " + string.Join(", ", allStems) + ".");
-            sb.AppendLine("Step 8. Strength: month " + Bn(MonthBr) + " — season of " + SinoKit.PhaseGen[monthPh] + ", " + China.Phases[dmPhase] + " in " + StateHan[dmState] + " (" + StateRu[dmState] + ", " + StateScore[dmState].ToString("+0;−0;0") + ").");
+            sb.AppendLine("Step 8. Strength: month " + Bn(MonthBr) + " — season of " + SinoKit.PhaseGen[monthPh] + ", " + China.Phases[dmPhase] + " in " + StateHan[dmState] + " (" + StateWord[dmState] + ", " + StateScore[dmState].ToString("+0;−0;0") + ").");
             sb.AppendLine("  Help (" + help.ToString("0.#", Zodiac.En) + "): " + string.Join(", ", helpL) + ".");
             sb.AppendLine("  Draining (" + drain.ToString("0.#", Zodiac.En) + "): " + string.Join(", ", drainL) + ".");
             sb.AppendLine("  Weight: stem 1, hidden 1 / 0.5 / 0.3; total " + total.ToString("+0.0;−0.0", Zodiac.En) + " → the master is " + verdict + ".");
@@ -388,9 +388,9 @@ namespace Astrograph.Systems
             r.Calc("Calculation", sb.ToString());
 
             // ---------- map ----------
-            r.Head("Master of the day " + S(dm) + " " + StemName[dm], China.Phases[dmPhase] + ", " + (dm % 2 == 0 ? "yang" : "yin") + " — " + StemImage[dm] + "; born in the month " + Bn(MonthBr) + ", " + StateHan[dmState] + " " + StateRu[dmState]);
+            r.Head("Master of the day " + S(dm) + " " + StemName[dm], China.Phases[dmPhase] + ", " + (dm % 2 == 0 ? "yang" : "yin") + " — " + StemImage[dm] + "; born in the month " + Bn(MonthBr) + ", " + StateHan[dmState] + " " + StateWord[dmState]);
             r.Card(book.Entry("The Ten Masters of the Day", S(dm)), Tone.Gold);
-            r.Card(SinoKit.Find(book, "The Master of the Day in the Twelve Months", S(dm) + " ", Bn(MonthBr) + " "), Tone.Gold, S(dm) + " in the month " + Bn(MonthBr) + " — " + StateHan[dmState] + " " + StateRu[dmState]);
+            r.Card(SinoKit.Find(book, "The Master of the Day in the Twelve Months", S(dm) + " ", Bn(MonthBr) + " "), Tone.Gold, S(dm) + " in the month " + Bn(MonthBr) + " — " + StateHan[dmState] + " " + StateWord[dmState]);
             r.Card("The Five States of Strength", book.Section("The Five States of Strength"), Tone.Azure);
             r.Note("The master is " + verdict + " (total " + total.ToString("+0.0;−0.0", Zodiac.En) + "); useful element — " + string.Join(", then ", useful.Select(e => China.Phases[e])) + ".");
 
@@ -406,7 +406,7 @@ namespace Astrograph.Systems
                 seen.Add(s);
                 var g = God(dm, s);
                 if (seenG.Add(g)) r.Card(book.Entry("The Ten Gods", GodHan[g]), Tone.Azure);
-                r.Card(SinoKit.Find(book, "A Hundred Meetings", S(dm) + " ", GodHan[g] + " " + GodRu[g] + " — " + S(s)), Tone.Gold,
+                r.Card(SinoKit.Find(book, "A Hundred Meetings", S(dm) + " ", GodHan[g] + " " + GodPinyin[g] + " — " + S(s)), Tone.Gold,
                     S(dm) + " meets " + S(s) + ": " + GodHan[g] + " “" + GodMeaning[g] + "” — " + Where(s, st, br));
             }
 
@@ -424,7 +424,7 @@ namespace Astrograph.Systems
                 {
                     bool onStem = i != 2 && g == God(dm, st[i]);
                     r.Card(SinoKit.Find(book, "The Ten Gods in the Four Pillars", GodHan[g] + " ", PillarKey[i]), i == 2 ? Tone.Rose : Tone.Azure,
-                        PillarName[i] + " " + Gz(pil[i]) + ": " + GodHan[g] + " " + GodRu[g] + (onStem ? " on the stem " + S(st[i]) : " in the branch " + Bn(br[i]) + " (main hidden " + S(Hidden[br[i]][0]) + ")"));
+                        PillarName[i] + " " + Gz(pil[i]) + ": " + GodHan[g] + " " + GodPinyin[g] + (onStem ? " on the stem " + S(st[i]) : " in the branch " + Bn(br[i]) + " (main hidden " + S(Hidden[br[i]][0]) + ")"));
                 }
             }
 
@@ -439,7 +439,7 @@ namespace Astrograph.Systems
             {
                 var lst = lpil % 10; var lbr = lpil % 12;
                 double Start2 = startAge + 10 * curLuck;
-                r.Card(SinoKit.Find(book, "A Hundred Meetings", S(dm) + " ", GodHan[God(dm, lst)] + " " + GodRu[God(dm, lst)] + " — " + S(lst)), Tone.Gold,
+                r.Card(SinoKit.Find(book, "A Hundred Meetings", S(dm) + " ", GodHan[God(dm, lst)] + " " + GodPinyin[God(dm, lst)] + " — " + S(lst)), Tone.Gold,
                     "Now: " + Gz(lpil) + ", " + StartDate(birthUtc, Start2).Year + "–" + (StartDate(birthUtc, Start2).Year + 9) + " (ages " + Age(Start2) + "–" + Age(Start2 + 10) + ") · stem " + S(lst) +
                     " — " + GodHan[God(dm, lst)] + " “" + GodMeaning[God(dm, lst)] + "”");
                 // Chart branches are marked not fresh, so only links made by the luck branch are
@@ -453,10 +453,10 @@ namespace Astrograph.Systems
 
             var yst = yearPil % 10; var ybr = yearPil % 12;
             r.Head("Year " + atYear + " — " + Gz(yearPil), "from 立春 to 立春; stem " + S(yst) + " — " + GodHan[God(dm, yst)] + ", branch " + Bn(ybr) + " carries " + string.Join(" ", Hidden[ybr].Select(h => S(h) + GodHan[God(dm, h)])));
-            r.Card(SinoKit.Find(book, "A Hundred Meetings", S(dm) + " ", GodHan[God(dm, yst)] + " " + GodRu[God(dm, yst)] + " — " + S(yst)), Tone.Gold,
+            r.Card(SinoKit.Find(book, "A Hundred Meetings", S(dm) + " ", GodHan[God(dm, yst)] + " " + GodPinyin[God(dm, yst)] + " — " + S(yst)), Tone.Gold,
                 "Year stem " + S(yst) + ": " + GodHan[God(dm, yst)] + " “" + GodMeaning[God(dm, yst)] + "”");
             var mh = Hidden[ybr][0];
-            if (mh != yst) r.Card(SinoKit.Find(book, "A Hundred Meetings", S(dm) + " ", GodHan[God(dm, mh)] + " " + GodRu[God(dm, mh)] + " — " + S(mh)), Tone.Azure,
+            if (mh != yst) r.Card(SinoKit.Find(book, "A Hundred Meetings", S(dm) + " ", GodHan[God(dm, mh)] + " " + GodPinyin[God(dm, mh)] + " — " + S(mh)), Tone.Azure,
                 "Year branch " + Bn(ybr) + ", main hidden " + S(mh) + ": " + GodHan[God(dm, mh)] + " “" + GodMeaning[God(dm, mh)] + "”");
             var ynodes = nodes.Select(n => new Node(n.Label, n.Branch, false, n.Col)).ToList();
             // The luck branch joins as not fresh: year links with it count, but links between the
