@@ -277,13 +277,13 @@ namespace Astrograph.Systems
             bool strong = total >= 0;
 
             // ---------- the useful element ----------
-            var prod = China.Mod(dmPhase - 1, 5);  // produces the master — the resource
-            var ctrl = China.Mod(dmPhase + 1, 5);  // produced by the master — the output; it drains
-            var kill = China.Mod(dmPhase + 2, 5);  // controlled by the master — the wealth
-            var outp = China.Mod(dmPhase + 3, 5);  // controls the master — the officer
+            var resource = China.Mod(dmPhase - 1, 5);  // produces the master — the resource
+            var output = China.Mod(dmPhase + 1, 5);  // produced by the master — the output; it drains
+            var wealth = China.Mod(dmPhase + 2, 5);  // controlled by the master — the wealth
+            var officer = China.Mod(dmPhase + 3, 5);  // controls the master — the officer
             // A strong master wants output, wealth and officer; a weak one wants resource and its
             // own element. Phases are counted on the 5-cycle from the master's phase.
-            var useful = strong ? new List<int> { ctrl, kill, outp } : new List<int> { prod, dmPhase };
+            var useful = strong ? new List<int> { output, wealth, officer } : new List<int> { resource, dmPhase };
 
             // the climate: the hottest month — Water is wanted, the coldest — Fire
             var monthPh = SeasonPhase(MonthBr);
