@@ -368,10 +368,10 @@ namespace Astrograph.Systems
             sb.AppendLine("Step 7. Master of the day " + S(dm) + " (" + (dm % 2 == 0 ? "yang" : "yin") + " " + China.Phases[dmPhase] + "). Gods: " + S(st[0]) + " " + GodHan[God(dm, st[0])] + ", " + S(st[1]) + " " + GodHan[God(dm, st[1])] + ", " + S(st[3]) + " " + GodHan[God(dm, st[3])] + ";");
             for (int i = 0; i < 4; i++)
                 sb.AppendLine("  " + Bn(br[i]) + ": " + string.Join(", ", Hidden[br[i]].Select(h => S(h) + " " + GodHan[God(dm, h)])));
-            var allStems = new List<string>();
+            var missing = new List<string>();
             for (int e = 0; e < 5; e++)
-                if (!((st.Any(s => China.StemPhase(s) == e)) || br.Any(x => Hidden[x].Any(h => China.StemPhase(h) == e)))) allStems.Add(China.Phases[e]);
-            if (allStems.Count > 0) sb.AppendLine("  Missing from the chart: " + string.Join(", ", allStems) + ".");
+                if (!((st.Any(s => China.StemPhase(s) == e)) || br.Any(x => Hidden[x].Any(h => China.StemPhase(h) == e)))) missing.Add(China.Phases[e]);
+            if (missing.Count > 0) sb.AppendLine("  Missing from the chart: " + string.Join(", ", missing) + ".");
             sb.AppendLine("Step 8. Strength: month " + Bn(MonthBr) + " — season of " + SinoKit.PhaseGen[monthPh] + ", " + China.Phases[dmPhase] + " in " + StateHan[dmState] + " (" + StateWord[dmState] + ", " + StateScore[dmState].ToString("+0;−0;0") + ").");
             sb.AppendLine("  Help (" + help.ToString("0.#", Zodiac.En) + "): " + string.Join(", ", helpL) + ".");
             sb.AppendLine("  Draining (" + drain.ToString("0.#", Zodiac.En) + "): " + string.Join(", ", drainL) + ".");
