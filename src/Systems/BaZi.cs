@@ -225,7 +225,7 @@ namespace Astrograph.Systems
             int dm = pil[2] % 10;
             var st = pil.Select(i => i % 10).ToArray();
             var br = pil.Select(i => i % 12).ToArray();
-            int MonthBr = br[1];
+            int monthBr = br[1];
 
             // ---------- luck pillars ----------
             double jd = moment.JdUT;
@@ -257,7 +257,7 @@ namespace Astrograph.Systems
 
             // ---------- the master of the day 日主 and the strength of the chart ----------
             int dmPhase = China.StemPhase(dm);
-            int dmState = State(dmPhase, MonthBr);
+            int dmState = State(dmPhase, monthBr);
 
             double help = 0, drain = 0;
             var helpL = new List<string>(); var drainL = new List<string>();
@@ -286,11 +286,11 @@ namespace Astrograph.Systems
             var useful = strong ? new List<int> { output, wealth, officer } : new List<int> { resource, dmPhase };
 
             // the climate: the hottest month — Water is wanted, the coldest — Fire
-            var monthPh = SeasonPhase(MonthBr);
+            var monthPh = SeasonPhase(monthBr);
             // The summer months 巳午未 put phase 4 first, the winter months 亥子丑 phase 1, and any
             // other month sets no climate element (-1). An element already in the list is moved to
             // the front, so it never appears twice.
-            var climate = MonthBr == 5 || MonthBr == 6 || MonthBr == 7 ? 4 : MonthBr == 11 || MonthBr == 0 || MonthBr == 1 ? 1 : -1;
+            var climate = monthBr == 5 || monthBr == 6 || monthBr == 7 ? 4 : monthBr == 11 || monthBr == 0 || monthBr == 1 ? 1 : -1;
             if (climate >= 0)
             {
                 if (useful.Contains(climate)) { useful.Remove(climate); useful.Insert(0, climate); }
@@ -334,10 +334,10 @@ namespace Astrograph.Systems
             // ---------- the reading ----------
             var r = new Reading();
             r.Tiles(
-                new Tile("Year and month", Gz(pil[0]) + " " + Gz(pil[1]), China.Animals[br[0]] + "; month " + Bn(MonthBr)),
+                new Tile("Year and month", Gz(pil[0]) + " " + Gz(pil[1]), China.Animals[br[0]] + "; month " + Bn(monthBr)),
                 new Tile("Day and hour", Gz(pil[2]) + " " + Gz(pil[3]), "hour " + Bn(br[3])),
                 new Tile("Master of the day", S(dm) + " " + StemName[dm], China.Phases[dmPhase] + (dm % 2 == 0 ? ", yang" : ", yin") + " — " + StemImage[dm]),
-                new Tile("Strength", verdict, StateHan[dmState] + " " + StateWord[dmState] + " in the month " + Bn(MonthBr)),
+                new Tile("Strength", verdict, StateHan[dmState] + " " + StateWord[dmState] + " in the month " + Bn(monthBr)),
                 new Tile("Luck from " + Years(years) + " " + Months(months), curLuck < 0 ? "month pillar" : Gz(lpil), (fwd ? "forward" : "backward") + "; year " + atYear + " — " + Gz(yearPil)));
 
             // The drawing runs later through a closure, so it gets its own copy of the pillar
@@ -354,10 +354,10 @@ namespace Astrograph.Systems
             sb.AppendLine("  (" + jieYear + " − 4) mod 60 = " + China.YearIndex(jieYear) + " → stem " + st[0] + " " + S(st[0]) + ", branch " + br[0] + " " + Bn(br[0]) + ". Year " + Gz(pil[0]) + ".");
             sb.AppendLine("Step 3. " + TermName(prev) + " (" + prev.ToString("0") + "°): " + Ephemeris.FromJD(prevJd).ToString("dd.MM.yyyy HH:mm") + " UT; " +
                 TermName(next) + " (" + next.ToString("0") + "°): " + Ephemeris.FromJD(nextJd).ToString("dd.MM.yyyy HH:mm") + " UT.");
-            sb.AppendLine("  Birth falls between them, " + (jd - prevJd).ToString("0.00", Zodiac.En) + " days after " + TermName(prev) + " → month " + Bn(MonthBr) + ".");
+            sb.AppendLine("  Birth falls between them, " + (jd - prevJd).ToString("0.00", Zodiac.En) + " days after " + TermName(prev) + " → month " + Bn(monthBr) + ".");
             var tigerStem = (2 * st[0] + 2) % 10;
             sb.AppendLine("  Five tigers: year " + S(st[0]) + " → 寅 = " + S(tigerStem) + "; " +
-                string.Join(" ", Enumerable.Range(0, China.Mod(MonthBr - 2, 12) + 1).Select(i => S(tigerStem + i) + Bn(2 + i))) + ". Month " + Gz(pil[1]) + ".");
+                string.Join(" ", Enumerable.Range(0, China.Mod(monthBr - 2, 12) + 1).Select(i => S(tigerStem + i) + Bn(2 + i))) + ". Month " + Gz(pil[1]) + ".");
             // From 23:00 true solar time the hour 子 opens the next day, so the day pillar is taken
             // from the following date.
             var dayDate = moment.TrueSolar.TimeOfDay.TotalHours >= 23 ? moment.TrueSolar.Date.AddDays(1) : moment.TrueSolar.Date;
@@ -372,7 +372,7 @@ namespace Astrograph.Systems
             for (int e = 0; e < 5; e++)
                 if (!((st.Any(s => China.StemPhase(s) == e)) || br.Any(x => Hidden[x].Any(h => China.StemPhase(h) == e)))) missing.Add(China.Phases[e]);
             if (missing.Count > 0) sb.AppendLine("  Missing from the chart: " + string.Join(", ", missing) + ".");
-            sb.AppendLine("Step 8. Strength: month " + Bn(MonthBr) + " — season of " + SinoKit.PhaseGen[monthPh] + ", " + China.Phases[dmPhase] + " in " + StateHan[dmState] + " (" + StateWord[dmState] + ", " + StateScore[dmState].ToString("+0;−0;0") + ").");
+            sb.AppendLine("Step 8. Strength: month " + Bn(monthBr) + " — season of " + SinoKit.PhaseGen[monthPh] + ", " + China.Phases[dmPhase] + " in " + StateHan[dmState] + " (" + StateWord[dmState] + ", " + StateScore[dmState].ToString("+0;−0;0") + ").");
             sb.AppendLine("  Help (" + help.ToString("0.#", Zodiac.En) + "): " + string.Join(", ", helpL) + ".");
             sb.AppendLine("  Draining (" + drain.ToString("0.#", Zodiac.En) + "): " + string.Join(", ", drainL) + ".");
             sb.AppendLine("  Weight: stem 1, hidden 1 / 0.5 / 0.3; total " + total.ToString("+0.0;−0.0", Zodiac.En) + " → the master is " + verdict + ".");
@@ -388,9 +388,9 @@ namespace Astrograph.Systems
             r.Calc("Calculation", sb.ToString());
 
             // ---------- map ----------
-            r.Head("Master of the day " + S(dm) + " " + StemName[dm], China.Phases[dmPhase] + ", " + (dm % 2 == 0 ? "yang" : "yin") + " — " + StemImage[dm] + "; born in the month " + Bn(MonthBr) + ", " + StateHan[dmState] + " " + StateWord[dmState]);
+            r.Head("Master of the day " + S(dm) + " " + StemName[dm], China.Phases[dmPhase] + ", " + (dm % 2 == 0 ? "yang" : "yin") + " — " + StemImage[dm] + "; born in the month " + Bn(monthBr) + ", " + StateHan[dmState] + " " + StateWord[dmState]);
             r.Card(book.Entry("The Ten Masters of the Day", S(dm)), Tone.Gold);
-            r.Card(SinoKit.Find(book, "The Master of the Day in the Twelve Months", S(dm) + " ", Bn(MonthBr) + " "), Tone.Gold, S(dm) + " in the month " + Bn(MonthBr) + " — " + StateHan[dmState] + " " + StateWord[dmState]);
+            r.Card(SinoKit.Find(book, "The Master of the Day in the Twelve Months", S(dm) + " ", Bn(monthBr) + " "), Tone.Gold, S(dm) + " in the month " + Bn(monthBr) + " — " + StateHan[dmState] + " " + StateWord[dmState]);
             r.Card("The Five States of Strength", book.Section("The Five States of Strength"), Tone.Azure);
             r.Note("The master is " + verdict + " (total " + total.ToString("+0.0;−0.0", Zodiac.En) + "); useful element — " + string.Join(", then ", useful.Select(e => China.Phases[e])) + ".");
 
@@ -438,9 +438,9 @@ namespace Astrograph.Systems
             if (curLuck >= 0)
             {
                 var lst = lpil % 10; var lbr = lpil % 12;
-                double Start2 = startAge + 10 * curLuck;
+                double luckStart = startAge + 10 * curLuck;
                 r.Card(SinoKit.Find(book, "A Hundred Meetings", S(dm) + " ", GodHan[God(dm, lst)] + " " + GodPinyin[God(dm, lst)] + " — " + S(lst)), Tone.Gold,
-                    "Now: " + Gz(lpil) + ", " + StartDate(birthUtc, Start2).Year + "–" + (StartDate(birthUtc, Start2).Year + 9) + " (ages " + Age(Start2) + "–" + Age(Start2 + 10) + ") · stem " + S(lst) +
+                    "Now: " + Gz(lpil) + ", " + StartDate(birthUtc, luckStart).Year + "–" + (StartDate(birthUtc, luckStart).Year + 9) + " (ages " + Age(luckStart) + "–" + Age(luckStart + 10) + ") · stem " + S(lst) +
                     " — " + GodHan[God(dm, lst)] + " “" + GodMeaning[God(dm, lst)] + "”");
                 // Chart branches are marked not fresh, so only links made by the luck branch are
                 // reported.
