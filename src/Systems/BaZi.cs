@@ -197,12 +197,12 @@ namespace Astrograph.Systems
                                         + " 半合 half combination of " + TriplePhase[t] + " (" + key + ")",
                                     Where = involved[i].Label + " — " + involved[j].Label });
                 }
-                var io = nodes.Where(n => Season[t].Contains(n.Branch)).ToList();
-                if (io.Select(n => n.Branch).Distinct().Count() == 3 && io.Any(n => n.Fresh))
+                var inSeason = nodes.Where(n => Season[t].Contains(n.Branch)).ToList();
+                if (inSeason.Select(n => n.Branch).Distinct().Count() == 3 && inSeason.Any(n => n.Fresh))
                 {
                     var sk = string.Concat(Season[t].Select(Bn));
                     r.Add(new Rel { Sub = "Four Seasonal Assemblies", Key = sk, Name = sk + " 三会 seasonal assembly",
-                        Where = string.Join(" — ", io.Select(n => n.Label).Distinct()) });
+                        Where = string.Join(" — ", inSeason.Select(n => n.Label).Distinct()) });
                 }
             }
             return r;
@@ -315,10 +315,10 @@ namespace Astrograph.Systems
             // Text that parses to no date is rejected; a blank field falls back to today.
             if (p.Text(Field.Target.Key).Length > 0 && target == null)
                 throw new NeedInput("Could not read the date in the field “For the date”. Write DD.MM.YYYY or leave it empty — today will be used.");
-            var d0 = target ?? DateTime.Today;
+            var atDate = target ?? DateTime.Today;
             // A given date is taken at local noon, turned to UT with the birth zone; an empty
             // field uses the current UTC moment.
-            double atJd = target != null ? Ephemeris.JD(d0.Year, d0.Month, d0.Day, 12) - moment.Zone / 24.0 : Ephemeris.JD(DateTime.Now.ToUniversalTime());
+            double atJd = target != null ? Ephemeris.JD(atDate.Year, atDate.Month, atDate.Day, 12) - moment.Zone / 24.0 : Ephemeris.JD(DateTime.Now.ToUniversalTime());
             if (atJd < jd) throw new NeedInput("The date in the field “For the date” is earlier than the birth. Give a date after the birth or leave the field empty.");
             double age = (atJd - jd) / 365.2425;
             // -1 means the age is still before the first luck pillar, and the month pillar then
@@ -328,7 +328,7 @@ namespace Astrograph.Systems
             int atYear = China.PillarYear(atJd);
             int yearPil = China.YearIndex(atYear);
             int monthPil = China.MonthIndex(atJd);
-            int dayPil = China.DayIndex(d0);
+            int dayPil = China.DayIndex(atDate);
             int lpil = curLuck < 0 ? pil[1] : luck[curLuck];
 
             // ---------- the reading ----------
@@ -384,7 +384,7 @@ namespace Astrograph.Systems
                 " → luck goes " + (fwd ? "forward" : "backward") + " from " + Gz(pil[1]) + ".");
             sb.AppendLine("  " + (fwd ? "To " + TermName(next) : "From " + TermName(prev)) + ": " + days.ToString("0.00", Zodiac.En) + " days; " + days.ToString("0.00", Zodiac.En) + " / 3 = " + startAge.ToString("0.00", Zodiac.En) + " years = " + Years(years) + " " + Months(months) + " → from " + StartDate(birthUtc, startAge).ToString("MM.yyyy") + ".");
             sb.AppendLine("  " + string.Join(" ", luck.Select(Gz)));
-            sb.AppendLine("For the date " + d0.ToString("dd.MM.yyyy") + (target == null ? " (today)" : "") + ": year " + Gz(yearPil) + (d0.Year == atYear ? "" : " (still before 立春 " + d0.Year + ")") + ", month " + Gz(monthPil) + ", day " + Gz(dayPil) + "; age " + Age(Math.Floor(age * 10) / 10) + " → " + (curLuck < 0 ? "before the first luck pillar (lives under the month pillar)" : "luck pillar " + Gz(lpil)) + ".");
+            sb.AppendLine("For the date " + atDate.ToString("dd.MM.yyyy") + (target == null ? " (today)" : "") + ": year " + Gz(yearPil) + (atDate.Year == atYear ? "" : " (still before 立春 " + atDate.Year + ")") + ", month " + Gz(monthPil) + ", day " + Gz(dayPil) + "; age " + Age(Math.Floor(age * 10) / 10) + " → " + (curLuck < 0 ? "before the first luck pillar (lives under the month pillar)" : "luck pillar " + Gz(lpil)) + ".");
             r.Calc("Calculation", sb.ToString());
 
             // ---------- map ----------
