@@ -370,7 +370,7 @@ namespace Astrograph.Systems
                 sb.AppendLine("  " + Bn(br[i]) + ": " + string.Join(", ", Hidden[br[i]].Select(h => S(h) + " " + GodHan[God(dm, h)])));
             var missing = new List<string>();
             for (int e = 0; e < 5; e++)
-                if (!((st.Any(s => China.StemPhase(s) == e)) || br.Any(x => Hidden[x].Any(h => China.StemPhase(h) == e)))) missing.Add(China.Phases[e]);
+                if (!(st.Any(s => China.StemPhase(s) == e) || br.Any(x => Hidden[x].Any(h => China.StemPhase(h) == e)))) missing.Add(China.Phases[e]);
             if (missing.Count > 0) sb.AppendLine("  Missing from the chart: " + string.Join(", ", missing) + ".");
             sb.AppendLine("Step 8. Strength: month " + Bn(monthBr) + " — season of " + SinoKit.PhaseGen[monthPh] + ", " + China.Phases[dmPhase] + " in " + StateHan[dmState] + " (" + StateWord[dmState] + ", " + StateScore[dmState].ToString("+0;−0;0") + ").");
             sb.AppendLine("  Help (" + help.ToString("0.#", Zodiac.En) + "): " + string.Join(", ", helpL) + ".");
@@ -475,7 +475,7 @@ namespace Astrograph.Systems
                 rows.Add(new[] { PillarName[i],
                     S(st[i]) + " " + (i == 2 ? "master of the day" : GodHan[God(dm, st[i])]),
                     Bn(br[i]),
-                    string.Join(" ", Hidden[br[i]].Select((h, k) => S(h) + GodHan[God(dm, h)])),
+                    string.Join(" ", Hidden[br[i]].Select(h => S(h) + GodHan[God(dm, h)])),
                     PillarAge[i] });
             r.Visual("Pillars and Hidden Stems", () => Vis.Table(new[] { "Pillar", "Stem and god", "Branch", "Hidden stems and gods", "Season of life" }, rows));
 
@@ -563,8 +563,7 @@ namespace Astrograph.Systems
         {
             // Each solar term is 15° wide and term 0 sits at 285°. Example: 315° → (315−285)/15 =
             // 2.
-            var i = China.Mod((int)Math.Round((lon - 285) / 15.0), 24);
-            return China.Terms[i];
+            return China.Terms[China.Mod((int)Math.Round((lon - 285) / 15.0), 24)];
         }
 
         static string Years(int n) => Words.Count(n, "year");
@@ -596,8 +595,7 @@ namespace Astrograph.Systems
 
             double yArc = 392;
             double pillarsBottom = yArc + Math.Max(1, showRels) * 26 + 30;
-            double H = pillarsBottom + 150;
-            var c = Schemes.New(560, H);
+            var c = Schemes.New(560, pillarsBottom + 150);
             SinoKit.Halo(c, 280, 230, 260, Gold, 30);
             SinoKit.Text(c, 280, 6, "Master of the day " + S(dm) + " " + StemName[dm] + " · " + China.Phases[China.StemPhase(dm)] + (dm % 2 == 0 ? " yang" : " yin"), 18, Gold, bold: true);
             SinoKit.Text(c, 280, 32, "the master is " + verdict + "; useful: " + string.Join(", ", useful.Select(e => China.Phases[e])), 13, Ink, alpha: 192);
@@ -664,7 +662,7 @@ namespace Astrograph.Systems
                 SinoKit.Text(c, x0 + gw / 2, pillarsBottom + 104, Age(startAge + 10 * i) + "+", 10, Dim, alpha: 176);
             }
 
-            return (c);
+            return c;
         }
     }
 }
