@@ -118,11 +118,11 @@ namespace Astrograph.Systems
         private static readonly string[] WeekShort =
             { "Su", "Mo", "Tu", "We", "Th", "Fr", "Sa" };
 
-        private static Astrograph.Core.LunarDate Lunar(DateTime date)
+        private static LunarDate Lunar(DateTime date)
         {
             // Only the date is passed, so the hour never changes the lunar day here; the zone
             // depends on the year, as in ZoneWord.
-            return Astrograph.Core.China.Lunar(date.Date, Astrograph.Core.China.JapanZone(date.Year));
+            return China.Lunar(date.Date, China.JapanZone(date.Year));
         }
 
         private static string Ut(double jd)
@@ -136,7 +136,7 @@ namespace Astrograph.Systems
                 .ToString("dd.MM.yyyy HH:mm") + " " + ZoneWord(year);
         }
 
-        private static string LunarText(Astrograph.Core.LunarDate l)
+        private static string LunarText(LunarDate l)
         {
             return (l.Leap ? "leap " : "") + l.Month + "/" + l.Day;
         }
@@ -150,7 +150,7 @@ namespace Astrograph.Systems
             return ((remainder + 4) % 6 + 6) % 6;
         }
 
-        private static int Of(Astrograph.Core.LunarDate l)
+        private static int Of(LunarDate l)
         {
             // Leap months keep the number of the month before them, so a leap month runs the same
             // signs as its predecessor.
@@ -360,7 +360,7 @@ namespace Astrograph.Systems
             return r;
         }
 
-        private static string MonthTitle(string word, Astrograph.Core.LunarDate l)
+        private static string MonthTitle(string word, LunarDate l)
         {
             return word
                 + ": " + (l.Leap ? "leap " : "") + Words.Ord(l.Month) + " lunar month, opens with the day "
@@ -378,16 +378,16 @@ namespace Astrograph.Systems
                    good.Count == 4 ? "all day" : string.Join(", ", good);
         }
 
-        private static BookEntry MainEntry(Astrograph.Core.Book b, int s)
+        private static BookEntry MainEntry(Book b, int s)
         {
             return b.Entries.FirstOrDefault(e =>
-                Astrograph.Core.Book.SameHeading(e.H2, "Interpretations") && e.H3 == null
-                && Astrograph.Core.Book.Starts(e.Key, Glyph[s]));
+                Book.SameHeading(e.H2, "Interpretations") && e.H3 == null
+                && Book.Starts(e.Key, Glyph[s]));
         }
 
         /* ── the lunar date of a day ── */
 
-        private static void AppendLunar(System.Text.StringBuilder c, DateTime date, Astrograph.Core.LunarDate l)
+        private static void AppendLunar(System.Text.StringBuilder c, DateTime date, LunarDate l)
         {
             int year = date.Year;
             double m = l.MonthStartJd;
@@ -458,7 +458,7 @@ namespace Astrograph.Systems
         }
 
         /* The entries (term + definition) of one group under the H3 heading that starts with h3. */
-        private static List<BookEntry> Group(Astrograph.Core.Book b, string h3, string group)
+        private static List<BookEntry> Group(Book b, string h3, string group)
         {
             var result = new List<BookEntry>();
 
@@ -485,7 +485,7 @@ namespace Astrograph.Systems
                     // and the next paragraph-like block closes it.
                     if (grouped)
                         break;
-                    grouped = Astrograph.Core.Book.Starts(block.Text, group);
+                    grouped = Book.Starts(block.Text, group);
                     continue;
                 }
                 if (!grouped)
@@ -506,9 +506,9 @@ namespace Astrograph.Systems
             return new Border { MinWidth = 580, Child = e };
         }
 
-        private static FrameworkElement Wheel6(int birth, Astrograph.Core.LunarDate bl, int target, DateTime tDate)
+        private static FrameworkElement Wheel6(int birth, LunarDate bl, int target, DateTime tDate)
         {
-            var cv = Astrograph.Controls.Schemes.New(604, 604);
+            var cv = Schemes.New(604, 604);
             const double cx = 302, cy = 302, r = 300;
             Halo(cv, cx, cy, r, Gold);
 
@@ -544,26 +544,26 @@ namespace Astrograph.Systems
                 // gives s for both.
                 int month = s + 1;
                 var p = At(cx, cy, 200, b + 30);
-                Astrograph.Controls.Schemes.T(cv, p.X, p.Y - 46, Glyph[s], 36, her ? Gold : now ? Azure : Ink, true, her);
-                Astrograph.Controls.Schemes.T(cv, p.X, p.Y + 1, Read[s], 15, her ? Gold : Ink, true, true);
-                Astrograph.Controls.Schemes.T(cv, p.X, p.Y + 21, Meaning[s], 13, Dim, true, false);
-                Astrograph.Controls.Schemes.T(cv, p.X, p.Y + 38, "opens mo. " + month + " & " + (month + 6),
+                Schemes.T(cv, p.X, p.Y - 46, Glyph[s], 36, her ? Gold : now ? Azure : Ink, true, her);
+                Schemes.T(cv, p.X, p.Y + 1, Read[s], 15, her ? Gold : Ink, true, true);
+                Schemes.T(cv, p.X, p.Y + 21, Meaning[s], 13, Dim, true, false);
+                Schemes.T(cv, p.X, p.Y + 38, "opens mo. " + month + " & " + (month + 6),
                        12, Color.FromArgb(192, Gold.R, Gold.G, Gold.B), true, false);
 
                 var proto = At(cx, cy, 118, b + 30);
-                Astrograph.Controls.Schemes.T(cv, proto.X, proto.Y - 13, Proto[s], 18, Color.FromArgb(192, Gold.R, Gold.G, Gold.B), true, false);
+                Schemes.T(cv, proto.X, proto.Y - 13, Proto[s], 18, Color.FromArgb(192, Gold.R, Gold.G, Gold.B), true, false);
             }
 
-            Astrograph.Controls.Schemes.Ring(cv, cx, cy, 262, Color.FromArgb(160, Gold.R, Gold.G, Gold.B), 1.2, null);
+            Schemes.Ring(cv, cx, cy, 262, Color.FromArgb(160, Gold.R, Gold.G, Gold.B), 1.2, null);
 
-            Astrograph.Controls.Schemes.Ring(cv, cx, cy, 144, Color.FromArgb(128, Gold.R, Gold.G, Gold.B), 0.9, null);
-            Astrograph.Controls.Schemes.Disk(cv, cx, cy, 84, Gold, true);
+            Schemes.Ring(cv, cx, cy, 144, Color.FromArgb(128, Gold.R, Gold.G, Gold.B), 0.9, null);
+            Schemes.Disk(cv, cx, cy, 84, Gold, true);
 
-            Astrograph.Controls.Schemes.T(cv, cx, cy - 66, "birth " + LunarText(bl), 13, Dim, true, false);
-            Astrograph.Controls.Schemes.T(cv, cx, cy - 48, Glyph[birth], 30, Gold, true, true);
-            Astrograph.Controls.Schemes.T(cv, cx, cy - 6, Read[birth], 14, Ink, true, true);
-            Astrograph.Controls.Schemes.T(cv, cx, cy + 18, "for " + tDate.ToString("dd.MM.yyyy"), 12, Dim, true, false);
-            Astrograph.Controls.Schemes.T(cv, cx, cy + 34, Glyph[target] + " " + Read[target], 14, Azure, true, false);
+            Schemes.T(cv, cx, cy - 66, "birth " + LunarText(bl), 13, Dim, true, false);
+            Schemes.T(cv, cx, cy - 48, Glyph[birth], 30, Gold, true, true);
+            Schemes.T(cv, cx, cy - 6, Read[birth], 14, Ink, true, true);
+            Schemes.T(cv, cx, cy + 18, "for " + tDate.ToString("dd.MM.yyyy"), 12, Dim, true, false);
+            Schemes.T(cv, cx, cy + 34, Glyph[target] + " " + Read[target], 14, Azure, true, false);
             return cv;
         }
 
@@ -621,18 +621,18 @@ namespace Astrograph.Systems
             cv.Children.Add(halo);
         }
 
-        private static Color Gold => Astrograph.Controls.Schemes.Gold;
+        private static Color Gold => Schemes.Gold;
 
-        private static Color Azure => Astrograph.Controls.Schemes.Azure;
+        private static Color Azure => Schemes.Azure;
 
-        private static Color Rose => Astrograph.Controls.Schemes.Rose;
+        private static Color Rose => Schemes.Rose;
 
-        private static Color Ink => Astrograph.Controls.Schemes.Ink;
+        private static Color Ink => Schemes.Ink;
 
-        private static Color Dim => Astrograph.Controls.Schemes.Dim;
+        private static Color Dim => Schemes.Dim;
 
         /* The lunar month as a grid of six columns. */
-        private static FrameworkElement MonthGrid(DateTime date, Astrograph.Core.LunarDate l)
+        private static FrameworkElement MonthGrid(DateTime date, LunarDate l)
         {
             // Counts back from the lunar day to the date of day 1 of the month.
             var first = date.AddDays(1 - l.Day);
@@ -646,12 +646,12 @@ namespace Astrograph.Systems
             for (int d = 1; d <= len; d++)
             {
                 // The leap flag is left unset; Of reads only the month and the day.
-                var m = new Astrograph.Core.LunarDate { Month = l.Month, Day = d };
+                var m = new LunarDate { Month = l.Month, Day = d };
                 cell[d - 1] = Glyph[Of(m)];
                 sub[d - 1] = Words.Ord(d) + " · " + first.AddDays(d - 1).ToString("dd.MM");
                 cur[d - 1] = d == l.Day;
             }
-            return Fit(Astrograph.Controls.Vis.Grid(rows, 6, cell, sub, cur, 96));
+            return Fit(Vis.Grid(rows, 6, cell, sub, cur, 96));
         }
     }
 }
