@@ -181,25 +181,25 @@ namespace Astrograph.Systems
 
         public override Reading Compute(Profile p)
         {
-            var b = p.NeedBirth();
-            var c = p.TargetMoment();
-            var d = Book;
+            var birth = p.NeedBirth();
+            var target = p.TargetMoment();
+            var book = Book;
             string deed = p.Text(Deed.Key);
             // An unknown or empty stored choice falls back to all affairs, so the filters below
             // only ever see a listed affair or AllDeeds.
             if (!Deeds.Contains(deed))
                 deed = AllDeeds;
 
-            var bDate = b.Local.Date;
+            var bDate = birth.Local.Date;
             var bl = Lunar(bDate);
             int bs = Of(bl);
-            int bPart = Part(b.Local.TimeOfDay.TotalHours);
+            int bPart = Part(birth.Local.TimeOfDay.TotalHours);
             int bWeek = (int)bDate.DayOfWeek;
 
-            var tDate = c.Local.Date;
+            var tDate = target.Local.Date;
             var tl = Lunar(tDate);
             int ts = Of(tl);
-            int a = Part(c.Local.TimeOfDay.TotalHours);
+            int tPart = Part(target.Local.TimeOfDay.TotalHours);
             int tWeek = (int)tDate.DayOfWeek;
 
             var r = new Reading();
@@ -218,7 +218,7 @@ namespace Astrograph.Systems
                 new Tile("For " + tDate.ToString("dd.MM.yyyy"),
                          Glyph[ts] + " " + Read[ts],
                          "lunar date " + LunarText(tl) + ", "
-                         + PartName[a] + " — " + PartWord[Parts[ts][a]]));
+                         + PartName[tPart] + " — " + PartWord[Parts[ts][tPart]]));
 
             r.Portrait("Wheel of the six days",
                        () => Wheel6(bs, bl, ts, tDate));
@@ -226,22 +226,22 @@ namespace Astrograph.Systems
             /* ── the calculation ── */
 
             var sb = new System.Text.StringBuilder();
-            sb.AppendLine("Birth: " + b + " = " + Ut(b.JdUT) + " = " + Jp(b.JdUT, bDate.Year) + ".");
+            sb.AppendLine("Birth: " + birth + " = " + Ut(birth.JdUT) + " = " + Jp(birth.JdUT, bDate.Year) + ".");
             AppendLunar(sb, bDate, bl);
             // Capitalises the first letter of the part name for the start of the sentence;
             // PartName entries must not be empty.
             sb.AppendLine("  " + PartName[bPart].Substring(0, 1).ToUpper() + PartName[bPart].Substring(1)
                 + " — " + PartWord[Parts[bs][bPart]]
                 + " for " + Glyph[bs] + ". Day of the week: " + WeekEn[bWeek] + ", " + WeekJa[bWeek] + ".");
-            AppendTokyo(sb, b, bDate);
+            AppendTokyo(sb, birth, bDate);
 
             sb.AppendLine();
-            sb.AppendLine("For the date: " + c + " = " + Ut(c.JdUT) + ".");
+            sb.AppendLine("For the date: " + target + " = " + Ut(target.JdUT) + ".");
             AppendLunar(sb, tDate, tl);
-            sb.AppendLine("  " + PartName[a].Substring(0, 1).ToUpper() + PartName[a].Substring(1)
-                + " — " + PartWord[Parts[ts][a]]
+            sb.AppendLine("  " + PartName[tPart].Substring(0, 1).ToUpper() + PartName[tPart].Substring(1)
+                + " — " + PartWord[Parts[ts][tPart]]
                 + " for " + Glyph[ts] + ". Day of the week: " + WeekEn[tWeek] + ", " + WeekJa[tWeek] + ".");
-            AppendTokyo(sb, c, tDate);
+            AppendTokyo(sb, target, tDate);
 
             r.Calc("Calculation", sb.ToString().TrimEnd());
 
@@ -251,47 +251,47 @@ namespace Astrograph.Systems
                    "“" + Meaning[bs] + "” · lunar date " + LunarText(bl)
                    + " · " + PartName[bPart] + " · " + WeekEn[bWeek] + ", " + WeekJa[bWeek]);
 
-            r.Card(d.Entry("Rokuyo as the Day of Birth", Glyph[bs]),
+            r.Card(book.Entry("Rokuyo as the Day of Birth", Glyph[bs]),
                    Tone.Gold, "Born on " + Full(bs));
-            r.Card(MainEntry(d, bs), Tone.Azure, Full(bs) + " — “" + Meaning[bs] + "”");
+            r.Card(MainEntry(book, bs), Tone.Azure, Full(bs) + " — “" + Meaning[bs] + "”");
 
-            var bPartEntry = Group(d, "Six Days and Four Parts of the Day", Glyph[bs])
+            var bPartEntry = Group(book, "Six Days and Four Parts of the Day", Glyph[bs])
                 .FirstOrDefault(e => Book.Starts(e.Key, PartKey[bPart]));
             r.Card(bPartEntry,
                    Parts[bs][bPart] == 0 ? Tone.Rose : Tone.Gold,
                    "Hour of birth: " + PartName[bPart] + " of the day "
                    + Glyph[bs] + " — " + PartWord[Parts[bs][bPart]]);
 
-            var bWeekEntry = Group(d, "Six Days and Seven Days of the Week", Glyph[bs])
+            var bWeekEntry = Group(book, "Six Days and Seven Days of the Week", Glyph[bs])
                 .FirstOrDefault(e => Book.Starts(e.Key, WeekEn[bWeek]));
             r.Card(bWeekEntry, Tone.Azure, WeekEn[bWeek] + " · " + WeekJa[bWeek] + " on the day " + Glyph[bs]);
 
-            r.Card("Rokuyo for a Person", d.Section("Rokuyo for a Person"), Tone.Gold);
-            r.Card("Days of the Week", d.Section("Days of the Week"), Tone.Azure);
+            r.Card("Rokuyo for a Person", book.Section("Rokuyo for a Person"), Tone.Gold);
+            r.Card("Days of the Week", book.Section("Days of the Week"), Tone.Azure);
 
             /* ── the date of the query ── */
 
             r.Head("For the date: " + tDate.ToString("dd.MM.yyyy") + " — " + Full(ts),
                    "lunar date " + LunarText(tl) + " · " + WeekEn[tWeek] + ", " + WeekJa[tWeek]
-                   + " · now " + PartName[a] + " — " + PartWord[Parts[ts][a]]);
+                   + " · now " + PartName[tPart] + " — " + PartWord[Parts[ts][tPart]]);
 
-            r.Card(MainEntry(d, ts), Tone.Azure, Full(ts) + " — “" + Meaning[ts] + "”");
+            r.Card(MainEntry(book, ts), Tone.Azure, Full(ts) + " — “" + Meaning[ts] + "”");
 
-            var tPartGroup = Group(d, "Six Days and Four Parts of the Day", Glyph[ts]);
+            var tPartGroup = Group(book, "Six Days and Four Parts of the Day", Glyph[ts]);
             for (int k = 0; k < 4; k++)
             {
                 var e = tPartGroup.FirstOrDefault(x => Book.Starts(x.Key, PartKey[k]));
                 r.Card(e,
                        Parts[ts][k] == 0 ? Tone.Rose : Parts[ts][k] == 1 ? Tone.Azure : Tone.Gold,
-                       (k == a ? "◆ " : "") + PartName[k] + " — " + PartWord[Parts[ts][k]]);
+                       (k == tPart ? "◆ " : "") + PartName[k] + " — " + PartWord[Parts[ts][k]]);
             }
 
-            var tWeekEntry = Group(d, "Six Days and Seven Days of the Week", Glyph[ts])
+            var tWeekEntry = Group(book, "Six Days and Seven Days of the Week", Glyph[ts])
                 .FirstOrDefault(e => Book.Starts(e.Key, WeekEn[tWeek]));
             r.Card(tWeekEntry, Tone.Azure, WeekEn[tWeek] + " · " + WeekJa[tWeek]
                 + " on the day " + Glyph[ts]);
 
-            var tAffair = Group(d, "Six Days and Twenty Affairs", Glyph[ts]);
+            var tAffair = Group(book, "Six Days and Twenty Affairs", Glyph[ts]);
 
             if (deed == AllDeeds)
             {
@@ -344,7 +344,7 @@ namespace Astrograph.Systems
                 foreach (var d2 in runs)
                 {
                     int w = Of(Lunar(d2));
-                    var affair = Group(d, "Six Days and Twenty Affairs", Glyph[w])
+                    var affair = Group(book, "Six Days and Twenty Affairs", Glyph[w])
                         .FirstOrDefault(e => Book.Starts(e.Key, deed));
                     // Indexes 3 and 5 are 仏滅 and 赤口, the two signs drawn in Rose on the wheel.
                     r.Card(affair,
