@@ -150,7 +150,7 @@ namespace Astrograph.Systems
             return ((remainder + 4) % 6 + 6) % 6;
         }
 
-        private static int Of(LunarDate l)
+        private static int SignOf(LunarDate l)
         {
             // Leap months keep the number of the month before them, so a leap month runs the same
             // signs as its predecessor.
@@ -192,13 +192,13 @@ namespace Astrograph.Systems
 
             var bDate = birth.Local.Date;
             var bl = Lunar(bDate);
-            int bs = Of(bl);
+            int bs = SignOf(bl);
             int bPart = Part(birth.Local.TimeOfDay.TotalHours);
             int bWeek = (int)bDate.DayOfWeek;
 
             var tDate = target.Local.Date;
             var tl = Lunar(tDate);
-            int ts = Of(tl);
+            int ts = SignOf(tl);
             int tPart = Part(target.Local.TimeOfDay.TotalHours);
             int tWeek = (int)tDate.DayOfWeek;
 
@@ -326,12 +326,12 @@ namespace Astrograph.Systems
             {
                 var d2 = tDate.AddDays(i);
                 var l2 = Lunar(d2);
-                int w = Of(l2);
+                int s = SignOf(l2);
                 runs.Add(d2);
                 rows.Add(new[]
                 {
                     d2.ToString("dd.MM") + " " + WeekShort[(int)d2.DayOfWeek],
-                    LunarText(l2), Full(w), GoodParts(w),
+                    LunarText(l2), Full(s), GoodParts(s),
                     l2.Day == 1 ? "new month" : ""
                 });
             }
@@ -343,13 +343,13 @@ namespace Astrograph.Systems
             {
                 foreach (var d2 in runs)
                 {
-                    int w = Of(Lunar(d2));
-                    var affair = Group(book, "Six Days and Twenty Affairs", Glyph[w])
+                    int s = SignOf(Lunar(d2));
+                    var affair = Group(book, "Six Days and Twenty Affairs", Glyph[s])
                         .FirstOrDefault(e => Book.Starts(e.Key, deed));
                     // Indexes 3 and 5 are 仏滅 and 赤口, the two signs drawn in Rose on the wheel.
                     r.Card(affair,
-                           w == 3 || w == 5 ? Tone.Rose : Tone.Gold,
-                           d2.ToString("dd.MM.yyyy") + " — " + deed + ": " + Full(w));
+                           s == 3 || s == 5 ? Tone.Rose : Tone.Gold,
+                           d2.ToString("dd.MM.yyyy") + " — " + deed + ": " + Full(s));
                 }
             }
 
@@ -450,7 +450,7 @@ namespace Astrograph.Systems
             if (tokyo == local)
                 return;
             var tl = Lunar(tokyo);
-            int s = Of(tl);
+            int s = SignOf(tl);
             c.AppendLine("  " + (tokyo > local ? "In Japan at that moment it is already " : "In Japan at that moment it is still ")
                 + tokyo.ToString("dd.MM.yyyy") + ": "
                 + LunarText(tl) + " → " + (tl.Month + tl.Day) + " mod 6 = " + ((tl.Month + tl.Day) % 6)
@@ -645,9 +645,9 @@ namespace Astrograph.Systems
             var cur = new bool[rows * 6];
             for (int d = 1; d <= len; d++)
             {
-                // The leap flag is left unset; Of reads only the month and the day.
+                // The leap flag is left unset; SignOf reads only the month and the day.
                 var m = new LunarDate { Month = l.Month, Day = d };
-                cell[d - 1] = Glyph[Of(m)];
+                cell[d - 1] = Glyph[SignOf(m)];
                 sub[d - 1] = Words.Ord(d) + " · " + first.AddDays(d - 1).ToString("dd.MM");
                 cur[d - 1] = d == l.Day;
             }
