@@ -387,7 +387,7 @@ namespace Astrograph.Systems
 
         /* ── the lunar date of a day ── */
 
-        private static void AppendLunar(System.Text.StringBuilder c, DateTime date, LunarDate l)
+        private static void AppendLunar(System.Text.StringBuilder sb, DateTime date, LunarDate l)
         {
             int year = date.Year;
             double m = l.MonthStartJd;
@@ -395,8 +395,8 @@ namespace Astrograph.Systems
             // giving the next month's start.
             double next = Ephemeris.Phase(0, m + 29.530589);
 
-            c.AppendLine("  New moon: " + Ut(m) + " = " + Jp(m, year) + ".");
-            c.AppendLine("  Next: " + Ut(next) + " = " + Jp(next, year) + ". The month has "
+            sb.AppendLine("  New moon: " + Ut(m) + " = " + Jp(m, year) + ".");
+            sb.AppendLine("  Next: " + Ut(next) + " = " + Jp(next, year) + ". The month has "
                 + l.MonthLength + " days.");
 
             // Rounds the Sun's longitude at the new moon up to the next multiple of 30°, which is
@@ -410,16 +410,16 @@ namespace Astrograph.Systems
                 + Ephemeris.FromJD(jd + China.JapanZone(year) / 24.0).ToString("dd.MM.yyyy");
 
             if (l.Leap)
-                c.AppendLine("  No middle term in the month → leap month, it takes the number of the previous one: "
+                sb.AppendLine("  No middle term in the month → leap month, it takes the number of the previous one: "
                     + Words.Ord(l.Month) + ".");
             else
-                c.AppendLine("  " + term + ", inside the month → " + Words.Ord(l.Month) + " month.");
+                sb.AppendLine("  " + term + ", inside the month → " + Words.Ord(l.Month) + " month.");
 
-            c.AppendLine("  " + date.ToString("dd.MM.yyyy") + " — the " + Words.Ord(l.Day)
+            sb.AppendLine("  " + date.ToString("dd.MM.yyyy") + " — the " + Words.Ord(l.Day)
                 + " day. Lunar date " + LunarText(l) + ".");
 
             int s = (l.Month + l.Day) % 6;
-            c.AppendLine("  (" + l.Month + " + " + l.Day + ") mod 6 = " + (l.Month + l.Day) + " mod 6 = " + s
+            sb.AppendLine("  (" + l.Month + " + " + l.Day + ") mod 6 = " + (l.Month + l.Day) + " mod 6 = " + s
                 + " → " + Remainder[s] + ".");
 
             int st = SeqOf((l.Month + 1) % 6);
@@ -431,7 +431,7 @@ namespace Astrograph.Systems
                 // days; the first call writes the heading line.
                 if ((k - 1) % 8 == 0)
                 {
-                    c.AppendLine(slice.ToString());
+                    sb.AppendLine(slice.ToString());
                     slice.Clear();
                     slice.Append("   ");
                 }
@@ -439,11 +439,11 @@ namespace Astrograph.Systems
                 // as the formula above.
                 slice.Append(" " + k + " " + Glyph[(st + k - 1) % 6] + (k < l.Day ? "," : "."));
             }
-            c.AppendLine(slice.ToString());
+            sb.AppendLine(slice.ToString());
         }
 
         /* Where the day of the moment differs in Japan, name the Japanese one too. */
-        private static void AppendTokyo(System.Text.StringBuilder c, Moment m, DateTime local)
+        private static void AppendTokyo(System.Text.StringBuilder sb, Moment m, DateTime local)
         {
             var tokyo = Ephemeris.FromJD(m.JdUT + China.JapanZone(local.Year) / 24.0).Date;
             // Nothing is added when the local date already matches the Japanese date.
@@ -451,7 +451,7 @@ namespace Astrograph.Systems
                 return;
             var tl = Lunar(tokyo);
             int s = SignOf(tl);
-            c.AppendLine("  " + (tokyo > local ? "In Japan at that moment it is already " : "In Japan at that moment it is still ")
+            sb.AppendLine("  " + (tokyo > local ? "In Japan at that moment it is already " : "In Japan at that moment it is still ")
                 + tokyo.ToString("dd.MM.yyyy") + ": "
                 + LunarText(tl) + " → " + (tl.Month + tl.Day) + " mod 6 = " + ((tl.Month + tl.Day) % 6)
                 + " → " + Full(s) + ".");
