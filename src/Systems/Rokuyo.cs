@@ -402,11 +402,11 @@ namespace Astrograph.Systems
             // Rounds the Sun's longitude at the new moon up to the next multiple of 30°, which is
             // the next middle term; the 1e-9 pushes an exact multiple on to the following term.
             // Example: 287° → 300°.
-            double east = Ephemeris.Norm(Math.Ceiling(Ephemeris.Sun(m) / 30.0 + 1e-9) * 30.0);
-            double jd = Ephemeris.SunReaches(east, m);
+            double termLon = Ephemeris.Norm(Math.Ceiling(Ephemeris.Sun(m) / 30.0 + 1e-9) * 30.0);
+            double jd = Ephemeris.SunReaches(termLon, m);
             // Terms are counted from 285° in 15° steps, so 300° → 1 and 270° → -1 → 23 after Mod.
-            int ti = China.Mod((int)Math.Round((east - 285.0) / 15.0), 24);
-            string term = "Middle term " + China.Terms[ti] + " (" + east.ToString("0", Zodiac.En) + "°) — "
+            int ti = China.Mod((int)Math.Round((termLon - 285.0) / 15.0), 24);
+            string term = "Middle term " + China.Terms[ti] + " (" + termLon.ToString("0", Zodiac.En) + "°) — "
                 + Ephemeris.FromJD(jd + China.JapanZone(year) / 24.0).ToString("dd.MM.yyyy");
 
             if (l.Leap)
