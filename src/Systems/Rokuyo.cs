@@ -517,13 +517,13 @@ namespace Astrograph.Systems
                 // Sectors start at -120°, and degrees grow clockwise on screen because the y axis
                 // points down; each sign gets 60° and each part 15° within it.
                 double b = -120 + s * 60.0, e = b + 60;
-                bool her = s == birth, now = s == target;
-                var seam = s == 4 ? Gold : s == 3 || s == 5 ? Rose : Azure;
+                bool born = s == birth, now = s == target;
+                var tone = s == 4 ? Gold : s == 3 || s == 5 ? Rose : Azure;
 
                 Sector(cv, cx, cy, 144, 262, b, e,
-                       Color.FromArgb(her ? (byte)64 : (byte)26, seam.R, seam.G, seam.B),
-                       her ? Gold : now ? Azure : Color.FromArgb(112, Gold.R, Gold.G, Gold.B),
-                       her || now ? 2.2 : 0.9, her);
+                       Color.FromArgb(born ? (byte)64 : (byte)26, tone.R, tone.G, tone.B),
+                       born ? Gold : now ? Azure : Color.FromArgb(112, Gold.R, Gold.G, Gold.B),
+                       born || now ? 2.2 : 0.9, born);
 
                 /* the inner frame */
                 Sector(cv, cx, cy, 92, 144, b, e,
@@ -544,8 +544,8 @@ namespace Astrograph.Systems
                 // gives s for both.
                 int month = s + 1;
                 var p = At(cx, cy, 200, b + 30);
-                Schemes.T(cv, p.X, p.Y - 46, Glyph[s], 36, her ? Gold : now ? Azure : Ink, true, her);
-                Schemes.T(cv, p.X, p.Y + 1, Read[s], 15, her ? Gold : Ink, true, true);
+                Schemes.T(cv, p.X, p.Y - 46, Glyph[s], 36, born ? Gold : now ? Azure : Ink, true, born);
+                Schemes.T(cv, p.X, p.Y + 1, Read[s], 15, born ? Gold : Ink, true, true);
                 Schemes.T(cv, p.X, p.Y + 21, Meaning[s], 13, Dim, true, false);
                 Schemes.T(cv, p.X, p.Y + 38, "opens mo. " + month + " & " + (month + 6),
                        12, Color.FromArgb(192, Gold.R, Gold.G, Gold.B), true, false);
