@@ -91,7 +91,7 @@ namespace Astrograph.Systems
             calc.AppendLine(birth.ToString());
             calc.AppendLine("Count from " + startName + ": " + (fi == 2 ? "☽ " : fi == 1 ? "Asc " : "☉ ")
                             + Zodiac.Short(startLon) + " → 1st house = " + Zodiac.Glyphs[start] + " " + Zodiac.Names[start]);
-            calc.AppendLine("Houses from " + TimeLordTools.SignGen[start] + " (1st house = " + Zodiac.Names[start] + "):");
+            calc.AppendLine("Houses from " + TimeLordTools.SignOfName[start] + " (1st house = " + Zodiac.Names[start] + "):");
             for (int i = 0; i < 6; i++)
             {
                 int a = (start + i) % 12, b = (start + i + 6) % 12;
@@ -103,15 +103,15 @@ namespace Astrograph.Systems
             calc.AppendLine("On " + TimeLordTools.D(td) + " " + td.ToString("HH:mm") + ":");
             calc.AppendLine("  Age: turned " + age + " on " + TimeLordTools.D(yStart) + " → " + Words.Count(age, "full year"));
             calc.AppendLine("  " + age + " mod 12 = " + age % 12 + " → remainder " + age % 12 + " → " + TimeLordTools.Ord(house) + " house");
-            calc.AppendLine("  " + TimeLordTools.Ord(house) + " house from " + TimeLordTools.SignGen[start] + " → " + Zodiac.Glyphs[ys] + " " + Zodiac.Names[ys] + " → lord " + Planets.Glyph(lord) + " " + Planets.Name(lord));
-            calc.AppendLine("  Month: " + TimeLordTools.Ord(m + 1) + " month of the year (from " + TimeLordTools.D(mStart) + ") → " + TimeLordTools.Ord(m + 1) + " sign from " + TimeLordTools.SignGen[ys] + " → " + Zodiac.Glyphs[ms] + " " + Zodiac.Names[ms] + ", lord " + Planets.Glyph(monthLord));
+            calc.AppendLine("  " + TimeLordTools.Ord(house) + " house from " + TimeLordTools.SignOfName[start] + " → " + Zodiac.Glyphs[ys] + " " + Zodiac.Names[ys] + " → lord " + Planets.Glyph(lord) + " " + Planets.Name(lord));
+            calc.AppendLine("  Month: " + TimeLordTools.Ord(m + 1) + " month of the year (from " + TimeLordTools.D(mStart) + ") → " + TimeLordTools.Ord(m + 1) + " sign from " + TimeLordTools.SignOfName[ys] + " → " + Zodiac.Glyphs[ms] + " " + Zodiac.Names[ms] + ", lord " + Planets.Glyph(monthLord));
             calc.AppendLine("  Year of profection: " + TimeLordTools.D(yStart) + " – " + TimeLordTools.D(yEnd) + "; month: " + TimeLordTools.D(mStart) + " – " + TimeLordTools.D(mEnd));
             calc.AppendLine();
-            calc.AppendLine("Lord of the year at birth: " + Planets.Glyph(lord) + " " + Zodiac.Short(nat[lord]) + (nat.Retro(lord) ? " R" : "") + ", " + TimeLordTools.Ord(lordHouse) + " house from " + TimeLordTools.SignGen[start]
+            calc.AppendLine("Lord of the year at birth: " + Planets.Glyph(lord) + " " + Zodiac.Short(nat[lord]) + (nat.Retro(lord) ? " R" : "") + ", " + TimeLordTools.Ord(lordHouse) + " house from " + TimeLordTools.SignOfName[start]
                             + (lordDig != 0 ? ", " + Planets.DignityName(lordDig) : ""));
             calc.AppendLine("Planets in the sign of the year at birth: " + (inYs.Count == 0 ? "none — a year without planets" : string.Join(", ", inYs.Select(x => Planets.Glyph(x) + " " + Zodiac.Short(nat[x])))));
             calc.AppendLine("Transits on the date: " + Planets.Glyph(lord) + " moves through " + Zodiac.Glyphs[tLordSign] + " " + Zodiac.Names[tLordSign]
-                            + " (" + TimeLordTools.Ord((tLordSign - start + 12) % 12 + 1) + " house from " + TimeLordTools.SignGen[start] + "); passing through the sign of the year: " + (crossing.Count == 0 ? "no one" : string.Join(", ", crossing.Select(x => Planets.Glyph(x) + " " + Zodiac.Short(tc[x])))));
+                            + " (" + TimeLordTools.Ord((tLordSign - start + 12) % 12 + 1) + " house from " + TimeLordTools.SignOfName[start] + "); passing through the sign of the year: " + (crossing.Count == 0 ? "no one" : string.Join(", ", crossing.Select(x => Planets.Glyph(x) + " " + Zodiac.Short(tc[x])))));
             r.Calc("Calculation", calc.ToString());
 
             // ---------------- Interpretation ---------------------------------
@@ -181,7 +181,7 @@ namespace Astrograph.Systems
 
             // Month
             r.Head("Month: " + Zodiac.Names[ms] + ", lord " + Planets.Name(monthLord), TimeLordTools.Ord(m + 1) + " month of the year, " + TimeLordTools.D(mStart) + " – " + TimeLordTools.D(mEnd));
-            r.Card("Year of " + Zodiac.Glyphs[ys] + " " + TimeLordTools.SignGen[ys] + " × month " + Zodiac.Glyphs[ms] + " " + Zodiac.Names[ms],
+            r.Card("Year of " + Zodiac.Glyphs[ys] + " " + TimeLordTools.SignOfName[ys] + " × month " + Zodiac.Glyphs[ms] + " " + Zodiac.Names[ms],
                 MonthText(book, ys, m + 1), Tone.Azure);
 
             // ---------------- Points -----------------------------------------
@@ -297,9 +297,9 @@ namespace Astrograph.Systems
             foreach (var row in TimeLordTools.Rows(b, "Sign of the Year × Sign of the Month"))
             {
                 // A one-cell header row opens the section for a year sign only when it holds both
-                // that sign's glyph and its SignGen form; later rows are matched on the month
+                // that sign's glyph and its SignOfName form; later rows are matched on the month
                 // number in the first cell.
-                if (row.Count == 1 && row[0].Header) inSection = row[0].Text.Contains(Zodiac.Glyphs[yearSign]) && row[0].Text.Contains(TimeLordTools.SignGen[yearSign]);
+                if (row.Count == 1 && row[0].Header) inSection = row[0].Text.Contains(Zodiac.Glyphs[yearSign]) && row[0].Text.Contains(TimeLordTools.SignOfName[yearSign]);
                 else if (inSection && row.Count >= 3 && row[0].Text.Trim() == month.ToString()) return row[2].Text;
             }
             return null;

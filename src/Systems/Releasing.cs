@@ -251,7 +251,7 @@ namespace Astrograph.Systems
                     PlaceLabel(rb.Place(ch.Sign)) + (isSpirit ? " (from Fortune " + Words.Ord(other.Place(ch.Sign)) + ")" : ""),
                     ch == rb.P ? "  ◄" : ""));
             calc.AppendLine();
-            calc.AppendLine("Subperiods of the period of " + TimeLordTools.SignGen[rb.P.Sign] + " (" + TimeLordTools.Years(SignYears[rb.P.Sign]) + ", months of 30 days):");
+            calc.AppendLine("Subperiods of the period of " + TimeLordTools.SignOfName[rb.P.Sign] + " (" + TimeLordTools.Years(SignYears[rb.P.Sign]) + ", months of 30 days):");
             ListLevel(calc, rb.L2, rb.P, rb.S, rb, birth, "/");
             calc.AppendLine();
             calc.AppendLine("Third level of the subperiod " + TimeLordTools.G(rb.P.Sign) + "/" + TimeLordTools.G(rb.S.Sign) + " (2.5 days per year of the sign):");
@@ -260,14 +260,14 @@ namespace Astrograph.Systems
 
             // ---- heading ----
             int place = rb.Place(rb.P.Sign), placeSub = rb.Place(rb.S.Sign), placeThird = rb.Place(rb.D.Sign);
-            r.Head((isSpirit ? "Spirit" : "Fortune") + ": period of " + TimeLordTools.SignGen[rb.P.Sign] + ", subperiod of " + TimeLordTools.SignGen[rb.S.Sign],
+            r.Head((isSpirit ? "Spirit" : "Fortune") + ": period of " + TimeLordTools.SignOfName[rb.P.Sign] + ", subperiod of " + TimeLordTools.SignOfName[rb.S.Sign],
                 "on " + TimeLordTools.D(at) + ": " + TimeLordTools.G(rb.P.Sign) + "/" + TimeLordTools.G(rb.S.Sign) + "/" + TimeLordTools.G(rb.D.Sign) + " — places " + place + "/" + placeSub + "/" + placeThird + " from " + rb.OfName);
 
             // ---- general principles ----
             r.Card("Lot of " + rb.OfName + " — " + Zodiac.Long(rb.Lon),
                    TimeLordTools.Para(b, "The Two Lots", "Lot of " + rb.OfName + "."), Tone.Rose);
             r.Card(b.Entry("Sign as a Period from " + rb.OfName, TimeLordTools.SignKey(rb.P.Sign), null), Tone.Gold,
-                   "Period of " + TimeLordTools.G(rb.P.Sign) + " " + TimeLordTools.SignGen[rb.P.Sign] + " from " + rb.OfName + ", " + YearsSpan(rb.P) + " years (" + Span(rb.P, birth) + ")");
+                   "Period of " + TimeLordTools.G(rb.P.Sign) + " " + TimeLordTools.SignOfName[rb.P.Sign] + " from " + rb.OfName + ", " + YearsSpan(rb.P) + " years (" + Span(rb.P, birth) + ")");
             r.Card(b.Entry("Place of the Sign of the Period from the Lot", Words.Ord(place) + " place", "From the Lot of " + rb.OfName),
                    Tone.Gold, "Sign of the period — " + PlaceLabel(place) + " from " + rb.OfName
                    + (isSpirit ? " (from Fortune — " + PlaceLabel(other.Place(rb.P.Sign)) + ")" : ""));
@@ -275,16 +275,16 @@ namespace Astrograph.Systems
             // own title instead.
             r.Card((place == 10 ? "Peak — tenth place" : char.ToUpper(PlaceKind(place)[0]) + PlaceKind(place).Substring(1) + " place — " + PlaceWord[place]),
                    PlacePara(b, place), Tone.Azure);
-            r.Card(b.Entry("Sign of the Period × Sign of the Subperiod", TimeLordTools.G(rb.P.Sign) + "/" + TimeLordTools.G(rb.S.Sign), "Period of " + TimeLordTools.SignGen[rb.P.Sign]), Tone.Gold,
+            r.Card(b.Entry("Sign of the Period × Sign of the Subperiod", TimeLordTools.G(rb.P.Sign) + "/" + TimeLordTools.G(rb.S.Sign), "Period of " + TimeLordTools.SignOfName[rb.P.Sign]), Tone.Gold,
                    "Period × subperiod: " + TimeLordTools.G(rb.P.Sign) + "/" + TimeLordTools.G(rb.S.Sign) + " — " + Span(rb.S, birth) + ", " + PlaceLabel(placeSub) + (rb.S.After ? ", after the loosing of the bond" : ""));
-            r.Card(b.Entry("Sign of the Period × Sign of the Subperiod", TimeLordTools.G(rb.S.Sign) + "/" + TimeLordTools.G(rb.D.Sign), "Period of " + TimeLordTools.SignGen[rb.S.Sign]), Tone.Azure,
+            r.Card(b.Entry("Sign of the Period × Sign of the Subperiod", TimeLordTools.G(rb.S.Sign) + "/" + TimeLordTools.G(rb.D.Sign), "Period of " + TimeLordTools.SignOfName[rb.S.Sign]), Tone.Azure,
                    "Third level: " + TimeLordTools.G(rb.S.Sign) + "/" + TimeLordTools.G(rb.D.Sign) + " — " + Span(rb.D, birth) + ", " + PlaceLabel(placeThird) + " (on a smaller scale)");
 
             // the chapter in which the bond is loosed — loosing of the bond
             var loose = rb.L2.FirstOrDefault(x => x.Loose);
             r.Card(b.Entry("Loosing of the Bond from Each Sign", TimeLordTools.SignKey(rb.P.Sign), null), Tone.Rose,
-                loose != null ? "Loosing of the bond in the period of " + TimeLordTools.SignGen[rb.P.Sign] + ": " + TimeLordTools.D(birth.AddDays(loose.D0)) + ", leap into " + TimeLordTools.G(loose.Sign) + " " + Zodiac.Names[loose.Sign] + " — " + PlaceLabel(rb.Place(loose.Sign)) + " from " + rb.OfName
-                : "Period of " + TimeLordTools.SignGen[rb.P.Sign] + ": the bond is not loosed");
+                loose != null ? "Loosing of the bond in the period of " + TimeLordTools.SignOfName[rb.P.Sign] + ": " + TimeLordTools.D(birth.AddDays(loose.D0)) + ", leap into " + TimeLordTools.G(loose.Sign) + " " + Zodiac.Names[loose.Sign] + " — " + PlaceLabel(rb.Place(loose.Sign)) + " from " + rb.OfName
+                : "Period of " + TimeLordTools.SignOfName[rb.P.Sign] + ": the bond is not loosed");
             if (rb.S.After)
             {
                 var ls = TimeLordTools.Paras(b, "Loosing of the Bond");

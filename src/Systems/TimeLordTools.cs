@@ -19,7 +19,7 @@ namespace Astrograph.Systems
     public static class TimeLordTools
     {
         /// <summary>A sign's name as it stands after "of" and "from"; in English the plain name.</summary>
-        public static readonly string[] SignGen = Zodiac.Names;
+        public static readonly string[] SignOfName = Zodiac.Names;
 
         // ---------------- astrology ----------------
 
