@@ -146,7 +146,7 @@ namespace Astrograph.Systems
         public static string GlyphName(Body b) { return TimeLordTools.PlanetKey(b); }
 
         /// <summary>The body after "day of": the luminaries take the article.</summary>
-        public static string Gen(Body b) { return (b == Body.Sun || b == Body.Moon ? "the " : "") + WestBookKit.Gen(b); }
+        public static string OfName(Body b) { return (b == Body.Sun || b == Body.Moon ? "the " : "") + WestBookKit.Name(b); }
 
         /// <summary>The wall-clock time of jd in the moment's zone.</summary>
         public static DateTime Local(double jd, Moment m) { return Ephemeris.FromJD(jd + m.Zone / 24); }

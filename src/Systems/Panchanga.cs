@@ -151,7 +151,7 @@ public override Reading Compute(Profile p){
  var z=Make(tm); // the date the user chose
  Reading r=new();
  r.Tiles(
-  new Tile("Vara",Vara[x.Vara],Day[x.Vara]+", day of "+IndiaSky.Gen(Planets.WeekdayRuler[x.Vara])),
+  new Tile("Vara",Vara[x.Vara],Day[x.Vara]+", day of "+IndiaSky.OfName(Planets.WeekdayRuler[x.Vara])),
   new Tile("Tithi",x.TithiFull,Group[x.GroupIdx]+", "+x.God),
   new Tile("Nakshatra",IndiaSky.NakLabel(x.N),Words.Ord(x.Pada)+" pada, lord: "+Planets.Name(IndiaSky.Lord(x.N))),
   new Tile("Yoga",x.Y+" "+Yoga[x.Y-1],BadYoga.ContainsKey(x.Y)?"bad":"good"),
@@ -235,7 +235,7 @@ static string CalcText(Limbs x,bool birth){
  sb.AppendLine("         "+IndiaSky.Num(x.Sum,"0.000")+" : 13.333 = "+IndiaSky.Num(x.Sum/(360.0/27),"0.000")+" → "+Words.Ord(x.Y)+" yoga: "+Yoga[x.Y-1]+"; "+Math.Round(yf*100)+" % passed");
  if(x.Polar)sb.AppendLine("VARA     the Sun does not rise on this day — vara by the civil count: "+Vara[x.Vara]+", "+Day[x.Vara]);
  else{sb.AppendLine("VARA     "+m.Local.ToString("HH:mm dd.MM.yyyy")+" — by the civil count it is "+Day[x.CivilDow]+";");
-  sb.AppendLine("         sunrise "+IndiaSky.Local(x.Sunrise,m).ToString("dd.MM")+" ≈ "+IndiaSky.Hm(x.Sunrise,m)+" local time → "+(x.Vara!=x.CivilDow?"before sunrise still "+Day[x.Vara]+": ":"")+Vara[x.Vara]+", day of "+IndiaSky.Gen(Planets.WeekdayRuler[x.Vara])+", "+DayNature[x.Vara]);}
+  sb.AppendLine("         sunrise "+IndiaSky.Local(x.Sunrise,m).ToString("dd.MM")+" ≈ "+IndiaSky.Hm(x.Sunrise,m)+" local time → "+(x.Vara!=x.CivilDow?"before sunrise still "+Day[x.Vara]+": ":"")+Vara[x.Vara]+", day of "+IndiaSky.OfName(Planets.WeekdayRuler[x.Vara])+", "+DayNature[x.Vara]);}
  var nm=IndiaSky.Local(x.NewMoon,m);
  sb.AppendLine("MONTH    new moon "+nm.ToString("dd.MM.yyyy")+" with the Sun in "+Zodiac.In[Zodiac.Sign(IndiaSky.SunSid(x.NewMoon))]+" → "+(x.Adhika?"adhika (intercalary) ":"")+Months[x.Month]+" (amanta), "+(x.Light?"shukla":"krishna")+"-paksha;");
  sb.AppendLine("         Vikrama Samvat "+x.Vs+", Shaka "+(x.Vs-135)+"; the Moon is "+IndiaSky.Num(x.Jd-x.NewMoon,"0.00")+" days from the new moon");

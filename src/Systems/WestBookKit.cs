@@ -180,7 +180,7 @@ namespace Astrograph.Systems
         }
 
         /// <summary>A body's name.</summary>
-        public static string Gen(Body b) => Planets.Name(b);
+        public static string Name(Body b) => Planets.Name(b);
 
         /// <summary>
         /// Index 0 is empty so a sign's number 1 to 12 indexes its numeral directly.
