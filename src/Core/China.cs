@@ -32,7 +32,7 @@ namespace Astrograph.Core
         static readonly string[] StemPinyin = { "Jia", "Yi", "Bing", "Ding", "Wu", "Ji", "Geng", "Xin", "Ren", "Gui" };
 
         /// <summary>The five phases in generating order, the order of every phase index.</summary>
-        public static readonly string[] Phases = ChinaAsk.PhaseGen;
+        public static readonly string[] Phases = ChinaAsk.PhaseNames;
 
         /// <summary>Stems go in pairs, yang then yin, through the phases: 甲乙 Wood … 壬癸 Water.</summary>
         public static int StemPhase(int stem)

@@ -372,7 +372,7 @@ namespace Astrograph.Systems
             for (int e = 0; e < 5; e++)
                 if (!(st.Any(s => China.StemPhase(s) == e) || br.Any(x => Hidden[x].Any(h => China.StemPhase(h) == e)))) missing.Add(China.Phases[e]);
             if (missing.Count > 0) sb.AppendLine("  Missing from the chart: " + string.Join(", ", missing) + ".");
-            sb.AppendLine("Step 8. Strength: month " + Bn(monthBr) + " — season of " + SinoKit.PhaseGen[monthPh] + ", " + China.Phases[dmPhase] + " in " + StateHan[dmState] + " (" + StateWord[dmState] + ", " + StateScore[dmState].ToString("+0;−0;0") + ").");
+            sb.AppendLine("Step 8. Strength: month " + Bn(monthBr) + " — season of " + SinoKit.PhaseNames[monthPh] + ", " + China.Phases[dmPhase] + " in " + StateHan[dmState] + " (" + StateWord[dmState] + ", " + StateScore[dmState].ToString("+0;−0;0") + ").");
             sb.AppendLine("  Help (" + help.ToString("0.#", Zodiac.En) + "): " + string.Join(", ", helpL) + ".");
             sb.AppendLine("  Draining (" + drain.ToString("0.#", Zodiac.En) + "): " + string.Join(", ", drainL) + ".");
             sb.AppendLine("  Weight: stem 1, hidden 1 / 0.5 / 0.3; total " + total.ToString("+0.0;−0.0", Zodiac.En) + " → the master is " + verdict + ".");

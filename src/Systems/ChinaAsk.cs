@@ -57,7 +57,7 @@ namespace Astrograph.Systems
             return m;
         }
 
-        public static readonly string[] PhaseGen = { "Wood", "Fire", "Earth", "Metal", "Water" };
+        public static readonly string[] PhaseNames = { "Wood", "Fire", "Earth", "Metal", "Water" };
         public static readonly string[] StateHan = { "旺", "相", "休", "囚", "死" };
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace Astrograph.Systems
         /// <summary>Сезон земной ветви: 0 — весна, 1 — лето, 2 — конец лета, 3 — осень, 4 — зима.</summary>
         public static int SeasonOfBranch(int br)
         {
-            // Season indexes match PhaseGen, so late summer is 2, Earth, and can be passed
+            // Season indexes match PhaseNames, so late summer is 2, Earth, and can be passed
             // straight to State as the season phase.
             switch (br)
             {

@@ -20,7 +20,7 @@ namespace Astrograph.Systems
         /// display name and lower-case name alike.
         /// </summary>
         public const string PhaseHan = "木火土金水";
-        public static readonly string[] PhaseGen = { "Wood", "Fire", "Earth", "Metal", "Water" };
+        public static readonly string[] PhaseNames = { "Wood", "Fire", "Earth", "Metal", "Water" };
         public static readonly string[] PhaseLower = { "wood", "fire", "earth", "metal", "water" };
 
         // ----- book extractors -------------------------------------------------------
