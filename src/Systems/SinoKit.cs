@@ -28,7 +28,7 @@ namespace Astrograph.Systems
         // A book's section, read back as its entries in order. A paragraph or lead sets the
         // current sub-heading; a term followed by its definition makes one entry.
 
-        public static List<SinoEntry> Sub(Book b, string h3)
+        public static List<SinoEntry> Entries(Book b, string h3)
         {
             var list = new List<SinoEntry>();
             bool on = false;
@@ -61,7 +61,7 @@ namespace Astrograph.Systems
         /// not found.</summary>
         public static BookEntry Find(Book b, string h3, string subPrefix, string keyPrefix)
         {
-            foreach (var e in Sub(b, h3))
+            foreach (var e in Entries(b, h3))
             {
                 // With a sub-heading prefix given, entries that have no sub-heading are skipped
                 // instead of matched.
