@@ -47,7 +47,7 @@ namespace Astrograph.Systems
         };
 
         /// <summary>The span of one nakshatra, 13°20′.</summary>
-        const double Span = 360.0 / 27;
+        public const double Span = 360.0 / 27;
 
         // ---- the sidereal sky ----
 

@@ -104,7 +104,7 @@ namespace Astrograph.Systems
             double rs, re;
             // Finds when the Moon entered and left nakshatra D near the target moment. 13.18 is
             // passed as the Moon's approximate daily motion in degrees.
-            IndiaSky.Bounds(IndiaSky.MoonSid, D * 13.333333333333334, 13.333333333333334, tm.JdUT, 13.18, out rs, out re);
+            IndiaSky.Bounds(IndiaSky.MoonSid, D * IndiaSky.Span, IndiaSky.Span, tm.JdUT, 13.18, out rs, out re);
             bool waxing = IndiaSky.Elongation(tm.JdUT) < 180;
             // Sign count is inclusive, 1..12, in the same way as the nakshatra count. The same
             // sign gives 1.
@@ -137,7 +137,7 @@ namespace Astrograph.Systems
                 {
                     // Solves for the moment the Moon reaches the start of nakshatra y1, which is
                     // the time of the change.
-                    double changeJd = IndiaSky.Solve(IndiaSky.MoonSid, y1 * 13.333333333333334, jd2, 13.18);
+                    double changeJd = IndiaSky.Solve(IndiaSky.MoonSid, y1 * IndiaSky.Span, jd2, 13.18);
                     note = "on this day the Moon passed from " + IndiaSky.Nakshatras[y0] + " into "
                          + IndiaSky.Nakshatras[y1] + " at about " + Ephemeris.FromJD(changeJd).ToString("HH:mm")
                          + " Greenwich time; without the hour of birth the nakshatra of noon is taken — " + IndiaSky.Nakshatras[S];
@@ -181,9 +181,9 @@ namespace Astrograph.Systems
             var sb = new StringBuilder();
             sb.AppendLine("Birth: " + b);
             sb.AppendLine("Moon tropical " + Zodiac.Short(moon) + " − ayanamsa " + IndiaSky.Dm(aya) + " = sidereal " + IndiaSky.SidText(birthSid));
-            sb.AppendLine(IndiaSky.Num(birthSid, "0.00") + "° ÷ 13°20′ = " + IndiaSky.Num(birthSid / 13.333333333333334, "0.00") + " → whole part " + R + ", number " + R + " + 1 = " + (R + 1));
-            sb.AppendLine((R + 1) + " — " + IndiaSky.Nakshatras[R] + " (from " + IndiaSky.Dm(R * 13.333333333333334) + " to " + IndiaSky.Dm((R + 1) * 13.333333333333334) + "), lord — " + Planets.Name(lord));
-            sb.AppendLine("pada: " + IndiaSky.Num(birthSid, "0.00") + "° − " + IndiaSky.Num(R * 13.333333333333334, "0.00") + "° = " + IndiaSky.Num(birthSid - R * 13.333333333333334, "0.00") + "° ; ÷ 3°20′ = " + IndiaSky.Num((birthSid - R * 13.333333333333334) / 3.3333333333333335, "0.00") + " → " + Words.Ord(pada) + " pada");
+            sb.AppendLine(IndiaSky.Num(birthSid, "0.00") + "° ÷ 13°20′ = " + IndiaSky.Num(birthSid / IndiaSky.Span, "0.00") + " → whole part " + R + ", number " + R + " + 1 = " + (R + 1));
+            sb.AppendLine((R + 1) + " — " + IndiaSky.Nakshatras[R] + " (from " + IndiaSky.Dm(R * IndiaSky.Span) + " to " + IndiaSky.Dm((R + 1) * IndiaSky.Span) + "), lord — " + Planets.Name(lord));
+            sb.AppendLine("pada: " + IndiaSky.Num(birthSid, "0.00") + "° − " + IndiaSky.Num(R * IndiaSky.Span, "0.00") + "° = " + IndiaSky.Num(birthSid - R * IndiaSky.Span, "0.00") + "° ; ÷ 3°20′ = " + IndiaSky.Num((birthSid - R * IndiaSky.Span) / (IndiaSky.Span / 4), "0.00") + " → " + Words.Ord(pada) + " pada");
             sb.AppendLine();
             sb.AppendLine("Day: " + tm);
             sb.AppendLine("Moon sidereal " + IndiaSky.SidText(dSid) + " → " + IndiaSky.NakLabel(D) + ", " + Words.Ord(dPada) + " pada");
@@ -371,7 +371,7 @@ namespace Astrograph.Systems
                 if (double.IsNaN(next)) next = rise + 1;
                 int nak = IndiaSky.Nakshatra(IndiaSky.MoonSid(rise));
                 double a, end;
-                IndiaSky.Bounds(IndiaSky.MoonSid, nak * 13.333333333333334, 13.333333333333334, rise, 13.18, out a, out end);
+                IndiaSky.Bounds(IndiaSky.MoonSid, nak * IndiaSky.Span, IndiaSky.Span, rise, 13.18, out a, out end);
                 int c = Count(R, nak);
                 int t = TaraOf(c);
                 int cd = CircleOf(c);
@@ -415,20 +415,20 @@ namespace Astrograph.Systems
                 Color tone = t == 1 ? g : Bad(t) ? rose : az;
                 // The first circle is drawn strongest, the second medium and the third faintest.
                 byte alpha = (byte)(cd == 2 ? 36 : cd == 1 ? 56 : 20);
-                double a1s = ang(i * 13.333333333333334), a2s = ang((i + 1) * 13.333333333333334);
+                double a1s = ang(i * IndiaSky.Span), a2s = ang((i + 1) * IndiaSky.Span);
                 IndiaSky.Sector(cv, 310, 336, 112, 262, a1s, a2s, IndiaSky.A(alpha, tone), IndiaSky.A(96, ink), 0.6);
             }
 
             // the native's star, the star of the day, the star of the second person
-            Mark(cv, 310, 336, 150, 262, ang(R * 13.333333333333334), ang((R + 1) * 13.333333333333334), g);
+            Mark(cv, 310, 336, 150, 262, ang(R * IndiaSky.Span), ang((R + 1) * IndiaSky.Span), g);
             // Marks are skipped where they would coincide with one already drawn, so the native's
             // gold mark wins.
-            if (D != R) Mark(cv, 310, 336, 150, 262, ang(D * 13.333333333333334), ang((D + 1) * 13.333333333333334), az);
-            if (S >= 0 && S != R && S != D) Mark(cv, 310, 336, 150, 262, ang(S * 13.333333333333334), ang((S + 1) * 13.333333333333334), rose);
+            if (D != R) Mark(cv, 310, 336, 150, 262, ang(D * IndiaSky.Span), ang((D + 1) * IndiaSky.Span), az);
+            if (S >= 0 && S != R && S != D) Mark(cv, 310, 336, 150, 262, ang(S * IndiaSky.Span), ang((S + 1) * IndiaSky.Span), rose);
 
             for (int i = 0; i < 27; i++)
             {
-                double mid = (ang(i * 13.333333333333334) + ang((i + 1) * 13.333333333333334)) / 2;
+                double mid = (ang(i * IndiaSky.Span) + ang((i + 1) * IndiaSky.Span)) / 2;
                 Color tone = TaraOf(Count(R, i)) == 1 ? g : Bad(TaraOf(Count(R, i))) ? rose : az;
                 Color label = i == R ? g : i == D ? az : i == S ? rose : IndiaSky.A(224, ink);
                 IndiaSky.Radial(cv, 310, 336, 200, mid, IndiaSky.NakshatrasShort[i], 14, label, i == R || i == D || i == S);
@@ -449,7 +449,7 @@ namespace Astrograph.Systems
             for (int j = 0; j < 3; j++)
             {
                 // Each circle begins at the star that has count 1, 10 or 19 from birth.
-                double boundary = ang(((R + 9 * j) % 27) * 13.333333333333334);
+                double boundary = ang(((R + 9 * j) % 27) * IndiaSky.Span);
                 var p0 = IndiaSky.At(310, 336, 106, boundary);
                 var p1 = IndiaSky.At(310, 336, 296, boundary);
                 Schemes.Line(cv, p0.X, p0.Y, p1.X, p1.Y, IndiaSky.A(192, g), 1.4);
