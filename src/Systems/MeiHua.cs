@@ -87,10 +87,10 @@ namespace Astrograph.Systems
         // the five relations of the body to the use: 用生体 · 体克用 · 比和 · 体生用 · 用克体
         static readonly string[] RelHan = { "用生体", "体克用", "比和", "体生用", "用克体" };
         /// <summary>
-        /// RelRu, RelVerdict, RelHan, RelTone and RelColor all use the same index, the value
+        /// RelGloss, RelVerdict, RelHan, RelTone and RelColor all use the same index, the value
         /// returned by Relation; if one is reordered, all must be.
         /// </summary>
-        static readonly string[] RelRu =
+        static readonly string[] RelGloss =
         {
             "the use generates the body", "the body suppresses the use", "accord, one element",
             "the body generates the use", "the use suppresses the body",
@@ -104,13 +104,13 @@ namespace Astrograph.Systems
         /// Indexed by the value of ChinaAsk.State; Compute and Draw treat 0 and 1 as favourable
         /// (gold) and 2–4 as unfavourable (rose).
         /// </summary>
-        static readonly string[] StateRu = { "reigns", "assists", "rests", "imprisoned", "dead" };
+        static readonly string[] StateGloss = { "reigns", "assists", "rests", "imprisoned", "dead" };
         /// <summary>
         /// Indexed by the result of Season. SeasonKey entries are also the lookup keys in the "Body
         /// and the Season" group, so their text must match the book.
         /// </summary>
         static readonly string[] SeasonKey = { "Spring", "Summer", "End of the seasons", "Autumn", "Winter" };
-        static readonly string[] SeasonRu =
+        static readonly string[] SeasonGloss =
         {
             "spring, Wood rules", "summer, Fire rules", "last month of a season, Earth rules",
             "autumn, Metal rules", "winter, Water rules",
@@ -358,8 +358,8 @@ namespace Astrograph.Systems
             sb.AppendLine("Body 体 = " + TriPh(c.Body) + ", use 用 = " + TriPh(c.Use) + " → " + RelHan[c.Rel]);
             sb.AppendLine("Mutual to the body: " + TriPh(c.MutUpper) + " → " + RelHan[c.RelMutUpper] + "; " + TriPh(c.MutLower) + " → " + RelHan[c.RelMutLower]);
             sb.AppendLine("Changed use to the body: " + TriPh(c.ChUse) + " → " + RelHan[c.RelCh]);
-            sb.AppendLine("Season: " + (lu.Leap ? "leap " : "") + Words.Ord(M) + " lunar month — " + SeasonRu[season] + ".");
-            sb.AppendLine("Body " + Han[c.Body] + " — " + ChinaCast.Phases[Phase[c.Body]] + "; " + ChinaAsk.StateHan[state] + ", " + StateRu[state] + ".");
+            sb.AppendLine("Season: " + (lu.Leap ? "leap " : "") + Words.Ord(M) + " lunar month — " + SeasonGloss[season] + ".");
+            sb.AppendLine("Body " + Han[c.Body] + " — " + ChinaCast.Phases[Phase[c.Body]] + "; " + ChinaAsk.StateHan[state] + ", " + StateGloss[state] + ".");
 
             // Sum of the body and use trigram numbers, 2–16. Its unit depends on the posture.
             int term = c.Body + c.Use;
@@ -391,7 +391,7 @@ namespace Astrograph.Systems
                 new Tile("Mutual", c.MutNo + " " + mut.HanName, "“" + mut.Name + "”"),
                 new Tile("Changed", c.ChNo + " " + ch.HanName, "“" + ch.Name + "”"),
                 new Tile("Body · use", Han[c.Body] + " · " + Han[c.Use], RelHan[c.Rel] + " — " + RelVerdict[c.Rel]),
-                new Tile("Season", ChinaAsk.StateHan[state] + " " + StateRu[state], "body " + ChinaCast.Phases[Phase[c.Body]] + ", " + Words.Ord(M) + " month")
+                new Tile("Season", ChinaAsk.StateHan[state] + " " + StateGloss[state], "body " + ChinaCast.Phases[Phase[c.Body]] + ", " + Words.Ord(M) + " month")
             );
 
             // the portrait: three hexagrams, beginning, middle and end, and the body
@@ -424,7 +424,7 @@ namespace Astrograph.Systems
                 "Use 用 — " + Sym[c.Use] + " " + Han[c.Use] + " " + Read[c.Use] + ", " + Image[c.Use] + ", " + ChinaCast.Phases[Phase[c.Use]]);
             r.Card(book.Entry("The Five Relations of Body", RelHan[c.Rel]), RelTone(c.Rel), null);
             r.Card(Combo(book, c.Body, RelHan[c.Rel]), RelTone(c.Rel),
-                "Body " + Han[c.Body] + ", use " + Han[c.Use] + ": " + RelHan[c.Rel] + " — " + RelRu[c.Rel]);
+                "Body " + Han[c.Body] + ", use " + Han[c.Use] + ": " + RelHan[c.Rel] + " — " + RelGloss[c.Rel]);
             r.Visual("Correspondences of body and use", () => Correspondences(book, c.Body, c.Use));
 
             // three stages
@@ -450,9 +450,9 @@ namespace Astrograph.Systems
                 "End: " + TriPh(c.ChUse) + " in the place of the use, to the body " + Han[c.Body] + " — " + RelHan[c.RelCh]);
 
             // the season and the body
-            r.Head("The strength of the body by season", SeasonRu[season] + "; " + ChinaCast.Phases[Phase[c.Body]] + " — " + ChinaAsk.StateHan[state] + ", " + StateRu[state]);
+            r.Head("The strength of the body by season", SeasonGloss[season] + "; " + ChinaCast.Phases[Phase[c.Body]] + " — " + ChinaAsk.StateHan[state] + ", " + StateGloss[state]);
             r.Card(SeasonCard(book, c.Body, season), state <= 1 ? Tone.Gold : Tone.Rose,
-                "Body " + Sym[c.Body] + " " + Han[c.Body] + " — " + SeasonKey[season].ToLower() + ": " + ChinaAsk.StateHan[state] + " " + StateRu[state]);
+                "Body " + Sym[c.Body] + " " + Han[c.Body] + " — " + SeasonKey[season].ToLower() + ": " + ChinaAsk.StateHan[state] + " " + StateGloss[state]);
             r.Card("The five states of strength", book.Section("The Five States of Strength"), Tone.Azure);
 
             // how to join the parts
@@ -696,7 +696,7 @@ namespace Astrograph.Systems
                 }
             }
             Schemes.T(cv, cx, ch - 50, "Five elements: gold — generation, dashed — suppression; blue circle — the element of the season", 12, Schemes.Dim, true);
-            Schemes.T(cv, cx, ch - 28, "Season: " + SeasonRu[season] + " · body " + ChinaCast.Phases[bodyPh] + " — " + ChinaAsk.StateHan[state] + " " + StateRu[state],
+            Schemes.T(cv, cx, ch - 28, "Season: " + SeasonGloss[season] + " · body " + ChinaCast.Phases[bodyPh] + " — " + ChinaAsk.StateHan[state] + " " + StateGloss[state],
                 14, state <= 1 ? Schemes.Gold : Schemes.Rose, true);
 
             return cv;
