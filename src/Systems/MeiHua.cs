@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using Astrograph.Controls;
 using Astrograph.Core;
-using ChinaCast = Astrograph.Core.China;
 
 namespace Astrograph.Systems
 {
@@ -229,7 +228,7 @@ namespace Astrograph.Systems
         }
 
         static string Tri(int t) { return Han[t] + " (" + Image[t] + ")"; }
-        static string TriPh(int t) { return Han[t] + " (" + ChinaCast.Phases[Phase[t]] + ")"; }
+        static string TriPh(int t) { return Han[t] + " (" + China.Phases[Phase[t]] + ")"; }
 
         public override Reading Compute(Profile p)
         {
@@ -267,13 +266,13 @@ namespace Astrograph.Systems
             if (nextDay) day = day.AddDays(1);
 
             // The lunar calendar of the Chinese zone is used, whatever place is given.
-            var lu = ChinaCast.Lunar(day, ChinaCast.ChinaZone(day.Year));
+            var lu = China.Lunar(day, China.ChinaZone(day.Year));
 
             // The branch of the year counts from 1 for 子: a lunar year of 4, 16, … 2020 gives
             // (2020−4) mod 12 + 1 = 1.
-            int Y = ChinaCast.Mod(lu.Year - 4, 12) + 1;
+            int Y = China.Mod(lu.Year - 4, 12) + 1;
             int M = lu.Month, D = lu.Day;
-            int hourBranch = ChinaCast.HourBranch(h);
+            int hourBranch = China.HourBranch(h);
             // H counts 1–12 from 子, so 23:00–01:00 is 1 and 11:00–13:00 is 7.
             int H = hourBranch + 1;
 
@@ -282,11 +281,11 @@ namespace Astrograph.Systems
             sb.AppendLine((birth ? "Birth: " : "Question: ") + q.ToString("dd.MM.yyyy HH:mm") + " by the local clock"
                 + (birth && p.Text(Field.Place.Key).Length > 0 ? ", " + p.Text(Field.Place.Key) : ""));
             if (nextDay) sb.AppendLine("Hour 子 after 23:00 → by the strict rule this is already the next lunar day");
-            sb.AppendLine("Lunar date (Beijing calendar): year " + ChinaCast.GanZhi(ChinaCast.YearIndex(lu.Year)) + ", " + lu.ToString()
+            sb.AppendLine("Lunar date (Beijing calendar): year " + China.GanZhi(China.YearIndex(lu.Year)) + ", " + lu.ToString()
                 + (lu.Leap ? " (闰月, the number of the repeated month is taken — " + M + ")" : ""));
             sb.AppendLine("New moon of the month: " + Ephemeris.FromJD(lu.MonthStartJd).ToString("dd.MM.yyyy HH:mm")
                 + " UT, " + Words.Count(lu.MonthLength, "day") + " in the month");
-            string calc = "Year " + ChinaCast.GanZhi(ChinaCast.YearIndex(lu.Year)) + ": branch of the year Y = " + Y
+            string calc = "Year " + China.GanZhi(China.YearIndex(lu.Year)) + ": branch of the year Y = " + Y
                 + "; lunar month M = " + M
                 + "; lunar day D = " + D
                 + "; hour " + ChinaAsk.Br(hourBranch) + ": branch of the hour H = " + H;
@@ -359,7 +358,7 @@ namespace Astrograph.Systems
             sb.AppendLine("Mutual to the body: " + TriPh(c.MutUpper) + " → " + RelHan[c.RelMutUpper] + "; " + TriPh(c.MutLower) + " → " + RelHan[c.RelMutLower]);
             sb.AppendLine("Changed use to the body: " + TriPh(c.ChUse) + " → " + RelHan[c.RelCh]);
             sb.AppendLine("Season: " + (lu.Leap ? "leap " : "") + Words.Ord(M) + " lunar month — " + SeasonGloss[season] + ".");
-            sb.AppendLine("Body " + Han[c.Body] + " — " + ChinaCast.Phases[Phase[c.Body]] + "; " + ChinaAsk.StateHan[state] + ", " + StateGloss[state] + ".");
+            sb.AppendLine("Body " + Han[c.Body] + " — " + China.Phases[Phase[c.Body]] + "; " + ChinaAsk.StateHan[state] + ", " + StateGloss[state] + ".");
 
             // Sum of the body and use trigram numbers, 2–16. Its unit depends on the posture.
             int term = c.Body + c.Use;
@@ -391,7 +390,7 @@ namespace Astrograph.Systems
                 new Tile("Mutual", c.MutNo + " " + mut.HanName, "“" + mut.Name + "”"),
                 new Tile("Changed", c.ChNo + " " + ch.HanName, "“" + ch.Name + "”"),
                 new Tile("Body · use", Han[c.Body] + " · " + Han[c.Use], RelHan[c.Rel] + " — " + RelVerdict[c.Rel]),
-                new Tile("Season", ChinaAsk.StateHan[state] + " " + StateGloss[state], "body " + ChinaCast.Phases[Phase[c.Body]] + ", " + Words.Ord(M) + " month")
+                new Tile("Season", ChinaAsk.StateHan[state] + " " + StateGloss[state], "body " + China.Phases[Phase[c.Body]] + ", " + Words.Ord(M) + " month")
             );
 
             // the portrait: three hexagrams, beginning, middle and end, and the body
@@ -419,9 +418,9 @@ namespace Astrograph.Systems
             // body and use
             r.Head("Body and use", "line " + line + " in the " + (line <= 3 ? "lower" : "upper") + " trigram → body " + Han[c.Body] + ", use " + Han[c.Use]);
             r.Card(book.Entry("The Eight Trigrams", Sym[c.Body] + " " + Han[c.Body]), Tone.Gold,
-                "Body 体 — " + Sym[c.Body] + " " + Han[c.Body] + " " + Read[c.Body] + ", " + Image[c.Body] + ", " + ChinaCast.Phases[Phase[c.Body]]);
+                "Body 体 — " + Sym[c.Body] + " " + Han[c.Body] + " " + Read[c.Body] + ", " + Image[c.Body] + ", " + China.Phases[Phase[c.Body]]);
             r.Card(book.Entry("The Eight Trigrams", Sym[c.Use] + " " + Han[c.Use]), Tone.Azure,
-                "Use 用 — " + Sym[c.Use] + " " + Han[c.Use] + " " + Read[c.Use] + ", " + Image[c.Use] + ", " + ChinaCast.Phases[Phase[c.Use]]);
+                "Use 用 — " + Sym[c.Use] + " " + Han[c.Use] + " " + Read[c.Use] + ", " + Image[c.Use] + ", " + China.Phases[Phase[c.Use]]);
             r.Card(book.Entry("The Five Relations of Body", RelHan[c.Rel]), RelTone(c.Rel), null);
             r.Card(Combo(book, c.Body, RelHan[c.Rel]), RelTone(c.Rel),
                 "Body " + Han[c.Body] + ", use " + Han[c.Use] + ": " + RelHan[c.Rel] + " — " + RelGloss[c.Rel]);
@@ -450,7 +449,7 @@ namespace Astrograph.Systems
                 "End: " + TriPh(c.ChUse) + " in the place of the use, to the body " + Han[c.Body] + " — " + RelHan[c.RelCh]);
 
             // the season and the body
-            r.Head("The strength of the body by season", SeasonGloss[season] + "; " + ChinaCast.Phases[Phase[c.Body]] + " — " + ChinaAsk.StateHan[state] + ", " + StateGloss[state]);
+            r.Head("The strength of the body by season", SeasonGloss[season] + "; " + China.Phases[Phase[c.Body]] + " — " + ChinaAsk.StateHan[state] + ", " + StateGloss[state]);
             r.Card(SeasonCard(book, c.Body, season), state <= 1 ? Tone.Gold : Tone.Rose,
                 "Body " + Sym[c.Body] + " " + Han[c.Body] + " — " + SeasonKey[season].ToLower() + ": " + ChinaAsk.StateHan[state] + " " + StateGloss[state]);
             r.Card("The five states of strength", book.Section("The Five States of Strength"), Tone.Azure);
@@ -678,7 +677,7 @@ namespace Astrograph.Systems
             {
                 bool b = i == bodyPh;
                 Schemes.Disk(cv, pos[i].X, pos[i].Y, R, b ? Schemes.Gold : (i == SeasonPhase[season] ? Schemes.Azure : Schemes.Dim), b);
-                Schemes.T(cv, pos[i].X, pos[i].Y - 20, ChinaCast.Phases[i], 13, b ? Schemes.Gold : Schemes.Ink, true, b);
+                Schemes.T(cv, pos[i].X, pos[i].Y - 20, China.Phases[i], 13, b ? Schemes.Gold : Schemes.Ink, true, b);
                 string hanz = string.Join(" ", Enumerable.Range(1, 8).Where(t => Phase[t] == i).Select(t => Han[t]).ToArray());
                 Schemes.T(cv, pos[i].X, pos[i].Y - 2, hanz, 15, Schemes.Ink, true);
                 var tags = new List<string>();
@@ -696,7 +695,7 @@ namespace Astrograph.Systems
                 }
             }
             Schemes.T(cv, cx, ch - 50, "Five elements: gold — generation, dashed — suppression; blue circle — the element of the season", 12, Schemes.Dim, true);
-            Schemes.T(cv, cx, ch - 28, "Season: " + SeasonGloss[season] + " · body " + ChinaCast.Phases[bodyPh] + " — " + ChinaAsk.StateHan[state] + " " + StateGloss[state],
+            Schemes.T(cv, cx, ch - 28, "Season: " + SeasonGloss[season] + " · body " + China.Phases[bodyPh] + " — " + ChinaAsk.StateHan[state] + " " + StateGloss[state],
                 14, state <= 1 ? Schemes.Gold : Schemes.Rose, true);
 
             return cv;
