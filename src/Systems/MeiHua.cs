@@ -290,7 +290,7 @@ namespace Astrograph.Systems
                 + "; lunar day D = " + D
                 + "; hour " + ChinaAsk.Br(hourBranch) + ": branch of the hour H = " + H;
 
-            int o, l, line;
+            int upper, lower, line;
 
             if (mode == ModeBirth || mode == ModeTime)
             {
@@ -299,15 +299,15 @@ namespace Astrograph.Systems
                 // Example: Y 1, M 3, D 15, H 7 gives s1 = 19 → 3 (li) above, s2 = 26 → 2 (dui)
                 // below, 26 mod 6 = 2 → second line.
                 int s2 = s1 + H;
-                o = Mod8(s1);
-                l = Mod8(s2);
+                upper = Mod8(s1);
+                lower = Mod8(s2);
                 line = Mod6(s2);
                 sb.AppendLine();
                 sb.AppendLine(calc);
                 sb.AppendLine("Y + M + D = " + Y + " + " + M + " + " + D + " = " + s1 + "; " + s1 + " mod 8 = " + (s1 % 8)
-                    + (s1 % 8 == 0 ? " → 8" : "") + " → upper " + Tri(o));
+                    + (s1 % 8 == 0 ? " → 8" : "") + " → upper " + Tri(upper));
                 sb.AppendLine("Y + M + D + H = " + s1 + " + " + H + " = " + s2 + "; " + s2 + " mod 8 = " + (s2 % 8)
-                    + (s2 % 8 == 0 ? " → 8" : "") + " → lower " + Tri(l));
+                    + (s2 % 8 == 0 ? " → 8" : "") + " → lower " + Tri(lower));
                 sb.AppendLine(s2 + " mod 6 = " + (s2 % 6) + (s2 % 6 == 0 ? " → 6" : "") + " → moving line " + line);
             }
             else
@@ -326,19 +326,19 @@ namespace Astrograph.Systems
                 // Here the hour goes only into the line, not into either trigram. For numbers 1
                 // and 5 at H 7: upper 1 qian, lower 5 xun, line 13 mod 6 = 1.
                 int s2 = n1 + n2 + H;
-                o = Mod8(n1);
-                l = Mod8(n2);
+                upper = Mod8(n1);
+                lower = Mod8(n2);
                 line = Mod6(s2);
                 sb.AppendLine();
                 sb.AppendLine(nums);
                 sb.AppendLine("Hour of the question " + ChinaAsk.Br(hourBranch) + ": H = " + H
                     + "; lunar month of the question — " + Words.Ord(M));
-                sb.AppendLine("Upper: " + n1 + " mod 8 = " + (n1 % 8) + (n1 % 8 == 0 ? " → 8" : "") + " → " + Tri(o));
-                sb.AppendLine("Lower: " + n2 + " mod 8 = " + (n2 % 8) + (n2 % 8 == 0 ? " → 8" : "") + " → " + Tri(l));
+                sb.AppendLine("Upper: " + n1 + " mod 8 = " + (n1 % 8) + (n1 % 8 == 0 ? " → 8" : "") + " → " + Tri(upper));
+                sb.AppendLine("Lower: " + n2 + " mod 8 = " + (n2 % 8) + (n2 % 8 == 0 ? " → 8" : "") + " → " + Tri(lower));
                 sb.AppendLine("Line: " + n1 + " + " + n2 + " + " + H + " = " + s2 + "; " + s2 + " mod 6 = " + (s2 % 6) + (s2 % 6 == 0 ? " → 6" : "") + " → moving line " + line);
             }
 
-            var c = Cast.Of(o, l, line);
+            var c = Cast.Of(upper, lower, line);
             var hexes = Hexes(book);
             var main = Get(hexes, c.No);
             var mut = Get(hexes, c.MutNo);
@@ -350,10 +350,10 @@ namespace Astrograph.Systems
             int state = ChinaAsk.State(Phase[c.Body], SeasonPhase[season]);
 
             sb.AppendLine("Lines from bottom to top (— solid, - - broken): " + c.LineText());
-            sb.AppendLine("Main: " + Han[o] + " over " + Han[l] + " = " + c.No + " " + main.HanName + " “" + main.Name + "”");
+            sb.AppendLine("Main: " + Han[upper] + " over " + Han[lower] + " = " + c.No + " " + main.HanName + " “" + main.Name + "”");
             sb.AppendLine("Mutual: lines 2–4 = " + Han[c.MutLower] + ", lines 3–5 = " + Han[c.MutUpper] + " → " + c.MutNo + " " + mut.HanName + " “" + mut.Name + "”");
-            // Lines 1–3 change the lower trigram l, lines 4–6 the upper o.
-            sb.AppendLine("Changed: line " + line + " turns over, " + Han[line <= 3 ? l : o] + " → " + Han[c.ChUse] + " → " + c.ChNo + " " + ch.HanName + " “" + ch.Name + "”");
+            // Lines 1–3 change the lower trigram, lines 4–6 the upper.
+            sb.AppendLine("Changed: line " + line + " turns over, " + Han[line <= 3 ? lower : upper] + " → " + Han[c.ChUse] + " → " + c.ChNo + " " + ch.HanName + " “" + ch.Name + "”");
             sb.AppendLine("Body 体 = " + TriPh(c.Body) + ", use 用 = " + TriPh(c.Use) + " → " + RelHan[c.Rel]);
             sb.AppendLine("Mutual to the body: " + TriPh(c.MutUpper) + " → " + RelHan[c.RelMutUpper] + "; " + TriPh(c.MutLower) + " → " + RelHan[c.RelMutLower]);
             sb.AppendLine("Changed use to the body: " + TriPh(c.ChUse) + " → " + RelHan[c.RelCh]);
@@ -408,7 +408,7 @@ namespace Astrograph.Systems
             }
 
             // the main hexagram
-            r.Head("The main hexagram — beginning", c.No + " " + main.HanName + " “" + main.Name + "”: upper " + Sym[o] + " " + Image[o] + ", lower " + Sym[l] + " " + Image[l]);
+            r.Head("The main hexagram — beginning", c.No + " " + main.HanName + " “" + main.Name + "”: upper " + Sym[upper] + " " + Image[upper] + ", lower " + Sym[lower] + " " + Image[lower]);
             r.Card(main.Title, main.Comp, Tone.Gold);
             // Returns null if the book lists fewer lines than the moving line, and then the card
             // is skipped.
