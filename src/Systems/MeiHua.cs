@@ -373,13 +373,13 @@ namespace Astrograph.Systems
                     int mm = M % 12 + 1;
                     int s1 = Y + mm + D;
                     int s2 = s1 + H;
-                    var zc = Cast.Of(Mod8(s1), Mod8(s2), Mod6(s2));
-                    var h1 = Get(hexes, zc.No);
-                    var h2 = Get(hexes, zc.ChNo);
+                    var leapCast = Cast.Of(Mod8(s1), Mod8(s2), Mod6(s2));
+                    var leapMain = Get(hexes, leapCast.No);
+                    var leapChanged = Get(hexes, leapCast.ChNo);
                     sb.AppendLine("Check with the leap month counted as the " + Words.Ord(mm) + ": " + Y + " + " + mm + " + " + D + " = " + s1
-                        + " → " + Han[zc.Upper] + "; " + s1 + " + " + H + " = " + s2 + " → " + Han[zc.Lower] + "; " + s2 + " mod 6 = " + zc.Line);
-                    sb.AppendLine("→ " + zc.No + " " + h1.HanName + " “" + h1.Name + "”, body " + TriPh(zc.Body) + ", use " + TriPh(zc.Use)
-                        + " → " + RelHan[zc.Rel] + "; changed " + zc.ChNo + " " + h2.HanName + " “" + h2.Name + "”");
+                        + " → " + Han[leapCast.Upper] + "; " + s1 + " + " + H + " = " + s2 + " → " + Han[leapCast.Lower] + "; " + s2 + " mod 6 = " + leapCast.Line);
+                    sb.AppendLine("→ " + leapCast.No + " " + leapMain.HanName + " “" + leapMain.Name + "”, body " + TriPh(leapCast.Body) + ", use " + TriPh(leapCast.Use)
+                        + " → " + RelHan[leapCast.Rel] + "; changed " + leapCast.ChNo + " " + leapChanged.HanName + " “" + leapChanged.Name + "”");
                 }
             }
 
@@ -434,15 +434,15 @@ namespace Astrograph.Systems
             // Each pair is {trigram, relation}. A relation already shown is skipped, so the same
             // text appears only once; when both mutual trigrams share a relation, the one card
             // names both.
-            foreach (var zz in new[] { new[] { c.MutUpper, c.RelMutUpper }, new[] { c.MutLower, c.RelMutLower } })
+            foreach (var pair in new[] { new[] { c.MutUpper, c.RelMutUpper }, new[] { c.MutLower, c.RelMutLower } })
             {
-                if (relMutSeen.Contains(zz[1])) continue;
-                relMutSeen.Add(zz[1]);
-                string rh = c.RelMutUpper != c.RelMutLower ? TriPh(zz[0])
+                if (relMutSeen.Contains(pair[1])) continue;
+                relMutSeen.Add(pair[1]);
+                string rh = c.RelMutUpper != c.RelMutLower ? TriPh(pair[0])
                     : c.MutUpper == c.MutLower ? TriPh(c.MutUpper) + " twice"
                     : TriPh(c.MutUpper) + " and " + TriPh(c.MutLower);
-                r.Card(Combo(book, c.Body, RelHan[zz[1]]), RelTone(zz[1]),
-                    "Middle: " + rh + " to the body " + Han[c.Body] + " — " + RelHan[zz[1]]);
+                r.Card(Combo(book, c.Body, RelHan[pair[1]]), RelTone(pair[1]),
+                    "Middle: " + rh + " to the body " + Han[c.Body] + " — " + RelHan[pair[1]]);
             }
             r.Card(ch.Title, ch.Comp, Tone.Rose);
             r.Card(Combo(book, c.Body, RelHan[c.RelCh]), RelTone(c.RelCh),
