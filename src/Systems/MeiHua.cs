@@ -650,11 +650,11 @@ namespace Astrograph.Systems
             double capY = 380;
             Schemes.T(cv, cxs[0], capY, RelHan[c.Rel], 22, RelColor(c.Rel), true, true);
             Schemes.T(cv, cxs[0], capY + 30, RelVerdict[c.Rel], 13, Schemes.Ink, true);
-            string mhr = c.RelMutUpper == c.RelMutLower ? RelHan[c.RelMutUpper] + " ×2" : RelHan[c.RelMutUpper] + " · " + RelHan[c.RelMutLower];
+            string mutCaption = c.RelMutUpper == c.RelMutLower ? RelHan[c.RelMutUpper] + " ×2" : RelHan[c.RelMutUpper] + " · " + RelHan[c.RelMutLower];
             // If either mutual relation is unfavourable, the shared caption is rose (4); otherwise
             // it takes the colour of the smaller index, which is always gold or azure.
-            int mhc = (RelColor(c.RelMutUpper) == Schemes.Rose || RelColor(c.RelMutLower) == Schemes.Rose) ? 4 : Math.Min(c.RelMutUpper, c.RelMutLower);
-            Schemes.T(cv, cxs[1], capY, mhr, c.RelMutUpper == c.RelMutLower ? 22 : 18, RelColor(mhc), true, true);
+            int mutColorRel = (RelColor(c.RelMutUpper) == Schemes.Rose || RelColor(c.RelMutLower) == Schemes.Rose) ? 4 : Math.Min(c.RelMutUpper, c.RelMutLower);
+            Schemes.T(cv, cxs[1], capY, mutCaption, c.RelMutUpper == c.RelMutLower ? 22 : 18, RelColor(mutColorRel), true, true);
             Schemes.T(cv, cxs[1], capY + 30, "middle of the road", 13, Schemes.Ink, true);
             Schemes.T(cv, cxs[2], capY, RelHan[c.RelCh], 22, RelColor(c.RelCh), true, true);
             Schemes.T(cv, cxs[2], capY + 30, RelVerdict[c.RelCh], 13, Schemes.Ink, true);
@@ -801,10 +801,10 @@ namespace Astrograph.Systems
                 c.ChNo = KingWen[c.ChUpper - 1, c.ChLower - 1];
                 // A moving line in the lower trigram (1–3) makes the upper the body, and the
                 // changed use is then the changed lower trigram.
-                bool la = line <= 3;
-                c.Body = la ? upper : lower;
-                c.Use = la ? lower : upper;
-                c.ChUse = la ? c.ChLower : c.ChUpper;
+                bool movingLower = line <= 3;
+                c.Body = movingLower ? upper : lower;
+                c.Use = movingLower ? lower : upper;
+                c.ChUse = movingLower ? c.ChLower : c.ChUpper;
                 c.Rel = Relation(c.Body, c.Use);
                 c.RelMutLower = Relation(c.Body, c.MutLower);
                 c.RelMutUpper = Relation(c.Body, c.MutUpper);
