@@ -503,7 +503,7 @@ namespace Astrograph.Systems
         }
 
         // the numbers named by hand, joined by spaces, commas or dashes
-        static string FromNumbers(string text, out int a, out int c)
+        static string FromNumbers(string text, out int upper, out int lower)
         {
             // Zeros are dropped, so "0 5" behaves like the single number 5. A run of digits too
             // long for an int asks for the input again.
@@ -516,24 +516,24 @@ namespace Astrograph.Systems
             {
                 // One number serves as both the upper and the lower, so the upper and lower
                 // trigrams are the same.
-                a = parts[0]; c = parts[0];
+                upper = parts[0]; lower = parts[0];
                 return "One number " + parts[0] + ": it gives the upper trigram, together with the hour the lower; the full sum gives the line";
             }
             if (parts.Length == 2)
             {
-                a = parts[0]; c = parts[1];
-                return "Two numbers: the first, " + a + ", is the upper trigram, the second, " + c + ", the lower; their sum with the hour is the line";
+                upper = parts[0]; lower = parts[1];
+                return "Two numbers: the first, " + upper + ", is the upper trigram, the second, " + lower + ", the lower; their sum with the hour is the line";
             }
             // With an odd count the extra number goes to the lower: 1 2 3 gives 1 above and 2+3 =
             // 5 below.
             int half = parts.Length / 2;
-            a = parts.Take(half).Sum();
-            c = parts.Skip(half).Sum();
-            return parts.Length + " numbers: the first half (" + string.Join("+", parts.Take(half)) + " = " + a + ") is the upper trigram, the second (" + string.Join("+", parts.Skip(half)) + " = " + c + ") the lower";
+            upper = parts.Take(half).Sum();
+            lower = parts.Skip(half).Sum();
+            return parts.Length + " numbers: the first half (" + string.Join("+", parts.Take(half)) + " = " + upper + ") is the upper trigram, the second (" + string.Join("+", parts.Skip(half)) + " = " + lower + ") the lower";
         }
 
         // the words: the number is the number of the letters
-        static string FromWords(string text, out int a, out int c)
+        static string FromWords(string text, out int upper, out int lower)
         {
             // Only letters count; digits and punctuation split words but add nothing.
             string[] ws = System.Text.RegularExpressions.Regex.Matches(text, @"[\p{L}]+")
@@ -544,21 +544,21 @@ namespace Astrograph.Systems
                 int n = ws[0].Length;
                 // An odd length gives the extra letter to the lower: 5 letters → 2 and 3. Max(1,
                 // …) keeps a one-letter word from giving 0.
-                a = Math.Max(1, n / 2); c = Math.Max(1, n - n / 2);
-                return "One word “" + ws[0] + "”, " + Words.Count(n, "letter") + ": the left half (" + a + ") is the upper trigram, the right (" + c + ") the lower";
+                upper = Math.Max(1, n / 2); lower = Math.Max(1, n - n / 2);
+                return "One word “" + ws[0] + "”, " + Words.Count(n, "letter") + ": the left half (" + upper + ") is the upper trigram, the right (" + lower + ") the lower";
             }
             if (ws.Length == 2)
             {
-                a = ws[0].Length; c = ws[1].Length;
-                return "Two words: “" + ws[0] + "” (" + Words.Count(a, "letter") + ") is the upper trigram, “" + ws[1] + "” (" + Words.Count(c, "letter") + ") the lower";
+                upper = ws[0].Length; lower = ws[1].Length;
+                return "Two words: “" + ws[0] + "” (" + Words.Count(upper, "letter") + ") is the upper trigram, “" + ws[1] + "” (" + Words.Count(lower, "letter") + ") the lower";
             }
             // With an odd word count the lower half gets the extra word, which is why the upper
             // half is called the smaller.
             int half = ws.Length / 2;
-            a = ws.Take(half).Sum(s => s.Length);
-            c = ws.Skip(half).Sum(s => s.Length);
-            return ws.Length + " words: the smaller half “" + string.Join(" ", ws.Take(half)) + "” — " + Words.Count(a, "letter") + " → upper; “"
-                + string.Join(" ", ws.Skip(half)) + "” — " + Words.Count(c, "letter") + " → lower";
+            upper = ws.Take(half).Sum(s => s.Length);
+            lower = ws.Skip(half).Sum(s => s.Length);
+            return ws.Length + " words: the smaller half “" + string.Join(" ", ws.Take(half)) + "” — " + Words.Count(upper, "letter") + " → upper; “"
+                + string.Join(" ", ws.Skip(half)) + "” — " + Words.Count(lower, "letter") + " → lower";
         }
 
         // the table of correspondences of the body and the use
