@@ -403,8 +403,7 @@ namespace Astrograph.Systems
 
             if (birth)
             {
-                var note = ChinaAsk.ParaStarting(book, "Special Cases", "Birth hexagram");
-                r.Note(note);
+                r.Note(ChinaAsk.ParaStarting(book, "Special Cases", "Birth hexagram"));
             }
 
             // the main hexagram
@@ -731,7 +730,7 @@ namespace Astrograph.Systems
             Brush fill = new SolidColorBrush(Color.FromArgb(200, col.R, col.G, col.B));
             Action<double, double> one = (x0, w0) =>
             {
-                var r = new System.Windows.Shapes.Rectangle { Width = w0, Height = h, RadiusX = 3, RadiusY = 3, Fill = fill, Stroke = new SolidColorBrush(col), StrokeThickness = 0.8 };
+                var r = new Rectangle { Width = w0, Height = h, RadiusX = 3, RadiusY = 3, Fill = fill, Stroke = new SolidColorBrush(col), StrokeThickness = 0.8 };
                 if (glow) r.Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 14, ShadowDepth = 0, Color = col, Opacity = 0.85 };
                 Canvas.SetLeft(r, x0); Canvas.SetTop(r, y); c.Children.Add(r);
             };
