@@ -153,7 +153,7 @@ namespace Astrograph.Systems
             // the key year comes before the start's own place.
             int key = baseY + Mod(LuckKey[bBr] - Cycle60(baseY), 60);
             int keyMewa = MewaOfYear(key), keyLife = W9(keyMewa - 3);
-            int[] ppp = Forces(by);
+            int[] ownForces = Forces(by);
 
             // ===== the digit check of the year of birth =====
             int dSum = DigitRoot(by);                       // the digit sum of the number of the year
@@ -198,7 +198,7 @@ namespace Astrograph.Systems
 
             // ===== the animal of the year, its relation, the year of obstacle =====
             int yBr = Branch(yy);
-            int[] kkk = Forces(yy);
+            int[] yearForces = Forces(yy);
             string anim = AnimalRelation(bBr, yBr);
             bool obstacle = yBr == bBr;
 
@@ -239,11 +239,11 @@ namespace Astrograph.Systems
             sb.AppendLine("  luck mewa: " + Animal[bBr] + " → key " + YearName(key) + " of the same sixty-year cycle = " + key + ",");
             sb.AppendLine("    mewa of " + key + " = " + keyMewa + "; its life mewa " + keyMewa + " − 3 → " + MewaText(keyLife));
             sb.AppendLine("Five forces (" + YearName(by) + "):");
-            sb.AppendLine("  sog (" + Animal[bBr] + ") — " + Elem[ppp[1]]);
-            sb.AppendLine("  la (mother of the sog) — " + Elem[ppp[0]]);
-            sb.AppendLine("  lu (" + GanZhi(Cycle60(by)) + ", " + LuName[Cycle60(by) / 2] + ") — " + Elem[ppp[2]]);
-            sb.AppendLine("  wangthang (stem " + "甲乙丙丁戊己庚辛壬癸"[bStem] + ") — " + Elem[ppp[3]]);
-            sb.AppendLine("  lungta (" + TrineText(bBr) + ") — " + Elem[ppp[4]]);
+            sb.AppendLine("  sog (" + Animal[bBr] + ") — " + Elem[ownForces[1]]);
+            sb.AppendLine("  la (mother of the sog) — " + Elem[ownForces[0]]);
+            sb.AppendLine("  lu (" + GanZhi(Cycle60(by)) + ", " + LuName[Cycle60(by) / 2] + ") — " + Elem[ownForces[2]]);
+            sb.AppendLine("  wangthang (stem " + "甲乙丙丁戊己庚辛壬癸"[bStem] + ") — " + Elem[ownForces[3]]);
+            sb.AppendLine("  lungta (" + TrineText(bBr) + ") — " + Elem[ownForces[4]]);
             sb.AppendLine("Birth square (" + mewa + " in the centre; south at the top):");
             for (int r = 0; r < 3; r++) sb.AppendLine("  " + square[r * 3] + " " + square[r * 3 + 1] + " " + square[r * 3 + 2]);
             sb.AppendLine();
@@ -287,9 +287,9 @@ namespace Astrograph.Systems
             // correction always belong together.
             sb.AppendLine("  Age mewa: (" + age + " − 1) mod 9 = " + xx + " → cell “" + CellWord[CellIndex(male ? CellMen[xx] : CellWomen[xx])] + "”, correction " + Signed(male ? CorrMen[xx] : CorrWomen[xx]) + " → " + mewa + " " + ((male ? CorrMen[xx] : CorrWomen[xx]) < 0 ? "− " : "+ ") + Math.Abs(male ? CorrMen[xx] : CorrWomen[xx]) + " → " + MewaText(effMewa));
             sb.AppendLine("  Annual parkha: (" + age + " − 1) mod 8 = " + ((age - 1) % 8) + " → " + AnnualText(age, male) + (rel >= 0 ? "\n    " + Parkha[birthParkha] + " and " + Parkha[annual] + " → " + Rel[rel].ToUpper() + ", “" + RelMeaning[rel] + "”" : ""));
-            sb.AppendLine("  Five forces of the year (" + Animal[yBr] + "): sog " + Elem[kkk[1]] + ", la " + Elem[kkk[0]] + ", lu " + LuName[Cycle60(yy) / 2] + " " + Elem[kkk[2]] + ", wangthang " + Elem[kkk[3]] + ", lungta " + Elem[kkk[4]]);
+            sb.AppendLine("  Five forces of the year (" + Animal[yBr] + "): sog " + Elem[yearForces[1]] + ", la " + Elem[yearForces[0]] + ", lu " + LuName[Cycle60(yy) / 2] + " " + Elem[yearForces[2]] + ", wangthang " + Elem[yearForces[3]] + ", lungta " + Elem[yearForces[4]]);
             for (int i = 0; i < 5; i++)
-                sb.AppendLine("    " + ForceName[i].PadRight(10) + (Elem[ppp[i]]).PadRight(7) + "← " + Elem[kkk[i]].PadRight(7) + ": " + Up(Relation(ppp[i], kkk[i])));
+                sb.AppendLine("    " + ForceName[i].PadRight(10) + (Elem[ownForces[i]]).PadRight(7) + "← " + Elem[yearForces[i]].PadRight(7) + ": " + Up(Relation(ownForces[i], yearForces[i])));
             sb.AppendLine("  Birth mewa " + mewa + " (" + Elem[MewaElem[mewa]] + ") and year mewa " + ym + " (" + Elem[MewaElem[ym]] + "): " + (Up(Relation(MewaElem[mewa], MewaElem[ym])))
                 + "; and age mewa " + effMewa + " (" + Elem[MewaElem[effMewa]] + "): " + (Up(Relation(MewaElem[mewa], MewaElem[effMewa]))));
             sb.AppendLine("  " + Animal[bBr] + " and " + Animal[yBr] + ": " + anim + (obstacle ? " — YEAR OF OBSTACLE, ke" : ""));
@@ -311,7 +311,7 @@ namespace Astrograph.Systems
 
             reading.Head("Five Forces", "the elements of the person: la, sog, lu, wangthang, lungta");
             for (int i = 0; i < 5; i++)
-                reading.Card(bk.Entry("Five Forces", ForceKey[i], null), Tone.Azure, ForceKey[i] + " — " + Elem[ppp[i]]);
+                reading.Card(bk.Entry("Five Forces", ForceKey[i], null), Tone.Azure, ForceKey[i] + " — " + Elem[ownForces[i]]);
 
             reading.Head("Year " + yy + ": " + YearName(yy) + ", age " + age,
                 "annual parkha " + Parkha[annual] + (rel >= 0 ? " (" + Rel[rel] + ")" : "")
@@ -335,17 +335,17 @@ namespace Astrograph.Systems
             {
                 // Each (own element, year element) pair is encoded as a single number in 0..24, so
                 // that forces sharing a pair produce only one card, with all their names joined.
-                int key2 = ppp[i] * 5 + kkk[i];
+                int key2 = ownForces[i] * 5 + yearForces[i];
                 if (doneForces.Contains(key2)) continue;
                 doneForces.Add(key2);
                 List<string> names = new List<string>();
                 // Only j ≥ i is scanned, because any earlier force with the same pair would
                 // already have produced this card and been skipped by doneForces.
-                for (int j = i; j < 5; j++) if (ppp[j] * 5 + kkk[j] == key2) names.Add(ForceName[j]);
-                string r = Relation(ppp[i], kkk[i]);
-                reading.Card(bk.Entry("Element of the Year and Element of a Person", "Year " + Elem[kkk[i]], "Own element — " + Elem[ppp[i]]),
+                for (int j = i; j < 5; j++) if (ownForces[j] * 5 + yearForces[j] == key2) names.Add(ForceName[j]);
+                string r = Relation(ownForces[i], yearForces[i]);
+                reading.Card(bk.Entry("Element of the Year and Element of a Person", "Year " + Elem[yearForces[i]], "Own element — " + Elem[ownForces[i]]),
                     r == "enemy" ? Tone.Rose : Tone.Gold,
-                    string.Join(", ", names.ToArray()) + ": own element " + Elem[ppp[i]] + ", year — " + Elem[kkk[i]] + " · " + r);
+                    string.Join(", ", names.ToArray()) + ": own element " + Elem[ownForces[i]] + ", year — " + Elem[yearForces[i]] + " · " + r);
             }
             // The book keys a pair of animals in the order of the branches, so the lower index
             // comes first whichever of the two is the birth animal.
@@ -361,7 +361,7 @@ namespace Astrograph.Systems
             // ===== tables =====
             List<string[]> forces = new List<string[]>();
             for (int i = 0; i < 5; i++)
-                forces.Add(new[] { ForceName[i], Elem[ppp[i]], Elem[kkk[i]], Relation(ppp[i], kkk[i]) });
+                forces.Add(new[] { ForceName[i], Elem[ownForces[i]], Elem[yearForces[i]], Relation(ownForces[i], yearForces[i]) });
             reading.Visual("Five forces: the person and the year " + yy, () => Fit(Controls.Vis.Table(
                 new[] { "Force", "Own", "Year’s", "The year is" }, forces)));
             if (birthParkha >= 0)
@@ -812,7 +812,7 @@ namespace Astrograph.Systems
             int br = Branch(y);
             int ph = StemPhase(Stem(y));
             // The order is la, sog, lu, wangthang, lungta. ForceName, ForceKey and every
-            // ppp[i]/kkk[i] lookup depend on it, and the lu index is a pair of years in the sixty.
+            // ownForces[i]/yearForces[i] lookup depend on it, and the lu index is a pair of years in the sixty.
             return new[] { La[br], Sog[br], LuElem[Cycle60(y) / 2], ph, Lungta[br] };
         }
         #endregion
