@@ -160,7 +160,7 @@ namespace Astrograph.Systems
             // This only feeds the "Chinese check" line in the calculation and never changes the
             // mewa. With 1993 the digit root is 4, so 11 − 4 = 7. With a root of 1, 11 − 1 = 10
             // becomes 1.
-            int elemChk = 11 - dSum; if (elemChk > 9) elemChk -= 9;   // 11 − n = the check of the mewa of the year of birth
+            int mewaChk = 11 - dSum; if (mewaChk > 9) mewaChk -= 9;   // 11 − n = the check of the mewa of the year of birth
 
             // ===== the birth parkha from the mother's Tibetan age =====
             int birthParkha = -1, motherY = 0, motherAge = 0;
@@ -232,7 +232,7 @@ namespace Astrograph.Systems
             sb.AppendLine("  rabjung: (" + by + " − 1027) div 60 + 1 = " + rj + "; year in the cycle: (" + by + " − 1027) mod 60 + 1 = " + rjYear);
             sb.AppendLine("  (the " + Words.Ord(rj) + " rabjung began in " + baseY + ": " + YearName(baseY) + ")");
             sb.AppendLine("Birth mewa: 1 + ((1864 − " + by + ") mod 9) = " + mewa + " → " + (MewaColor[mewa].ToUpper()) + ", " + Elem[MewaElem[mewa]]);
-            sb.AppendLine("  Chinese check: digit sum of " + by + " → " + dSum + "; 11 − " + dSum + (11 - dSum > 9 ? " − 9" : "") + " = " + elemChk);
+            sb.AppendLine("  Chinese check: digit sum of " + by + " → " + dSum + "; 11 − " + dSum + (11 - dSum > 9 ? " − 9" : "") + " = " + mewaChk);
             sb.AppendLine("  body mewa = " + mewa);
             sb.AppendLine("  life mewa = " + mewa + " − 3 → " + MewaText(lifeMewa));
             sb.AppendLine("  power mewa = " + mewa + " + 3 → " + MewaText(powerMewa));
@@ -335,13 +335,13 @@ namespace Astrograph.Systems
             {
                 // Each (own element, year element) pair is encoded as a single number in 0..24, so
                 // that forces sharing a pair produce only one card, with all their names joined.
-                int key2 = ownForces[i] * 5 + yearForces[i];
-                if (doneForces.Contains(key2)) continue;
-                doneForces.Add(key2);
+                int pairKey = ownForces[i] * 5 + yearForces[i];
+                if (doneForces.Contains(pairKey)) continue;
+                doneForces.Add(pairKey);
                 List<string> names = new List<string>();
                 // Only j ≥ i is scanned, because any earlier force with the same pair would
                 // already have produced this card and been skipped by doneForces.
-                for (int j = i; j < 5; j++) if (ownForces[j] * 5 + yearForces[j] == key2) names.Add(ForceName[j]);
+                for (int j = i; j < 5; j++) if (ownForces[j] * 5 + yearForces[j] == pairKey) names.Add(ForceName[j]);
                 string r = Relation(ownForces[i], yearForces[i]);
                 reading.Card(bk.Entry("Element of the Year and Element of a Person", "Year " + Elem[yearForces[i]], "Own element — " + Elem[ownForces[i]]),
                     r == "enemy" ? Tone.Rose : Tone.Gold,
