@@ -187,10 +187,10 @@ namespace Astrograph.Systems
             }
             // the annual mewa and the annual parkha
             int ym = MewaOfYear(yy);
-            int xx = (age - 1) % 9;
-            // xx repeats every nine years, so the age mewa equals the birth mewa whenever age ≡ 1
+            int ageCell = (age - 1) % 9;
+            // ageCell repeats every nine years, so the age mewa equals the birth mewa whenever age ≡ 1
             // (mod 9). That case is the second trigger for the year-of-obstacle card below.
-            int effMewa = W9(mewa + (male ? CorrMen[xx] : CorrWomen[xx]));   // the mewa of the age
+            int effMewa = W9(mewa + (male ? CorrMen[ageCell] : CorrWomen[ageCell]));   // the mewa of the age
             int annual = AnnualParkha(age, male);
             // A value of −1 means the birth parkha is unknown. Every later use of rel or
             // birthParkha is guarded by a check for ≥ 0.
@@ -282,10 +282,10 @@ namespace Astrograph.Systems
             sb.AppendLine("For the date " + td.ToString("dd.MM.yyyy") + ": Losar " + td.Year + " — " + FromJdn(LosarJdn(td.Year)).ToString("dd.MM.yyyy") + " → year " + YearName(yy).ToUpper() + " (" + GanZhi(Cycle60(yy)) + ", " + Sex(yy) + "), which began with Losar on " + FromJdn(LosarJdn(yy)).ToString("dd.MM.yyyy"));
             sb.AppendLine("  Year mewa: 1 + ((1864 − " + yy + ") mod 9) = " + MewaText(ym));
             sb.AppendLine("  Tibetan age: " + yy + " − " + by + " + 1 = " + age);
-            // The correction is read from the men's or the women's table by the same xx that picks
+            // The correction is read from the men's or the women's table by the same ageCell that picks
             // the cell. Both are indexed by (age − 1) mod 9, so the shown cell and the shown
             // correction always belong together.
-            sb.AppendLine("  Age mewa: (" + age + " − 1) mod 9 = " + xx + " → cell “" + CellWord[CellIndex(male ? CellMen[xx] : CellWomen[xx])] + "”, correction " + Signed(male ? CorrMen[xx] : CorrWomen[xx]) + " → " + mewa + " " + ((male ? CorrMen[xx] : CorrWomen[xx]) < 0 ? "− " : "+ ") + Math.Abs(male ? CorrMen[xx] : CorrWomen[xx]) + " → " + MewaText(effMewa));
+            sb.AppendLine("  Age mewa: (" + age + " − 1) mod 9 = " + ageCell + " → cell “" + CellWord[CellIndex(male ? CellMen[ageCell] : CellWomen[ageCell])] + "”, correction " + Signed(male ? CorrMen[ageCell] : CorrWomen[ageCell]) + " → " + mewa + " " + ((male ? CorrMen[ageCell] : CorrWomen[ageCell]) < 0 ? "− " : "+ ") + Math.Abs(male ? CorrMen[ageCell] : CorrWomen[ageCell]) + " → " + MewaText(effMewa));
             sb.AppendLine("  Annual parkha: (" + age + " − 1) mod 8 = " + ((age - 1) % 8) + " → " + AnnualText(age, male) + (rel >= 0 ? "\n    " + Parkha[birthParkha] + " and " + Parkha[annual] + " → " + Rel[rel].ToUpper() + ", “" + RelMeaning[rel] + "”" : ""));
             sb.AppendLine("  Five forces of the year (" + Animal[yBr] + "): sog " + Elem[yearForces[1]] + ", la " + Elem[yearForces[0]] + ", lu " + LuName[Cycle60(yy) / 2] + " " + Elem[yearForces[2]] + ", wangthang " + Elem[yearForces[3]] + ", lungta " + Elem[yearForces[4]]);
             for (int i = 0; i < 5; i++)
@@ -354,7 +354,7 @@ namespace Astrograph.Systems
                 Animal[bBr] + " of birth and " + Animal[yBr] + " of the year: " + anim);
             if (yBr != bBr)
                 reading.Card(bk.Entry("Twelve Animals", Animal[yBr], null), Tone.Azure, Animal[yBr] + " — animal of the year " + yy);
-            if (obstacle || xx == 0)
+            if (obstacle || ageCell == 0)
                 reading.Card("Year of obstacle" + (obstacle ? ": year of one’s own animal, age " + age : ": the age mewa has returned to the birth mewa"),
                     Special(bk, "Years of obstacle"), Tone.Rose);
 
