@@ -637,31 +637,30 @@ namespace Astrograph.Systems
             {
                 for (int ai = 0; ai < 12; ai++)
                 {
-                    int g = (firstRow + k) * 12 + ai + 1;             // the age from 1
+                    int cellAge = (firstRow + k) * 12 + ai + 1;             // the age from 1
                     // Each age's year is counted as by + (age − 1), so the grid assumes one
                     // Tibetan year per step of age, matching age = yy − by + 1.
-                    int y = by + g - 1;                               // the year of that age
-                    int xi = (g - 1) % 9;
-                    int mw = W9(mewa + (male ? CorrMen[xi] : CorrWomen[xi]));
-                    int a = AnnualParkha(g, male);
-                    int rel = birthParkha >= 0 ? RelTable[birthParkha, a] : -1;
-                    // Only the cell of the current age is highlighted. The name ob does not
-                    // restrict it to years of obstacle.
-                    bool ob = g == age;
+                    int y = by + cellAge - 1;                               // the year of that age
+                    int ageCell = (cellAge - 1) % 9;
+                    int mw = W9(mewa + (male ? CorrMen[ageCell] : CorrWomen[ageCell]));
+                    int annual = AnnualParkha(cellAge, male);
+                    int rel = birthParkha >= 0 ? RelTable[birthParkha, annual] : -1;
+                    // Only the cell of the current age is highlighted.
+                    bool current = cellAge == age;
                     Color tone = rel < 0 ? Azure : rel < 4 ? Gold : Rose;
                     double cx = 2 + ai * 66, cy = 26 + k * 80;
                     Rectangle bg = new Rectangle { Width = 62, Height = 76, RadiusX = 8, RadiusY = 8,
-                        Fill = new SolidColorBrush(Color.FromArgb((byte)(ob ? 72 : 24), tone.R, tone.G, tone.B)),
-                        Stroke = new SolidColorBrush(ob ? Gold : Color.FromArgb(64, 255, 255, 255)), StrokeThickness = ob ? 2.2 : 1 };
+                        Fill = new SolidColorBrush(Color.FromArgb((byte)(current ? 72 : 24), tone.R, tone.G, tone.B)),
+                        Stroke = new SolidColorBrush(current ? Gold : Color.FromArgb(64, 255, 255, 255)), StrokeThickness = current ? 2.2 : 1 };
                     Canvas.SetLeft(bg, cx + 2); Canvas.SetTop(bg, cy + 2);
                     cv.Children.Add(bg);
-                    T(cv, cx + 7, cy + 4, g.ToString(), 18, ob ? Gold : Ink, false, true);
+                    T(cv, cx + 7, cy + 4, cellAge.ToString(), 18, current ? Gold : Ink, false, true);
                     // Column 0 is always the birth animal, so every cell there is a year of one's
-                    // own animal. xi == 0 is where the age mewa returns to the birth mewa. Both
+                    // own animal. ageCell == 0 is where the age mewa returns to the birth mewa. Both
                     // are drawn in rose.
-                    T(cv, cx + 66 - 18, cy + 5, mw.ToString(), 15, ai == 0 || xi == 0 ? Rose : Azure, false, true);
+                    T(cv, cx + 66 - 18, cy + 5, mw.ToString(), 15, ai == 0 || ageCell == 0 ? Rose : Azure, false, true);
                     T(cv, cx + 7, cy + 26, y.ToString(), 12, Dim, false, false);
-                    T(cv, cx + 7, cy + 41, Parkha[a], 12.5, tone, false, true);
+                    T(cv, cx + 7, cy + 41, Parkha[annual], 12.5, tone, false, true);
                     if (rel >= 0) T(cv, cx + 7, cy + 57, Rel[rel], 11.5, tone, false, false);
                 }
             }
