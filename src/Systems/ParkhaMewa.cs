@@ -561,27 +561,27 @@ namespace Astrograph.Systems
             Func<int, Point> pos = gi => At(cx, cy, 300, 90 + 30 * gi);
             // The birth animal and the animals 4 and 8 away form its trine. pos puts branch 0 at
             // 90°, straight down on the screen, and steps 30° clockwise.
-            Point pRat = pos(bBr), pLag = pos((bBr + 4) % 12), pStag = pos((bBr + 8) % 12);
-            Schemes.Line(cv, pRat.X, pRat.Y, pLag.X, pLag.Y, Color.FromArgb(112, Gold.R, Gold.G, Gold.B), 1.4, false);
-            Schemes.Line(cv, pLag.X, pLag.Y, pStag.X, pStag.Y, Color.FromArgb(112, Gold.R, Gold.G, Gold.B), 1.4, false);
-            Schemes.Line(cv, pStag.X, pStag.Y, pRat.X, pRat.Y, Color.FromArgb(112, Gold.R, Gold.G, Gold.B), 1.4, false);
-            Point pPig = pos((bBr + 6) % 12);
-            Schemes.Line(cv, pRat.X, pRat.Y, pPig.X, pPig.Y, Color.FromArgb(128, Rose.R, Rose.G, Rose.B), 1.3, true);    // opposite — dunzur
+            Point pBirth = pos(bBr), pTrine1 = pos((bBr + 4) % 12), pTrine2 = pos((bBr + 8) % 12);
+            Schemes.Line(cv, pBirth.X, pBirth.Y, pTrine1.X, pTrine1.Y, Color.FromArgb(112, Gold.R, Gold.G, Gold.B), 1.4, false);
+            Schemes.Line(cv, pTrine1.X, pTrine1.Y, pTrine2.X, pTrine2.Y, Color.FromArgb(112, Gold.R, Gold.G, Gold.B), 1.4, false);
+            Schemes.Line(cv, pTrine2.X, pTrine2.Y, pBirth.X, pBirth.Y, Color.FromArgb(112, Gold.R, Gold.G, Gold.B), 1.4, false);
+            Point pOpposite = pos((bBr + 6) % 12);
+            Schemes.Line(cv, pBirth.X, pBirth.Y, pOpposite.X, pOpposite.Y, Color.FromArgb(128, Rose.R, Rose.G, Rose.B), 1.3, true);    // opposite — dunzur
             foreach (int d in new[] { 3, 9 })   // shi-she
             {
                 Point pa = pos((bBr + d) % 12);
-                Schemes.Line(cv, pRat.X, pRat.Y, pa.X, pa.Y, Color.FromArgb(96, Rose.R, Rose.G, Rose.B), 1.0, true);
+                Schemes.Line(cv, pBirth.X, pBirth.Y, pa.X, pa.Y, Color.FromArgb(96, Rose.R, Rose.G, Rose.B), 1.0, true);
             }
             for (int gi = 0; gi < 12; gi++)
             {
                 Point q = pos(gi);
-                bool rat = gi == bBr, dog = gi == yBr;
-                Color tone = rat ? Gold : dog ? Azure : ElemTone[Sog[gi]];
+                bool birth = gi == bBr, year = gi == yBr;
+                Color tone = birth ? Gold : year ? Azure : ElemTone[Sog[gi]];
                 // The birth and year animals are drawn with a stronger fill and stroke. If they
                 // are the same branch, the gold of birth wins.
-                FillDisk(cv, q.X, q.Y, 34, tone, (byte)(rat || dog ? 85 : 34), rat || dog ? 2.0 : 1.0);
-                T(cv, q.X, q.Y - 24, "子丑寅卯辰巳午未申酉戌亥"[gi].ToString(), 19, rat ? Gold : dog ? Azure : Ink, true, false);
-                T(cv, q.X, q.Y + 1, Animal[gi], Animal[gi].Length > 6 ? 11.5 : 13.5, rat || dog ? Ink : Dim, true, rat || dog);
+                FillDisk(cv, q.X, q.Y, 34, tone, (byte)(birth || year ? 85 : 34), birth || year ? 2.0 : 1.0);
+                T(cv, q.X, q.Y - 24, "子丑寅卯辰巳午未申酉戌亥"[gi].ToString(), 19, birth ? Gold : year ? Azure : Ink, true, false);
+                T(cv, q.X, q.Y + 1, Animal[gi], Animal[gi].Length > 6 ? 11.5 : 13.5, birth || year ? Ink : Dim, true, birth || year);
             }
 
             // the parkha: the birth and annual ones highlighted, the relations outside them
