@@ -362,7 +362,7 @@ namespace Astrograph.Systems
             List<string[]> forces = new List<string[]>();
             for (int i = 0; i < 5; i++)
                 forces.Add(new[] { ForceName[i], Elem[ownForces[i]], Elem[yearForces[i]], Relation(ownForces[i], yearForces[i]) });
-            reading.Visual("Five forces: the person and the year " + yy, () => Fit(Controls.Vis.Table(
+            reading.Visual("Five forces: the person and the year " + yy, () => Fit(Vis.Table(
                 new[] { "Force", "Own", "Year’s", "The year is" }, forces)));
             if (birthParkha >= 0)
             {
@@ -372,7 +372,7 @@ namespace Astrograph.Systems
                     int r = RelTable[birthParkha, i];
                     sides.Add(new[] { ParkhaSide[i], Trigram[i] + " " + Parkha[i], Rel[r] + " — " + RelMeaning[r], r < 4 ? "good" : "evil" });
                 }
-                reading.Visual("Directions for the parkha " + Parkha[birthParkha], () => Fit(Controls.Vis.Table(
+                reading.Visual("Directions for the parkha " + Parkha[birthParkha], () => Fit(Vis.Table(
                     new[] { "Direction", "Parkha", "Relation", "" }, sides)));
             }
             reading.Head("Course over the years of life", "column — animal of the year, row — a twelve-year circle; in the cell the age, the age mewa (pink — years of obstacle), the year, the annual parkha and its relation to the birth parkha");
@@ -525,11 +525,11 @@ namespace Astrograph.Systems
         #endregion
 
         #region the portraits
-        static Color Gold  { get { return Astrograph.Controls.Schemes.Gold; } }
-        static Color Azure { get { return Astrograph.Controls.Schemes.Azure; } }
-        static Color Rose  { get { return Astrograph.Controls.Schemes.Rose; } }
-        static Color Ink   { get { return Astrograph.Controls.Schemes.Ink; } }
-        static Color Dim   { get { return Astrograph.Controls.Schemes.Dim; } }
+        static Color Gold  { get { return Schemes.Gold; } }
+        static Color Azure { get { return Schemes.Azure; } }
+        static Color Rose  { get { return Schemes.Rose; } }
+        static Color Ink   { get { return Schemes.Ink; } }
+        static Color Dim   { get { return Schemes.Dim; } }
         /// <summary>The angle of a direction on the portrait (x to the east on the left, south at the top, y down).</summary>
         static double SideAngle(string side)
         {
