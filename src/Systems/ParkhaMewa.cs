@@ -778,10 +778,9 @@ namespace Astrograph.Systems
         /// <summary>The Tibetan year of a date: before Losar — the previous one.</summary>
         static int TibetanYear(DateTime d)
         {
-            int j = Jdn(d);
             // Losar day itself already belongs to the new year. Any date before it in January or
             // February belongs to the previous year.
-            return j >= LosarJdn(d.Year) ? d.Year : d.Year - 1;
+            return Jdn(d) >= LosarJdn(d.Year) ? d.Year : d.Year - 1;
         }
 
         /// <summary>The heavenly stem of a year (0 — 甲).</summary>
