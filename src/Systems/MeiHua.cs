@@ -395,10 +395,8 @@ namespace Astrograph.Systems
 
             // the portrait: three hexagrams, beginning, middle and end, and the body
             var three = new[] { main, mut, ch };
-            // The lambda runs later, so it gets a copy of state to keep its value at this point.
-            int stateCopy = state;
             r.Portrait(birth ? "Birth hexagram" : "Hexagram of the question",
-                () => Draw(c, three, stateCopy, season));
+                () => Draw(c, three, state, season));
             r.Calc("Calculation", sb.ToString().TrimEnd());
 
             if (birth)
