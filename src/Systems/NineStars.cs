@@ -22,7 +22,7 @@ namespace Astrograph.Systems
       "Sanpeki mokusei 三碧木星", "Shiroku mokusei 四緑木星", "Goo dosei 五黄土星",
       "Roppaku kinsei 六白金星", "Shichiseki kinsei 七赤金星", "Happaku dosei 八白土星",
       "Kyushi kasei 九紫火星" };
-    /// <summary>element: 0 water, 1 earth, 2 wood, 3 metal, 4 fire</summary>
+    /// <summary>element, an index of SinoKit.PhaseLower: 0 wood, 1 fire, 2 earth, 3 metal, 4 water</summary>
     static readonly int[] Phase = { -1, 4, 2, 0, 0, 2, 3, 3, 2, 1 };
     static readonly string[] Trigram = { "", "☵ Kan", "☷ Kun", "☳ Zhen", "☴ Xun", "—",
       "☰ Qian", "☱ Dui", "☶ Gen", "☲ Li" };
@@ -147,7 +147,7 @@ namespace Astrograph.Systems
     {
       var p = new Person { Jd = jd };
       // The Nine Star year comes from the year pillar, so a birth before Start of Spring counts
-      // toward the previous calendar year. The text at line 201 reports this.
+      // toward the previous calendar year. The calculation text reports this.
       p.Year = China.PillarYear(jd);
       p.YearStar = YearStar(p.Year, out p.YearSteps);
       p.K = MonthK(jd);
