@@ -1,6 +1,3 @@
-using Astrograph.Core;
-using B = Astrograph.Core.Book;
-
 namespace Astrograph.Systems
 {
     /// <summary>
