@@ -208,7 +208,7 @@ namespace Astrograph.Systems
 
             var nc = Count(words, firstOnly, Field.Name.Label);
             // The opposite form is counted only for the comparison block. It is shown only when
-            // its total differs from nc.Total, which is always the case if the name has a single
+            // its total differs from nc.Total, which is never the case if the name has a single
             // word.
             var otherNc = Count(words, !firstOnly, Field.Name.Label);     // the other reading, for comparison
 
